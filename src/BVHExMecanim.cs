@@ -1,0 +1,11 @@
+using UnityEngine;
+
+/// <summary>
+/// Adds no members, so all of its behaviour comes from BVHBase.
+/// </summary>
+public class BVHExMecanim : BVHBase
+{
+
+	
+	
+}

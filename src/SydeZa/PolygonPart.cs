@@ -1,0 +1,324 @@
+namespace SydeZa
+{
+	using System.Collections.Generic;
+	using System.Linq;
+	using System.Xml.Serialization;
+	using ClipperLib;
+	using UnityEngine;
+
+	/// <summary>
+	/// メッシュのポリゴングループ
+	/// 同じマテリアルが適用されるポリゴンがグルーピングされている.
+	/// </summary>
+	public class PolygonPart
+	{
+		public string Name;
+
+		public PolygonMesh Mesh;
+
+		public LaMaterial Material = new LaMaterial();
+
+		public int PolygonOffset;
+
+		public int PolygonNum;
+
+		public int PositionIndexOffset;
+
+		public int PositionIndexLength;
+
+		public int NormalIndexOffset;
+
+		public int NormalIndexLength;
+
+		public int UVIndexOffset;
+
+		public int UVIndexLength;
+
+		public int ColorIndexOffset;
+
+		public int ColorIndexLength;
+
+		/// <summary>
+		/// 正規化した頂点リスト
+		/// このリストによってポリゴンの構成がされます
+		/// </summary>
+		public int[] ControlPointIndex;
+
+		public int[] CornerControlPoint;
+
+		public int[] FaceIndices;
+
+		private Dictionary<PolygonPart, List<SConnect>> m_connectPoints = new Dictionary<PolygonPart, List<SConnect>>();
+
+		public PolygonPart(PolygonMesh mesh, string name, LaMaterial mtl, int polygonOffset, int polygonNum, int positionIndexOffset, int positionIndexLength, int normalIndexOffset, int normalIndexLength, int uvIndexOffset, int uvIndexLength, int colorIndexOffset, int colorIndexLength)
+		{
+			Mesh = mesh;
+			Name = name;
+			PolygonOffset = polygonOffset;
+			PolygonNum = polygonNum;
+			PositionIndexOffset = positionIndexOffset;
+			PositionIndexLength = positionIndexLength;
+			NormalIndexOffset = normalIndexOffset;
+			NormalIndexLength = normalIndexLength;
+			UVIndexOffset = uvIndexOffset;
+			UVIndexLength = uvIndexLength;
+			ColorIndexOffset = colorIndexOffset;
+			ColorIndexLength = colorIndexLength;
+		}
+
+		/// <summary>
+		/// A face with n corners yields n-2 triangles. Every face is assumed to have at least 3
+		/// corners, or the count goes wrong.
+		/// </summary>
+		public int TriangleNum
+		{
+			get
+			{
+				int num = 0;
+				int num2 = this.PolygonNum;
+				int[] faceVertNum = this.Mesh.FaceVertNum;
+				for (int i = 0; i < num2; i++)
+				{
+					num += faceVertNum[i + this.PolygonOffset] - 2;
+				}
+
+				return num;
+			}
+		}
+
+		/// <summary>
+		/// Splits each face into triangles as a fan that alternates ends, and returns indices into
+		/// this part's deduplicated vertex list. FaceIndices is built on first use.
+		/// </summary>
+		public int[] TriangleIndex
+		{
+			get
+			{
+				if (FaceIndices == null)
+				{
+					MakeControlPointIndex();
+				}
+
+				var num = this.TriangleNum * 3;
+				var offset = 0;
+				var array = new int[num];
+				num = 0;
+				var num2 = this.PolygonNum;
+				var faceVertNum = this.Mesh.FaceVertNum;
+				for (int i = 0; i < num2; i++)
+				{
+					int num3 = faceVertNum[i + this.PolygonOffset];
+					int num4 = num3 - 2;
+					for (int j = 0; j < num4; j++)
+					{
+						// Even steps take two vertices from the tail and one from the head; odd
+						// steps do the opposite. For a quad (n=4), j=0 gives corners 3,1,0 and j=1
+						// gives 1,3,2.
+						bool flag = (j & 1) == 0;
+						for (int k = 0; k < 3; k++)
+						{
+							int num5 = 0;
+							if (flag)
+							{
+								int num6 = k;
+								if (num6 != 0)
+								{
+									if (num6 != 1)
+									{
+										if (num6 == 2)
+										{
+											num5 = -(j / 2);
+										}
+									}
+									else
+									{
+										num5 = j / 2 + 1;
+									}
+								}
+								else
+								{
+									num5 = -(j / 2) - 1;
+								}
+							}
+							else
+							{
+								int num7 = k;
+								if (num7 != 0)
+								{
+									if (num7 != 1)
+									{
+										if (num7 == 2)
+										{
+											num5 = -((j + 1) / 2);
+										}
+									}
+									else
+									{
+										num5 = (j + 1) / 2;
+									}
+								}
+								else
+								{
+									num5 = (j + 1) / 2 + 1;
+								}
+							}
+
+							// Adding num3 before the modulo keeps the negative offsets in range,
+							// so -1 maps to the face's last corner.
+							var num8 = num5 + num3;
+							var num9 = offset + num8 % num3;
+							var a = this.FaceIndices[num9];
+							array[num] = a;
+							num++;
+						}
+					}
+
+					// offset counts corners within this part only, which matches how FaceIndices
+					// is indexed from zero.
+					offset += this.Mesh.FaceVertNum[i + this.PolygonOffset];
+				}
+
+				return array;
+			}
+		}
+
+		public int VertexNum
+		{
+			get
+			{
+				return this.ControlPointIndex.Length;
+			}
+		}
+
+		/// <summary>
+		/// このポリゴングループを複製する
+		/// </summary>
+		public PolygonPart Clone(PolygonMesh mesh)
+		{
+			return new PolygonPart(mesh, this.Name, this.Material.Clone(), this.PolygonOffset, this.PolygonNum, this.PositionIndexOffset, this.PositionIndexLength, this.NormalIndexOffset, this.NormalIndexLength, this.UVIndexOffset, this.UVIndexLength, this.ColorIndexOffset, this.ColorIndexLength);
+		}
+
+		/// <summary>
+		/// コントロールポイントとのインデックスマップを作る
+		/// </summary>
+		public void MakeControlPointIndex()
+		{
+			RegVtxList regVtxList = new RegVtxList(this.Mesh.Positions.Length, this.PositionIndexLength);
+			int num = 0;
+			int num2 = this.PolygonNum;
+			HashSet<int> hashSet = new HashSet<int>();
+			Dictionary<int, int> dictionary = new Dictionary<int, int>();
+			if (this.Mesh.CornerPoint != null)
+			{
+				foreach (var key in this.Mesh.CornerPoint)
+				{
+					dictionary.Add(key, key);
+				}
+			}
+
+			// This array is indexed by the corner's position within the part, so
+			// PositionIndexLength must be at least the sum of this part's face sizes.
+			var array = new int[this.PositionIndexLength];
+			var value = RegVtx.Identity;
+			var flag = this.Mesh.UVIndex != null && this.UVIndexLength > 0;
+			var flag2 = this.Mesh.ColorIndex != null && this.ColorIndexLength > 0;
+			var flag3 = flag || flag2;
+			for (int i = 0; i < num2; i++)
+			{
+				int num3 = this.Mesh.FaceVertNum[i + this.PolygonOffset];
+				for (int j = 0; j < num3; j++)
+				{
+					int num4 = j + num;
+					value.PositionIndex = this.Mesh.PositionIndex[num4 + this.PositionIndexOffset];
+					value.Normal = this.Mesh.Normals[this.Mesh.NormalIndex[num4 + this.NormalIndexOffset]].vector3;
+					value.CPIndex = num4 + this.PositionIndexOffset;
+					int num5;
+					if (flag3)
+					{
+						if (flag)
+						{
+							value.UV = this.Mesh.UV[this.Mesh.UVIndex[num4 + this.UVIndexOffset]].vector2;
+						}
+
+						// Both branches register the same way. Colour is not part of the match, so
+						// corners that differ only in colour are merged.
+						num5 = regVtxList.RegVtx(ref value, num4);
+					}
+					else
+					{
+						value.UV = Vector2.zero;
+						num5 = regVtxList.RegVtx(ref value, num4);
+					}
+
+					array[num4] = num5;
+					int item;
+					// A vertex counts as a corner point when its position is in the mesh's
+					// CornerPoint set. The HashSet drops duplicates from merged corners.
+					if (dictionary.TryGetValue(value.PositionIndex, out item))
+					{
+						hashSet.Add(num5);
+					}
+				}
+
+				num += num3;
+			}
+
+			this.CornerControlPoint = hashSet.ToArray<int>();
+			this.FaceIndices = array;
+			this.ControlPointIndex = regVtxList.VertexList.Take(regVtxList.VertexNum).Select((x) => x.CPIndex).ToArray();
+		}
+
+		public Dictionary<PolygonPart, List<SConnect>> ConnectPoints
+		{
+			get
+			{
+				return this.m_connectPoints;
+			}
+		}
+
+		/// <summary>
+		/// For each connection the mesh records, this looks for corner vertices in each part of the
+		/// target mesh that share the position and stores the local vertex pairs. Call it only
+		/// after MakeControlPointIndex on both sides, because it reads CornerControlPoint.
+		/// </summary>
+		public void ConnectPolygon()
+		{
+			foreach (KeyValuePair<ConnectTargetInfo, List<SConnect>> connects in this.Mesh.ConnectPoints)
+			{
+				var polyMesh = connects.Key.PolyMesh;
+				var cnctList = connects.Value;
+				foreach (SConnect sconnect in cnctList)
+				{
+					foreach (int num in this.CornerControlPoint)
+					{
+						var num2 = this.Mesh.PositionIndex[this.ControlPointIndex[num]];
+						if (sconnect.SelfID == num2)
+						{
+							foreach (var partList in polyMesh.Parts)
+							{
+								PolygonPart key = null;
+								List<SConnect> list = null;
+								foreach (var num3 in partList.CornerControlPoint)
+								{
+									if (sconnect.TargetID == polyMesh.PositionIndex[partList.ControlPointIndex[num3]])
+									{
+										key = partList;
+										if (!this.m_connectPoints.TryGetValue(key, out list))
+										{
+											list = new List<SConnect>();
+											this.m_connectPoints.Add(key, list);
+										}
+
+										// The same pair can be added more than once if the same
+										// connection appears again.
+										list.Add(new SConnect(num, num3));
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+		}
+	}
+}
