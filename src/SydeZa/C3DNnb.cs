@@ -791,7 +791,7 @@ namespace SydeZa
 				return false;
 			}
 			Matrix44 srcParentNodeMat0 = srcNode0.Parent.GetWorldRotateScaleMatrix33();
-			Matrix44 srcParentNodeMat1 = srcNode0.Parent.GetWorldRotateScaleMatrix33();
+			Matrix44 srcParentNodeMat1 = srcNode1.Parent.GetWorldRotateScaleMatrix33();
 			Matrix44 srcParentNodeMatInv0 = Matrix44.Invert(srcParentNodeMat0);
 			Matrix44 srcParentNodeMatInv1 = Matrix44.Invert(srcParentNodeMat1);
 			moveDiff0 = Float3.Transform(moveDiff0, srcParentNodeMatInv0);

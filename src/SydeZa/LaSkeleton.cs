@@ -886,8 +886,7 @@ namespace SydeZa {
       MatrixUtil.LookAtX_Z(out matJToeA, matJToeVec, matDTumaVec, matJTuma.Backward);
 
       SetGlobalMatrix((int)idSkJTuma, ref matJToeA);
-      // Node 156 is CHN_TUMA_L_LEN. Both feet use the left toe length for the toe end offset.
-      matJToeA.Translation += matJToeA.Right * GetLocalPositionX(156);
+      matJToeA.Translation += matJToeA.Right * GetLocalPositionX((int)idChnTumaLen);
       SetGlobalMatrix((int)idSkETuma, ref matJToeA);
     }
 

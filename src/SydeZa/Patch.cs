@@ -513,7 +513,7 @@ namespace SydeZa
 		    {
                 LaShell p_shell = mono.Shell;
                 p_shell.PositionDeformed.CopyTo( Positions, vertStartIndex );
-                if( p_shell.TangentType == TANGENT_TYPE.NORMAL )
+                if( p_shell.TangentType == ControlMesh.ETangentCalcType.A )
         		    p_shell.Tangents.CopyTo( Tangents, vertStartIndex );
                 // Advance by VertexNum. The copied PositionDeformed blocks must line up with the
                 // merge order used for the offsets.
@@ -532,7 +532,7 @@ namespace SydeZa
             foreach( AtModel mono in ShellList )
             {
                 LaShell p_shell = mono.Shell;
-                if( p_shell.TangentType == TANGENT_TYPE.NORMAL )
+                if( p_shell.TangentType == ControlMesh.ETangentCalcType.A )
                     isNormalTangent = true;
                 // Any shell with normal tangents switches the whole patch to that path. The two
                 // normalize flags come from the last shell only.

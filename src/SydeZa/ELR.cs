@@ -1,0 +1,11 @@
+namespace SydeZa
+{
+    /// <summary>
+    /// Hand side.
+    /// </summary>
+    public enum ELR
+    {
+        R,
+        L
+    }
+}

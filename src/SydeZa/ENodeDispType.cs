@@ -1,0 +1,11 @@
+namespace SydeZa
+{
+    /// <summary>
+    /// How a skeleton node is drawn.
+    /// </summary>
+    public enum ENodeDispType
+    {
+        Null,
+        Bone
+    }
+}

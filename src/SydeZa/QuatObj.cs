@@ -1,0 +1,12 @@
+namespace SydeZa
+{
+    public class QuatObj : ValueObj
+    {
+        public Quat Value { get; set; }
+
+        public QuatObj()
+        {
+            Value = Quat.Identity;
+        }
+    }
+}
