@@ -1,0 +1,9 @@
+// Stand-in for the Unity engine: how a submesh's indices are read.
+namespace UnityEngine
+{
+    public enum MeshTopology
+    {
+        Triangles = 0,
+        Lines = 3,
+    }
+}

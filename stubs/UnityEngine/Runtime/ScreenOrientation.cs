@@ -1,0 +1,9 @@
+// Stand-in for the Unity engine: screen orientations.
+namespace UnityEngine
+{
+    public enum ScreenOrientation
+    {
+        Unknown = 0,
+        AutoRotation = 5,
+    }
+}
