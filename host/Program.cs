@@ -1,11 +1,106 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
 
-// The start: Host.exe SCENE [files…] [options]. Builds the named scene and runs its frames.
+// The start: Host.exe SCENE [files…] [options]. It builds the named scene as the Unity scene would
+// hold it, runs its frames with the scripted input and prints the log and, at the end, the scene.
+//
+// Input options are played in order, from the first frame on (pointer positions are screen pixels,
+// origin top-left):
+//   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --key NAME   --type TEXT   --wait N
+//   --frames N (frames run after the script; default 10)   --screen W,H
 public static class Program
 {
 	public static int Main(string[] args)
 	{
-		Console.WriteLine("usage: Host.exe SCENE [files…] [options]");
-		return 1;
+		return Run(args, Console.Out);
+	}
+
+	public static int Run(string[] args, TextWriter output)
+	{
+		if (args.Length == 0 || !Scenes.Builders.ContainsKey(args[0]))
+		{
+			output.WriteLine("usage: Host.exe SCENE [files…] [options]; scenes: " + string.Join(" ", Scenes.Builders.Keys));
+			return 1;
+		}
+		Engine.Reset();
+		Engine.Log = output;
+		var run = new Run(args);
+		Screen.SetResolution(run.ScreenSize[0], run.ScreenSize[1], false);
+		Engine.LoadScene(() => Scenes.Builders[args[0]](run));
+		for (int frame = 0; frame < run.Script.Count + run.Frames && !Engine.QuitRequested; frame++)
+		{
+			if (frame < run.Script.Count) run.Script[frame]();
+			Engine.Frame();
+		}
+		Engine.DumpScene(output);
+		return 0;
+	}
+}
+
+// The command line of one run: the scene's files, its options and the input script, one entry a frame.
+public class Run
+{
+	public List<string> Files = new List<string>();
+	public Dictionary<string, string> Options = new Dictionary<string, string>();
+	public List<Action> Script = new List<Action>();
+	public int Frames = 10;
+	public int[] ScreenSize = { 1024, 768 };
+
+	public Run(string[] args)
+	{
+		for (int i = 1; i < args.Length; i++)
+		{
+			if (!args[i].StartsWith("--")) { Files.Add(args[i]); continue; }
+			string name = args[i].Substring(2), value = i + 1 < args.Length ? args[++i] : "";
+			switch (name)
+			{
+				case "click": Press(0, Numbers(value)); break;
+				case "rclick": Press(1, Numbers(value)); break;
+				case "drag":
+					var p = Numbers(value);
+					Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(0, true); });
+					for (int s = 1; s <= 5; s++)
+					{
+						float t = s / 5f;
+						Script.Add(() => Pointer(p[0] + (p[2] - p[0]) * t, p[1] + (p[3] - p[1]) * t));
+					}
+					Script.Add(() => Input.SetMouseButton(0, false));
+					break;
+				case "key":
+					var key = (KeyCode)Enum.Parse(typeof(KeyCode), value, true);
+					Script.Add(() => Input.SetKey(key, true));
+					Script.Add(() => Input.SetKey(key, false));
+					break;
+				case "type":
+					Script.Add(() => Input.SetInputString(value));
+					Script.Add(() => Input.SetInputString(""));
+					break;
+				case "wait":
+					for (int n = int.Parse(value); n > 0; n--) Script.Add(() => { });
+					break;
+				case "frames": Frames = int.Parse(value); break;
+				case "screen": var wh = Numbers(value); ScreenSize = new[] { (int)wh[0], (int)wh[1] }; break;
+				default: Options[name] = value; break;
+			}
+		}
+	}
+
+	void Press(int button, float[] p)
+	{
+		Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(button, true); });
+		Script.Add(() => Input.SetMouseButton(button, false));
+	}
+
+	static void Pointer(float x, float y)
+	{
+		Input.SetMousePosition(new Vector3(x, Screen.height - y, 0));
+	}
+
+	static float[] Numbers(string s)
+	{
+		return Array.ConvertAll(s.Split(','), v => float.Parse(v, CultureInfo.InvariantCulture));
 	}
 }

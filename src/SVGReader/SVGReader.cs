@@ -422,6 +422,12 @@ namespace SVGReader
                                         }
                                         break;
                                 }
+                                // A self-closing container has no end tag: pop it at once.
+                                if (reader.IsEmptyElement && (typename == "g" || typename == "symbol" || typename == "defs" || typename == "clippath"))
+                                {
+                                    hierarchy.Remove(current);
+                                    current = hierarchy[hierarchy.Count - 1];
+                                }
                                 break;
 
                             case XmlNodeType.Text:

@@ -15,12 +15,11 @@ namespace SVGReader
         {
             get
             {
-                // Starts from the default SVGMatrix and multiplies each step in list order, so
-                // reordering TransformList changes the result.
+                // The rightmost step acts first on a point, as in SVG.
                 var m = new SVGMatrix();
                 foreach (var ts in TransformList)
                 {
-                    m *= ts.Matrix;
+                    m = ts.Matrix * m;
                 }
                 return m;
             }
@@ -43,7 +42,7 @@ namespace SVGReader
             string keyClose = ")";
 
             var ret = new SVGTransform();
-            do
+            while (s.Length > 0)
             {
                 // Both indexes are searched in the whole remaining string, so a stray ")" before
                 // the next "(" fails the f < t test and drops a single character instead.
@@ -52,9 +51,7 @@ namespace SVGReader
                 if (f != -1 && t != -1 && f < t)
                 {
                     var p = s.Substring(f + 1, t - f - 1);
-                    // Splitting on both space and comma means "10, 20" gives three pieces with an
-                    // empty middle one, so the length checks below reject it and no step is added.
-                    var pp = p.Split(new char[] { ' ', ',' });
+                    var pp = p.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // A keyword only matches at index 0, so leading characters such as spaces are
                     // stripped one per loop by the else branch below before the keyword is seen.
                     if (s.IndexOf(keyMatrix) == 0)
@@ -168,7 +165,6 @@ namespace SVGReader
                     s = s.Substring(1);
                 }
             }
-            while (s.Length > 0);
             return ret;
         }
     }

@@ -68,10 +68,10 @@ namespace SVGReader
         static public SVGMatrix CreateRotate(double radian)
         {
             SVGMatrix mtx = new SVGMatrix();
-            // With points as row vectors (x' = x*M11 + y*M21), M12 = -sin and M21 = sin rotate by
-            // -radian in standard axes, which is a clockwise turn on screen when y points down.
+            // With points as row vectors (x' = x*M11 + y*M21), M12 = sin and M21 = -sin turn x
+            // toward y, as SVG's rotate does.
             mtx.M11 = System.Math.Cos(radian);
-            mtx.M12 = -System.Math.Sin(radian);
+            mtx.M12 = System.Math.Sin(radian);
             mtx.M21 = -mtx.M12;
             mtx.M22 = mtx.M11;
             return mtx;
