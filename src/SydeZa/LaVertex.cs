@@ -289,9 +289,9 @@ namespace SydeZa
 				var   max_idx = -1;
 				for (var j = 0; j < org_num; j++)
 				{
-					if (Weights[j] > max_w)
+					if (Weights[j + Offset] > max_w)
 					{
-						max_w   = Weights[j];
+						max_w   = Weights[j + Offset];
 						max_idx = j;
 					}
 				}
@@ -301,7 +301,7 @@ namespace SydeZa
 					si[i] = Indices[max_idx + Offset];
 					// Zeroing the selected weight keeps it from being chosen again and also marks
 					// it as already kept for the folding loop below.
-					Weights[max_idx] = 0.0f;
+					Weights[max_idx + Offset] = 0.0f;
 				}
 				else
 				{

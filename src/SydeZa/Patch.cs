@@ -694,7 +694,7 @@ namespace SydeZa
                     topUV  = UVIndex[faceVertEnd + i + 1];
                     Float3.Cross(ref Positions[last], ref Positions[top], out vb);
                     va += vb;
-                    tan = (Positions[top] - Positions[last]) * (UV[topUV].X-UV[lastUV].X);
+                    tan += (Positions[top] - Positions[last]) * (UV[topUV].X-UV[lastUV].X);
                 }
 
                 for (int i = 0; i < faceNum; ++i)
