@@ -3,7 +3,6 @@ namespace SydeZa
 	using System.Collections.Generic;
 	using System.Linq;
 	using System.Xml.Serialization;
-	using ClipperLib;
 	using UnityEngine;
 
 	/// <summary>
