@@ -18,7 +18,7 @@ namespace UnityEngine
 
         internal static readonly List<GameObject> gameObjects = new List<GameObject>();
         internal static readonly List<WeakReference> assets = new List<WeakReference>();
-        static readonly List<KeyValuePair<Object, float>> pendingDestroys = new List<KeyValuePair<Object, float>>();
+        static readonly List<Object> pendingDestroys = new List<Object>();
         static readonly Dictionary<string, MethodInfo> messageCache = new Dictionary<string, MethodInfo>();
         static Action sceneBuild;
         static bool levelLoadPending;
@@ -107,7 +107,6 @@ namespace UnityEngine
             GUI.BeginFrame();
             GUI.Reset();
             Resources.Root = null;
-            RenderTexture.active = null;
         }
 
         /// <summary>Delivers a message with one argument to every behaviour of the active scene.</summary>
@@ -180,23 +179,15 @@ namespace UnityEngine
             assets.Add(new WeakReference(o));
         }
 
-        internal static void ScheduleDestroy(Object o, float delay)
+        internal static void ScheduleDestroy(Object o)
         {
-            pendingDestroys.Add(new KeyValuePair<Object, float>(o, Time.time + delay));
+            pendingDestroys.Add(o);
         }
 
         static void DestroyDue()
         {
-            var due = new List<Object>();
-            for (int i = 0; i < pendingDestroys.Count; i++)
-            {
-                if (pendingDestroys[i].Value <= Time.time)
-                {
-                    due.Add(pendingDestroys[i].Key);
-                    pendingDestroys.RemoveAt(i);
-                    i--;
-                }
-            }
+            var due = pendingDestroys.ToArray();
+            pendingDestroys.Clear();
             foreach (var o in due)
             {
                 if (o != null)
@@ -216,13 +207,10 @@ namespace UnityEngine
 
         static void RenderCameras()
         {
-            var cams = new List<Camera>(Camera.allCameras);
-            cams.Sort((a, b) => a.depth.CompareTo(b.depth));
-            foreach (var cam in cams)
+            foreach (var cam in Camera.allCameras)
             {
                 if (cam == null || !cam.enabled || !cam.gameObject.activeInHierarchy)
                     continue;
-                Camera.current = cam;
                 foreach (var c in cam.gameObject.components.ToArray())
                 {
                     var b = c as MonoBehaviour;
@@ -240,7 +228,6 @@ namespace UnityEngine
                             Invoke(b, m, new object[] { src, cam.targetTexture });
                     }
                 }
-                Camera.current = null;
             }
         }
 

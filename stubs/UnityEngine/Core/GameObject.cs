@@ -23,12 +23,6 @@ namespace UnityEngine
         {
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components)
-                AddComponent(t);
-        }
-
         GameObject(string name, bool withTransform)
         {
             this.name = name;
@@ -40,6 +34,11 @@ namespace UnityEngine
         public Transform transform
         {
             get { return m_Transform; }
+        }
+
+        public GameObject gameObject
+        {
+            get { return this; }
         }
 
         void Attach(Component c)
@@ -102,7 +101,7 @@ namespace UnityEngine
             return (T)(object)GetComponent(typeof(T));
         }
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (var c in components)
             {
@@ -123,12 +122,12 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public T GetComponentInChildren<T>()
+        internal T GetComponentInChildren<T>()
         {
             return (T)(object)GetComponentInChildren(typeof(T));
         }
 
-        public Component GetComponentInChildren(Type type)
+        internal Component GetComponentInChildren(Type type)
         {
             if (!activeInHierarchy)
                 return null;
@@ -144,33 +143,12 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
-        }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            CollectInChildren(list, includeInactive);
-            return list.ToArray();
-        }
-
-        void CollectInChildren<T>(List<T> list, bool includeInactive)
-        {
-            if (!includeInactive && !activeInHierarchy)
-                return;
-            list.AddRange(GetComponents<T>());
-            foreach (var child in transform.children)
-                child.gameObject.CollectInChildren(list, includeInactive);
-        }
-
         public bool activeSelf
         {
             get { return m_ActiveSelf; }
         }
 
-        public bool activeInHierarchy
+        internal bool activeInHierarchy
         {
             get
             {
@@ -226,11 +204,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
-        }
-
         public static GameObject Find(string name)
         {
             foreach (var go in Engine.gameObjects.ToArray())
@@ -244,9 +217,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            var mesh = type == PrimitiveType.Sphere ? Mesh.Sphere() : null;
-            if (mesh == null)
-                throw new NotSupportedException("The stand-in builds only spheres: " + type);
+            var mesh = Mesh.Sphere();
             mesh.name = type.ToString();
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Diffuse"));

@@ -75,18 +75,13 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            Destroy(obj, 0f);
-        }
-
-        public static void Destroy(Object obj, float t)
-        {
             if (!IsNull(obj))
-                Engine.ScheduleDestroy(obj, t);
+                Engine.ScheduleDestroy(obj);
         }
 
         public static void DestroyObject(Object obj)
         {
-            Destroy(obj, 0f);
+            Destroy(obj);
         }
 
         public static void DestroyImmediate(Object obj)
@@ -127,13 +122,8 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object
         {
-            return (T)FindObjectOfType(typeof(T));
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            var all = FindObjectsOfType(type);
-            return all.Length > 0 ? all[0] : null;
+            var all = FindObjectsOfType(typeof(T));
+            return all.Length > 0 ? (T)all[0] : null;
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object

@@ -1,11 +1,10 @@
 // Stand-in for the Unity engine: position, rotation and scale in a parent chain.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonSerialized] internal Transform m_Parent;
         internal readonly List<Transform> children = new List<Transform>();
@@ -77,7 +76,7 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 worldToLocalMatrix
+        internal Matrix4x4 worldToLocalMatrix
         {
             get { return localToWorldMatrix.inverse; }
         }
@@ -92,9 +91,26 @@ namespace UnityEngine
             get { return rotation * Vector3.up; }
         }
 
-        public Vector3 forward
+        /// <summary>A child by name, or by a path of names separated by '/'.</summary>
+        public Transform FindChild(string name)
         {
-            get { return rotation * Vector3.forward; }
+            var t = this;
+            foreach (var part in name.Split('/'))
+            {
+                Transform next = null;
+                foreach (var c in t.children)
+                {
+                    if (c.gameObject.name == part)
+                    {
+                        next = c;
+                        break;
+                    }
+                }
+                if (next == null)
+                    return null;
+                t = next;
+            }
+            return t;
         }
 
         public Transform parent
@@ -135,36 +151,6 @@ namespace UnityEngine
             return children[index];
         }
 
-        public Transform Find(string name)
-        {
-            var t = this;
-            foreach (var part in name.Split('/'))
-            {
-                Transform next = null;
-                foreach (var c in t.children)
-                {
-                    if (c.gameObject.name == part)
-                    {
-                        next = c;
-                        break;
-                    }
-                }
-                if (next == null)
-                    return null;
-                t = next;
-            }
-            return t;
-        }
-
-        public Transform FindChild(string name)
-        {
-            return Find(name);
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return children.ToArray().GetEnumerator();
-        }
 
         static Vector3 Scale(Vector3 a, Vector3 b)
         {

@@ -10,14 +10,10 @@ namespace UnityEngine
         public float orthographicSize = 5f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
-        public Rect rect = new Rect(0f, 0f, 1f, 1f);
-        public float depth;
         public int cullingMask = -1;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = new Color(0.192f, 0.302f, 0.475f, 0f);
         public RenderTexture targetTexture;
-
-        public static Camera current { get; internal set; }
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
         public static Camera main
@@ -26,7 +22,7 @@ namespace UnityEngine
             {
                 foreach (var c in allCameras)
                 {
-                    if (c.CompareTag("MainCamera"))
+                    if (c.gameObject.tag == "MainCamera")
                         return c;
                 }
                 return null;
@@ -53,34 +49,14 @@ namespace UnityEngine
             }
         }
 
-        int TargetWidth
+        internal int pixelWidth
         {
             get { return targetTexture != null ? targetTexture.width : Screen.width; }
         }
 
-        int TargetHeight
+        internal int pixelHeight
         {
             get { return targetTexture != null ? targetTexture.height : Screen.height; }
-        }
-
-        float PixelX
-        {
-            get { return rect.x * TargetWidth; }
-        }
-
-        float PixelY
-        {
-            get { return rect.y * TargetHeight; }
-        }
-
-        public int pixelWidth
-        {
-            get { return (int)(rect.width * TargetWidth); }
-        }
-
-        public int pixelHeight
-        {
-            get { return (int)(rect.height * TargetHeight); }
         }
 
         float Aspect
@@ -100,8 +76,8 @@ namespace UnityEngine
         {
             float hx, hy;
             HalfExtents(out hx, out hy);
-            float nx = (position.x - PixelX) / pixelWidth * 2f - 1f;
-            float ny = (position.y - PixelY) / pixelHeight * 2f - 1f;
+            float nx = position.x / pixelWidth * 2f - 1f;
+            float ny = position.y / pixelHeight * 2f - 1f;
             float scale = orthographic ? 1f : position.z;
             var local = new Vector3(nx * hx * scale, ny * hy * scale, position.z);
             return transform.position + transform.rotation * local;
@@ -115,13 +91,13 @@ namespace UnityEngine
             float scale = orthographic ? 1f : local.z;
             float nx = local.x / (hx * scale);
             float ny = local.y / (hy * scale);
-            return new Vector3(PixelX + (nx + 1f) * 0.5f * pixelWidth, PixelY + (ny + 1f) * 0.5f * pixelHeight, local.z);
+            return new Vector3((nx + 1f) * 0.5f * pixelWidth, (ny + 1f) * 0.5f * pixelHeight, local.z);
         }
 
         public Ray ScreenPointToRay(Vector3 position)
         {
             var origin = ScreenToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            var direction = orthographic ? transform.forward : (origin - transform.position).normalized;
+            var direction = orthographic ? transform.rotation * Vector3.forward : (origin - transform.position).normalized;
             return new Ray(origin, direction);
         }
     }

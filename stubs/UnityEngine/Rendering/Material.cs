@@ -29,12 +29,12 @@ namespace UnityEngine
             set { SetTexture("_MainTex", value); }
         }
 
-        public void SetColor(string propertyName, Color color)
+        void SetColor(string propertyName, Color color)
         {
             colors[propertyName] = color;
         }
 
-        public Color GetColor(string propertyName)
+        Color GetColor(string propertyName)
         {
             Color c;
             return colors.TryGetValue(propertyName, out c) ? c : new Color(1f, 1f, 1f, 1f);
@@ -50,18 +50,12 @@ namespace UnityEngine
             vectors[propertyName] = vector;
         }
 
-        public Vector4 GetVector(string propertyName)
-        {
-            Vector4 v;
-            return vectors.TryGetValue(propertyName, out v) ? v : Vector4.zero;
-        }
-
         public void SetTexture(string propertyName, Texture texture)
         {
             textures[propertyName] = texture;
         }
 
-        public Texture GetTexture(string propertyName)
+        Texture GetTexture(string propertyName)
         {
             Texture t;
             return textures.TryGetValue(propertyName, out t) ? t : null;

@@ -3,8 +3,6 @@ namespace UnityEngine
 {
     public class RenderTexture : Texture
     {
-        public static RenderTexture active { get; set; }
-
         public RenderTexture(int width, int height, int depth)
         {
             this.width = width;

@@ -50,7 +50,7 @@ namespace UnityEngine
             return v < 0 ? v + n : v;
         }
 
-        public Color GetPixel(int x, int y)
+        Color GetPixel(int x, int y)
         {
             return ToColor(pixels[Repeat(y, height) * width + Repeat(x, width)]);
         }
@@ -65,7 +65,23 @@ namespace UnityEngine
             pixels[y * width + x] = c;
         }
 
-        public Color[] GetPixels()
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float fx = u * width - 0.5f, fy = v * height - 0.5f;
+            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
+            float tx = fx - x0, ty = fy - y0;
+            var a = Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
+            var b = Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
+            return Lerp(a, b, ty);
+        }
+
+        static Color Lerp(Color a, Color b, float t)
+        {
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        /// <summary>Only level 0 is kept, whatever the level asked.</summary>
+        public Color[] GetPixels(int miplevel)
         {
             var a = new Color[pixels.Length];
             for (int i = 0; i < a.Length; i++)
@@ -73,7 +89,7 @@ namespace UnityEngine
             return a;
         }
 
-        public void SetPixels(Color[] colors)
+        public void SetPixels(Color[] colors, int miplevel)
         {
             for (int i = 0; i < pixels.Length; i++)
             {
@@ -143,15 +159,11 @@ namespace UnityEngine
             return Encode(ImageFormat.Png, null);
         }
 
+        /// <summary>Quality 75, as the engine's default.</summary>
         public byte[] EncodeToJPG()
         {
-            return EncodeToJPG(75);
-        }
-
-        public byte[] EncodeToJPG(int quality)
-        {
             var p = new EncoderParameters(1);
-            p.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+            p.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 75L);
             return Encode(ImageFormat.Jpeg, p);
         }
 

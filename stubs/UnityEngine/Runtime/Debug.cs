@@ -8,7 +8,7 @@ namespace UnityEngine
             Engine.Log.WriteLine(message == null ? "Null" : message.ToString());
         }
 
-        public static void LogError(object message)
+        internal static void LogError(object message)
         {
             Engine.Log.WriteLine("Error: " + (message == null ? "Null" : message.ToString()));
         }
