@@ -67,11 +67,7 @@ namespace UnityEngine
             SendToLive("OnGUI");
 
             DestroyDue();
-            if (QuitRequested && !quitSent)
-            {
-                quitSent = true;
-                SendToAll("OnApplicationQuit", null);
-            }
+            SendQuit();
             if (levelLoadPending)
             {
                 levelLoadPending = false;
@@ -85,6 +81,16 @@ namespace UnityEngine
         {
             for (int i = 0; i < frames && !QuitRequested; i++)
                 Frame();
+            SendQuit();
+        }
+
+        static void SendQuit()
+        {
+            if (QuitRequested && !quitSent)
+            {
+                quitSent = true;
+                SendToAll("OnApplicationQuit", null);
+            }
         }
 
         public static void Reset()

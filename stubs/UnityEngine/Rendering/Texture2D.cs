@@ -122,9 +122,12 @@ namespace UnityEngine
         public bool LoadImage(byte[] data)
         {
             Bitmap bmp;
+            int w, h;
             try
             {
                 bmp = new Bitmap(new MemoryStream(data));
+                w = bmp.Width;
+                h = bmp.Height;
             }
             catch (ArgumentException)
             {
@@ -132,7 +135,6 @@ namespace UnityEngine
             }
             using (bmp)
             {
-                int w = bmp.Width, h = bmp.Height;
                 var raw = new byte[w * h * 4];
                 var bits = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 for (int y = 0; y < h; y++)
