@@ -57,6 +57,7 @@ namespace UnityEngine
             }
             Time.deltaTime = frameDelta;
 
+            UI.PointerInput.Process();
             SendToLive("Update");
             RunCoroutines();
             SendToLive("LateUpdate");

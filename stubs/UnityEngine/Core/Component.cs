@@ -45,6 +45,11 @@ namespace UnityEngine
             get { return m_GameObject.camera; }
         }
 
+        public GUIText guiText
+        {
+            get { return m_GameObject.guiText; }
+        }
+
         /// <summary>The object became active in the hierarchy (or the component was added to an active one).</summary>
         internal virtual void Activate()
         {
@@ -98,6 +103,9 @@ namespace UnityEngine
                 Object mapped;
                 return map.TryGetValue(o, out mapped) ? mapped : o;
             }
+            var ev = value as Events.UnityEventBase;
+            if (ev != null)
+                return ev.Clone(map);
             var array = value as Array;
             if (array != null)
             {

@@ -221,6 +221,7 @@ namespace UnityEngine
             mesh.name = type.ToString();
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Diffuse"));
+            go.AddComponent<SphereCollider>();
             return go;
         }
 
@@ -257,6 +258,16 @@ namespace UnityEngine
         public Renderer renderer
         {
             get { return GetComponent<Renderer>(); }
+        }
+
+        public GUIText guiText
+        {
+            get { return GetComponent<GUIText>(); }
+        }
+
+        public GUITexture guiTexture
+        {
+            get { return GetComponent<GUITexture>(); }
         }
 
         internal override void DestroyNow()
