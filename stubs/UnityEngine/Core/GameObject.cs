@@ -250,16 +250,6 @@ namespace UnityEngine
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
 
-        public Camera camera
-        {
-            get { return GetComponent<Camera>(); }
-        }
-
-        public Renderer renderer
-        {
-            get { return GetComponent<Renderer>(); }
-        }
-
         public GUIText guiText
         {
             get { return GetComponent<GUIText>(); }
@@ -268,6 +258,16 @@ namespace UnityEngine
         public GUITexture guiTexture
         {
             get { return GetComponent<GUITexture>(); }
+        }
+
+        public Camera camera
+        {
+            get { return GetComponent<Camera>(); }
+        }
+
+        public Renderer renderer
+        {
+            get { return GetComponent<Renderer>(); }
         }
 
         internal override void DestroyNow()
