@@ -57,6 +57,7 @@ namespace UnityEngine
             }
             Time.deltaTime = frameDelta;
 
+            UI.PointerInput.Process();
             SendToLive("Update");
             RunCoroutines();
             SendToLive("LateUpdate");
@@ -67,11 +68,7 @@ namespace UnityEngine
             SendToLive("OnGUI");
 
             DestroyDue();
-            if (QuitRequested && !quitSent)
-            {
-                quitSent = true;
-                SendToAll("OnApplicationQuit", null);
-            }
+            SendQuit();
             if (levelLoadPending)
             {
                 levelLoadPending = false;
@@ -85,6 +82,16 @@ namespace UnityEngine
         {
             for (int i = 0; i < frames && !QuitRequested; i++)
                 Frame();
+            SendQuit();
+        }
+
+        static void SendQuit()
+        {
+            if (QuitRequested && !quitSent)
+            {
+                quitSent = true;
+                SendToAll("OnApplicationQuit", null);
+            }
         }
 
         public static void Reset()

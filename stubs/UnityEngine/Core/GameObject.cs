@@ -221,6 +221,7 @@ namespace UnityEngine
             mesh.name = type.ToString();
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Diffuse"));
+            go.AddComponent<SphereCollider>();
             return go;
         }
 
@@ -247,6 +248,16 @@ namespace UnityEngine
             }
             if (!received)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
+        }
+
+        public GUIText guiText
+        {
+            get { return GetComponent<GUIText>(); }
+        }
+
+        public GUITexture guiTexture
+        {
+            get { return GetComponent<GUITexture>(); }
         }
 
         public Camera camera
