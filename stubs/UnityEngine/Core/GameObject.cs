@@ -259,6 +259,11 @@ namespace UnityEngine
             get { return GetComponent<Renderer>(); }
         }
 
+        public AudioSource audio
+        {
+            get { return GetComponent<AudioSource>(); }
+        }
+
         internal override void DestroyNow()
         {
             if (destroyed)
