@@ -8,8 +8,6 @@ namespace UnityEngine
         public AudioClip clip;
         public bool loop;
         public bool playOnAwake = true;
-        public bool mute;
-        public float volume = 1f;
 
         bool playing;
         float position;
@@ -44,12 +42,6 @@ namespace UnityEngine
         {
             Advance();
             playing = false;
-        }
-
-        public void Stop()
-        {
-            playing = false;
-            position = 0f;
         }
 
         /// Brings the play position up to the game clock. A clip still downloading holds it at 0.
