@@ -10,7 +10,7 @@ public class SkeletonTests
 
 	// A character skeleton as ClipActor.InitCharacter builds it, with the bone lengths of a model,
 	// standing in its T pose.
-	public static LaSkeleton Build(bool full)
+	internal static LaSkeleton Build(bool full)
 	{
 		LaSkeleton skel;
 		if (full)
@@ -31,12 +31,12 @@ public class SkeletonTests
 		return skel;
 	}
 
-	public static float Distance(Skeleton skel, string a, string b)
+	internal static float Distance(Skeleton skel, string a, string b)
 	{
 		return (skel.GetGlobalPosition(a) - skel.GetGlobalPosition(b)).Length();
 	}
 
-	public static void Near(Float3 expected, Float3 actual, float eps = 1e-3f)
+	internal static void Near(Float3 expected, Float3 actual, float eps = 1e-3f)
 	{
 		Assert.True((expected - actual).Length() <= eps, "expected " + expected + ", got " + actual);
 	}
