@@ -165,7 +165,8 @@ namespace SydeZa
 		}
 
 		/// <summary>
-		/// Copies the vertices, faces, parts and edge data of src (its MakeEdge must have run).
+		/// Copies the vertices, faces and parts of src, and the faces around each vertex and the border
+		/// vertices that src.MakeEdge made.
 		/// </summary>
 		public void SetDataSource(PolygonMesh src)
 		{
