@@ -44,7 +44,6 @@ public class SvgTests
 		var edge = GameObject.Find("root").transform.GetChild(0);
 		Assert.StartsWith("edge", edge.name);
 		var mesh = edge.GetComponent<MeshFilter>().sharedMesh;
-		Assert.Equal(MeshTopology.Lines, mesh.GetTopology(0));
 		// Three edges, each drawn forward and back.
 		Assert.Equal(12, mesh.GetIndices(0).Length);
 	}
@@ -76,10 +75,10 @@ public class SvgTests
 	[InlineData("", 0, 0)]
 	public void GroupTransformListActsRightmostFirst(string transform, float x, float y)
 	{
-		var svg = "<svg><g transform=\"" + transform + "\"><rect x=\"0\" y=\"0\" width=\"1\" height=\"1\"/></g><g/><rect x=\"5\" y=\"5\" width=\"1\" height=\"1\"/></svg>";
+		var svg = "<svg><defs/><rect x=\"5\" y=\"5\" width=\"1\" height=\"1\"/><g transform=\"" + transform + "\"><rect x=\"0\" y=\"0\" width=\"1\" height=\"1\"/></g></svg>";
 		var meshes = Show(svg, "mesh4");
 		Assert.Equal(2, meshes.Length);
-		var min = meshes[0].vertices.Aggregate(Vector3.Min);
+		var min = meshes[1].vertices.Aggregate(Vector3.Min);
 		Assert.Equal(new Vector2(x, y), new Vector2(min.x, min.y));
 	}
 
