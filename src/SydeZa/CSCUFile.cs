@@ -191,7 +191,7 @@ namespace SydeZa
 				{
 					if ( dot >= 0 )
 					{
-						s = s.Substring( i + 1, dot - ( i - 1 ) );
+						s = s.Substring( i + 1, dot - ( i + 1 ) );
 					} else
 					{
 						s = s.Substring( i + 1 );
@@ -1021,6 +1021,7 @@ namespace SydeZa
                             if(motionBytes.TryGetValue(chrMotionName, out chrBytes)){
                                 charBehaviour.MotionBytes = chrBytes;
                             }
+                            charBehaviour.Setup();
                             charBehaviour.InitFromXMLNode( d );
                             gobjs.Add(treeParent);
                         break;

@@ -640,7 +640,7 @@ namespace SydeZa
                             break;
 
                         case "UV":
-                            uv = new List<Vector2>((Vector2[])c.Value);
+                            uv = new List<Vector2>(Vector2Util.ConvertVector2((Float2[])c.Value));
                             uvIdxType = ((string)c.Attributes["indexType"].Value == "face") ? IndexType.Face : IndexType.Vertex;
                             break;
 

@@ -283,7 +283,7 @@ namespace SydeZa
 
             if (nodeCharRoot != null) //ルートが存在する場合
             {
-                // The first Shell that contains a "Skining" child selects the full skeleton. Only
+                // The first Shell that contains a "Skinning" child selects the full skeleton. Only
                 // ShellInfo being present enables the deformer.
                 foreach (XmlNode node in nodeCharRoot.ChildNodes)
                 {
@@ -296,7 +296,7 @@ namespace SydeZa
                             {
                                 foreach (XmlNode grandChild in child.ChildNodes)
                                 {
-                                    if (grandChild.Name == "Skining")
+                                    if (grandChild.Name == "Skinning")
                                     {
                                         isLoadableSkin = true;
                                         break;
@@ -768,9 +768,9 @@ namespace SydeZa
             //顔テクスチャ動的変更
             if (faceTex != null)
             {
-                // The face texture index comes from FaceParam's Tag, which PlayDicParam copies
+                // The face texture is chosen by FaceParam's Tag, which PlayDicParam copies
                 // from the animation node, and not from its float value.
-                faceTex.Apply((int)this.FaceParam.Tag, objRoot.gameObject);
+                faceTex.Apply(this.FaceParam.Tag, objRoot.gameObject);
             }
             //メッシュ側にアニメーションを反映する－air形式の場合
             if (Visibility.Value)

@@ -2,7 +2,9 @@ using System;
 using System.Xml;
 using System.Collections.Generic;
 using UnityEngine;
-using XmlTreeBinary;
+using XmlTreeBinary = SydeZa.XmlTreeBinary;
+using CSHelper = SydeZa;
+using env = SydeZa;
 
 namespace SydeZa
 {
@@ -1182,7 +1184,7 @@ namespace SydeZa
                         }
                         else if (node2.Name == "Position")
                         {
-                            sphere.Position = (Float3)((UnityEngine.Vector3)node2.Value);
+                            sphere.Position = (Float3)node2.Value;
                             sphereData.Offset = sphere.Position;
                         }
                         else if (node2.Name == "Radius")
@@ -1799,7 +1801,7 @@ namespace SydeZa
                             weights = child2.Value as float[];
                             break;
                         case "FitVertex":
-                            positionList = new List<UnityEngine.Vector3>(child2.Value as UnityEngine.Vector3[]);
+                            positionList = new List<UnityEngine.Vector3>(Vector3Util.ConvertVector3(child2.Value as Float3[]));
                             break;
                         case "InitInvertMatrix":
                             matrixList = new List<Matrix44>(child2.Value as Matrix44[]);
