@@ -223,7 +223,7 @@ namespace SydeZa
             if (t == typeof(float)) return r.ReadSingle();
             if (t == typeof(string)) return ReadString(r);
             if (t == typeof(bool)) return r.ReadBoolean();
-            if (t == typeof(Float2)) return new Float2 { X = r.ReadSingle(), Y = r.ReadSingle() };
+            if (t == typeof(Float2)) return new Float2(r.ReadSingle(), r.ReadSingle());
             if (t == typeof(Float3)) return new Float3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
             if (t == typeof(Quat)) return new Quat(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
             if (t == typeof(Vector3)) return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
