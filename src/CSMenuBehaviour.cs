@@ -342,8 +342,10 @@ class CSMenuBehaviour : MonoBehaviour
 		var canvas = CSApplication.MainCanvas.gameObject;
 		const float subMenuHeight = 36f;
 
-		// A node with children opens a submenu; a leaf fires the decide event and closes all
-		// submenus.
+		// Every node fires the decide event; a node with children then opens a submenu, a leaf
+		// closes all submenus.
+		if(b.DecideEvent != null)
+			b.DecideEvent(b.Argument);
 		if(b.MenuNode.Children.Count > 0)
 		{
 			// Opening from a given level first closes that level and every deeper one, so only one
@@ -437,8 +439,6 @@ class CSMenuBehaviour : MonoBehaviour
 		}
 		else
 		{
-			if(b.DecideEvent != null)
-				b.DecideEvent(b.Argument);
 			foreach(var s in subMenus)
 				Destroy(s);
 			subMenus.Clear();

@@ -1,0 +1,4 @@
+/// <summary>
+/// An event carrying one object (ComboBoxControl raises it with the chosen item).
+/// </summary>
+public delegate void CSObjectEventHandler(object o);
