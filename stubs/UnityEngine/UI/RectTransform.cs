@@ -1,6 +1,9 @@
 // Stand-in for the Unity engine: a transform with a rectangle laid out in its parent's rectangle.
 // The local position holds the pivot's place (as set through localPosition or anchoredPosition);
-// the size follows the parent rectangle through the anchors.
+// the size follows the parent rectangle through the anchors, and when a rectangle changes size the
+// rectangles inside it keep their places relative to their anchors.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public sealed class RectTransform : Transform
@@ -22,7 +25,34 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; }
         public Vector2 anchorMax { get; set; }
         public Vector2 pivot { get; set; }
-        public Vector2 sizeDelta { get; set; }
+        Vector2 m_SizeDelta;
+
+        public Vector2 sizeDelta
+        {
+            get { return m_SizeDelta; }
+            set
+            {
+                if (value == m_SizeDelta)
+                    return;
+                var kept = new List<KeyValuePair<RectTransform, Vector2>>();
+                KeepAnchored(this, kept);
+                m_SizeDelta = value;
+                foreach (var k in kept)
+                    k.Key.anchoredPosition = k.Value;
+            }
+        }
+
+        /// <summary>The anchored positions of the rectangles under t, parents before their children.</summary>
+        static void KeepAnchored(Transform t, List<KeyValuePair<RectTransform, Vector2>> kept)
+        {
+            foreach (var c in t.children)
+            {
+                var rt = c as RectTransform;
+                if (rt != null)
+                    kept.Add(new KeyValuePair<RectTransform, Vector2>(rt, rt.anchoredPosition));
+                KeepAnchored(c, kept);
+            }
+        }
 
         Rect ParentRect
         {
