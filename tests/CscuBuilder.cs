@@ -178,7 +178,9 @@ public static class CscuBuilder
 		Object(tree.Root, "Character", "chr1", Motion("Actor", clip =>
 		{
 			clip.AddChild("AnimInfo");
-			Curve(Named(clip, "Node", "Name", "chr1_arm"), "Rotation", "Z", 0f, 90f);
+			Node arm = Named(clip, "Node", "Name", "chr1_arm");
+			arm.AddAttribute("IsExtension", "1");
+			Curve(arm, "Rotation", "Z", 0f, 90f);
 		}), "chr1_arm");
 		Object(tree.Root, "BG", "room", Motion("General", clip => clip.AddChild("AnimInfo")), null)
 			.AddAttribute("BGRoot", "__GroupRoot-uuid");
