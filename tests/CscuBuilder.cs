@@ -83,7 +83,7 @@ public static class CscuBuilder
 	}
 
 	// A quad of two triangles with one material using the texture; skinned to a bone when given.
-	static void Mesh(Node parent, string name, string skinBone)
+	static void Mesh(Node parent, string name, string skinBone, string texture)
 	{
 		Node mesh = Named(parent, "Mesh", "name", name);
 		mesh.AddChild("DrawMatrix", Matrix44.Identity);
@@ -104,19 +104,19 @@ public static class CscuBuilder
 		Node material = Named(tri.AddChild("Materials"), "Material", "name", name + "Material");
 		material.AddChild("Diffuse", new Float3(1, 0.5f, 0.25f));
 		material.AddChild("Alpha", 1f);
-		Named(material, "Texture", "name", "tex\\skin.bmp").AddAttribute("type", "Diffuse");
+		Named(material, "Texture", "name", texture).AddAttribute("type", "Diffuse");
 		material.AddChild("PolygonIndex", new[] { 0, 1 });
 	}
 
-	// An object (Character, BG, SmallObject) with a group root, a bone, a mesh and a motion.
-	static Node Object(Node root, string element, string alias, byte[] motion, string skinBone)
+	// An object (Character, BG, SmallObject) with a group root, two bones, a mesh and a motion.
+	static Node Object(Node root, string element, string alias, byte[] motion, string skinBone, string texture)
 	{
 		Node obj = Named(root, element, "alias", alias);
 		obj.AddAttribute("name", alias);
 		obj.AddChild("Motion", motion);
 		obj.AddChild("BaseProperty").AddChild("BaseScale", 1f);
-		Bone(Bone(obj, "__GroupRoot", Float3.Zero), alias + "_arm", new Float3(0, 10, 0));
-		Mesh(obj, alias + "_body", skinBone);
+		Bone(Bone(Bone(obj, "__GroupRoot", Float3.Zero), alias + "_root", Float3.Zero), alias + "_arm", new Float3(0, 10, 0));
+		Mesh(obj, alias + "_body", skinBone, texture);
 		return obj;
 	}
 
@@ -181,11 +181,11 @@ public static class CscuBuilder
 			Node arm = Named(clip, "Node", "Name", "chr1_arm");
 			arm.AddAttribute("IsExtension", "1");
 			Curve(arm, "Rotation", "Z", 0f, 90f);
-		}), "chr1_arm");
-		Object(tree.Root, "BG", "room", Motion("General", clip => clip.AddChild("AnimInfo")), null)
+		}), "chr1_arm", "skin.png");
+		Object(tree.Root, "BG", "room", Motion("General", clip => clip.AddChild("AnimInfo")), null, "tex\\skin.bmp")
 			.AddAttribute("BGRoot", "__GroupRoot-uuid");
 		Object(tree.Root, "SmallObject", "cup", Motion("General", clip =>
-			Curve(clip.AddChild("AnimInfo"), "Position", "X", 0f, 120f)), null);
+			Curve(clip.AddChild("AnimInfo"), "Position", "X", 0f, 120f)), null, "skin.png");
 		Named(tree.Root, "Camera", "alias", "cam").AddChild("Motion", Motion("Camera", clip =>
 		{
 			Node anim = clip.AddChild("AnimInfo");

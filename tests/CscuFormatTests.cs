@@ -201,4 +201,135 @@ public class CscuFormatTests
 		Assert.Equal(new Float3(4, 5, 6), mixer.GetParam("Position").IsVector3Obj().Value);
 		Assert.Equal(5f, ((AnimNodeFCurve)clip.Motion.FindAnimNode("Position", EAnimAxis.Y)).StaticValue);
 	}
+
+	// An empty scene with a main camera; what the engine logs is kept.
+	static StringWriter NewScene()
+	{
+		Engine.Reset();
+		StringWriter log = new StringWriter();
+		Engine.Log = log;
+		GameObject camera = new GameObject("Main Camera");
+		camera.tag = "MainCamera";
+		camera.AddComponent<Camera>();
+		return log;
+	}
+
+	static T Find<T>(string name) where T : Component
+	{
+		GameObject go = GameObject.Find(name);
+		Assert.True(go != null, name);
+		return go.GetComponent<T>();
+	}
+
+	[Fact]
+	public void BinaryCscuBuildsTheScene()
+	{
+		StringWriter log = NewScene();
+		CSCUFileBin loader = new CSCUFileBin();
+		loader.CaptionFont = new GameObject("font");
+		loader.CaptionFont.AddComponent<TextMesh>().font = new Font();
+		loader.CaptionFont.SetActive(false);
+		Assert.True(loader.Load(CscuBuilder.Bytes(CscuBuilder.Scene(), "cscu0100"), new Dictionary<string, byte[]>()));
+
+		TimeKeeper keeper = Find<TimeKeeper>("TimeKeeper");
+		Assert.Equal(new[] { 0f, 4f, 30f }, new[] { keeper.StartTime, keeper.EndTime, keeper.FrameRate });
+		Assert.Equal(new[] { "始まり", "end" }, keeper.Labels.Select(l => l.Name));
+		Assert.Equal(90f, keeper.Labels[1].Frame);
+		Assert.Equal(new Color(0.5f, 0.25f, 1f, 1f), Camera.main.backgroundColor);
+		Assert.Equal(new[] { 4, 1, 8000 }, new[] { loader.outAudioClip.samples, loader.outAudioClip.channels, loader.outAudioClip.frequency });
+		Assert.Equal(2, loader.textureList["skin.png"].tex.width);
+
+		C3DNode arm = Find<C3DNode>("chr1_arm");
+		Assert.Equal("chr1_arm-uuid", arm.UUID);
+		Assert.Equal(new Float3(0, 10, 0), arm.LocalTranslation);
+		Assert.Equal("chr1", arm.transform.parent.parent.parent.name);
+
+		GameObject body = GameObject.Find("chr1_bodyMesh");
+		Assert.NotNull(body.GetComponent<C3DMesh>());
+		Mesh mesh = body.GetComponent<MeshFilter>().sharedMesh;
+		Assert.Equal(4, mesh.vertices.Length);
+		Assert.Equal(new[] { 0, 1, 2, 0, 2, 3 }, mesh.GetIndices(0));
+		Assert.Equal(new Vector2(1, 1), mesh.uv[2]);
+		SkinnedMeshRenderer skin = body.GetComponent<SkinnedMeshRenderer>();
+		Assert.Equal(new[] { arm.transform }, skin.bones);
+		Material material = skin.sharedMaterials.Single();
+		Assert.Same(loader.textureList["skin.png"].tex, material.mainTexture);
+		Assert.Equal("Toon/Normal Outline Transparent", material.shader.name);
+		Assert.Equal(new Color(1, 0.5f, 0.25f, 1), material.color);
+		Material room = Find<MeshRenderer>("room_bodyMesh").sharedMaterials.Single();
+		Assert.Equal("Custom/Const", room.shader.name);
+		Assert.Same(material.mainTexture, room.mainTexture);
+
+		Assert.NotNull(Find<CharacterBehaviour>("chr1").MotionBytes);
+		Assert.Equal("__GroupRoot-uuid", Find<RoomObjectBehaviour>("room").BGRootUUID);
+		Assert.NotNull(Find<SmallObjectBehaviour>("cup").MotionBytes);
+		Assert.NotNull(Find<CaptionBehaviour>("caption").MotionBytes);
+		CameraBehaviour cameraMotion = Camera.main.GetComponent<CameraBehaviour>();
+		Assert.Equal(new[] { 640, 480 }, new[] { cameraMotion.ScreenWidth, cameraMotion.ScreenHeight });
+
+		// One second of play: frame 60 of 120 on the 60-frame clock the motions use.
+		Engine.Run(30);
+		Assert.False(log.ToString().Contains("Exception"), log.ToString());
+		Assert.Equal("clip1", Find<CharacterBehaviour>("chr1").Actor.Mixer.Clips.Single().Name);
+		Assert.Equal(Math.Sin(Math.PI / 8), Math.Abs(arm.transform.localRotation.z), 2);
+		Assert.Equal(60f * ClipObject.UnitScale, GameObject.Find("cup").transform.FindChild("__GroupRoot").position.x, 1);
+		// The camera may play the frame before the time keeper's.
+		Assert.InRange(cameraMotion.FovY.Value, 44.5f, 45f);
+		Assert.InRange(cameraMotion.Position.Value.Z, 445f, 450f);
+		Assert.Equal("こんにちは", Find<GUIText>("caption").text);
+	}
+
+	[Fact]
+	public void CscuWithAnotherHeaderIsRefused()
+	{
+		NewScene();
+		Assert.False(new CSCUFileBin().Load(CscuBuilder.Bytes(CscuBuilder.Scene(), "cscu0099"), new Dictionary<string, byte[]>()));
+		Assert.True(GameObject.Find("TimeKeeper") == null);
+	}
+
+	[Fact]
+	public void TextCscuBuildsTheScene()
+	{
+		StringWriter log = NewScene();
+		XmlTreeBinary scene = CscuBuilder.Scene();
+		byte[] motion = (byte[])scene.Root.ChildNodes.First(n => n.Name == "Character").ChildNodes.First(n => n.Name == "Motion").Value;
+		CSCUFile loader = new CSCUFile();
+		Assert.True(loader.Load(CscuBuilder.Xml(scene), new Dictionary<string, byte[]> { { "_chr1.cmt", motion } }));
+
+		TimeKeeper keeper = Find<TimeKeeper>("TimeKeeper");
+		Assert.Equal(new[] { 0f, 4f, 30f }, new[] { keeper.StartTime, keeper.EndTime, keeper.FrameRate });
+		Assert.Equal("chr1_arm", Find<Transform>("chr1_arm").name);
+		Assert.Equal(new Vector3(0, 10, 0), Find<Transform>("chr1_arm").localPosition);
+		GameObject body = GameObject.Find("chr1_bodyMesh");
+		Assert.Equal(4, body.GetComponent<MeshFilter>().sharedMesh.vertices.Length);
+		Assert.Equal(2, body.GetComponent<Renderer>().sharedMaterials.Single().mainTexture.width);
+		Assert.Equal(2, Find<Renderer>("room_bodyMesh").sharedMaterials.Single().mainTexture.width);
+		Assert.NotNull(GameObject.Find("cup_bodyMesh"));
+		Assert.NotNull(Camera.main.GetComponent<CameraBehaviour>());
+
+		Engine.Run(30);
+		Assert.False(log.ToString().Contains("Exception"), log.ToString());
+		Assert.Equal("clip1", Find<CharacterBehaviour>("chr1").Actor.Mixer.Clips.Single().Name);
+	}
+
+	[Fact]
+	public void ExtructObjectSplitsTheScene()
+	{
+		XmlTreeBinary scene = CscuBuilder.Scene();
+		XmlTreeBinary cup = (XmlTreeBinary)Call("CSCUExtructObj", "ExtructObject", scene, "cup", true);
+		Assert.Equal(new[] { "Version-Information", "Scene", "Camera", "SmallObject", "TextureList" }, cup.Root.ChildNodes.Select(n => n.Name));
+		Assert.Equal("cup", cup.Root.ChildNodes[3].Attributes["alias"].Value);
+		Assert.Equal(new[] { "skin.png" }, cup.Root.ChildNodes[4].ChildNodes.Select(n => n.Attributes["name"].Value));
+		Assert.NotSame(scene.Root.ChildNodes.First(n => n.Name == "SmallObject"), cup.Root.ChildNodes[3]);
+
+		XmlTreeBinary chr = (XmlTreeBinary)Call("CSCUExtructObj", "ExtructObject", scene, "chr1", false);
+		Assert.Equal(new[] { "Version-Information", "Scene", "Character", "TextureList" }, chr.Root.ChildNodes.Select(n => n.Name));
+
+		// The part loads on its own.
+		NewScene();
+		CSCUFileBin loader = new CSCUFileBin();
+		Assert.True(loader.Load(CscuBuilder.Bytes(chr, "cscu0100"), new Dictionary<string, byte[]>()));
+		Assert.NotNull(Find<CharacterBehaviour>("chr1"));
+		Assert.True(GameObject.Find("cup") == null);
+	}
 }

@@ -17,6 +17,8 @@ namespace UnityEngine
         /// <summary>A Texture2D from a .png or .jpg, else a TextAsset, from the file whose name without extension matches.</summary>
         public static Object Load(string path)
         {
+            if (path.Length == 0)
+                return null;
             string dir = Path.Combine(Folder, Path.GetDirectoryName(path) ?? "");
             string name = Path.GetFileName(path);
             if (!Directory.Exists(dir))
