@@ -11,6 +11,9 @@ namespace UnityEngine
     public static class Engine
     {
         public static float FrameTime = 1f / 30f;
+        /// <summary>When set, each frame lasts at least FrameTime of real time, as a player's frames do,
+        /// so downloads and worker threads move on while frames run.</summary>
+        public static bool RealTime;
         public static TextWriter Log = Console.Out;
         public static bool QuitRequested { get; internal set; }
 
@@ -24,6 +27,7 @@ namespace UnityEngine
         static bool levelLoadPending;
         static float fixedTimeLeft;
         static bool quitSent;
+        static readonly System.Diagnostics.Stopwatch frameClock = new System.Diagnostics.Stopwatch();
 
         public static void LoadScene(Action build)
         {
@@ -35,6 +39,13 @@ namespace UnityEngine
 
         public static void Frame()
         {
+            if (RealTime && frameClock.IsRunning)
+            {
+                int left = (int)(FrameTime * 1000 - frameClock.ElapsedMilliseconds);
+                if (left > 0)
+                    System.Threading.Thread.Sleep(left);
+            }
+            frameClock.Restart();
             Time.BeginFrame(FrameTime);
             Input.BeginFrame();
 
@@ -107,6 +118,8 @@ namespace UnityEngine
             QuitRequested = false;
             quitSent = false;
             FrameTime = 1f / 30f;
+            RealTime = false;
+            frameClock.Reset();
             Time.Reset();
             Input.Reset();
             Screen.Reset();
@@ -133,6 +146,8 @@ namespace UnityEngine
                 if (go.transform.parent == null)
                     Dump(w, go.transform, 0);
             }
+            foreach (var line in GUI.shown)
+                w.WriteLine("GUI " + line);
         }
 
         static void Dump(TextWriter w, Transform t, int depth)

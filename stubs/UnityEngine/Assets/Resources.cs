@@ -14,9 +14,11 @@ namespace UnityEngine
             get { return Root ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources"); }
         }
 
-        /// <summary>A Texture2D from a .png or .jpg, else a TextAsset, from the file whose name without extension matches.</summary>
+        /// <summary>A Texture2D from a .png or .jpg, else a TextAsset, from the file whose name without extension matches; null for an empty path.</summary>
         public static Object Load(string path)
         {
+            if (string.IsNullOrEmpty(path))
+                return null;
             string dir = Path.Combine(Folder, Path.GetDirectoryName(path) ?? "");
             string name = Path.GetFileName(path);
             if (!Directory.Exists(dir))
