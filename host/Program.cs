@@ -10,6 +10,7 @@ using UnityEngine;
 // Input options are played in order, from the first frame on (pointer positions are screen pixels,
 // origin top-left):
 //   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --key NAME   --type TEXT   --wait N
+//   --drop FILE[,FILE2] (files dropped on the window: DropFiles sent as WindowProc sends it)
 //   --frames N (frames run after the script; default 10)   --screen W,H
 public static class Program
 {
@@ -77,6 +78,10 @@ public class Run
 				case "type":
 					Script.Add(() => Input.SetInputString(value));
 					Script.Add(() => Input.SetInputString(""));
+					break;
+				case "drop":
+					var dropped = value.Split(',');
+					Script.Add(() => { foreach (var w in UnityEngine.Object.FindObjectsOfType<WindowProc>()) w.SendMessage("DropFiles", dropped); });
 					break;
 				case "wait":
 					for (int n = int.Parse(value); n > 0; n--) Script.Add(() => { });

@@ -30,9 +30,8 @@ public class FromLocal : MonoBehaviour
 				if (System.IO.File.Exists(arg) &&
 					System.IO.Path.GetExtension(arg) == ".cscu")
 				{
-					// Any matching argument triggers a load of the first argument, not of the
-					// matching one, so a valid file later in the list loads argument 1 instead.
-					LoadCSCU(System.Environment.GetCommandLineArgs()[1]);
+					LoadCSCU(arg);
+					break;
 				}
 			}
 		}

@@ -8,5 +8,6 @@ public static partial class Scenes
 	{
 		{ "svg", Svg },
 		{ "svgpaint", SvgPaint },
+		{ "viewer", Viewer },
 	};
 }
