@@ -8,6 +8,7 @@ public static partial class Scenes
 	{
 		{ "svg", Svg },
 		{ "svgpaint", SvgPaint },
+		{ "viewer", Viewer },
 		{ "assem", Assem },
 	};
 }
