@@ -36,7 +36,7 @@ public class AssemTests : IDisposable
 		Directory.Delete(root, true);
 	}
 
-	// The builder's scene with a named camera and a character bone deep enough for its physics.
+	// The builder's scene with a named camera and the given alias for its character.
 	static XmlTreeBinary Package(string characterAlias)
 	{
 		XmlTreeBinary tree = CscuBuilder.Scene();
@@ -44,16 +44,11 @@ public class AssemTests : IDisposable
 		{
 			if (n.Name == "Camera")
 				n.AddAttribute("name", "cam");
-			if (n.Name != "Character")
-				continue;
-			Node hand = n.ChildNodes.Find(b => b.Name == "Bone").ChildNodes.Find(b => b.Name == "Bone").AddChild("Bone");
-			hand.AddAttribute("name", "chr1_hand");
-			hand.AddAttribute("UUID", "chr1_hand-uuid");
-			hand.AddChild("Scaling", Float3.One);
-			hand.AddChild("Rotation", Float3.Zero);
-			hand.AddChild("Translation", new Float3(0, 10, 0));
-			n.Attributes.Remove(n.Attributes["alias"]);
-			n.AddAttribute("alias", characterAlias);
+			if (n.Name == "Character")
+			{
+				n.Attributes.Remove(n.Attributes["alias"]);
+				n.AddAttribute("alias", characterAlias);
+			}
 		}
 		return tree;
 	}
