@@ -140,10 +140,12 @@ public class AssemTests : IDisposable
 		Assert.Equal("root_cs5 - chr1", character.transform.parent.name);
 		Assert.Same(clock, character.GetComponent<CharacterBehaviour>().timeKeeper);
 		Assert.Null(GameObject.Find("root_cs3 - chr1"));
-		float z = Camera.main.transform.position.z, time = clock.CurrentTime;
+		Transform arm = GameObject.Find("chr1_arm").transform;
+		float z = Camera.main.transform.position.z, time = clock.CurrentTime, turn = arm.localRotation.z;
 		Engine.Run(10);
 		Assert.True(clock.CurrentTime > time);
 		Assert.NotEqual(z, Camera.main.transform.position.z);
+		Assert.NotEqual(turn, arm.localRotation.z);
 	}
 
 	[Fact]
