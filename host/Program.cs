@@ -10,6 +10,7 @@ using UnityEngine;
 // Input options are played in order, from the first frame on (pointer positions are screen pixels,
 // origin top-left):
 //   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --key NAME   --type TEXT   --wait N
+//   --send MESSAGE[:ARG] (a message to every behaviour, as the device sends OnApplicationPause)
 //   --frames N (frames run after the script; default 10)   --screen W,H
 public static class Program
 {
@@ -80,6 +81,12 @@ public class Run
 					break;
 				case "wait":
 					for (int n = int.Parse(value); n > 0; n--) Script.Add(() => { });
+					break;
+				case "send":
+					string[] m = value.Split(new[] { ':' }, 2);
+					bool flag;
+					object arg = m.Length < 2 ? null : bool.TryParse(m[1], out flag) ? (object)flag : m[1];
+					Script.Add(() => Engine.SendToAll(m[0], arg));
 					break;
 				case "frames": Frames = int.Parse(value); break;
 				case "screen": var wh = Numbers(value); ScreenSize = new[] { (int)wh[0], (int)wh[1] }; break;

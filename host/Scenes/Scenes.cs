@@ -8,5 +8,12 @@ public static partial class Scenes
 	{
 		{ "svg", Svg },
 		{ "svgpaint", SvgPaint },
+		{ "ao", Ao },
+		{ "datagrid", DataGrid },
+		{ "wrap", Wrap },
+		{ "floatvalue", FloatValue },
+		{ "bvh", Bvh },
+		{ "texpaint", TexPaint },
+		{ "cube", Cube },
 	};
 }

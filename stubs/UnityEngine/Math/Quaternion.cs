@@ -116,6 +116,35 @@ namespace UnityEngine
             return q;
         }
 
+        /// <summary>Degrees (0..360) about x, y and z: the rotation turns about z, then x, then y.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                float m02 = 2f * (x * z + w * y), m22 = 1f - 2f * (x * x + y * y), m12 = 2f * (y * z - w * x);
+                float m10 = 2f * (x * y + w * z), m11 = 1f - 2f * (x * x + z * z);
+                float m00 = 1f - 2f * (y * y + z * z), m20 = 2f * (x * z - w * y);
+                double ax = Math.Asin(Math.Max(-1f, Math.Min(1f, -m12))), ay, az;
+                if (Math.Abs(m12) < 0.99999f)
+                {
+                    ay = Math.Atan2(m02, m22);
+                    az = Math.Atan2(m10, m11);
+                }
+                else
+                {
+                    ay = Math.Atan2(-m20, m00);
+                    az = 0;
+                }
+                return new Vector3(Degrees(ax), Degrees(ay), Degrees(az));
+            }
+        }
+
+        static float Degrees(double radians)
+        {
+            float d = (float)(radians * 180.0 / Math.PI);
+            return d < 0f ? d + 360f : d;
+        }
+
         public static Quaternion operator *(Quaternion l, Quaternion r)
         {
             return new Quaternion(

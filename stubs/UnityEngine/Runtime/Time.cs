@@ -5,6 +5,7 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
+        public static float fixedDeltaTime { get { return Engine.FixedDeltaTime; } }
         internal static int frameCount;
 
         internal static void BeginFrame(float frameTime)
