@@ -179,7 +179,7 @@ public class BVHBase : MonoBehaviour
 
 	private static string Number(float f)
 	{
-		return f.ToString("0.#####", CultureInfo.InvariantCulture);
+		return f.ToString("0.####", CultureInfo.InvariantCulture);
 	}
 
 	private void AddNode(Transform t, NodeInfo parent)
