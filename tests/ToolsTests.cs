@@ -175,6 +175,32 @@ public class ToolsTests
 		Assert.False(File.Exists("/mnt/sdcard/DCIM/1.jpg"));
 	}
 
+	// Three cached frames of a quad: in frame f its top edge is at y 1+f and z f (z -f in the engine).
+	[Fact]
+	public void PointCacheMeshFollowsTheCachedFrames()
+	{
+		var data = new MemoryStream();
+		var w = new BinaryWriter(data);
+		foreach (int n in new[] { 0, 4, 0, 1, 2, 3, 3, 4 })
+			w.Write(n);
+		for (int f = 0; f < 3; f++)
+			foreach (var v in new[] { 0, 0, 0, 1, 0, 0, 1, 1 + f, f, 0, 1 + f, f })
+				w.Write((float)v);
+		string file = Path.Combine(Path.GetTempPath(), "pointcache_" + Guid.NewGuid().ToString("N") + ".txt");
+		File.WriteAllText(file, Convert.ToBase64String(data.ToArray()));
+		var seen = new bool[3];
+		foreach (int frames in new[] { 1, 2, 3 })
+		{
+			Program.Run(new[] { "pointcache", file, "--frames", frames.ToString() }, TextWriter.Null);
+			int f = (int)(Time.time * 30) % 3;
+			seen[f] = true;
+			Assert.Equal(new[] { Vector3.zero, Vector3.right, new Vector3(1, 1 + f, -f), new Vector3(0, 1 + f, -f) },
+				GameObject.Find("PointCache").GetComponent<MeshFilter>().sharedMesh.vertices);
+		}
+		File.Delete(file);
+		Assert.DoesNotContain(false, seen);
+	}
+
 	[Fact]
 	public void CubeSceneMakesTheSubdividedCubeWithItsMaterial()
 	{

@@ -14,6 +14,7 @@ public static partial class Scenes
 		{ "floatvalue", FloatValue },
 		{ "bvh", Bvh },
 		{ "texpaint", TexPaint },
+		{ "pointcache", PointCache },
 		{ "cube", Cube },
 	};
 }

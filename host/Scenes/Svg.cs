@@ -6,12 +6,9 @@ public static partial class Scenes
 	// svg FILE.svg: SVGBehaviour shows the file, found through the Resources folder.
 	public static void Svg(Run run)
 	{
-		string folder = Resources.Root ?? Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resources");
-		Directory.CreateDirectory(folder);
-		File.Copy(run.Files[0], Path.Combine(folder, Path.GetFileName(run.Files[0])), true);
 		MainCamera(new Vector3(0, 0, -10));
 		var obj = new GameObject("SVG");
-		obj.AddComponent<SVGBehaviour>().assetName = Path.GetFileNameWithoutExtension(run.Files[0]);
+		obj.AddComponent<SVGBehaviour>().assetName = ToResources(run.Files[0]);
 	}
 
 	// svgpaint: SVGPaint under a main camera 10 units from z=0; clicks draw polygons.

@@ -99,6 +99,28 @@ public static partial class Scenes
 		new GameObject("TextureEditToPaint").AddComponent<TextureEditToPaint>();
 	}
 
+	// pointcache FILE: PointCacheDeformer plays the point cache FILE (copied into the Resources
+	// folder) on a quad, one cached frame every 1/30 s.
+	public static void PointCache(Run run)
+	{
+		var mesh = new Mesh();
+		mesh.vertices = new[] { Vector3.zero, Vector3.right, new Vector3(1, 1, 0), Vector3.up };
+		mesh.triangles = new[] { 0, 3, 2, 0, 2, 1 };
+		var obj = new GameObject("PointCache");
+		obj.AddComponent<MeshFilter>().sharedMesh = mesh;
+		obj.AddComponent<MeshRenderer>();
+		obj.AddComponent<PointCacheDeformer>().filename = ToResources(run.Files[0]);
+	}
+
+	// Copies a file into the Resources folder; its name for Resources.Load.
+	static string ToResources(string file)
+	{
+		string folder = Resources.Root ?? Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resources");
+		Directory.CreateDirectory(folder);
+		File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+		return Path.GetFileNameWithoutExtension(file);
+	}
+
 	// cube: CubeSubdivision with its material makes the subdivided cube "part".
 	public static void Cube(Run run)
 	{
