@@ -201,6 +201,64 @@ public class ToolsTests
 		Assert.DoesNotContain(false, seen);
 	}
 
+	// A motion of 120 frames at 60 per second: y_ang turns 0..180 degrees; the face tag is
+	// smile (eyes open, mouth A) from frame 0 and angry (eyes and mouth closed) from frame 60. Each
+	// face base texture has its own size.
+	const string Motion = @"<celsysdocument><Actor><ActionNodeClip Name=""walk"">
+		<TimeClip><Start>0</Start><End>120</End></TimeClip><MotionClip><Start>0</Start><End>120</End></MotionClip>
+		<TimeInfo><Start>0</Start><End>120</End><Rate>60</Rate></TimeInfo>
+		<AnimInfo><Fcurve Type=""FaceParam"">
+			<Fcurve-Key Value=""0"" Interpolation=""CONSTANT"" Tag=""normal"" Category=""smile"" Eye=""開"" Mouth=""ア"">0</Fcurve-Key>
+			<Fcurve-Key Value=""1"" Interpolation=""CONSTANT"" Tag=""normal"" Category=""angry"" Eye=""閉"" Mouth=""閉"">60</Fcurve-Key>
+		</Fcurve></AnimInfo>
+		<Node Name=""y_ang""><Fcurve Type=""Rotation"" Axis=""Y"">
+			<Fcurve-Key Value=""0"" Interpolation=""LINEAR"">0</Fcurve-Key><Fcurve-Key Value=""180"" Interpolation=""LINEAR"">120</Fcurve-Key>
+		</Fcurve></Node></ActionNodeClip></Actor></celsysdocument>";
+
+	[Theory]
+	[InlineData(20, 60, 8)]
+	[InlineData(40, 120, 6)]
+	[InlineData(70, 30, 8)]
+	public void CharacterPlaysTheMotionAndSwapsFaceTexturesByItsTags(int frames, float degrees, int baseSize)
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "character_" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		File.WriteAllText(Path.Combine(dir, "walk.cmt"), Motion);
+		File.WriteAllText(Path.Combine(dir, "walk_opt.xml"), "<Character/>");
+		var faces = new[] { "smile_base", "smile_eye_open", "smile_mouth_a", "angry_base", "angry_eye_close", "angry_mouth_close" };
+		using (var w = new BinaryWriter(File.Create(Path.Combine(dir, "walk_face.bytes"))))
+		{
+			w.Write("face");
+			w.Write(faces.Length);
+			foreach (var face in faces)
+			{
+				w.Write("walk_face_normal_" + face);
+				w.Write(face);
+			}
+			w.Write(faces.Length);
+			foreach (var face in faces)
+				w.Write(face);
+			foreach (var face in faces)
+			{
+				int size = face.StartsWith("smile") ? 8 : 6;
+				var png = new Texture2D(size, size).EncodeToPNG();
+				w.Write(png.Length);
+				w.Write(png);
+			}
+		}
+		Program.Run(new[] { "character", "walk" }.Concat(Directory.GetFiles(dir)).Concat(new[] { "--frames", frames.ToString() }).ToArray(), TextWriter.Null);
+		Directory.Delete(dir, true);
+
+		var actor = Find<SydeZa.CharacterBehaviour>().Actor;
+		Assert.Single(actor.Mixer.Clips);
+		var skel = actor.Skeleton;
+		var front = SydeZa.Float3.TransformNormal(SydeZa.Float3.Backward, skel.GetLocalMatrix(skel.GetNodeID("y_ang")));
+		Assert.Equal(Math.Sin(degrees * Math.PI / 180), front.X, 4);
+		Assert.Equal(Math.Cos(degrees * Math.PI / 180), front.Z, 4);
+		var material = GameObject.Find("face").GetComponent<MeshRenderer>().sharedMaterial;
+		Assert.Equal(baseSize, material.mainTexture.width);
+	}
+
 	[Fact]
 	public void CubeSceneMakesTheSubdividedCubeWithItsMaterial()
 	{

@@ -15,6 +15,7 @@ public static partial class Scenes
 		{ "bvh", Bvh },
 		{ "texpaint", TexPaint },
 		{ "pointcache", PointCache },
+		{ "character", Character },
 		{ "cube", Cube },
 	};
 }

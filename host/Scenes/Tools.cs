@@ -121,6 +121,29 @@ public static partial class Scenes
 		return Path.GetFileNameWithoutExtension(file);
 	}
 
+	// character NAME [FILE…]: CharacterBehaviour with filename NAME on a placeholder model NAME
+	// holding __GroupRoot > __SkeletonRoot001 > hips_bb_ and a renderer with the material "face";
+	// it loads NAME (motion), NAME_opt (options) and NAME_face (face textures) from the Resources
+	// folder, where the FILEs are copied.
+	public static void Character(Run run)
+	{
+		foreach (var file in run.Files.GetRange(1, run.Files.Count - 1)) ToResources(file);
+		MainCamera(new Vector3(0, 10, -40));
+		var model = new GameObject(run.Files[0]);
+		var group = Child("__GroupRoot", model);
+		Child("hips_bb_", Child("__SkeletonRoot001", group));
+		var face = Child("face", group).AddComponent<MeshRenderer>();
+		face.sharedMaterial = new Material(Shader.Find("Diffuse")) { name = "face" };
+		model.AddComponent<CharacterBehaviour>().filename = run.Files[0];
+	}
+
+	static GameObject Child(string name, GameObject parent)
+	{
+		var obj = new GameObject(name);
+		obj.transform.SetParent(parent.transform, false);
+		return obj;
+	}
+
 	// cube: CubeSubdivision with its material makes the subdivided cube "part".
 	public static void Cube(Run run)
 	{
