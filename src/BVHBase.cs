@@ -6,15 +6,14 @@ using CSPluginCore;
 using UnityEngine;
 
 /// <summary>
-/// Captures the nodes in nodeInfos as BVH motion. The capture key starts and stops a capture; each
+/// Captures the nodes in nodeInfos as BVH motion. The Space key starts and stops a capture; each
 /// physics step while capturing adds one pose; stopping (or destroying the object) writes the file:
 /// the node tree with its offsets, then one line of channels a frame. Z is negated, as the file is
-/// right-handed. Without nodes of its own, it captures its transform tree.
+/// right-handed. Used as it is (BVHExMecanim adds nothing), it captures its own transform tree.
 /// </summary>
 public class BVHBase : MonoBehaviour
 {
 	public string fileName = "capture.bvh";
-	public KeyCode captureKey = KeyCode.Space;
 
 	protected List<NodeInfo> nodeInfos = new List<NodeInfo>();
 
@@ -92,7 +91,7 @@ public class BVHBase : MonoBehaviour
 
 	protected void ModifyCaptureState()
 	{
-		if (!Input.GetKeyDown(captureKey))
+		if (!Input.GetKeyDown(KeyCode.Space))
 		{
 			return;
 		}

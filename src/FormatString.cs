@@ -60,7 +60,7 @@ public class FormatString : MonoBehaviour {
 					// Forces at least one character per line so the loop always shrinks the word,
 					// even if one character is too wide.
 					formatLen = formatLen <= 0 ? 1 : formatLen;
-					format_str += "\n" + separate_str.Substring(0, formatLen);
+					format_str += (format_str.Length > 0 ? "\n" : "") + separate_str.Substring(0, formatLen);
 
 					// 切り出した文字以外を再計算
 					separate_str = separate_str.Substring(formatLen);
@@ -69,7 +69,7 @@ public class FormatString : MonoBehaviour {
 				}
 				// Remainder of the split word starts a new line and becomes the base for the next
 				// word.
-				format_str += "\n" + separate_str + " ";		// 端数
+				format_str += (format_str.Length > 0 ? "\n" : "") + separate_str + " ";		// 端数
 			} else {
 				// Fits: keep the measured text, trailing space included.
 				format_str = guiText.text;

@@ -62,6 +62,8 @@ public class ToolsTests
 	[InlineData("aaaa bbbb", "aaaa bbbb ")]
 	[InlineData("ab verylongword x", "ab \nverylongwo\nrd x ")]
 	[InlineData("ab abcdefghijabcdefghijab", "ab \nabcdefghij\nabcdefghij\nab ")]
+	[InlineData("abcdefghij x", "abcdefghij \nx ")]
+	[InlineData("abcdefghijklm x", "abcdefghij\nklm x ")]
 	public void WordWrapBreaksAtSpacesAndSplitsLongWords(string text, string wrapped)
 	{
 		Engine.Reset();
