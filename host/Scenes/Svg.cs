@@ -1,4 +1,3 @@
-using System.IO;
 using UnityEngine;
 
 public static partial class Scenes
