@@ -70,8 +70,7 @@ public static partial class Scenes
 
 	static GameObject Joint(string name, GameObject parent, Vector3 offset, Vector3 axis)
 	{
-		var obj = new GameObject(name);
-		obj.transform.SetParent(parent.transform, false);
+		var obj = Child(name, parent);
 		obj.transform.localPosition = offset;
 		obj.AddComponent<Swing>().axis = axis;
 		return obj;
