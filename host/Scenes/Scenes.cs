@@ -10,5 +10,14 @@ public static partial class Scenes
 		{ "svgpaint", SvgPaint },
 		{ "viewer", Viewer },
 		{ "assem", Assem },
+		{ "ao", Ao },
+		{ "datagrid", DataGrid },
+		{ "wrap", Wrap },
+		{ "floatvalue", FloatValue },
+		{ "bvh", Bvh },
+		{ "texpaint", TexPaint },
+		{ "pointcache", PointCache },
+		{ "character", Character },
+		{ "cube", Cube },
 	};
 }
