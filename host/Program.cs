@@ -10,6 +10,8 @@ using UnityEngine;
 // Input options are played in order, from the first frame on (pointer positions are screen pixels,
 // origin top-left):
 //   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --key NAME   --type TEXT   --wait N
+//   --drop FILE[,FILE2] (files dropped on the window: DropFiles sent as WindowProc sends it)
+//   --send MESSAGE[:ARG] (a message to every behaviour, as the device sends OnApplicationPause)
 //   --frames N (frames run after the script; default 10)   --screen W,H
 public static class Program
 {
@@ -78,8 +80,18 @@ public class Run
 					Script.Add(() => Input.SetInputString(value));
 					Script.Add(() => Input.SetInputString(""));
 					break;
+				case "drop":
+					var dropped = value.Split(',');
+					Script.Add(() => { foreach (var w in UnityEngine.Object.FindObjectsOfType<WindowProc>()) w.SendMessage("DropFiles", dropped); });
+					break;
 				case "wait":
 					for (int n = int.Parse(value); n > 0; n--) Script.Add(() => { });
+					break;
+				case "send":
+					string[] m = value.Split(new[] { ':' }, 2);
+					bool flag;
+					object arg = m.Length < 2 ? null : bool.TryParse(m[1], out flag) ? (object)flag : m[1];
+					Script.Add(() => Engine.SendToAll(m[0], arg));
 					break;
 				case "frames": Frames = int.Parse(value); break;
 				case "screen": var wh = Numbers(value); ScreenSize = new[] { (int)wh[0], (int)wh[1] }; break;

@@ -8,5 +8,16 @@ public static partial class Scenes
 	{
 		{ "svg", Svg },
 		{ "svgpaint", SvgPaint },
+		{ "viewer", Viewer },
+		{ "assem", Assem },
+		{ "ao", Ao },
+		{ "datagrid", DataGrid },
+		{ "wrap", Wrap },
+		{ "floatvalue", FloatValue },
+		{ "bvh", Bvh },
+		{ "texpaint", TexPaint },
+		{ "pointcache", PointCache },
+		{ "character", Character },
+		{ "cube", Cube },
 	};
 }
