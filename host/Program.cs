@@ -9,7 +9,8 @@ using UnityEngine;
 //
 // Input options are played in order, from the first frame on (pointer positions are screen pixels,
 // origin top-left):
-//   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --key NAME   --type TEXT   --wait N
+//   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --rdrag X,Y,X2,Y2   --key NAME
+//   --keydown NAME   --keyup NAME   --type TEXT   --wait N
 //   --drop FILE[,FILE2] (files dropped on the window: DropFiles sent as WindowProc sends it)
 //   --frames N (frames run after the script; default 10)   --screen W,H
 public static class Program
@@ -60,20 +61,20 @@ public class Run
 			{
 				case "click": Press(0, Numbers(value)); break;
 				case "rclick": Press(1, Numbers(value)); break;
-				case "drag":
-					var p = Numbers(value);
-					Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(0, true); });
-					for (int s = 1; s <= 5; s++)
-					{
-						float t = s / 5f;
-						Script.Add(() => Pointer(p[0] + (p[2] - p[0]) * t, p[1] + (p[3] - p[1]) * t));
-					}
-					Script.Add(() => Input.SetMouseButton(0, false));
-					break;
+				case "drag": Drag(0, Numbers(value)); break;
+				case "rdrag": Drag(1, Numbers(value)); break;
 				case "key":
 					var key = (KeyCode)Enum.Parse(typeof(KeyCode), value, true);
 					Script.Add(() => Input.SetKey(key, true));
 					Script.Add(() => Input.SetKey(key, false));
+					break;
+				case "keydown":
+					var held = (KeyCode)Enum.Parse(typeof(KeyCode), value, true);
+					Script.Add(() => Input.SetKey(held, true));
+					break;
+				case "keyup":
+					var freed = (KeyCode)Enum.Parse(typeof(KeyCode), value, true);
+					Script.Add(() => Input.SetKey(freed, false));
 					break;
 				case "type":
 					Script.Add(() => Input.SetInputString(value));
@@ -97,6 +98,25 @@ public class Run
 	{
 		Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(button, true); });
 		Script.Add(() => Input.SetMouseButton(button, false));
+	}
+
+	// Pressed at X,Y, moved to X2,Y2 over five frames (the axes "Mouse X/Y" give each step's move,
+	// a tenth of its pixels, as the mouse axes do), released the frame after.
+	void Drag(int button, float[] p)
+	{
+		Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(button, true); });
+		float dx = (p[2] - p[0]) / 5f, dy = (p[3] - p[1]) / 5f;
+		for (int s = 1; s <= 5; s++)
+		{
+			float t = s / 5f;
+			Script.Add(() =>
+			{
+				Pointer(p[0] + (p[2] - p[0]) * t, p[1] + (p[3] - p[1]) * t);
+				Input.SetAxis("Mouse X", dx * 0.1f);
+				Input.SetAxis("Mouse Y", -dy * 0.1f);
+			});
+		}
+		Script.Add(() => { Input.SetMouseButton(button, false); Input.SetAxis("Mouse X", 0); Input.SetAxis("Mouse Y", 0); });
 	}
 
 	static void Pointer(float x, float y)

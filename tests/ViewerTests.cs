@@ -1,12 +1,157 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Microsoft.Win32;
 using SydeZa;
+using UnityEngine;
+using Xunit;
 using Node = SydeZa.XmlTreeBinary.Node;
+using Object = UnityEngine.Object;
 
-public class ViewerTests
+// The desktop viewer through the start's viewer scene (screen 1024x768: buttons of 72 pixels, the
+// bottom row centred at y 732, the top row from the right at y 36, the timeline at y 685 from x 70
+// to 954), and the rules of its clock, hit tests and clip frames.
+public class ViewerTests : IDisposable
 {
+	const string Show = "500,300", Play = "512,732", Rewind = "404,732", Forward = "620,732", Return = "296,732",
+		Repeat = "728,732", CameraButton = "988,36", Help = "916,36", Maximize = "844,36", Site = "100,40", Associate = "110,95";
+
+	readonly string folder = Path.Combine(Path.GetTempPath(), "viewertest_" + Guid.NewGuid().ToString("N"));
+	readonly string one, two;
+	readonly StringWriter log = new StringWriter();
+
+	public ViewerTests()
+	{
+		Directory.CreateDirectory(folder);
+		PlayerPrefs.FilePath = Path.Combine(folder, "prefs.txt");
+		one = Path.Combine(folder, "one.cscu");
+		two = Path.Combine(folder, "two.cscu");
+		File.WriteAllBytes(one, SceneFile("こんにちは", true));
+		File.WriteAllBytes(two, SceneFile("second", false));
+		File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ViewerSilence.ogg"), Path.Combine(folder, "two.ogg"));
+	}
+
+	public void Dispose()
+	{
+		Directory.Delete(folder, true);
+	}
+
+	// The viewer scene with the first file dropped after the first frame, then the options.
+	void Open(params string[] options)
+	{
+		Program.Run(new[] { "viewer", "--wait", "1", "--drop", one }.Concat(options).ToArray(), log);
+	}
+
+	// Goes on with the same scene: the options' input script, then their frames (10 unless given).
+	static void Then(params string[] options)
+	{
+		Run run = new Run(new[] { "viewer" }.Concat(options).ToArray());
+		foreach (Action step in run.Script)
+		{
+			step();
+			Engine.Frame();
+		}
+		Engine.Run(run.Frames);
+	}
+
+	static TimeKeeper Clock
+	{
+		get { return Object.FindObjectOfType<TimeKeeper>(); }
+	}
+
+	static Transform Find(string path)
+	{
+		string[] names = path.Split('/');
+		Transform t = GameObject.Find(names[0]).transform;
+		foreach (string name in names.Skip(1))
+			t = t.FindChild(name);
+		return t;
+	}
+
+	static float Degrees(Quaternion q)
+	{
+		return 2 * Mathf.Acos(Mathf.Min(1, Mathf.Abs(q.w))) * Mathf.Rad2Deg;
+	}
+
+	static float Alpha
+	{
+		get { return GameObject.Find("TimeText").GetComponent<GUIText>().color.a; }
+	}
+
+	// Seconds of the motions at the clock's time: the arm turns 90 degrees, the camera goes from z
+	// 300 to 600 (-3 to -6 in the scene) and its FOV from 30 to 60, the cup's x from 0 to 120 (0
+	// to 1.2), over frames 0-120 at 60 a second; the camera plays a frame behind.
+	static void AssertFollowsMotions()
+	{
+		float t = Clock.CurrentTime;
+		Assert.InRange(Degrees(Find("chr1/__GroupRoot/chr1_root/chr1_arm").localRotation), 45 * t - 1.6f, 45 * t + 1.6f);
+		Camera camera = Camera.main;
+		Assert.InRange(camera.transform.localPosition.z, -(3 + 1.5f * t) - 0.06f, -(3 + 1.5f * t) + 0.06f);
+		Assert.InRange(camera.fieldOfView, 30 + 15 * t - 0.6f, 30 + 15 * t + 0.6f);
+		Assert.InRange(Find("cup/__GroupRoot").localPosition.x, 0.6f * t - 0.02f, 0.6f * t + 0.02f);
+	}
+
+	[Fact]
+	public void CommandLineFileOpensAndPlays()
+	{
+		string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe");
+		ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + host + "\" viewer \"" + one + "\" --frames 20");
+		start.UseShellExecute = false;
+		start.RedirectStandardOutput = true;
+		start.RedirectStandardError = true;
+		start.Environment["HOME"] = folder;
+		Process p = Process.Start(start);
+		string output = p.StandardOutput.ReadToEnd();
+		p.WaitForExit();
+		Assert.Equal("", p.StandardError.ReadToEnd());
+
+		string[] lines = output.Split('\n');
+		Assert.Single(lines, l => l.StartsWith("Exception:"));
+		Assert.Contains(lines, l => l.StartsWith("Exception: System.EntryPointNotFoundException: FindWindow") || l.StartsWith("Exception: System.DllNotFoundException: user32"));
+		Assert.Contains(lines, l => l.StartsWith("_root [active]") && l.Contains("TimeKeeper, AudioSource"));
+		Assert.Contains(lines, l => l.StartsWith("  caption [active]") && l.Contains("GUIText(text \"こんにちは\")"));
+		Assert.Contains(lines, l => l.StartsWith("RequestText [inactive]"));
+		Assert.DoesNotContain(lines, l => l.StartsWith("Main Camera") && l.Contains("pos=(0.0, 1.0, -10.0)"));
+	}
+
+	[Fact]
+	public void OpenedFilePlaysAlongItsMotions()
+	{
+		Open();
+		TimeKeeper clock = Clock;
+		Assert.Equal(0.5f, clock.StartTime);
+		Assert.Equal(2f, clock.EndTime);
+		Assert.InRange(clock.CurrentTime, 0.8f, 0.9f);
+		AudioSource audio = clock.GetComponent<AudioSource>();
+		Assert.True(audio.isPlaying);
+		Assert.Equal(clock.CurrentTime - clock.StartTime, audio.time, 3);
+		AssertFollowsMotions();
+		Assert.Equal("こんにちは", GameObject.Find("caption").GetComponent<GUIText>().text);
+		Assert.Equal(0f, Find("room/__GroupRoot/room_root/room_arm").localPosition.z);
+		Assert.Equal("skin.png", Find("room/__GroupRoot/room_bodyMesh").GetComponent<Renderer>().sharedMaterials[0].mainTexture.name);
+
+		Then("--frames", "10");
+		Assert.InRange(clock.CurrentTime, 1.15f, 1.25f);
+		AssertFollowsMotions();
+		Assert.Equal(-5f, Find("room/__GroupRoot/room_root/room_arm").localPosition.z, 4);
+	}
+
+	[Fact]
+	public void DropReplacesTheScene()
+	{
+		Open("--wait", "10", "--drop", two);
+		Assert.Single(Object.FindObjectsOfType<TimeKeeper>());
+		Assert.Single(Object.FindObjectsOfType<CharacterBehaviour>());
+		Assert.Equal("second", GameObject.Find("caption").GetComponent<GUIText>().text);
+		AudioSource audio = Clock.GetComponent<AudioSource>();
+		Assert.Equal(1.5f, audio.clip.length, 2);
+		Assert.True(audio.isPlaying);
+		Assert.InRange(Clock.CurrentTime, 0.75f, 0.9f);
+		AssertFollowsMotions();
+	}
+
 	// The builder's scene played from frame 15 to 60 at 30 fps (0.5 s to 2 s) with a 1.5 s WAV, or
 	// without audio; its BG has two layouts (the second moves room_arm 5 along z, chosen by the
 	// Layout curve from frame 60 on) and a material preset; the caption shows text.
@@ -24,7 +169,7 @@ public class ViewerTests
 
 		Node bg = tree.Root.ChildNodes.First(n => n.Name == "BG");
 		Child(bg, "Motion").Value = CscuBuilder.Motion("General", clip =>
-			CscuBuilder.Curve(clip.AddChild("AnimInfo"), "Layout", null, 0f, 2f));
+			CscuBuilder.Curve(clip.AddChild("AnimInfo"), "Layout", null, 0f, 1f));
 		Node layouts = bg.AddChild("LayoutPresetList");
 		Matrix44 moved = Matrix44.Identity;
 		moved.M43 = 5;

@@ -23,7 +23,9 @@ public static partial class Scenes
 		requestText.transform.position = new Vector3(0.5f, 0.5f, 0);
 
 		var captionFont = new GameObject("CaptionFont");
-		captionFont.AddComponent<TextMesh>();
+		var font = new Font();
+		font.name = "CaptionFont";
+		captionFont.AddComponent<TextMesh>().font = font;
 		captionFont.SetActive(false);
 
 		var helpFinger = new GameObject("HelpFinger");
@@ -42,10 +44,9 @@ public static partial class Scenes
 		siteText.anchor = TextAnchor.UpperLeft;
 		textSite.layer = LayerMask.NameToLayer("TransparentFX");
 
+		// CSPlayerGUI comes first: its Start must build the GUI before FromLocal's Start loads the
+		// file and sends SetTimeKeeper.
 		var player = new GameObject("Player");
-		var fromLocal = player.AddComponent<FromLocal>();
-		fromLocal.requestText = requestText;
-		fromLocal.captionFont = captionFont;
 		var gui = player.AddComponent<CSPlayerGUI>();
 		gui.mtlGUI = new Material(Shader.Find("Unlit/Transparent Colored"));
 		gui.tex36 = Atlas("tex36", 36);
@@ -57,6 +58,9 @@ public static partial class Scenes
 		gui.objHelpMouse = helpMouse;
 		gui.objTextSite = textSite;
 		gui.officialSite = site;
+		var fromLocal = player.AddComponent<FromLocal>();
+		fromLocal.requestText = requestText;
+		fromLocal.captionFont = captionFont;
 		player.AddComponent<WindowProc>();
 
 		var canvas = new GameObject("Canvas");

@@ -117,7 +117,8 @@ namespace SydeZa
             {
             	return currentTime;
             }
-            // Seeking also moves the audio so the two stay in step.
+            // Seeking also moves the audio so the two stay in step; audio time counts from
+            // StartTime, as Update reads it.
             set
             {
             	currentTime = value;
@@ -125,7 +126,7 @@ namespace SydeZa
                 AudioSource audioSource = GetComponent<AudioSource>();
                 if (audioSource != null)
                 {
-                	audioSource.time = currentTime;
+                	audioSource.time = currentTime - StartTime;
                 }
             }
         }
