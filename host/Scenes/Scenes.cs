@@ -19,5 +19,6 @@ public static partial class Scenes
 		{ "pointcache", PointCache },
 		{ "character", Character },
 		{ "cube", Cube },
+		{ "editor", Editor },
 	};
 }

@@ -32,7 +32,7 @@ namespace UnityEngine
             get { return m_SizeDelta; }
             set
             {
-                if (value == m_SizeDelta)
+                if (value.x == m_SizeDelta.x && value.y == m_SizeDelta.y)
                     return;
                 var kept = new List<KeyValuePair<RectTransform, Vector2>>();
                 KeepAnchored(this, kept);
