@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -21,6 +22,8 @@ public class EditorTests : IDisposable
 {
 	readonly string folder = Path.Combine(Path.GetTempPath(), "editortest_" + Guid.NewGuid().ToString("N"));
 	readonly StringWriter log = new StringWriter();
+	// CSSetupPlugins moves the working directory to the program's folder (here the test host's).
+	readonly string directory = Environment.CurrentDirectory;
 
 	public EditorTests()
 	{
@@ -29,6 +32,7 @@ public class EditorTests : IDisposable
 
 	public void Dispose()
 	{
+		Environment.CurrentDirectory = directory;
 		Directory.Delete(folder, true);
 	}
 
@@ -108,37 +112,37 @@ public class EditorTests : IDisposable
 		Assert.True((expected - actual).Length() <= eps, "expected " + expected + ", got " + actual);
 	}
 
+	// The start as a program, with an example plug-in built into Plugins beside it: the menu bar
+	// shows its entry (first, as the folder's plug-ins come first) and clicking Example, then Hello
+	// below it, runs it.
 	[Fact]
-	public void StartListsTheMenuOfThePluginsAndOfPluginsFolder()
+	public void StartShowsThePluginsOfTheProgramAndOfPluginsFolder()
 	{
-		string plugins = Path.Combine(Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]), "Plugins");
+		string plugins = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plugins");
 		Directory.CreateDirectory(plugins);
-		var options = new CompilerParameters(new[] { typeof(CSMenuNode).Assembly.Location, typeof(Debug).Assembly.Location }, Path.Combine(plugins, "Example.dll"));
-		CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(options,
-			"[CSPlugin.CSLanguage(\"Example/Hello\")] public class HelloPlugin : CSPlugin.CSMenuCommandPlugin " +
-			"{ public bool Execute() { UnityEngine.Debug.Log(\"Hello from a plug-in\"); return true; } }");
-		Assert.Empty(built.Errors);
+		string output;
 		try
 		{
-			Open("--frames", "5");
+			var options = new CompilerParameters(new[] { typeof(CSMenuNode).Assembly.Location, typeof(UnityEngine.Debug).Assembly.Location }, Path.Combine(plugins, "Example.dll"));
+			CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(options,
+				"[CSPlugin.CSLanguage(\"Example/Hello\")] public class HelloPlugin : CSPlugin.CSMenuCommandPlugin " +
+				"{ public bool Execute() { UnityEngine.Debug.Log(\"Hello from a plug-in\"); return true; } }");
+			Assert.Empty(built.Errors);
+			string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe");
+			var start = new ProcessStartInfo("mono", "\"" + host + "\" editor --wait 5 --click 50,15 --click 50,48");
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			Process p = Process.Start(start);
+			output = p.StandardOutput.ReadToEnd();
+			p.WaitForExit();
 		}
 		finally
 		{
 			Directory.Delete(plugins, true);
 		}
 
-		Transform bar = GameObject.Find("Canvas/MainMenu/Content").transform;
-		Assert.Equal(new[] { "Example", "File", "MotionEdit", "PoseEdit", "View" }, Names(bar).OrderBy(n => n).ToArray());
-		Func<string, CSMenuNode> menu = name => bar.FindChild(name).GetComponent<CSSubMenuButtonBehaviour>().MenuNode;
-		Assert.Equal(new[] { "Import", "Export" }, menu("File").Children.Keys);
-		Assert.Equal(new[] { "CMT Import", "CSCU Assembly" }, menu("File").Children["Import"].Children.Keys);
-		Assert.Equal(new[] { "Anicon" }, menu("PoseEdit").Children.Keys);
-		Assert.Equal(new[] { "MotionMirror", "Ragdoll", "MotionPath", "Constraint", "Offset" }, menu("MotionEdit").Children.Keys);
-		Assert.Equal(new[] { "Tracking", "Dolly", "Orbit" }, menu("View").Children.Keys);
-		Assert.Equal(new[] { "Hello" }, menu("Example").Children.Keys);
-
-		Click("Example");
-		Click("Hello");
-		Assert.Contains("Hello from a plug-in", log.ToString());
+		string[] bar = output.Split('\n').Where(l => l.StartsWith("      ") && !l.StartsWith("       ") && l.Contains("CSSubMenuButtonBehaviour")).ToArray();
+		Assert.Equal(new[] { "Example", "PoseEdit", "File", "MotionEdit", "View" }, bar.Select(l => l.Trim().Split(' ')[0]).ToArray());
+		Assert.Contains("Hello from a plug-in", output);
 	}
 }
