@@ -82,6 +82,12 @@ public class EditorTests : IDisposable
 		Click(GameObject.Find(name));
 	}
 
+	// A button of the menu bar.
+	static GameObject Bar(string name)
+	{
+		return GameObject.Find("MainMenu").transform.FindChild("Content").FindChild(name).gameObject;
+	}
+
 	static string[] Names(Transform t)
 	{
 		return Enumerable.Range(0, t.childCount).Select(i => t.GetChild(i).name).ToArray();
@@ -95,6 +101,11 @@ public class EditorTests : IDisposable
 	static Component Mode
 	{
 		get { return GameObject.Find("Canvas").GetComponents<MonoBehaviour>().Last(); }
+	}
+
+	static TimeKeeper Clock
+	{
+		get { return Object.FindObjectOfType<TimeKeeper>(); }
 	}
 
 	static LaSkeleton Skeleton
@@ -144,5 +155,198 @@ public class EditorTests : IDisposable
 		string[] bar = output.Split('\n').Where(l => l.StartsWith("      ") && !l.StartsWith("       ") && l.Contains("CSSubMenuButtonBehaviour")).ToArray();
 		Assert.Equal(new[] { "Example", "PoseEdit", "File", "MotionEdit", "View" }, bar.Select(l => l.Trim().Split(' ')[0]).ToArray());
 		Assert.Contains("Hello from a plug-in", output);
+	}
+
+	// The program's plug-ins make the menu tree; a click on a bar button opens its submenu below
+	// it, one on an entry with children opens the next beside it, one on another bar button closes
+	// them first, a press elsewhere closes them all, and a leaf runs its plug-in and closes them.
+	[Fact]
+	public void ClicksOpenAndCloseSubmenusAndALeafRunsItsPlugin()
+	{
+		Open("--frames", "5");
+		Transform bar = GameObject.Find("MainMenu").transform.FindChild("Content");
+		Func<string, CSMenuNode> menu = name => Bar(name).GetComponent<CSSubMenuButtonBehaviour>().MenuNode;
+		Assert.Equal(new[] { "File", "MotionEdit", "PoseEdit", "View" }, Names(bar).OrderBy(n => n).ToArray());
+		Assert.Equal(new[] { "Import", "Export" }, menu("File").Children.Keys);
+		Assert.Equal(new[] { "CMT Import", "CSCU Assembly" }, menu("File").Children["Import"].Children.Keys);
+		Assert.Equal(new[] { "Anicon" }, menu("PoseEdit").Children.Keys);
+		Assert.Equal(new[] { "MotionMirror", "Ragdoll", "MotionPath", "Constraint", "Offset" }, menu("MotionEdit").Children.Keys);
+		Assert.Equal(new[] { "Tracking", "Dolly", "Orbit" }, menu("View").Children.Keys);
+
+		Click(Bar("File"));
+		Assert.Equal(1, OpenSubmenus);
+		Assert.Equal(Centre(Bar("File")).x, Centre(GameObject.Find("Import")).x);
+		Click("Import");
+		Assert.Equal(2, OpenSubmenus);
+		Assert.NotNull(GameObject.Find("CMT Import"));
+		Assert.Equal(Centre(GameObject.Find("Import")).x + 100, Centre(GameObject.Find("CSCU Assembly")).x);
+		Click(Bar("MotionEdit"));
+		Assert.Equal(1, OpenSubmenus);
+		Assert.NotNull(GameObject.Find("MotionMirror"));
+		Then("--click", "600,500");
+		Assert.Equal(0, OpenSubmenus);
+
+		Click(Bar("PoseEdit"));
+		Click("Anicon");
+		Assert.Equal(0, OpenSubmenus);
+		Assert.IsType<CSAniconEditMode>(Mode);
+	}
+
+	// Dropping a .cmt (File/Import/CMT Import) loads it into every character: the rigged
+	// character's left foot target then follows the step.
+	[Fact]
+	public void DroppedCmtPlaysOnTheCharacters()
+	{
+		string step = Write("step.cmt", Cmt(Step(false)));
+		Open(Write("rig.cscu", RiggedScene(null)), "--wait", "2", "--drop", step, "--frames", "10");
+		Assert.Contains(step, log.ToString());
+		Assert.Equal("step", CSApplication.GetActors().Single().Mixer.Clips.Single().Name);
+		LaSkeleton rest = SkeletonTests.Build(false);
+		float t = Clock.CurrentFrame60 / 60;
+		Assert.InRange(t, 0.3f, 0.6f);
+		Near(rest.GetLocalPosition(rest.GetNodeID("t_asi_l")) + new Float3(-1, 0.5f, 1) * t, Target("t_asi_l"));
+	}
+
+	// MotionEdit/MotionMirror mirrors every clip of every character left to right: with the clock
+	// held, the pose after it is the mirror image of the pose before (X negated, left and right
+	// swapped); the left foot's step becomes the right foot's.
+	[Fact]
+	public void MotionMirrorTurnsThePoseIntoItsMirrorImage()
+	{
+		Open(Write("rig.cscu", RiggedScene(Cmt(Step(true)))), "--frames", "10");
+		Clock.IsPause = true;
+		Then();
+		LaSkeleton skel = Skeleton;
+		var before = skel.Nodes.ToDictionary(n => n.Name, n => skel.GetGlobalPosition(n.Name));
+		Float3 left = Target("t_asi_l");
+
+		Click(Bar("MotionEdit"));
+		Click("MotionMirror");
+		Then();
+		Assert.Same(skel, Skeleton);
+		Near(new Float3(-left.X, left.Y, left.Z), Target("t_asi_r"));
+		foreach (SkeletonNode node in skel.Nodes.Where(n => n.CreationData != null))
+		{
+			Float3 mirror = before[node.CreationData.NameMirror];
+			Near(new Float3(-mirror.X, mirror.Y, mirror.Z), skel.GetGlobalPosition(node.Name), 2e-3f);
+		}
+	}
+
+	// CSApplication.ExportCMT writes the character's motion and placement; importing the file (a
+	// drop) gives back the same clip with the same curves, and the same placement.
+	[Fact]
+	public void ExportedCmtImportsAsTheSameMotion()
+	{
+		Open(Write("rig.cscu", RiggedScene(Cmt(Step(true)))), "--frames", "5");
+		CSActor actor = CSApplication.GetActors().Single();
+		MotionClip played = actor.Mixer.Clips.Single();
+		Float3 rotation = actor.RootTransform.Rotation.Value;
+		string path = Path.Combine(folder, "out.cmt");
+		Assert.True(CSApplication.ExportCMT(path, actor));
+		actor.RootTransform.Rotation.Value = Float3.Zero;
+
+		Then("--drop", path);
+		MotionClip read = actor.Mixer.Clips.Single();
+		Assert.NotSame(played, read);
+		Assert.Equal("step", read.Name);
+		Assert.Equal(rotation, actor.RootTransform.Rotation.Value);
+		var a = ((CharacterMotion)played.Motion.ExtData).MotionNodes;
+		var b = ((CharacterMotion)read.Motion.ExtData).MotionNodes;
+		Assert.Equal(a.Select(n => n.Name), b.Select(n => n.Name));
+		for (float frame = 0; frame <= 60; frame += 7.5f)
+		{
+			for (int i = 0; i < a.Count; i++)
+			{
+				Near(a[i].CalcPosition(frame), b[i].CalcPosition(frame));
+				Near(a[i].CalcRotation(frame), b[i].CalcRotation(frame));
+			}
+		}
+	}
+
+	static Node Bone(Node parent, string name, float x, float y, float z)
+	{
+		Node b = parent.AddChild("Bone");
+		b.AddAttribute("name", name);
+		b.AddChild("Scaling", Float3.One);
+		b.AddChild("Rotation", Float3.Zero);
+		b.AddChild("Translation", new Float3(x, y, z));
+		return b;
+	}
+
+	// The builder's scene with its character rigged as a loadable character is (the "_bb_" bones
+	// under __GroupRoot/__SkeletonRoot001, their lengths ten times those of SkeletonTests' model)
+	// and playing the motion given (or else the builder's, which moves no target).
+	public static byte[] RiggedScene(byte[] motion)
+	{
+		XmlTreeBinary tree = CscuBuilder.Scene();
+		Node character = tree.Root.ChildNodes.First(n => n.Name == "Character");
+		if (motion != null)
+			character.ChildNodes.First(n => n.Name == "Motion").Value = motion;
+		Node skeleton = Bone(character.ChildNodes.First(n => n.Name == "Bone"), "__SkeletonRoot001", 0, 0, 0);
+		Node hips = Bone(skeleton, "hips_bb_", 0, 104, 0);
+		Bone(hips, "hips_end_bb_", 0, -10, 0);
+		Node spine2 = Bone(Bone(Bone(hips, "spine_bb_", 0, 5, 0), "spine1_bb_", 0, 5, 0), "spine2_bb_", 0, 10, 0);
+		Bone(Bone(Bone(spine2, "neck_bb_", 0, 10, 0), "head_bb_", 0, 10, 0), "head_end_bb_", 0, 20, 0);
+		foreach (string side in new[] { "right", "left" })
+		{
+			float s = side == "right" ? 1 : -1;
+			Node foot = Bone(Bone(Bone(hips, side + "upleg_bb_", 0, -19, -2 * s), side + "leg_bb_", 0, -42, 0), side + "foot_bb_", 0, -40, 0);
+			Bone(Bone(foot, side + "toebase_bb_", 0, 0, 13), side + "toebase_end_bb_", 0, 0, 6);
+			Node hand = Bone(Bone(Bone(Bone(spine2, side + "shoulder_bb_", 0, 8, 3 * s), side + "arm_bb_", 0, 0, 15 * s), side + "forearm_bb_", 0, 0, 28 * s), side + "hand_bb_", 0, 0, 25 * s);
+			for (int i = 1; i <= 4; i++)
+				hand = Bone(hand, side + "handthumb" + i + "_bb_", 0, 0, (i == 1 ? 6 : 4) * s);
+		}
+		return CscuBuilder.Bytes(tree, "cscu0100");
+	}
+
+	// A character clip "step" over frames 0-60: the left foot's target steps (-1, 0.5, 1) from its
+	// T-pose place (to the left, up and forward); with all, every other node of the motion is keyed
+	// at frames 0 and 60 too, at random around its T-pose value (the switches at it).
+	public static ActionMixer Step(bool all)
+	{
+		LaSkeleton skel = SkeletonTests.Build(false);
+		var random = new System.Random(7);
+		var nodes = new List<AnimTransform>();
+		foreach (AnimTransformID id in Enum.GetValues(typeof(AnimTransformID)))
+		{
+			string name = id.ToString();
+			if ((int)id >= 74 || (!all && name != "t_asi_l"))
+				continue;
+			var node = new AnimTransform { Name = name };
+			bool rotation = (int)id >= 36;
+			Float3 rest = rotation ? LaSkeleton3Sebo.GetConstNodeData(name).Rotation : skel.GetLocalPosition(skel.GetNodeID(name));
+			float[] end = rotation || name != "t_asi_l" ? new float[3] : new[] { -1f, 0.5f, 1f };
+			for (int axis = 0; axis < 3; axis++)
+			{
+				float[] move = name == "t_asi_l" || name.StartsWith("SW_") ? new[] { 0f, end[axis] } : Enumerable.Range(0, 2).Select(i => (float)(random.NextDouble() - 0.5) * (rotation ? 30 : 1)).ToArray();
+				float value = axis == 0 ? rest.X : axis == 1 ? rest.Y : rest.Z;
+				var param = (AnimTransform.EParam)((rotation ? (int)AnimTransform.EParam.rotx : (int)AnimTransform.EParam.posx) + axis);
+				node.AddKeyFrame(param, 0, value + move[0]);
+				node.AddKeyFrame(param, 60, value + move[1]);
+				var curve = (AnimNodeFCurve)node.Animations[(int)param];
+				curve.TargetName = rotation ? "Rotation" : "Translation";
+				curve.TargetAxis = axis == 0 ? EAnimAxis.X : axis == 1 ? EAnimAxis.Y : EAnimAxis.Z;
+				curve.FCurve.Keys.ForEach(k => k.Interp = FCurveInterpolation.Linear);
+			}
+			nodes.Add(node);
+		}
+		var clip = new MotionClip { Name = "step", TimeRange = new TimeRange(0, 60), MotionRange = new TimeRange(0, 60) };
+		clip.Motion.ExtData = new CharacterMotion(nodes);
+		var mixer = new ActionMixer();
+		mixer.Clips.Add(clip);
+		return mixer;
+	}
+
+	// A .cmt of the mixer's clips, the actor placed as ClipActor places it (scale 10, turned 180).
+	public static byte[] Cmt(ActionMixer mixer)
+	{
+		var form = new LaTransformObj();
+		form.Scaling.Value = Float3.One * 10;
+		form.Rotation.Value = new Float3(0, 180, 0);
+		string path = Path.GetTempFileName();
+		CmtBinFileExporter.Export(path, mixer, form);
+		byte[] bytes = File.ReadAllBytes(path);
+		File.Delete(path);
+		return bytes;
 	}
 }

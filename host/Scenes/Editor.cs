@@ -52,7 +52,13 @@ public static partial class Scenes
 		comboBox.gameObject.AddComponent<ComboBoxControl>()._button = comboButton.GetComponent<Button>();
 
 		if (run.Files.Count > 0)
-			new CSCUFileBin { RootObj = new GameObject("_root"), IgnoreCameraMotion = true }.Load(File.ReadAllBytes(run.Files[0]), new Dictionary<string, byte[]>());
+		{
+			var captionFont = new GameObject("CaptionFont");
+			captionFont.AddComponent<TextMesh>().font = new Font();
+			captionFont.SetActive(false);
+			var loader = new CSCUFileBin { RootObj = new GameObject("_root"), IgnoreCameraMotion = true, CaptionFont = captionFont };
+			loader.Load(File.ReadAllBytes(run.Files[0]), new Dictionary<string, byte[]>());
+		}
 
 		// Inactive while its fields are set, as the scene file sets them before Awake.
 		var editor = new GameObject("Editor");
