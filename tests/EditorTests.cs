@@ -263,6 +263,44 @@ public class EditorTests : IDisposable
 		}
 	}
 
+	// PoseEdit/Anicon pauses the character and puts a marker on each of its seven targets; a drag
+	// from a marker moves that target in the screen's plane and the skeleton solves onto it, and a
+	// drag from elsewhere orbits the view camera.
+	[Fact]
+	public void AniconMarkersDragTargetsAndElsewhereOrbit()
+	{
+		Open(Write("rig.cscu", RiggedScene(Cmt(Step(true)))), "--frames", "5");
+		Click(Bar("PoseEdit"));
+		Click("Anicon");
+		Then();
+		Assert.True(CSApplication.GetActors().Single().IsPause);
+		Transform markers = GameObject.Find("AniconRoot").transform;
+		Assert.Equal(new[] { "T_HARA", "T_MUNE", "T_KUBI", "T_TE_R", "T_TE_L", "T_ASI_R", "T_ASI_L" }, Names(markers));
+		LaSkeleton skel = Skeleton;
+		Func<string, Vector3> render = name =>
+		{
+			Float3 p = skel.GetRenderMatrix(skel.GetNodeID(name)).Translation * ClipObject.UnitScale;
+			return new Vector3(p.X, p.Y, -p.Z);
+		};
+		Assert.Equal(render("t_asi_l"), markers.FindChild("T_ASI_L").position);
+
+		Camera gizmo = CSApplication.GizmoCamera;
+		Vector3 from = gizmo.WorldToScreenPoint(markers.FindChild("T_ASI_L").position);
+		Float3 foot = Target("t_asi_l");
+		Then("--drag", At(from) + "," + At(from + new Vector3(20, 40, 0)));
+		Float3 moved = Target("t_asi_l");
+		Assert.True(moved.Y > foot.Y + 0.5f, "foot " + foot + " moved to " + moved);
+		Near(render("t_asi_l"), markers.FindChild("T_ASI_L").position, 1e-3f);
+		Near(moved, skel.GetGlobalPosition("e_asi_l"), 0.05f);
+
+		CameraBehaviour view = Camera.main.GetComponent<CameraBehaviour>();
+		Float3 eye = view.Position.Value;
+		Then("--drag", "800,600,900,600");
+		Assert.Equal(moved, Target("t_asi_l"));
+		Assert.NotEqual(eye, view.Position.Value);
+		Assert.Equal((eye - view.Interest.Value).Length(), (view.Position.Value - view.Interest.Value).Length(), 2);
+	}
+
 	static Node Bone(Node parent, string name, float x, float y, float z)
 	{
 		Node b = parent.AddChild("Bone");
