@@ -28,6 +28,9 @@ public class EditorTests : IDisposable
 	public EditorTests()
 	{
 		Directory.CreateDirectory(folder);
+		// CSSetupPlugins adds its view to this static list at each start, as a new process would
+		// find it empty.
+		CSApplication.ViewList.Clear();
 	}
 
 	public void Dispose()
@@ -265,11 +268,12 @@ public class EditorTests : IDisposable
 
 	// PoseEdit/Anicon pauses the character and puts a marker on each of its seven targets; a drag
 	// from a marker moves that target in the screen's plane and the skeleton solves onto it, and a
-	// drag from elsewhere orbits the view camera.
+	// drag from elsewhere orbits the view camera (whose own input is off, as in the View test).
 	[Fact]
 	public void AniconMarkersDragTargetsAndElsewhereOrbit()
 	{
 		Open(Write("rig.cscu", RiggedScene(Cmt(Step(true)))), "--frames", "5");
+		Camera.main.SendMessage("SetCameraInputable", false);
 		Click(Bar("PoseEdit"));
 		Click("Anicon");
 		Then();
@@ -291,6 +295,9 @@ public class EditorTests : IDisposable
 		Float3 moved = Target("t_asi_l");
 		Assert.True(moved.Y > foot.Y + 0.5f, "foot " + foot + " moved to " + moved);
 		Near(render("t_asi_l"), markers.FindChild("T_ASI_L").position, 1e-3f);
+		Vector3 to = gizmo.WorldToScreenPoint(markers.FindChild("T_ASI_L").position);
+		Assert.Equal(from.x + 20, to.x, 0);
+		Assert.Equal(from.y + 40, to.y, 0);
 		Near(moved, skel.GetGlobalPosition("e_asi_l"), 0.05f);
 
 		CameraBehaviour view = Camera.main.GetComponent<CameraBehaviour>();
@@ -299,6 +306,48 @@ public class EditorTests : IDisposable
 		Assert.Equal(moved, Target("t_asi_l"));
 		Assert.NotEqual(eye, view.Position.Value);
 		Assert.Equal((eye - view.Interest.Value).Length(), (view.Position.Value - view.Interest.Value).Length(), 2);
+	}
+
+	// View, a node with children, starts CSViewMode as well as opening its submenu. A left drag
+	// off the menus then orbits the view camera about its interest, with Ctrl it pans (eye and
+	// interest move together), with the right button held too it changes the field of view; the
+	// gizmo camera follows the view camera. (The camera's own input is turned off, as the editor
+	// does for the cameras it loads: without the mode a drag leaves it.)
+	[Fact]
+	public void ViewModeOrbitsPansAndZoomsTheViewCamera()
+	{
+		Open("--frames", "5");
+		Camera.main.SendMessage("SetCameraInputable", false);
+		CameraBehaviour view = Camera.main.GetComponent<CameraBehaviour>();
+		Float3 eye = view.Position.Value, interest = view.Interest.Value;
+		Then("--drag", "500,400,600,400");
+		Assert.Equal(eye, view.Position.Value);
+
+		Click(Bar("View"));
+		Assert.Equal(1, OpenSubmenus);
+		Assert.Equal("CSViewMode", Mode.GetType().Name);
+		Then("--drag", "500,400,600,400");
+		Assert.Equal(0, OpenSubmenus);
+		Assert.Equal(interest, view.Interest.Value);
+		Assert.NotEqual(eye, view.Position.Value);
+		Assert.Equal((eye - interest).Length(), (view.Position.Value - interest).Length(), 2);
+
+		eye = view.Position.Value;
+		Then("--keydown", "LeftControl", "--drag", "500,400,600,450", "--keyup", "LeftControl");
+		Assert.NotEqual(interest, view.Interest.Value);
+		Near(eye - interest, view.Position.Value - view.Interest.Value);
+
+		float fov = view.FovY.Value;
+		Input.SetMouseButton(1, true);
+		Then("--drag", "500,400,600,300");
+		Input.SetMouseButton(1, false);
+		Then();
+		Assert.True(view.FovY.Value > fov);
+
+		Camera gizmo = CSApplication.GizmoCamera;
+		Assert.Equal(Camera.main.transform.position, gizmo.transform.position);
+		Assert.Equal(Camera.main.transform.rotation, gizmo.transform.rotation);
+		Assert.Equal(Camera.main.fieldOfView, gizmo.fieldOfView);
 	}
 
 	static Node Bone(Node parent, string name, float x, float y, float z)
