@@ -210,6 +210,47 @@ public class EditorTests : IDisposable
 		Near(rest.GetLocalPosition(rest.GetNodeID("t_asi_l")) + new Float3(-1, 0.5f, 1) * t, Target("t_asi_l"));
 	}
 
+	// Dropping .cscu files (File/Import/CSCU Assembly) lists their cameras, characters, small
+	// objects and BGs in combo boxes on the inspector; choosing items builds the scene from them:
+	// the view switches to the chosen camera, the chosen character plays the motion of the one
+	// chosen in the last box (from the same file), and the chosen BG is there.
+	[Fact]
+	public void DroppedCscuFilesAssembleAScene()
+	{
+		string a = Write("a.cscu", PartsScene("A")), b = Write("b.cscu", PartsScene("B"));
+		Open("--wait", "3", "--drop", a + "," + b, "--frames", "2");
+		Assert.IsType<CSCSCUAssemblyMode>(Mode);
+		ComboBoxControl[] boxes = Object.FindObjectsOfType<ComboBoxControl>();
+		Assert.Equal(new[] { "Base", "Cameras", "Characters", "SmallObject", "BG", "Characters" }, boxes.Select(c => c.Label));
+		Func<int, string[]> items = i => boxes[i].Items.Select(item => item.Name).ToArray();
+		Assert.Equal(new[] { a, b }, items(0));
+		Assert.Equal(new[] { "Acam", "Bcam" }, items(1));
+		Assert.Equal(new[] { "Achr", "Bchr", "Bchr2" }, items(2));
+		Assert.Equal(new[] { "Acup", "Bcup" }, items(3));
+		Assert.Equal(new[] { "Aroom", "Broom" }, items(4));
+		Assert.Equal(items(2), items(5));
+
+		Click(boxes[1]._button.gameObject);
+		Click("Bcam");
+		Camera view = CSApplication.FullScreenView.ViewCamera;
+		Assert.Equal("_camera", view.name);
+		Assert.False(GameObject.Find("Main Camera").GetComponent<Camera>().enabled);
+		Then("--frames", "5");
+		Assert.Equal(77f, view.GetComponent<CameraBehaviour>().Position.Value.X);
+
+		Click(boxes[2]._button.gameObject);
+		Click("Bchr");
+		Click(boxes[5]._button.gameObject);
+		Click("Bchr2");
+		Click(boxes[4]._button.gameObject);
+		Click("Broom");
+		Assert.Equal("Broom", boxes[4]._button.GetComponentInChildren<UnityEngine.UI.Text>().text);
+		CharacterBehaviour character = Object.FindObjectsOfType<CharacterBehaviour>().Last(c => c.name == "Bchr");
+		LaFCurve arm = ((AnimNodeFCurve)((CharacterMotion)character.Actor.Mixer.Clips.Single().Motion.ExtData).MotionNodes.Single().Animations[(int)AnimTransform.EParam.rotz]).FCurve;
+		Assert.Equal(45f, arm.Keys.Last().Value);
+		Assert.Contains(Object.FindObjectsOfType<RoomObjectBehaviour>(), r => r.name == "Broom");
+	}
+
 	// MotionEdit/MotionMirror mirrors every clip of every character left to right: with the clock
 	// held, the pose after it is the mirror image of the pose before (X negated, left and right
 	// swapped); the left foot's step becomes the right foot's.
@@ -350,6 +391,119 @@ public class EditorTests : IDisposable
 		Assert.Equal(Camera.main.fieldOfView, gizmo.fieldOfView);
 	}
 
+	// "A/B/C" makes or reuses one node a segment, with the argument on the last; adding a path
+	// again replaces its argument unless the new one is null.
+	[Fact]
+	public void MenuNodePathsMakeOneNodeASegment()
+	{
+		var root = new CSMenuNode();
+		root.Add("File/Import/CMT Import", 1);
+		root.Add("File", 2);
+		root.Add("File/Import/CSCU Assembly", 3);
+		root.Add("File/Import/CMT Import", null);
+		Assert.Equal(new[] { "File" }, root.Children.Keys);
+		CSMenuNode file = root.Children["File"];
+		Assert.Equal(2, file.Argument);
+		Assert.Null(file.Children["Import"].Argument);
+		Assert.Equal(new[] { "CMT Import", "CSCU Assembly" }, file.Children["Import"].Children.Keys);
+		CSMenuNode cmt = file.Children["Import"].Children["CMT Import"];
+		Assert.Equal(1, cmt.Argument);
+		Assert.Equal("CMT Import", cmt.MenuName);
+		root.Add("File/Import/CMT Import", 4);
+		Assert.Equal(4, cmt.Argument);
+	}
+
+	public class Scene
+	{
+	}
+
+	[CSLanguage("Tools/Sample"), CSLanguage("ja-JP", "ツール/見本"), CSPriority(3), CSExtension(".abc"), CSExtension(".xyz")]
+	public class SamplePlugin : CSMenuCommandPlugin, CSImportPlugin
+	{
+		public bool Execute() { return true; }
+		public bool Import(string filename) { return true; }
+		[CSLanguage("Open it"), CSPriority(5)]
+		public void Open(Scene scene) { }
+		public virtual void Close(Scene scene) { }
+		public void Other(string text) { }
+	}
+
+	public class PlainPlugin : CSPluginBase
+	{
+	}
+
+	// The name is the language-free CSLanguage text (else the type's name), the local name the one
+	// for the UI culture; the type comes from the first of the Import, Export, Persistent and
+	// MenuCommand interfaces found (None without); the methods are the public non-virtual ones
+	// taking one Scene; the instance is made once, on first use.
+	[Fact]
+	public void PluginInfoReadsAttributesAndInterfaces()
+	{
+		CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentUICulture;
+		System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo("ja-JP");
+		CSPluginInfo info;
+		try
+		{
+			info = new CSPluginInfo(typeof(SamplePlugin));
+		}
+		finally
+		{
+			System.Threading.Thread.CurrentThread.CurrentUICulture = culture;
+		}
+		Assert.Equal("Tools/Sample", info.PluginName);
+		Assert.Equal("ツール/見本", info.PluginLangName);
+		Assert.Equal(3, info.Priority);
+		Assert.Equal(CSPluginType.Import, info.PluginType);
+		Assert.Equal(new[] { ".abc", ".xyz" }, info.Extensions.Select(e => e.Extension).OrderBy(e => e));
+		CSPluginMethod method = info.Methods.Single();
+		Assert.Equal("Open", method.MethodName);
+		Assert.Equal("Open it", method.MenuName);
+		Assert.Equal(5, method.Priority);
+		Assert.IsType<SamplePlugin>(info.Instance);
+		Assert.Same(info.Instance, info.Instance);
+
+		var plain = new CSPluginInfo(typeof(PlainPlugin));
+		Assert.Equal("PlainPlugin", plain.PluginName);
+		Assert.Equal("PlainPlugin", plain.PluginLangName);
+		Assert.Equal(CSPluginType.None, plain.PluginType);
+		Assert.Equal(0, plain.Priority);
+		Assert.Empty(plain.Extensions);
+	}
+
+	// A rule is a line of nine tokens (source, destination, parameter, scale x y z, offset x y z);
+	// blank lines, lines whose first token starts with # and lines of other lengths are skipped,
+	// and FindRule gives a source's first rule. The shipped rule files have each rule's way back,
+	// and standard_mrf a rule onto every node of a character motion.
+	[Fact]
+	public void MirrorRulesAreLinesOfNineTokens()
+	{
+		var rules = new MotionMirrorRule();
+		string text = "# pairs\n\n  t_te_l t_te_r etrn -1 1 1 0 0 0\n#t_x t_y rot 1 1 1 0 0 0\n" +
+			"c_kosi c_kosi rot -1 -1 -1 0 180 0\nc_kosi\tother rot 1 1 1 0 0 0\nshort line\n";
+		rules.Load(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(text))));
+		Assert.Equal(new[] { "t_te_r", "c_kosi", "other" }, rules.Rules.Select(r => r.DstName));
+		var rule = MotionMirrorRule.Rule.Identity;
+		Assert.True(rules.FindRule("c_kosi", ref rule));
+		Assert.Equal("c_kosi", rule.DstName);
+		Assert.Equal("rot", rule.ParamName);
+		Assert.Equal(new Float3(-1, -1, -1), rule.Scale);
+		Assert.Equal(new Float3(0, 180, 0), rule.Offset);
+		Assert.False(rules.FindRule("t_te_r", ref rule));
+
+		foreach (string name in new[] { "standard_mrf", "finger_bb_mrf" })
+		{
+			var shipped = new MotionMirrorRule();
+			using (var reader = new StreamReader(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", name + ".txt")))
+				shipped.Load(reader);
+			foreach (MotionMirrorRule.Rule r in shipped.Rules)
+				Assert.Contains(shipped.Rules, back => back.SrcName == r.DstName && back.DstName == r.SrcName && back.ParamName == r.ParamName);
+			if (name == "standard_mrf")
+				Assert.Equal(Enum.GetNames(typeof(AnimTransformID)).OrderBy(n => n), shipped.Rules.Select(r => r.DstName).OrderBy(n => n));
+			else
+				Assert.Equal(40, shipped.Rules.Count);
+		}
+	}
+
 	static Node Bone(Node parent, string name, float x, float y, float z)
 	{
 		Node b = parent.AddChild("Bone");
@@ -382,6 +536,39 @@ public class EditorTests : IDisposable
 			Node hand = Bone(Bone(Bone(Bone(spine2, side + "shoulder_bb_", 0, 8, 3 * s), side + "arm_bb_", 0, 0, 15 * s), side + "forearm_bb_", 0, 0, 28 * s), side + "hand_bb_", 0, 0, 25 * s);
 			for (int i = 1; i <= 4; i++)
 				hand = Bone(hand, side + "handthumb" + i + "_bb_", 0, 0, (i == 1 ? 6 : 4) * s);
+		}
+		return CscuBuilder.Bytes(tree, "cscu0100");
+	}
+
+	// The builder's scene with its camera, character, small object and BG named (and aliased)
+	// after prefix: "cam" (B's stands at x 77), "chr", "cup", "room"; B has a second character
+	// "chr2" whose arm turns to 45 degrees instead of 90.
+	static byte[] PartsScene(string prefix)
+	{
+		XmlTreeBinary tree = CscuBuilder.Scene();
+		foreach (Node n in tree.Root.ChildNodes.Where(n => n.Attributes["alias"] != null))
+		{
+			string name = prefix + n.Attributes["alias"].Value.TrimEnd('1');
+			n.Attributes.RemoveAll(attribute => attribute.Name == "alias" || attribute.Name == "name");
+			n.AddAttribute("alias", name);
+			n.AddAttribute("name", name);
+		}
+		if (prefix == "B")
+		{
+			tree.Root.ChildNodes.First(n => n.Name == "Camera").ChildNodes.Single().Value = CscuBuilder.Motion("Camera", clip =>
+				CscuBuilder.Curve(clip.AddChild("AnimInfo"), "Position", "X", 77f, 77f));
+			Node second = tree.Root.ChildNodes.First(n => n.Name == "Character").Clone();
+			second.Attributes.RemoveAll(attribute => attribute.Name == "alias" || attribute.Name == "name");
+			second.AddAttribute("alias", "Bchr2");
+			second.AddAttribute("name", "Bchr2");
+			second.ChildNodes.First(n => n.Name == "Motion").Value = CscuBuilder.Motion("Actor", clip =>
+			{
+				clip.AddChild("AnimInfo");
+				Node arm = clip.AddChild("Node");
+				arm.AddAttribute("Name", "chr1_arm");
+				CscuBuilder.Curve(arm, "Rotation", "Z", 0f, 45f);
+			});
+			tree.Root.ChildNodes.Add(second);
 		}
 		return CscuBuilder.Bytes(tree, "cscu0100");
 	}
