@@ -98,9 +98,7 @@ namespace CSViewer
 					    System.IO.Path.GetExtension(arg) == ".cscu")
 					{
 						fromLocal = true;
-						// As in FromLocal, the first argument is used even when a later one
-						// matched.
-						localFileName = System.Environment.GetCommandLineArgs()[1];
+						localFileName = arg;
 					}
 				}
 			}

@@ -77,8 +77,7 @@ namespace CSViewer
         void Start()
         {
             mainCameraCullingMask = Camera.main.cullingMask;
-            // Any argument that is an existing .cscu file switches to local mode, but the path
-            // read is always argument 1, not the matching one.
+            // Any argument that is an existing .cscu file switches to local mode and is the path read.
             if(System.Environment.GetCommandLineArgs().Length >= 2)
             {
                 foreach(string s in System.Environment.GetCommandLineArgs())
@@ -86,7 +85,7 @@ namespace CSViewer
                     if(File.Exists(s) && Path.GetExtension(s) == ".cscu")
                     {
                         fromLocal = true;
-                        localFileName = System.Environment.GetCommandLineArgs()[1];
+                        localFileName = s;
                     }
                 }               
             }
