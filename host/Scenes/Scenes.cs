@@ -9,5 +9,6 @@ public static partial class Scenes
 		{ "svg", Svg },
 		{ "svgpaint", SvgPaint },
 		{ "viewer", Viewer },
+		{ "zalvarix", Zalvarix },
 	};
 }
