@@ -152,6 +152,200 @@ public class ViewerTests : IDisposable
 		AssertFollowsMotions();
 	}
 
+	static GUIText Text(string name)
+	{
+		return GameObject.Find(name).GetComponent<GUIText>();
+	}
+
+	// Whether the main camera is where the camera motion puts it at the clock's time.
+	static bool CameraFollows()
+	{
+		float z = -(3 + 1.5f * Clock.CurrentTime);
+		return Mathf.Abs(Camera.main.transform.localPosition.z - z) < 0.06f && Mathf.Abs(Camera.main.transform.localPosition.x) < 0.001f;
+	}
+
+	[Fact]
+	public void PlayPauseSpeedStepsAndReturn()
+	{
+		Open("--click", Show, "--wait", "15", "--click", Play);
+		TimeKeeper clock = Clock;
+		Assert.True(clock.IsPause);
+		float paused = clock.CurrentTime;
+		Then();
+		Assert.Equal(paused, clock.CurrentTime);
+
+		Then("--click", Play);
+		Assert.False(clock.IsPause);
+		Assert.True(clock.CurrentTime > paused);
+
+		Then("--click", Forward);
+		Assert.Equal(1.2f, clock.PlaySpeed);
+		Then("--click", Forward);
+		Assert.Equal(1.5f, clock.PlaySpeed);
+		Assert.Equal(1.5f, clock.GetComponent<AudioSource>().pitch);
+		Assert.Equal("x1.5", Text("PlaySpeed").text);
+		Then("--click", Rewind);
+		Assert.Equal(-1f, clock.PlaySpeed);
+		Then("--click", Rewind);
+		Assert.Equal(-1.2f, clock.PlaySpeed);
+
+		Then("--click", Return, "--frames", "0");
+		Assert.Equal(1f, clock.PlaySpeed);
+		Assert.InRange(clock.CurrentTime, 0.5f, 0.5f + 2 / 30f);
+	}
+
+	[Fact]
+	public void RepeatIsKeptAcrossRuns()
+	{
+		Open("--click", Show, "--wait", "15", "--click", Repeat);
+		Assert.False(Clock.IsLoop);
+		Assert.Equal(0, PlayerPrefs.GetInt("IsLoop", 1));
+
+		Open();
+		Assert.False(Clock.IsLoop);
+		Assert.False(Clock.GetComponent<AudioSource>().loop);
+		Then("--click", Show, "--wait", "15", "--click", Repeat);
+		Assert.True(Clock.IsLoop);
+		Assert.Equal(1, PlayerPrefs.GetInt("IsLoop", 0));
+	}
+
+	[Fact]
+	public void TimelineDragSeeksAndKeepsThePauseState()
+	{
+		// From x 100 to 512 on the bar from 70 to 954: half way, 0.5 + 0.5 * 1.5 s.
+		Open("--click", Show, "--wait", "15", "--drag", "100,685,512,685", "--frames", "0");
+		Assert.InRange(Clock.CurrentTime, 1.25f, 1.25f + 1 / 30f);
+		Assert.False(Clock.IsPause);
+		Assert.Equal(0.75f, Clock.GetComponent<AudioSource>().time, 1);
+
+		Then("--click", Play, "--drag", "512,685,954,685", "--frames", "0");
+		Assert.Equal(2f, Clock.CurrentTime);
+		Assert.True(Clock.IsPause);
+		Assert.Equal("00:01", Text("TimeText").text);
+	}
+
+	[Fact]
+	public void CameraHelpMaximizeAndSiteButtons()
+	{
+		Open("--click", Show, "--wait", "15", "--click", CameraButton);
+		Assert.False(CameraFollows());
+		Then("--wait", "15", "--click", CameraButton);
+		Assert.True(CameraFollows());
+
+		Then("--wait", "15", "--click", Help);
+		Assert.True(GameObject.Find("HelpMouse") != null);
+		Assert.Equal(0f, Alpha);
+		Then("--click", Show);
+		Assert.Null(GameObject.Find("HelpMouse"));
+		Assert.Equal(1f, Alpha);
+
+		Then("--wait", "15", "--click", Maximize);
+		Assert.True(Screen.fullScreen);
+		Assert.Equal(1920, Screen.width);
+		Then("--wait", "15", "--click", "1740,36");
+		Assert.False(Screen.fullScreen);
+		Assert.Equal(1024, Screen.width);
+
+		Then("--wait", "15", "--click", Site);
+		Assert.Contains("OpenURL: http://viewer.example/", log.ToString());
+	}
+
+	[Fact]
+	public void GuiHidesWhenIdleAndATapShowsIt()
+	{
+		Open("--click", Show);
+		Assert.Equal(1f, Alpha);
+		Then("--wait", "100");
+		Assert.Equal(1f, Alpha);
+		Then("--wait", "30");
+		Assert.Equal(0f, Alpha);
+		Then("--click", Show);
+		Assert.Equal(1f, Alpha);
+	}
+
+	[Fact]
+	public void ManualCamera()
+	{
+		Open();
+		Assert.True(CameraFollows());
+		Camera camera = Camera.main;
+		Vector3 interest = new Vector3(0, 0.6f, 0);
+
+		// A drag orbits around the point of interest, going on a while after the release.
+		Then("--drag", "300,300,500,300", "--frames", "0");
+		float distance = (camera.transform.localPosition - interest).magnitude;
+		Then("--wait", "60");
+		Assert.False(CameraFollows());
+		Assert.True(Mathf.Abs(camera.transform.localPosition.x) > 0.5f);
+		Assert.Equal(distance, (camera.transform.localPosition - interest).magnitude, 3);
+
+		// Ctrl+drag pans: the view turns no further.
+		Vector3 before = camera.transform.localPosition;
+		Quaternion turn = camera.transform.localRotation;
+		Then("--keydown", "LeftControl", "--drag", "300,300,400,300", "--keyup", "LeftControl");
+		Assert.True((camera.transform.localPosition - before).magnitude > 0.1f);
+		Assert.True(Degrees(Quaternion.Inverse(turn) * camera.transform.localRotation) < 0.01f);
+
+		// A right drag to the left and down narrows the field of view.
+		float fov = camera.fieldOfView;
+		Then("--rdrag", "400,300,300,400");
+		Assert.True(camera.fieldOfView < fov - 10);
+
+		// The player has locked the camera mode, so 6 s idle keep it manual; a double-click
+		// returns to the camera motion.
+		Vector3 still = camera.transform.localPosition;
+		Then("--wait", "180");
+		Assert.Equal(still, camera.transform.localPosition);
+		Then("--click", Show, "--click", Show);
+		Assert.True(CameraFollows());
+	}
+
+	[Fact]
+	public void AssociationButtonsFollowTheRegistry()
+	{
+		const string classes = @"Software\Classes\";
+		Open("--frames", "1");
+		AssociateCSCU associate = Object.FindObjectOfType<AssociateCSCU>();
+		string progId = associate.productName;
+		Assert.Null(Registry.CurrentUser.OpenSubKey(classes + ".cscu"));
+		bool hadClasses = Registry.CurrentUser.OpenSubKey(classes) != null;
+		try
+		{
+			Assert.True(associate.buttonApply.activeSelf);
+			Assert.False(associate.buttonRelease.activeSelf);
+
+			Then("--click", Associate);
+			Assert.Equal(progId, Registry.CurrentUser.OpenSubKey(classes + ".cscu").GetValue(""));
+			string command = (string)Registry.CurrentUser.OpenSubKey(classes + progId + @"\shell\open\command").GetValue("");
+			Assert.EndsWith(".exe\" %1", command);
+			Assert.NotNull(Registry.CurrentUser.OpenSubKey(classes + progId + @"\DefaultIcon").GetValue(""));
+			Assert.False(associate.buttonApply.activeSelf);
+			Assert.True(associate.buttonRelease.activeSelf);
+
+			Then("--click", Associate);
+			Assert.Null(Registry.CurrentUser.OpenSubKey(classes + ".cscu"));
+			Assert.Null(Registry.CurrentUser.OpenSubKey(classes + progId));
+			Assert.True(associate.buttonApply.activeSelf);
+			Assert.False(associate.buttonRelease.activeSelf);
+		}
+		finally
+		{
+			Registry.CurrentUser.DeleteSubKeyTree(classes + ".cscu", false);
+			Registry.CurrentUser.DeleteSubKeyTree(classes + progId, false);
+			if (!hadClasses)
+				Registry.CurrentUser.DeleteSubKeyTree(classes, false);
+		}
+	}
+
+	[Fact]
+	public void EscapeLeavesFullScreen()
+	{
+		Open("--click", Show, "--wait", "15", "--click", Maximize);
+		Assert.True(Screen.fullScreen);
+		Then("--key", "Escape");
+		Assert.False(Screen.fullScreen);
+	}
+
 	// The builder's scene played from frame 15 to 60 at 30 fps (0.5 s to 2 s) with a 1.5 s WAV, or
 	// without audio; its BG has two layouts (the second moves room_arm 5 along z, chosen by the
 	// Layout curve from frame 60 on) and a material preset; the caption shows text.
