@@ -9,6 +9,7 @@ public static partial class Scenes
 		{ "svg", Svg },
 		{ "svgpaint", SvgPaint },
 		{ "viewer", Viewer },
+		{ "assem", Assem },
 		{ "zalvarix", Zalvarix },
 	};
 }
