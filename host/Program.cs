@@ -11,6 +11,8 @@ using UnityEngine;
 // origin top-left):
 //   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --key NAME   --type TEXT   --wait N
 //   --drop FILE[,FILE2] (files dropped on the window: DropFiles sent as WindowProc sends it)
+//   --openurl LINK (a link opened while running: CSAUOpenURLCallBack sent to "Player" as the
+//   URL-scheme handler sends it)
 //   --frames N (frames run after the script; default 10)   --screen W,H
 public static class Program
 {
@@ -31,10 +33,12 @@ public static class Program
 		var run = new Run(args);
 		Screen.SetResolution(run.ScreenSize[0], run.ScreenSize[1], false);
 		Engine.LoadScene(() => Scenes.Builders[args[0]](run));
+		var clock = System.Diagnostics.Stopwatch.StartNew();
 		for (int frame = 0; frame < run.Script.Count + run.Frames && !Engine.QuitRequested; frame++)
 		{
 			if (frame < run.Script.Count) run.Script[frame]();
 			Engine.Frame();
+			if (run.RealTime) System.Threading.Thread.Sleep(Math.Max(0, (int)((frame + 1) * Engine.FrameTime * 1000 - clock.ElapsedMilliseconds)));
 		}
 		Engine.DumpScene(output);
 		return 0;
@@ -49,6 +53,8 @@ public class Run
 	public List<Action> Script = new List<Action>();
 	public int Frames = 10;
 	public int[] ScreenSize = { 1024, 768 };
+	// Set by scenes that wait on the network: each frame then takes its frame time on the clock.
+	public bool RealTime;
 
 	public Run(string[] args)
 	{
@@ -82,6 +88,9 @@ public class Run
 				case "drop":
 					var dropped = value.Split(',');
 					Script.Add(() => { foreach (var w in UnityEngine.Object.FindObjectsOfType<WindowProc>()) w.SendMessage("DropFiles", dropped); });
+					break;
+				case "openurl":
+					Script.Add(() => GameObject.Find("Player").SendMessage("CSAUOpenURLCallBack", value));
 					break;
 				case "wait":
 					for (int n = int.Parse(value); n > 0; n--) Script.Add(() => { });

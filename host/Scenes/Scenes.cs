@@ -9,5 +9,7 @@ public static partial class Scenes
 		{ "svg", Svg },
 		{ "svgpaint", SvgPaint },
 		{ "viewer", Viewer },
+		{ "web", Web },
+		{ "webext", WebExt },
 	};
 }

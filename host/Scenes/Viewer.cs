@@ -11,12 +11,7 @@ public static partial class Scenes
 	{
 		MainCamera(new Vector3(0, 1, -10));
 
-		var guiCamera = new GameObject("GUICamera").AddComponent<Camera>();
-		guiCamera.orthographic = true;
-		guiCamera.orthographicSize = 1;
-		guiCamera.clearFlags = CameraClearFlags.Depth;
-		guiCamera.cullingMask = 1 << LayerMask.NameToLayer("TransparentFX");
-		guiCamera.transform.position = new Vector3(0, 0, -200);
+		GUICamera();
 
 		var requestText = new GameObject("RequestText");
 		requestText.AddComponent<GUIText>().text = "Drop a .cscu file here";
@@ -26,6 +21,38 @@ public static partial class Scenes
 		captionFont.AddComponent<TextMesh>();
 		captionFont.SetActive(false);
 
+		// CSPlayerGUI comes first: its Start must build the GUI before FromLocal's Start loads the
+		// file and sends SetTimeKeeper.
+		var player = new GameObject("Player");
+		PlayerGUI(player);
+		var fromLocal = player.AddComponent<FromLocal>();
+		fromLocal.requestText = requestText;
+		fromLocal.captionFont = captionFont;
+		player.AddComponent<WindowProc>();
+
+		var canvas = new GameObject("Canvas");
+		canvas.AddComponent<Canvas>();
+		var associate = canvas.AddComponent<AssociateCSCU>();
+		associate.buttonApply = UIButton(canvas, "ButtonApply", "Associate .cscu", associate.ApplyAssociate);
+		associate.buttonRelease = UIButton(canvas, "ButtonRelease", "Release .cscu", associate.ReleaseAssociate);
+	}
+
+	// The orthographic "GUICamera" the player GUI is drawn with (layer TransparentFX only).
+	static Camera GUICamera()
+	{
+		var guiCamera = new GameObject("GUICamera").AddComponent<Camera>();
+		guiCamera.orthographic = true;
+		guiCamera.orthographicSize = 1;
+		guiCamera.clearFlags = CameraClearFlags.Depth;
+		guiCamera.cullingMask = 1 << LayerMask.NameToLayer("TransparentFX");
+		guiCamera.transform.position = new Vector3(0, 0, -200);
+		return guiCamera;
+	}
+
+	// CSPlayerGUI on the player object, with its material, blank icon atlases, the two help
+	// images and the site text.
+	static CSPlayerGUI PlayerGUI(GameObject player)
+	{
 		var helpFinger = new GameObject("HelpFinger");
 		helpFinger.AddComponent<GUITexture>();
 		helpFinger.transform.position = new Vector3(0.5f, 0.5f, 0);
@@ -42,10 +69,6 @@ public static partial class Scenes
 		siteText.anchor = TextAnchor.UpperLeft;
 		textSite.layer = LayerMask.NameToLayer("TransparentFX");
 
-		var player = new GameObject("Player");
-		var fromLocal = player.AddComponent<FromLocal>();
-		fromLocal.requestText = requestText;
-		fromLocal.captionFont = captionFont;
 		var gui = player.AddComponent<CSPlayerGUI>();
 		gui.mtlGUI = new Material(Shader.Find("Unlit/Transparent Colored"));
 		gui.tex36 = Atlas("tex36", 36);
@@ -57,13 +80,7 @@ public static partial class Scenes
 		gui.objHelpMouse = helpMouse;
 		gui.objTextSite = textSite;
 		gui.officialSite = site;
-		player.AddComponent<WindowProc>();
-
-		var canvas = new GameObject("Canvas");
-		canvas.AddComponent<Canvas>();
-		var associate = canvas.AddComponent<AssociateCSCU>();
-		associate.buttonApply = UIButton(canvas, "ButtonApply", "Associate .cscu", associate.ApplyAssociate);
-		associate.buttonRelease = UIButton(canvas, "ButtonRelease", "Release .cscu", associate.ReleaseAssociate);
+		return gui;
 	}
 
 	// A blank icon atlas of 4x4 cells of the given size.
