@@ -19,6 +19,8 @@ public static partial class Scenes
 		{ "pointcache", PointCache },
 		{ "character", Character },
 		{ "cube", Cube },
+		{ "web", Web },
+		{ "webext", WebExt },
 		{ "zalvarix", Zalvarix },
 	};
 }
