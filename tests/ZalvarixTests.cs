@@ -105,11 +105,10 @@ public class ZalvarixTests : IDisposable
 		get { return Object.FindObjectOfType<TimeKeeper>(); }
 	}
 
-	static void Shell(string file, string arguments)
+	// Whether the main camera is where the file's camera motion puts it at the clock's time.
+	static bool CameraFollows()
 	{
-		Process p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true });
-		p.StandardError.ReadToEnd();
-		p.WaitForExit();
+		return Mathf.Abs(Camera.main.transform.localPosition.z + 3 + 1.5f * Clock.CurrentTime) < 0.06f;
 	}
 
 	[Fact]
@@ -136,8 +135,8 @@ public class ZalvarixTests : IDisposable
 	public void WindowsEditorMakesAnMp3OfTheOggAndUploadsIt()
 	{
 		Directory.CreateDirectory(Path.Combine(work, "ffmpeg", "bin"));
-		Shell("ln", "-s /usr/bin/ffmpeg ffmpeg/bin/ffmpeg.exe");
-		Shell("ffmpeg", "-f lavfi -i anullsrc=r=8000:cl=mono -t 1 -c:a libvorbis \"" + Path.Combine(content, "cs7.ogg") + "\"");
+		Process.Start("ln", "-s /usr/bin/ffmpeg ffmpeg/bin/ffmpeg.exe").WaitForExit();
+		File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ViewerSilence.ogg"), Path.Combine(content, "cs7.ogg"));
 		PlayerPrefs.SetString("VIDEO", "cs7");
 
 		Open("--platform", "WindowsEditor");
@@ -148,7 +147,7 @@ public class ZalvarixTests : IDisposable
 		Assert.Equal("ID3", Encoding.ASCII.GetString(mp3, 0, 3));
 		Assert.Equal("OK UPLOAD_MP3 ID mp3file", File.ReadAllText("log.txt"));
 		Assert.False(File.Exists("tmp.ogg") || File.Exists("out.mp3"));
-		Assert.Equal(1f, Clock.GetComponent<AudioSource>().clip.length, 2);
+		Assert.Equal(1.5f, Clock.GetComponent<AudioSource>().clip.length, 2);
 	}
 
 	[Fact]
@@ -183,7 +182,12 @@ public class ZalvarixTests : IDisposable
 		PlayerPrefs.SetString("VIDEO", "cs7");
 		Open();
 		Until(Loaded);
-		Then("--click", Show, "--wait", "15", "--click", Show, "--wait", "15", "--click", Play);
+		Then("--click", Show, "--wait", "15", "--click", Show, "--wait", "15", "--click", CameraButton);
+		Assert.False(CameraFollows());
+		Then("--wait", "15", "--click", CameraButton);
+		Assert.True(CameraFollows());
+
+		Then("--wait", "15", "--click", Play);
 		TimeKeeper clock = Clock;
 		Assert.True(clock.IsPause);
 		Then("--click", Play);
