@@ -157,7 +157,9 @@ public class ZalvarixTests : IDisposable
 		Open();
 		Until(Loaded);
 
+		// The press and release frames and 98 more capture 100 frames; the SVG follows the next.
 		Then("--rclick", Show, "--frames", "98");
+		Assert.False(Uploaded("svgfile"));
 		Until(() => Uploaded("pngfile"));
 		Assert.Contains("POST UPLOAD_THUMBNAIL: ID = cs7", serverLog.ToString());
 		byte[] png = File.ReadAllBytes(Path.Combine(content, "pngfile"));
@@ -165,7 +167,6 @@ public class ZalvarixTests : IDisposable
 		Assert.True(thumbnail.LoadImage(png));
 		Assert.Equal(128, thumbnail.width);
 		Assert.Equal(128, thumbnail.height);
-		Assert.False(Uploaded("svgfile"));
 
 		Until(() => Uploaded("svgfile"));
 		Assert.Contains("POST UPLOAD_SVG: ID = cs7", serverLog.ToString());
