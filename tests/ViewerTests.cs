@@ -346,6 +346,132 @@ public class ViewerTests : IDisposable
 		Assert.False(Screen.fullScreen);
 	}
 
+	// A clock alone from 1 s to 2 s, frames of 0.25 s.
+	static TimeKeeper NewClock()
+	{
+		Engine.Reset();
+		Engine.FrameTime = 0.25f;
+		TimeKeeper clock = new GameObject("TimeKeeper").AddComponent<TimeKeeper>();
+		clock.StartTime = 1;
+		clock.EndTime = 2;
+		return clock;
+	}
+
+	[Fact]
+	public void ClockLoopsClampsAndGoesAtItsSpeed()
+	{
+		TimeKeeper clock = NewClock();
+		clock.CurrentTime = 1.875f;
+		Engine.Frame();
+		Assert.Equal(1.125f, clock.CurrentTime);
+		Assert.Equal(67.5f, clock.CurrentFrame60);
+
+		clock.PlaySpeed = -2;
+		Engine.Frame();
+		Assert.Equal(1.625f, clock.CurrentTime);
+
+		clock.PlaySpeed = 1;
+		clock.IsLoop = false;
+		Engine.Run(2);
+		Assert.Equal(2f, clock.CurrentTime);
+		Assert.True(clock.IsPause);
+		Engine.Frame();
+		Assert.Equal(2f, clock.CurrentTime);
+	}
+
+	[Fact]
+	public void ClockFollowsItsAudioFromTheStartTime()
+	{
+		TimeKeeper clock = NewClock();
+		AudioSource audio = clock.gameObject.AddComponent<AudioSource>();
+		audio.clip = AudioClip.Create("a", 8000, 1, 8000, false, false);
+		clock.SendMessage("AudioPlay");
+		clock.PlaySpeed = 2;
+		Assert.Equal(2f, audio.pitch);
+		Engine.Frame();
+		Assert.Equal(1.5f, clock.CurrentTime);
+		clock.CurrentTime = 1.25f;
+		Assert.Equal(0.25f, audio.time);
+		Engine.Frame();
+		Assert.Equal(1.75f, clock.CurrentTime);
+	}
+
+	[Fact]
+	public void ClockLabels()
+	{
+		TimeKeeper clock = NewClock();
+		clock.FrameRate = 30;
+		TimeLineLabel a = new TimeLineLabel("a", 30), b = new TimeLineLabel("b", 60), c = new TimeLineLabel("c", 90);
+		clock.Labels.AddRange(new[] { a, b, c });
+
+		clock.LabelJumpEnable = true;
+		Assert.Equal(1f, clock.EndTime);
+		clock.CurrentLabel = b;
+		Assert.Equal(2f, clock.CurrentTime);
+		Assert.Equal(2f, clock.StartTime);
+		Assert.Equal(3f, clock.EndTime);
+		clock.CurrentLabel = c;
+		Assert.Equal(3f, clock.StartTime);
+		Assert.Equal(2f, clock.EndTime);
+
+		clock.LabelJumpEnable = false;
+		clock.CurrentLabel = a;
+		Assert.Equal(3f, clock.CurrentTime);
+		Assert.Equal(1f, clock.StartTime);
+	}
+
+	[Fact]
+	public void ClipFrames()
+	{
+		MotionClip clip = new MotionClip();
+		clip.TimeRange = new TimeRange(10, 20);
+		clip.MotionRange = new TimeRange(0, 40);
+		Assert.Equal(20f, clip.GetMotionFrame(15));
+		Assert.Equal(0f, clip.GetMotionFrame(5));
+		Assert.Equal(40f, clip.GetMotionFrame(25));
+
+		ActionMixer mixer = new ActionMixer();
+		MotionClip next = new MotionClip();
+		next.TimeRange = new TimeRange(20, 30);
+		mixer.Clips.Add(clip);
+		mixer.Clips.Add(next);
+		Assert.Same(clip, mixer.GetCurrentFrameClip(19.9f));
+		Assert.Same(next, mixer.GetCurrentFrameClip(20));
+		Assert.Null(mixer.GetCurrentFrameClip(30));
+		Assert.Null(mixer.GetCurrentFrameClip(9));
+	}
+
+	[Fact]
+	public void GuiHitTests()
+	{
+		ActionGUI quad = new ActionGUI();
+		quad.Size = new Vector2(10, 4);
+		quad.SetCorner(Corner.LeftBottom, Vector2.zero);
+		Assert.Equal(new Vector2(5, 2), quad.Position);
+		Assert.Equal(new Vector2(10, 4), quad.GetCorner(Corner.RightUp));
+		Assert.True(quad.IsOn(new Vector2(0, 0)));
+		Assert.True(quad.IsOn(new Vector2(10, 4)));
+		Assert.False(quad.IsOn(new Vector2(10.1f, 2)));
+		Assert.True(quad.IsOnWide(new Vector2(11.5f, 2), 0.2f));
+		Assert.False(quad.IsOnWide(new Vector2(12.5f, 2), 0.2f));
+
+		// The play button spans x 476-548 and y 696-768 (but the timeline's reach, y 667-703, comes
+		// first), the top panel y 0-72, the bottom panel y 660-768.
+		Open("--click", Show, "--wait", "15", "--click", "475,720");
+		Assert.False(Clock.IsPause);
+		Then("--click", "477,720");
+		Assert.True(Clock.IsPause);
+		Then("--click", Play, "--wait", "15", "--drag", "300,60,500,60");
+		Assert.True(CameraFollows());
+		Then("--drag", "100,668,512,668", "--frames", "0");
+		Assert.InRange(Clock.CurrentTime, 1.25f, 1.25f + 1 / 30f);
+		Then("--drag", "100,666,512,666", "--frames", "0");
+		Assert.InRange(Clock.CurrentTime, 1.25f + 6 / 30f, 1.25f + 8 / 30f);
+		Assert.True(CameraFollows());
+		Then("--wait", "15", "--drag", "100,658,512,658");
+		Assert.False(CameraFollows());
+	}
+
 	// The builder's scene played from frame 15 to 60 at 30 fps (0.5 s to 2 s) with a 1.5 s WAV, or
 	// without audio; its BG has two layouts (the second moves room_arm 5 along z, chosen by the
 	// Layout curve from frame 60 on) and a material preset; the caption shows text.
