@@ -9,17 +9,19 @@ public static partial class Scenes
 	// plays. --url writes "URL" once before the first build, as the URL-scheme handler would.
 	public static void Web(Run run)
 	{
-		var fromWeb = WebPlayer(run).AddComponent<FromWeb>();
+		GameObject loadingRoot;
+		var fromWeb = WebPlayer(run, out loadingRoot).AddComponent<FromWeb>();
 		fromWeb.baseURL = BaseURL(run);
-		fromWeb.loadingRoot = GameObject.Find("Loading");
+		fromWeb.loadingRoot = loadingRoot;
 	}
 
 	// webext: the same with FromWebExt, which also opens the list and inspect web panels.
 	public static void WebExt(Run run)
 	{
-		var fromWebExt = WebPlayer(run).AddComponent<FromWebExt>();
+		GameObject loadingRoot;
+		var fromWebExt = WebPlayer(run, out loadingRoot).AddComponent<FromWebExt>();
 		fromWebExt.baseURL = BaseURL(run);
-		fromWebExt.loadingRoot = GameObject.Find("Loading");
+		fromWebExt.loadingRoot = loadingRoot;
 	}
 
 	static string BaseURL(Run run)
@@ -30,7 +32,7 @@ public static partial class Scenes
 
 	// The cameras, the Loading screen and the player object with CSPlayerGUI; the loader comes
 	// after CSPlayerGUI so that the GUI is built before the loader's Start.
-	static GameObject WebPlayer(Run run)
+	static GameObject WebPlayer(Run run, out GameObject loadingRoot)
 	{
 		run.RealTime = true;
 		string link;
@@ -42,11 +44,12 @@ public static partial class Scenes
 
 		MainCamera(new Vector3(0, 1, -10));
 		var guiCamera = GUICamera();
+		// The loading screen covers the scene until a click on Start clears only depth.
 		guiCamera.clearFlags = CameraClearFlags.Skybox;
 
 		var player = new GameObject("Player");
 
-		var loadingRoot = new GameObject("Loading");
+		loadingRoot = new GameObject("Loading");
 		var loading = loadingRoot.AddComponent<Loading>();
 		loading.objPlayerGUI = player;
 		loading.GUICamera = guiCamera;
