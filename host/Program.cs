@@ -9,8 +9,10 @@ using UnityEngine;
 //
 // Input options are played in order, from the first frame on (pointer positions are screen pixels,
 // origin top-left):
-//   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --key NAME   --type TEXT   --wait N
+//   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --rdrag X,Y,X2,Y2   --key NAME
+//   --keydown NAME   --keyup NAME   --type TEXT   --wait N
 //   --drop FILE[,FILE2] (files dropped on the window: DropFiles sent as WindowProc sends it)
+//   --send MESSAGE[:ARG] (a message to every behaviour, as the device sends OnApplicationPause)
 //   --openurl LINK (a link opened while running: CSAUOpenURLCallBack sent to "Player" as the
 //   URL-scheme handler sends it)
 //   --frames N (frames run after the script; default 10)   --screen W,H
@@ -33,12 +35,10 @@ public static class Program
 		var run = new Run(args);
 		Screen.SetResolution(run.ScreenSize[0], run.ScreenSize[1], false);
 		Engine.LoadScene(() => Scenes.Builders[args[0]](run));
-		var clock = System.Diagnostics.Stopwatch.StartNew();
 		for (int frame = 0; frame < run.Script.Count + run.Frames && !Engine.QuitRequested; frame++)
 		{
 			if (frame < run.Script.Count) run.Script[frame]();
 			Engine.Frame();
-			if (run.RealTime) System.Threading.Thread.Sleep(Math.Max(0, (int)((frame + 1) * Engine.FrameTime * 1000 - clock.ElapsedMilliseconds)));
 		}
 		Engine.DumpScene(output);
 		return 0;
@@ -53,8 +53,6 @@ public class Run
 	public List<Action> Script = new List<Action>();
 	public int Frames = 10;
 	public int[] ScreenSize = { 1024, 768 };
-	// Set by scenes that wait on the network: each frame then takes its frame time on the clock.
-	public bool RealTime;
 
 	public Run(string[] args)
 	{
@@ -66,20 +64,20 @@ public class Run
 			{
 				case "click": Press(0, Numbers(value)); break;
 				case "rclick": Press(1, Numbers(value)); break;
-				case "drag":
-					var p = Numbers(value);
-					Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(0, true); });
-					for (int s = 1; s <= 5; s++)
-					{
-						float t = s / 5f;
-						Script.Add(() => Pointer(p[0] + (p[2] - p[0]) * t, p[1] + (p[3] - p[1]) * t));
-					}
-					Script.Add(() => Input.SetMouseButton(0, false));
-					break;
+				case "drag": Drag(0, Numbers(value)); break;
+				case "rdrag": Drag(1, Numbers(value)); break;
 				case "key":
 					var key = (KeyCode)Enum.Parse(typeof(KeyCode), value, true);
 					Script.Add(() => Input.SetKey(key, true));
 					Script.Add(() => Input.SetKey(key, false));
+					break;
+				case "keydown":
+					var held = (KeyCode)Enum.Parse(typeof(KeyCode), value, true);
+					Script.Add(() => Input.SetKey(held, true));
+					break;
+				case "keyup":
+					var freed = (KeyCode)Enum.Parse(typeof(KeyCode), value, true);
+					Script.Add(() => Input.SetKey(freed, false));
 					break;
 				case "type":
 					Script.Add(() => Input.SetInputString(value));
@@ -95,6 +93,12 @@ public class Run
 				case "wait":
 					for (int n = int.Parse(value); n > 0; n--) Script.Add(() => { });
 					break;
+				case "send":
+					string[] m = value.Split(new[] { ':' }, 2);
+					bool flag;
+					object arg = m.Length < 2 ? null : bool.TryParse(m[1], out flag) ? (object)flag : m[1];
+					Script.Add(() => Engine.SendToAll(m[0], arg));
+					break;
 				case "frames": Frames = int.Parse(value); break;
 				case "screen": var wh = Numbers(value); ScreenSize = new[] { (int)wh[0], (int)wh[1] }; break;
 				default: Options[name] = value; break;
@@ -106,6 +110,25 @@ public class Run
 	{
 		Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(button, true); });
 		Script.Add(() => Input.SetMouseButton(button, false));
+	}
+
+	// Pressed at X,Y, moved to X2,Y2 over five frames (the axes "Mouse X/Y" give each step's move,
+	// a tenth of its pixels, as the mouse axes do), released the frame after.
+	void Drag(int button, float[] p)
+	{
+		Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(button, true); });
+		float dx = (p[2] - p[0]) / 5f, dy = (p[3] - p[1]) / 5f;
+		for (int s = 1; s <= 5; s++)
+		{
+			float t = s / 5f;
+			Script.Add(() =>
+			{
+				Pointer(p[0] + (p[2] - p[0]) * t, p[1] + (p[3] - p[1]) * t);
+				Input.SetAxis("Mouse X", dx * 0.1f);
+				Input.SetAxis("Mouse Y", -dy * 0.1f);
+			});
+		}
+		Script.Add(() => { Input.SetMouseButton(button, false); Input.SetAxis("Mouse X", 0); Input.SetAxis("Mouse Y", 0); });
 	}
 
 	static void Pointer(float x, float y)

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Threading;
 using CSViewer;
 using Server;
 using SydeZa;
@@ -68,19 +67,13 @@ public class WebTests : IDisposable
 		Program.Run(args.Concat(new[] { "--frames", "0" }).ToArray(), log);
 	}
 
-	static void Frame()
-	{
-		Engine.Frame();
-		Thread.Sleep((int)(Engine.FrameTime * 1000));
-	}
-
 	// Runs frames until the Loading screen shows the text (10 s at most); returns the texts it showed.
 	static List<string> Until(string text)
 	{
 		List<string> shown = new List<string>();
 		for (int i = 0; i < 300 && shown.LastOrDefault() != text; i++)
 		{
-			Frame();
+			Engine.Frame();
 			GameObject t = GameObject.Find("TextLoading");
 			if (t != null && t.GetComponent<GUIText>().text != shown.LastOrDefault())
 				shown.Add(t.GetComponent<GUIText>().text);
@@ -96,10 +89,10 @@ public class WebTests : IDisposable
 		foreach (Action step in run.Script)
 		{
 			step();
-			Frame();
+			Engine.Frame();
 		}
 		for (int i = 0; i < run.Frames; i++)
-			Frame();
+			Engine.Frame();
 	}
 
 	[Theory]
@@ -214,7 +207,7 @@ public class WebTests : IDisposable
 	public void WebExtOpensTheListAndInspectPanels()
 	{
 		Start("webext");
-		Frame();
+		Engine.Frame();
 		WebViewObject list = GameObject.Find("WebViewList").GetComponent<WebViewObject>();
 		Assert.Equal("http://viewer.example/UNITY/CSViewer/page/main.php?Command=LIST", list.url);
 		Assert.Equal(new[] { 100, 100, 612, 100 }, new[] { list.marginLeft, list.marginTop, list.marginRight, list.marginBottom });

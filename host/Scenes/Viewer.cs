@@ -18,7 +18,9 @@ public static partial class Scenes
 		requestText.transform.position = new Vector3(0.5f, 0.5f, 0);
 
 		var captionFont = new GameObject("CaptionFont");
-		captionFont.AddComponent<TextMesh>();
+		var font = new Font();
+		font.name = "CaptionFont";
+		captionFont.AddComponent<TextMesh>().font = font;
 		captionFont.SetActive(false);
 
 		// CSPlayerGUI comes first: its Start must build the GUI before FromLocal's Start loads the

@@ -34,7 +34,7 @@ public static partial class Scenes
 	// after CSPlayerGUI so that the GUI is built before the loader's Start.
 	static GameObject WebPlayer(Run run, out GameObject loadingRoot)
 	{
-		run.RealTime = true;
+		Engine.RealTime = true;
 		string link;
 		if (run.Options.TryGetValue("url", out link))
 		{
