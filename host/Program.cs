@@ -35,12 +35,10 @@ public static class Program
 		var run = new Run(args);
 		Screen.SetResolution(run.ScreenSize[0], run.ScreenSize[1], false);
 		Engine.LoadScene(() => Scenes.Builders[args[0]](run));
-		var clock = System.Diagnostics.Stopwatch.StartNew();
 		for (int frame = 0; frame < run.Script.Count + run.Frames && !Engine.QuitRequested; frame++)
 		{
 			if (frame < run.Script.Count) run.Script[frame]();
 			Engine.Frame();
-			if (run.RealTime) System.Threading.Thread.Sleep(Math.Max(0, (int)((frame + 1) * Engine.FrameTime * 1000 - clock.ElapsedMilliseconds)));
 		}
 		Engine.DumpScene(output);
 		return 0;
@@ -55,8 +53,6 @@ public class Run
 	public List<Action> Script = new List<Action>();
 	public int Frames = 10;
 	public int[] ScreenSize = { 1024, 768 };
-	// Set by scenes that wait on the network: each frame then takes its frame time on the clock.
-	public bool RealTime;
 
 	public Run(string[] args)
 	{

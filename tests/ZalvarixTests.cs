@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Server;
 using SydeZa;
 using UnityEngine;
@@ -66,9 +65,11 @@ public class ZalvarixTests : IDisposable
 		}
 	}
 
-	// Goes on with the same scene: the options' input script, then their frames (10 unless given).
+	// Goes on with the same scene: the options' input script, then their frames (10 unless given),
+	// off the clock.
 	static void Then(params string[] options)
 	{
+		Engine.RealTime = false;
 		Run run = new Run(new[] { "zalvarix" }.Concat(options).ToArray());
 		foreach (Action step in run.Script)
 		{
@@ -78,14 +79,12 @@ public class ZalvarixTests : IDisposable
 		Engine.Run(run.Frames);
 	}
 
-	// Frames go on (a player's frames take time) until the condition holds.
+	// Frames go on on the clock (10 s at most) until the condition holds.
 	static void Until(Func<bool> done)
 	{
-		for (int i = 0; i < 500 && !done(); i++)
-		{
-			Thread.Sleep(10);
+		Engine.RealTime = true;
+		for (int i = 0; i < 300 && !done(); i++)
 			Engine.Frame();
-		}
 		Assert.True(done());
 	}
 

@@ -16,7 +16,8 @@ public static partial class Scenes
 		if (run.Options.TryGetValue("platform", out platform))
 			Application.platform = (RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), platform);
 
-		var player = WebPlayer(run);
+		GameObject loadingRoot;
+		var player = WebPlayer(run, out loadingRoot);
 		var viewerGUI = player.GetComponent<CSPlayerGUI>();
 		var gui = player.AddComponent<CSPlayerGUIDRF>();
 		gui.mtlGUI = viewerGUI.mtlGUI;
@@ -32,7 +33,7 @@ public static partial class Scenes
 
 		var fromWeb = player.AddComponent<FromWebZALVARIX>();
 		fromWeb.baseURL = BaseURL(run);
-		fromWeb.loadingRoot = GameObject.Find("Loading");
+		fromWeb.loadingRoot = loadingRoot;
 
 		Camera.main.gameObject.AddComponent<PngUpload>();
 		Camera.main.gameObject.AddComponent<SvgUpload>();
