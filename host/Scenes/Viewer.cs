@@ -26,7 +26,7 @@ public static partial class Scenes
 		// CSPlayerGUI comes first: its Start must build the GUI before FromLocal's Start loads the
 		// file and sends SetTimeKeeper.
 		var player = new GameObject("Player");
-		PlayerGUI(player);
+		PlayerGUI<CSPlayerGUI>(player);
 		var fromLocal = player.AddComponent<FromLocal>();
 		fromLocal.requestText = requestText;
 		fromLocal.captionFont = captionFont;
@@ -51,9 +51,9 @@ public static partial class Scenes
 		return guiCamera;
 	}
 
-	// CSPlayerGUI on the player object, with its material, blank icon atlases, the two help
-	// images and the site text.
-	static CSPlayerGUI PlayerGUI(GameObject player)
+	// The player GUI (CSPlayerGUI or CSPlayerGUIDRF, which share their inspector fields) on the
+	// player object, with its material, blank icon atlases, the two help images and the site text.
+	static void PlayerGUI<T>(GameObject player) where T : Component
 	{
 		var helpFinger = new GameObject("HelpFinger");
 		helpFinger.AddComponent<GUITexture>();
@@ -71,7 +71,7 @@ public static partial class Scenes
 		siteText.anchor = TextAnchor.UpperLeft;
 		textSite.layer = LayerMask.NameToLayer("TransparentFX");
 
-		var gui = player.AddComponent<CSPlayerGUI>();
+		dynamic gui = player.AddComponent<T>();
 		gui.mtlGUI = new Material(Shader.Find("Unlit/Transparent Colored"));
 		gui.tex36 = Atlas("tex36", 36);
 		gui.tex54 = Atlas("tex54", 54);
@@ -82,7 +82,6 @@ public static partial class Scenes
 		gui.objHelpMouse = helpMouse;
 		gui.objTextSite = textSite;
 		gui.officialSite = site;
-		return gui;
 	}
 
 	// A blank icon atlas of 4x4 cells of the given size.

@@ -10,7 +10,7 @@ public static partial class Scenes
 	public static void Web(Run run)
 	{
 		GameObject loadingRoot;
-		var fromWeb = WebPlayer(run, out loadingRoot).AddComponent<FromWeb>();
+		var fromWeb = WebPlayer<CSPlayerGUI>(run, out loadingRoot).AddComponent<FromWeb>();
 		fromWeb.baseURL = BaseURL(run);
 		fromWeb.loadingRoot = loadingRoot;
 	}
@@ -19,7 +19,7 @@ public static partial class Scenes
 	public static void WebExt(Run run)
 	{
 		GameObject loadingRoot;
-		var fromWebExt = WebPlayer(run, out loadingRoot).AddComponent<FromWebExt>();
+		var fromWebExt = WebPlayer<CSPlayerGUI>(run, out loadingRoot).AddComponent<FromWebExt>();
 		fromWebExt.baseURL = BaseURL(run);
 		fromWebExt.loadingRoot = loadingRoot;
 	}
@@ -32,7 +32,7 @@ public static partial class Scenes
 
 	// The cameras, the Loading screen and the player object with CSPlayerGUI; the loader comes
 	// after CSPlayerGUI so that the GUI is built before the loader's Start.
-	static GameObject WebPlayer(Run run, out GameObject loadingRoot)
+	static GameObject WebPlayer<TGui>(Run run, out GameObject loadingRoot) where TGui : Component
 	{
 		Engine.RealTime = true;
 		string link;
@@ -58,7 +58,7 @@ public static partial class Scenes
 		loading.objLoading = LoadingQuad(loadingRoot, "LoadingBar", "Custom/Loading");
 		loading.objStart = LoadingQuad(loadingRoot, "StartButton", "Unlit/Transparent Colored");
 
-		PlayerGUI(player);
+		PlayerGUI<TGui>(player);
 		return player;
 	}
 

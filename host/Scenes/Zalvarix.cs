@@ -1,5 +1,4 @@
 using System;
-using CSViewer;
 using UnityEngine;
 using ZALVARIX;
 
@@ -17,19 +16,7 @@ public static partial class Scenes
 			Application.platform = (RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), platform);
 
 		GameObject loadingRoot;
-		var player = WebPlayer(run, out loadingRoot);
-		var viewerGUI = player.GetComponent<CSPlayerGUI>();
-		var gui = player.AddComponent<CSPlayerGUIDRF>();
-		gui.mtlGUI = viewerGUI.mtlGUI;
-		gui.tex36 = viewerGUI.tex36;
-		gui.tex54 = viewerGUI.tex54;
-		gui.tex72 = viewerGUI.tex72;
-		gui.tex108 = viewerGUI.tex108;
-		gui.objHelpFinger = viewerGUI.objHelpFinger;
-		gui.objHelpMouse = viewerGUI.objHelpMouse;
-		gui.objTextSite = viewerGUI.objTextSite;
-		gui.officialSite = viewerGUI.officialSite;
-		UnityEngine.Object.DestroyImmediate(viewerGUI);
+		var player = WebPlayer<CSPlayerGUIDRF>(run, out loadingRoot);
 
 		var fromWeb = player.AddComponent<FromWebZALVARIX>();
 		fromWeb.baseURL = BaseURL(run);
