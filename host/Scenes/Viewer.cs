@@ -9,6 +9,8 @@ public static partial class Scenes
 	// AssociateCSCU's two buttons write or remove the .cscu association.
 	public static void Viewer(Run run)
 	{
+		// Frames last their real time, so the .ogg read beside a file is in before the next frame.
+		Engine.RealTime = true;
 		MainCamera(new Vector3(0, 1, -10));
 
 		GUICamera();
