@@ -13,6 +13,8 @@ using UnityEngine;
 //   --keydown NAME   --keyup NAME   --type TEXT   --wait N
 //   --drop FILE[,FILE2] (files dropped on the window: DropFiles sent as WindowProc sends it)
 //   --send MESSAGE[:ARG] (a message to every behaviour, as the device sends OnApplicationPause)
+//   --openurl LINK (a link opened while running: CSAUOpenURLCallBack sent to "Player" as the
+//   URL-scheme handler sends it)
 //   --frames N (frames run after the script; default 10)   --screen W,H
 public static class Program
 {
@@ -84,6 +86,9 @@ public class Run
 				case "drop":
 					var dropped = value.Split(',');
 					Script.Add(() => { foreach (var w in UnityEngine.Object.FindObjectsOfType<WindowProc>()) w.SendMessage("DropFiles", dropped); });
+					break;
+				case "openurl":
+					Script.Add(() => GameObject.Find("Player").SendMessage("CSAUOpenURLCallBack", value));
 					break;
 				case "wait":
 					for (int n = int.Parse(value); n > 0; n--) Script.Add(() => { });

@@ -9,14 +9,11 @@ public static partial class Scenes
 	// AssociateCSCU's two buttons write or remove the .cscu association.
 	public static void Viewer(Run run)
 	{
+		// Frames last their real time, so the .ogg read beside a file is in before the next frame.
+		Engine.RealTime = true;
 		MainCamera(new Vector3(0, 1, -10));
 
-		var guiCamera = new GameObject("GUICamera").AddComponent<Camera>();
-		guiCamera.orthographic = true;
-		guiCamera.orthographicSize = 1;
-		guiCamera.clearFlags = CameraClearFlags.Depth;
-		guiCamera.cullingMask = 1 << LayerMask.NameToLayer("TransparentFX");
-		guiCamera.transform.position = new Vector3(0, 0, -200);
+		GUICamera();
 
 		var requestText = new GameObject("RequestText");
 		requestText.AddComponent<GUIText>().text = "Drop a .cscu file here";
@@ -28,6 +25,38 @@ public static partial class Scenes
 		captionFont.AddComponent<TextMesh>().font = font;
 		captionFont.SetActive(false);
 
+		// CSPlayerGUI comes first: its Start must build the GUI before FromLocal's Start loads the
+		// file and sends SetTimeKeeper.
+		var player = new GameObject("Player");
+		PlayerGUI<CSPlayerGUI>(player);
+		var fromLocal = player.AddComponent<FromLocal>();
+		fromLocal.requestText = requestText;
+		fromLocal.captionFont = captionFont;
+		player.AddComponent<WindowProc>();
+
+		var canvas = new GameObject("Canvas");
+		canvas.AddComponent<Canvas>();
+		var associate = canvas.AddComponent<AssociateCSCU>();
+		associate.buttonApply = UIButton(canvas, "ButtonApply", "Associate .cscu", associate.ApplyAssociate);
+		associate.buttonRelease = UIButton(canvas, "ButtonRelease", "Release .cscu", associate.ReleaseAssociate);
+	}
+
+	// The orthographic "GUICamera" the player GUI is drawn with (layer TransparentFX only).
+	static Camera GUICamera()
+	{
+		var guiCamera = new GameObject("GUICamera").AddComponent<Camera>();
+		guiCamera.orthographic = true;
+		guiCamera.orthographicSize = 1;
+		guiCamera.clearFlags = CameraClearFlags.Depth;
+		guiCamera.cullingMask = 1 << LayerMask.NameToLayer("TransparentFX");
+		guiCamera.transform.position = new Vector3(0, 0, -200);
+		return guiCamera;
+	}
+
+	// The player GUI (CSPlayerGUI or CSPlayerGUIDRF, which share their inspector fields) on the
+	// player object, with its material, blank icon atlases, the two help images and the site text.
+	static void PlayerGUI<T>(GameObject player) where T : Component
+	{
 		var helpFinger = new GameObject("HelpFinger");
 		helpFinger.AddComponent<GUITexture>();
 		helpFinger.transform.position = new Vector3(0.5f, 0.5f, 0);
@@ -44,10 +73,7 @@ public static partial class Scenes
 		siteText.anchor = TextAnchor.UpperLeft;
 		textSite.layer = LayerMask.NameToLayer("TransparentFX");
 
-		// CSPlayerGUI comes first: its Start must build the GUI before FromLocal's Start loads the
-		// file and sends SetTimeKeeper.
-		var player = new GameObject("Player");
-		var gui = player.AddComponent<CSPlayerGUI>();
+		dynamic gui = player.AddComponent<T>();
 		gui.mtlGUI = new Material(Shader.Find("Unlit/Transparent Colored"));
 		gui.tex36 = Atlas("tex36", 36);
 		gui.tex54 = Atlas("tex54", 54);
@@ -58,16 +84,6 @@ public static partial class Scenes
 		gui.objHelpMouse = helpMouse;
 		gui.objTextSite = textSite;
 		gui.officialSite = site;
-		var fromLocal = player.AddComponent<FromLocal>();
-		fromLocal.requestText = requestText;
-		fromLocal.captionFont = captionFont;
-		player.AddComponent<WindowProc>();
-
-		var canvas = new GameObject("Canvas");
-		canvas.AddComponent<Canvas>();
-		var associate = canvas.AddComponent<AssociateCSCU>();
-		associate.buttonApply = UIButton(canvas, "ButtonApply", "Associate .cscu", associate.ApplyAssociate);
-		associate.buttonRelease = UIButton(canvas, "ButtonRelease", "Release .cscu", associate.ReleaseAssociate);
 	}
 
 	// A blank icon atlas of 4x4 cells of the given size.
