@@ -543,7 +543,7 @@ public class EditorTests : IDisposable
 	// The builder's scene with its camera, character, small object and BG named (and aliased)
 	// after prefix: "cam" (B's stands at x 77), "chr", "cup", "room"; B has a second character
 	// "chr2" whose arm turns to 45 degrees instead of 90.
-	static byte[] PartsScene(string prefix)
+	public static byte[] PartsScene(string prefix)
 	{
 		XmlTreeBinary tree = CscuBuilder.Scene();
 		foreach (Node n in tree.Root.ChildNodes.Where(n => n.Attributes["alias"] != null))
