@@ -160,7 +160,7 @@ public class CscuFormatTests
 		Assert.Equal(new[] { FCurveInterpolation.Linear, FCurveInterpolation.Hermite, FCurveInterpolation.Constant }, face.Keys.Select(k => k.Interp).ToArray());
 		Assert.Equal(new[] { false, true, false }, face.Keys.Select(k => k.BreakKey));
 		Assert.Equal(new[] { "開", null, null }, face.Keys.Select(k => k.Tag));
-		AnimNodeQuat quat = (AnimNodeQuat)c.Motion.FindAnimNode("Turn");
+		AnimNodeQuat quat = (AnimNodeQuat)c.Motion.AnimationList.OfType<AnimNodeQuat>().Single();
 		Assert.Equal(new[] { 0f, 60f }, quat.QuatKeys.Select(k => k.Frame));
 		Assert.Equal(new Quat(0, 0.6f, 0, 0.8f), quat.QuatKeys[1].Value);
 		Assert.Equal(2f, ((AnimNodeFCurve)c.Motion.FindAnimNode("Face")).StaticValue);

@@ -442,9 +442,6 @@ namespace SydeZa
                             }
                             // クォータニオンキー
                             loadQuatKeys(child, record0.QuatKeys);
-
-                            // モーションノードにアニメーションをセット
-                            motion.AnimationList.Add(record0);
                         }
                         break;
                     default: break;
