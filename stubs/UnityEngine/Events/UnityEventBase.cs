@@ -8,11 +8,6 @@ namespace UnityEngine.Events
     {
         internal List<Delegate> listeners = new List<Delegate>();
 
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         /// <summary>The copy an instantiated object gets: listeners on objects of the copied hierarchy call the copies.</summary>
         internal UnityEventBase Clone(Dictionary<Object, Object> map)
         {

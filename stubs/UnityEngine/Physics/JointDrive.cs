@@ -9,7 +9,6 @@ namespace UnityEngine
 
     public enum JointDriveMode
     {
-        None = 0,
         PositionAndVelocity = 3,
     }
 }

@@ -97,30 +97,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The lower left corner relative to the lower left anchor.</summary>
-        public Vector2 offsetMin
-        {
-            get { return anchoredPosition - new Vector2(sizeDelta.x * pivot.x, sizeDelta.y * pivot.y); }
-            set
-            {
-                var change = value - offsetMin;
-                sizeDelta = sizeDelta - change;
-                anchoredPosition = anchoredPosition + new Vector2(change.x * (1f - pivot.x), change.y * (1f - pivot.y));
-            }
-        }
-
-        /// <summary>The upper right corner relative to the upper right anchor.</summary>
-        public Vector2 offsetMax
-        {
-            get { return anchoredPosition + new Vector2(sizeDelta.x * (1f - pivot.x), sizeDelta.y * (1f - pivot.y)); }
-            set
-            {
-                var change = value - offsetMax;
-                sizeDelta = sizeDelta + change;
-                anchoredPosition = anchoredPosition + new Vector2(change.x * pivot.x, change.y * pivot.y);
-            }
-        }
-
         /// <summary>Sets the size along one axis; the pivot stays where it is.</summary>
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {

@@ -10,30 +10,16 @@ namespace UnityEngine.UI
         {
         }
 
-        float m_MinValue;
-        float m_MaxValue = 1f;
         float m_Value;
         SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public float minValue
-        {
-            get { return m_MinValue; }
-            set { m_MinValue = value; this.value = m_Value; }
-        }
-
-        public float maxValue
-        {
-            get { return m_MaxValue; }
-            set { m_MaxValue = value; this.value = m_Value; }
-        }
-
-        /// <summary>Kept between minValue and maxValue; a change calls onValueChanged.</summary>
+        /// <summary>Kept between 0 and 1; a change calls onValueChanged.</summary>
         public float value
         {
             get { return m_Value; }
             set
             {
-                float v = Mathf.Clamp(value, m_MinValue, m_MaxValue);
+                float v = Mathf.Clamp01(value);
                 if (v == m_Value)
                     return;
                 m_Value = v;
@@ -44,7 +30,6 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged
         {
             get { return m_OnValueChanged; }
-            set { m_OnValueChanged = value; }
         }
 
         internal void SetFromPointer(Vector2 screenPosition)
@@ -53,7 +38,7 @@ namespace UnityEngine.UI
             ((RectTransform)transform).GetWorldCorners(corners);
             float width = corners[2].x - corners[0].x;
             float t = width > 0f ? Mathf.Clamp01((screenPosition.x - corners[0].x) / width) : 0f;
-            value = m_MinValue + (m_MaxValue - m_MinValue) * t;
+            value = t;
         }
     }
 }
