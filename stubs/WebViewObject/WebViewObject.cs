@@ -5,14 +5,12 @@ using UnityEngine;
 
 public class WebViewObject : MonoBehaviour
 {
-    public Action<string> callback;
     public string url;
     public int marginLeft, marginTop, marginRight, marginBottom;
     public bool visibility;
 
     public void Init(Action<string> cb)
     {
-        callback = cb;
         Debug.Log("WebViewObject " + name + ": Init");
     }
 

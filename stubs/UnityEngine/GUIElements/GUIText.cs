@@ -23,7 +23,7 @@ namespace UnityEngine
 
         public Color color { get; set; }
         public int fontSize { get; set; }
-        public Font font { get; set; }
+        public Font font { get; }
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public float lineSpacing { get; set; }

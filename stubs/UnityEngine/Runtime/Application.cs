@@ -5,7 +5,6 @@ namespace UnityEngine
 {
     public static class Application
     {
-        static string m_DataPath;
         static string m_TemporaryCachePath;
 
         /// <summary>Set by the start program; a Linux player unless it says otherwise.</summary>
@@ -19,7 +18,6 @@ namespace UnityEngine
         internal static void Reset()
         {
             platform = RuntimePlatform.LinuxPlayer;
-            m_DataPath = null;
             m_TemporaryCachePath = null;
         }
 
@@ -33,8 +31,7 @@ namespace UnityEngine
 
         public static string dataPath
         {
-            get { return Folder(m_DataPath, "Data"); }
-            set { m_DataPath = value; }
+            get { return Folder(null, "Data"); }
         }
 
         public static string temporaryCachePath

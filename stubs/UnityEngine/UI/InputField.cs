@@ -22,7 +22,6 @@ namespace UnityEngine.UI
         public SubmitEvent onEndEdit
         {
             get { return m_OnEndEdit; }
-            set { m_OnEndEdit = value; }
         }
 
         /// <summary>Types the characters; false when Enter ended the edit.</summary>
