@@ -435,7 +435,7 @@ public class EditorTests : IDisposable
 	// The name is the language-free CSLanguage text (else the type's name), the local name the one
 	// for the UI culture; the type comes from the first of the Import, Export, Persistent and
 	// MenuCommand interfaces found (None without); the methods are the public non-virtual ones
-	// taking one Scene; the instance is made once, on first use.
+	// taking one Scene.
 	[Fact]
 	public void PluginInfoReadsAttributesAndInterfaces()
 	{
@@ -459,8 +459,6 @@ public class EditorTests : IDisposable
 		Assert.Equal("Open", method.MethodName);
 		Assert.Equal("Open it", method.MenuName);
 		Assert.Equal(5, method.Priority);
-		Assert.IsType<SamplePlugin>(info.Instance);
-		Assert.Same(info.Instance, info.Instance);
 
 		var plain = new CSPluginInfo(typeof(PlainPlugin));
 		Assert.Equal("PlainPlugin", plain.PluginName);

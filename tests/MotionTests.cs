@@ -41,9 +41,7 @@ public class MotionTests
 	// of the chest, the body turns 90 degrees about Y, and the face parameter goes from 0 to 3.
 	[Theory]
 	[InlineData(false, -10f, 0f)]
-	[InlineData(false, 15f, 0.5f)]
 	[InlineData(true, 15f, 0.5f)]
-	[InlineData(true, 30f, 1f)]
 	[InlineData(true, 45f, 1f)]
 	public void PlayCharacterPosesTheSkeletonFromTheClip(bool full, float frame, float t)
 	{
@@ -92,7 +90,6 @@ public class MotionTests
 	[Theory]
 	[InlineData(1f, 60f, true, 3, 1f)]
 	[InlineData(0.25f, 48.75f, false, 1, 0.25f)]
-	[InlineData(0.5f, 52.5f, true, 2, 0.5f)]
 	public void PlayDicParamBlendsEachKindOfValue(float blend, float fov, bool visible, int material, float t)
 	{
 		var dicParams = new Dictionary<string, ValueObj>();

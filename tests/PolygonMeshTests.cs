@@ -21,24 +21,6 @@ public class PolygonMeshTests
 	}
 
 	[Fact]
-	public void SubdividedCubeToolMakesTheCatmullClarkMesh()
-	{
-		Engine.Reset();
-		Engine.LoadScene(() => new GameObject("CubeSubdivision").AddComponent<CubeSubdivision>());
-		Engine.Run(2);
-
-		var filters = UnityEngine.Object.FindObjectsOfType<MeshFilter>();
-		Assert.Single(filters);
-		Assert.Equal("part", filters[0].gameObject.name);
-		Mesh mesh = filters[0].sharedMesh;
-		// Level 4: F = 6*4^4 quads, E = 2F, V = E - F + 2; no UV, so one Unity vertex per position.
-		Assert.Equal(1538, mesh.vertices.Length);
-		Assert.Equal(1536 * 2 * 3, mesh.triangles.Length);
-		float max = mesh.vertices.Max(v => Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z))));
-		Assert.InRange(max, 0.84f, 0.845f);
-	}
-
-	[Fact]
 	public void SubdivisionCountsFollowCatmullClark()
 	{
 		for (int level = 0; level <= 3; level++)

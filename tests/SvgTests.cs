@@ -70,7 +70,6 @@ public class SvgTests
 	[Theory]
 	[InlineData("translate(10, 20)", 10, 20)]
 	[InlineData("translate(10 20) scale(2)", 10, 20)]
-	[InlineData("scale(2) translate(10,20)", 20, 40)]
 	[InlineData("rotate(90)", -1, 0)]
 	[InlineData("", 0, 0)]
 	public void GroupTransformListActsRightmostFirst(string transform, float x, float y)

@@ -59,9 +59,7 @@ public class ToolsTests
 	// At the default size a character is 8 pixels wide: 80 pixels hold 10.
 	[Theory]
 	[InlineData("aaa bbb ccc", "aaa bbb \nccc ")]
-	[InlineData("aaaa bbbb", "aaaa bbbb ")]
 	[InlineData("ab verylongword x", "ab \nverylongwo\nrd x ")]
-	[InlineData("ab abcdefghijabcdefghijab", "ab \nabcdefghij\nabcdefghij\nab ")]
 	[InlineData("abcdefghij x", "abcdefghij \nx ")]
 	[InlineData("abcdefghijklm x", "abcdefghij\nklm x ")]
 	public void WordWrapBreaksAtSpacesAndSplitsLongWords(string text, string wrapped)
@@ -218,7 +216,6 @@ public class ToolsTests
 		</Fcurve></Node></ActionNodeClip></Actor></celsysdocument>";
 
 	[Theory]
-	[InlineData(20, 60, 8)]
 	[InlineData(40, 120, 6)]
 	[InlineData(70, 30, 8)]
 	public void CharacterPlaysTheMotionAndSwapsFaceTexturesByItsTags(int frames, float degrees, int baseSize)

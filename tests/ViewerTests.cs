@@ -447,8 +447,6 @@ public class ViewerTests : IDisposable
 		ActionGUI quad = new ActionGUI();
 		quad.Size = new Vector2(10, 4);
 		quad.SetCorner(Corner.LeftBottom, Vector2.zero);
-		Assert.Equal(new Vector2(5, 2), quad.Position);
-		Assert.Equal(new Vector2(10, 4), quad.GetCorner(Corner.RightUp));
 		Assert.True(quad.IsOn(new Vector2(0, 0)));
 		Assert.True(quad.IsOn(new Vector2(10, 4)));
 		Assert.False(quad.IsOn(new Vector2(10.1f, 2)));

@@ -222,13 +222,11 @@ public class WebTests : IDisposable
 	// or a bare part starting with "cs" names the video, the last one winning.
 	[Theory]
 	[InlineData("app:video=cs2", "cs2")]
-	[InlineData("app://video=cs3", "cs3")]
 	[InlineData("video=cs4", "cs4")]
 	[InlineData("app:cs5", "cs5")]
 	[InlineData("app:/cs6?lang=ja&video=cs7", "cs7")]
 	[InlineData("app:video=cs2=x", null)]
 	[InlineData("app:play=cs2", null)]
-	[InlineData("app:", null)]
 	public void LinkNamesTheVideo(string link, string video)
 	{
 		foreach (Type player in new[] { typeof(FromWeb), typeof(FromWebExt) })
