@@ -119,9 +119,9 @@ public static class CscuBuilder
 		return obj;
 	}
 
-	public static byte[] Wav()
+	// 16-bit mono PCM at 8000 Hz.
+	public static byte[] Wav(short[] samples)
 	{
-		short[] samples = { 0, 16384, -16384, 32767 };
 		MemoryStream ms = new MemoryStream();
 		BinaryWriter w = new BinaryWriter(ms);
 		w.Write(Encoding.ASCII.GetBytes("RIFF"));
@@ -172,7 +172,7 @@ public static class CscuBuilder
 		texture.AddAttribute("PixelCount", "4");
 		texture.AddAttribute("TransparentCount", "2");
 		texture.Value = Png;
-		tree.Root.AddChild("Audio").AddChild("WavFile", Wav());
+		tree.Root.AddChild("Audio").AddChild("WavFile", Wav(new short[] { 0, 16384, -16384, 32767 }));
 
 		Object(tree.Root, "Character", "chr1", Motion("Actor", clip =>
 		{

@@ -481,7 +481,7 @@ public class ViewerTests : IDisposable
 		Child(scene, "EndFrame").Value = 60f;
 		Node audio = Child(tree.Root, "Audio");
 		if (withAudio)
-			Child(audio, "WavFile").Value = Wav(1.5f);
+			Child(audio, "WavFile").Value = CscuBuilder.Wav(new short[8000 * 3 / 2]);
 		else
 			tree.Root.ChildNodes.Remove(audio);
 
@@ -526,27 +526,5 @@ public class ViewerTests : IDisposable
 		Node n = parent.AddChild(element);
 		n.AddAttribute(attribute, name);
 		return n;
-	}
-
-	// Silent 16-bit mono PCM at 8000 Hz.
-	static byte[] Wav(float seconds)
-	{
-		int samples = (int)(8000 * seconds);
-		MemoryStream ms = new MemoryStream();
-		BinaryWriter w = new BinaryWriter(ms);
-		w.Write(Encoding.ASCII.GetBytes("RIFF"));
-		w.Write(36 + samples * 2);
-		w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-		w.Write(16);
-		w.Write((short)1);
-		w.Write((short)1);
-		w.Write(8000);
-		w.Write(16000);
-		w.Write((short)2);
-		w.Write((short)16);
-		w.Write(Encoding.ASCII.GetBytes("data"));
-		w.Write(samples * 2);
-		w.Write(new byte[samples * 2]);
-		return ms.ToArray();
 	}
 }
