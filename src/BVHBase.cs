@@ -6,10 +6,11 @@ using CSPluginCore;
 using UnityEngine;
 
 /// <summary>
-/// Captures the nodes in nodeInfos as BVH motion. The Space key starts and stops a capture; each
-/// physics step while capturing adds one pose; stopping (or destroying the object) writes the file:
-/// the node tree with its offsets, then one line of channels a frame. Z is negated, as the file is
-/// right-handed. Used as it is (BVHExMecanim adds nothing), it captures its own transform tree.
+/// Captures the nodes in nodeInfos as BVH motion for a subclass, which fills nodeInfos and calls
+/// CaptureInit once, ModifyCaptureState each frame (the Space key starts and stops a capture),
+/// AddPose each physics step (one pose while capturing) and CaptureEnd, which writes the file: the
+/// node tree with its offsets, then one line of channels a frame. Z is negated, as the file is
+/// right-handed.
 /// </summary>
 public class BVHBase : MonoBehaviour
 {
@@ -179,43 +180,5 @@ public class BVHBase : MonoBehaviour
 	private static string Number(float f)
 	{
 		return f.ToString("0.####", CultureInfo.InvariantCulture);
-	}
-
-	private void AddNode(Transform t, NodeInfo parent)
-	{
-		NodeInfo node = new NodeInfo(t.name);
-		node.Trans = t;
-		node.IsExist = true;
-		node.ParentInfo = parent ?? node;
-		if (parent != null)
-		{
-			parent.InfoChildren.Add(node);
-		}
-		nodeInfos.Add(node);
-		for (int i = 0; i < t.childCount; i++)
-		{
-			AddNode(t.GetChild(i), node);
-		}
-	}
-
-	void Start()
-	{
-		AddNode(transform, null);
-		CaptureInit();
-	}
-
-	void FixedUpdate()
-	{
-		AddPose();
-	}
-
-	void Update()
-	{
-		ModifyCaptureState();
-	}
-
-	void OnDestroy()
-	{
-		CaptureEnd();
 	}
 }

@@ -123,7 +123,7 @@ public class ToolsTests
 		child.transform.SetParent(root.transform, false);
 		child.transform.localPosition = new Vector3(0, 1, 2);
 		child.transform.localRotation = Quaternion.AngleAxis(45, Vector3.right);
-		root.AddComponent<BVHExMecanim>().fileName = file;
+		root.AddComponent<BVHExAll>().fileName = file;
 		foreach (bool down in new[] { true, false, false, true, false })
 		{
 			Input.SetKey(KeyCode.Space, down);
