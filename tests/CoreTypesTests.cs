@@ -156,6 +156,10 @@ public class CoreTypesTests
 		string tag = null;
 		Near(at15, c.GetValue(15, ref tag));
 		Assert.Equal("b", tag);
+		// A key's own frame starts its segment.
+		Near(10, c.GetValue(10));
+		Near(10, c.GetValue(10, ref tag));
+		Assert.Equal("b", tag);
 	}
 
 	[Fact]

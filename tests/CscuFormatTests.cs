@@ -139,6 +139,9 @@ public class CscuFormatTests
 		arm.Animations[(int)AnimTransform.EParam.rotz] = Curve("Rotation", EAnimAxis.Z,
 			new LaFCurve.LaFCurveKey(0, 0) { Interp = FCurveInterpolation.Linear },
 			new LaFCurve.LaFCurveKey(60, 90) { Interp = FCurveInterpolation.Linear });
+		// Every key Constant: written without slopes and modes, read back as steps.
+		arm.Animations[(int)AnimTransform.EParam.rotx] = Curve("Rotation", EAnimAxis.X,
+			new[] { 5f, 5f, 5f, 10f, 10f, 20f, 20f }.Select((v, i) => new LaFCurve.LaFCurveKey(i * 10, v) { Interp = FCurveInterpolation.Constant }).ToArray());
 		clip.Motion.ExtData = new CharacterMotion(new List<AnimTransform> { arm });
 		clip.Transition = new CharacterTransition { ShiftBlend = 4, NextBlend = 12, RefMotionID = (AnimTransformID)3 };
 		clip.AdditionalData["text"] = "こんにちは";
@@ -174,6 +177,9 @@ public class CscuFormatTests
 		Assert.Equal(new Float3(0, 5, 0), node.Translation);
 		LaFCurve rot = ((AnimNodeFCurve)node.Animations[(int)AnimTransform.EParam.rotz]).FCurve;
 		Assert.Equal(new[] { 0f, 90f }, rot.Keys.Select(k => k.Value));
+		LaFCurve step = ((AnimNodeFCurve)node.Animations[(int)AnimTransform.EParam.rotx]).FCurve;
+		Assert.All(step.Keys, k => Assert.Equal(FCurveInterpolation.Constant, k.Interp));
+		Assert.Equal(new[] { 5f, 5f, 10f, 10f, 20f }, new[] { 0f, 25f, 30f, 45f, 60f }.Select(f => step.GetValue(f)));
 	}
 
 	[Fact]

@@ -72,6 +72,8 @@ public class SvgTests
 	[InlineData("translate(10 20) scale(2)", 10, 20)]
 	[InlineData("rotate(90)", -1, 0)]
 	[InlineData("", 0, 0)]
+	[InlineData("skewX(45) translate(0 10)", 10, 10)]
+	[InlineData("skewY(45) translate(10 0)", 10, 10)]
 	public void GroupTransformListActsRightmostFirst(string transform, float x, float y)
 	{
 		var svg = "<svg><defs/><rect x=\"5\" y=\"5\" width=\"1\" height=\"1\"/><g transform=\"" + transform + "\"><rect x=\"0\" y=\"0\" width=\"1\" height=\"1\"/></g></svg>";
@@ -79,6 +81,15 @@ public class SvgTests
 		Assert.Equal(2, meshes.Length);
 		var min = meshes[1].vertices.Aggregate(Vector3.Min);
 		Assert.Equal(new Vector2(x, y), new Vector2(min.x, min.y));
+	}
+
+	// SVGColor and its reader are internal to the project's assembly.
+	[Fact]
+	public void RgbPercentagesScaleTo255()
+	{
+		var parse = typeof(SVGBehaviour).Assembly.GetType("SVGReader.SVGColor").GetMethod("Parse");
+		object c = parse.Invoke(null, new object[] { "rgb(100%, 0%, 0%)" });
+		Assert.Equal(new byte[] { 255, 0, 0 }, new[] { "r", "g", "b" }.Select(n => (byte)c.GetType().GetField(n).GetValue(c)));
 	}
 
 	[Theory]

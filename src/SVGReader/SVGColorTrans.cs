@@ -20,7 +20,7 @@ namespace SVGReader
                     var c = new byte[3];
                     for (int i = 0; i < 3; i++)
                     {
-                        c[i] = pp[i].EndsWith("%") ? (byte)(double.Parse(pp[i].TrimEnd('%')) * 2.55) : byte.Parse(pp[i]);
+                        c[i] = pp[i].EndsWith("%") ? (byte)Math.Round(double.Parse(pp[i].TrimEnd('%')) * 2.55) : byte.Parse(pp[i]);
                     }
                     return new SVGColor(c[0], c[1], c[2], 255);
                 }

@@ -135,9 +135,7 @@ namespace SVGReader
                     {
                         if (pp.Length == 1)
                         {
-                            // The skew angle is passed through without the degree-to-radian step
-                            // used for rotate.
-                            var m = SVGMatrix.CreateSkewX(double.Parse(pp[0]));
+                            var m = SVGMatrix.CreateSkewX(double.Parse(pp[0]) * (System.Math.PI / 180.0));
                             ret.TransformList.Add(m);
                         }
                     }
@@ -145,7 +143,7 @@ namespace SVGReader
                     {
                         if (pp.Length == 1)
                         {
-                            var m = SVGMatrix.CreateSkewY(double.Parse(pp[0]));
+                            var m = SVGMatrix.CreateSkewY(double.Parse(pp[0]) * (System.Math.PI / 180.0));
                             ret.TransformList.Add(m);
                         }
                     }

@@ -79,12 +79,12 @@ namespace SVGReader
 
         static public SVGMatrix CreateSkewX(double radian)
         {
-            return new SVGMatrix { M12 = System.Math.Tan(radian) };
+            return new SVGMatrix { M21 = System.Math.Tan(radian) };
         }
 
         static public SVGMatrix CreateSkewY(double radian)
         {
-            return new SVGMatrix { M21 = System.Math.Tan(radian) };
+            return new SVGMatrix { M12 = System.Math.Tan(radian) };
         }
 
         /// <summary>

@@ -246,7 +246,7 @@ namespace SydeZa
             node.AddChild("Value", value);
 
             // Slopes and interpolation modes are written only when some key is not Constant; the
-            // reader leaves them at their defaults when these children are absent.
+            // reader takes every key as Constant when these children are absent.
             if (!isConstantInterpolation)
             {
                 node.AddChild("LeftSlope", leftSlope);

@@ -211,6 +211,14 @@ namespace SydeZa
                     }
                 }
             }
+            else
+            {
+                // The exporter leaves Interp out only when every key is Constant.
+                for (int i = 0; i < count; i++)
+                {
+                    keys[i].Interp = FCurveInterpolation.Constant;
+                }
+            }
             // Break flags may be stored as bools or as bytes; the cast that fails gives null, so
             // only the matching branch runs.
             if (breakKey != null)

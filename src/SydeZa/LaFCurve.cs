@@ -176,11 +176,8 @@ namespace SydeZa
             {
                 for (; i > 0; --i)
                 {
-                    if (m_key[i-1].Frame < frame)
-                    {
-                        i--;
+                    if (m_key[i].Frame <= frame)
                         break;
-                    }
                 }
             }
             switch (m_key[i].Interp)
@@ -233,11 +230,8 @@ namespace SydeZa
             {
                 for (; i > 0; --i)
                 {
-                    if (m_key[i-1].Frame < frame)
-                    {
-                        i--;
+                    if (m_key[i].Frame <= frame)
                         break;
-                    }
                 }
             }
             tag = m_key[i].Tag;
