@@ -9,7 +9,8 @@ using UnityEngine;
 //
 // Input options are played in order, from the first frame on (pointer positions are screen pixels,
 // origin top-left):
-//   --click X,Y   --rclick X,Y   --drag X,Y,X2,Y2   --rdrag X,Y,X2,Y2   --key NAME
+//   --click X,Y   --rclick X,Y   --hold X,Y,N (left button held N frames)   --drag X,Y,X2,Y2
+//   --rdrag X,Y,X2,Y2   --key NAME
 //   --keydown NAME   --keyup NAME   --type TEXT   --wait N
 //   --drop FILE[,FILE2] (files dropped on the window: DropFiles sent as WindowProc sends it)
 //   --send MESSAGE[:ARG] (a message to every behaviour, as the device sends OnApplicationPause)
@@ -20,7 +21,10 @@ public static class Program
 {
 	public static int Main(string[] args)
 	{
-		return Run(args, Console.Out);
+		int status = Run(args, Console.Out);
+		// The program's own run ends as the player quits; a test's Run leaves the scene to be read.
+		Engine.Quit();
+		return status;
 	}
 
 	public static int Run(string[] args, TextWriter output)
@@ -64,6 +68,7 @@ public class Run
 			{
 				case "click": Press(0, Numbers(value)); break;
 				case "rclick": Press(1, Numbers(value)); break;
+				case "hold": var h = Numbers(value); Press(0, h, (int)h[2]); break;
 				case "drag": Drag(0, Numbers(value)); break;
 				case "rdrag": Drag(1, Numbers(value)); break;
 				case "key":
@@ -106,9 +111,11 @@ public class Run
 		}
 	}
 
-	void Press(int button, float[] p)
+	// Pressed at X,Y for the given frames, released the frame after.
+	void Press(int button, float[] p, int frames = 1)
 	{
 		Script.Add(() => { Pointer(p[0], p[1]); Input.SetMouseButton(button, true); });
+		for (int n = frames; n > 1; n--) Script.Add(() => { });
 		Script.Add(() => Input.SetMouseButton(button, false));
 	}
 

@@ -309,12 +309,11 @@ public class EditorTests : IDisposable
 
 	// PoseEdit/Anicon pauses the character and puts a marker on each of its seven targets; a drag
 	// from a marker moves that target in the screen's plane and the skeleton solves onto it, and a
-	// drag from elsewhere orbits the view camera (whose own input is off, as in the View test).
+	// drag from elsewhere orbits the view camera.
 	[Fact]
 	public void AniconMarkersDragTargetsAndElsewhereOrbit()
 	{
 		Open(Write("rig.cscu", RiggedScene(Cmt(Step(true)))), "--frames", "5");
-		Camera.main.SendMessage("SetCameraInputable", false);
 		Click(Bar("PoseEdit"));
 		Click("Anicon");
 		Then();
@@ -352,13 +351,12 @@ public class EditorTests : IDisposable
 	// View, a node with children, starts CSViewMode as well as opening its submenu. A left drag
 	// off the menus then orbits the view camera about its interest, with Ctrl it pans (eye and
 	// interest move together), with the right button held too it changes the field of view; the
-	// gizmo camera follows the view camera. (The camera's own input is turned off, as the editor
-	// does for the cameras it loads: without the mode a drag leaves it.)
+	// gizmo camera follows the view camera. The camera's own input is off, as the editor turns it
+	// off for the cameras it loads: without the mode a drag leaves it.
 	[Fact]
 	public void ViewModeOrbitsPansAndZoomsTheViewCamera()
 	{
 		Open("--frames", "5");
-		Camera.main.SendMessage("SetCameraInputable", false);
 		CameraBehaviour view = Camera.main.GetComponent<CameraBehaviour>();
 		Float3 eye = view.Position.Value, interest = view.Interest.Value;
 		Then("--drag", "500,400,600,400");

@@ -37,6 +37,15 @@ public class SvgTests
 		Assert.Single(Show(svg, "polyline100"));
 	}
 
+	// A file that is not there is named in one line, and the scene runs without it.
+	[Fact]
+	public void MissingFileIsNamedAndTheSceneRuns()
+	{
+		var log = new StringWriter();
+		Assert.Equal(0, Program.Run(new[] { "svg", "missing.svg", "--frames", "2" }, log));
+		Assert.Contains("Host: no such file: missing.svg", log.ToString());
+	}
+
 	[Fact]
 	public void SvgPaintClicksBuildEdgeMesh()
 	{

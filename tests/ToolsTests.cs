@@ -29,8 +29,10 @@ public class ToolsTests
 		var grey = BakedGrey("--click", "50,50");
 		Assert.InRange(grey[0], 0f, 0.3f);
 		Assert.Equal(1f, grey[1]);
-		// A ray length of 0.11 (slider at its left end) no longer reaches the box 0.2 away.
-		Assert.Equal(new[] { 1f, 1f }, BakedGrey("--click", "1,116", "--click", "50,50"));
+		// A ray length of 0.11 (slider at its left end) no longer reaches the box 0.2 away, and no
+		// ray hits the sphere it leaves, at the poles either.
+		BakedGrey("--click", "1,116", "--click", "50,50");
+		Assert.All(Find<AOVertex>().GetComponent<MeshFilter>().sharedMesh.colors, c => Assert.Equal(1f, c.r));
 	}
 
 	[Fact]
@@ -87,10 +89,14 @@ public class ToolsTests
 		Assert.Equal("Value", control._uiLabel.text);
 	}
 
-	static string[] Capture(Func<string, string[]> args)
+	// Through Program.Run, or through Main, which ends the scene as the player quits.
+	static string[] Capture(Func<string, string[]> args, bool main = false)
 	{
 		string file = Path.Combine(Path.GetTempPath(), "bvhtest_" + Guid.NewGuid().ToString("N") + ".bvh");
-		Program.Run(args(file), TextWriter.Null);
+		if (main)
+			Program.Main(args(file));
+		else
+			Program.Run(args(file), TextWriter.Null);
 		var lines = File.ReadAllLines(file);
 		File.Delete(file);
 		return lines.Select(l => l.Trim()).ToArray();
@@ -107,6 +113,15 @@ public class ToolsTests
 		Assert.Equal("Frames: 20", lines[motion + 1]);
 		Assert.Equal(20, lines.Length - motion - 3);
 		Assert.All(lines.Skip(motion + 3), l => Assert.Equal(6 + 3 * 4, l.Split(' ').Length));
+	}
+
+	// A capture still running when the program's run ends is written as it quits.
+	[Fact]
+	public void BvhCaptureStillRunningIsWrittenWhenTheProgramEnds()
+	{
+		var lines = Capture(file => new[] { "bvh", file, "--key", "Space", "--frames", "4" }, true);
+		// The five frames after the first: 0.18 s with the first frame's rest, in steps of 0.02 s.
+		Assert.Equal("Frames: 9", lines[Array.IndexOf(lines, "MOTION") + 1]);
 	}
 
 	// A still tree: root at (1,2,3) turned 30° about y, its child 1 up and 2 forward turned 45°

@@ -18,7 +18,10 @@ public static partial class Scenes
 	// object "Prefabs", as assets outside the scene.
 	public static void Editor(Run run)
 	{
-		MainCamera(Vector3.zero).gameObject.AddComponent<CameraBehaviour>();
+		// Its own input off, as the program turns it off on each camera it brings into the editor.
+		var mainCamera = MainCamera(Vector3.zero).gameObject;
+		mainCamera.AddComponent<CameraBehaviour>();
+		mainCamera.SendMessage("SetCameraInputable", false);
 		var gizmo = new GameObject("GizmoCamera").AddComponent<Camera>();
 		gizmo.clearFlags = CameraClearFlags.Depth;
 		gizmo.cullingMask = 1 << LayerMask.NameToLayer("TransparentFX");
@@ -51,7 +54,7 @@ public static partial class Scenes
 		comboButton.anchoredPosition = new Vector2(0, -15);
 		comboBox.gameObject.AddComponent<ComboBoxControl>()._button = comboButton.GetComponent<Button>();
 
-		if (run.Files.Count > 0)
+		if (run.Files.Count > 0 && Exists(run.Files[0]))
 		{
 			var captionFont = new GameObject("CaptionFont");
 			captionFont.AddComponent<TextMesh>().font = new Font();

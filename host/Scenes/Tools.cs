@@ -116,8 +116,17 @@ public static partial class Scenes
 	{
 		string folder = Resources.Root ?? Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resources");
 		Directory.CreateDirectory(folder);
-		File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+		if (Exists(file))
+			File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
 		return Path.GetFileNameWithoutExtension(file);
+	}
+
+	// A file named on the command line; a missing one is named in one line and not passed on.
+	static bool Exists(string file)
+	{
+		if (!File.Exists(file))
+			Engine.Log.WriteLine("Host: no such file: " + file);
+		return File.Exists(file);
 	}
 
 	// character NAME [FILE…]: CharacterBehaviour with filename NAME on a placeholder model NAME

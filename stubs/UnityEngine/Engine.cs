@@ -96,6 +96,14 @@ namespace UnityEngine
             SendQuit();
         }
 
+        /// <summary>Ends the scene as the player does on quitting: OnApplicationQuit, then OnDestroy of every object.</summary>
+        public static void Quit()
+        {
+            QuitRequested = true;
+            SendQuit();
+            DestroyScene();
+        }
+
         static void SendQuit()
         {
             if (QuitRequested && !quitSent)

@@ -232,10 +232,12 @@ namespace UnityEngine
             for (int r = 0; r <= rings; r++)
             {
                 float th = Mathf.PI * r / rings;
+                // Sin(PI) is not 0 in floats: the bottom pole is one point, as the top is.
+                float sin = r == rings ? 0f : Mathf.Sin(th);
                 for (int s = 0; s <= seg; s++)
                 {
                     float ph = 2f * Mathf.PI * s / seg;
-                    v.Add(new Vector3(Mathf.Sin(th) * Mathf.Cos(ph), Mathf.Cos(th), Mathf.Sin(th) * Mathf.Sin(ph)) * 0.5f);
+                    v.Add(new Vector3(sin * Mathf.Cos(ph), Mathf.Cos(th), sin * Mathf.Sin(ph)) * 0.5f);
                     uv.Add(new Vector2((float)s / seg, 1f - (float)r / rings));
                 }
             }
@@ -252,7 +254,8 @@ namespace UnityEngine
             m.m_Vertices = v.ToArray();
             m.m_UV = uv.ToArray();
             m.SetTriangles(t.ToArray(), 0);
-            m.RecalculateNormals();
+            // Each normal points out from the centre, the poles' too, which no face of their own gives.
+            m.m_Normals = v.ConvertAll(p => p.normalized).ToArray();
             m.RecalculateBounds();
             return m;
         }
