@@ -113,8 +113,8 @@ public class CSAssem : MonoBehaviour
 				{
 					if(GUI.Button(new Rect(i % 10 * 50,i / 10 * 50 + 100,50,50),i.ToString()))
 					{
-						// Only one download runs at a time. Clicks made while one is pending are
-						// ignored, because contentID names the folder that Update writes into.
+						// Only one download runs at a time; clicks made while one is pending are
+						// ignored.
 						if(wwwDownload == null)
 						{
 							contentID = "cs" + i;
@@ -157,6 +157,8 @@ public class CSAssem : MonoBehaviour
 				if(threadExtruct.IsAlive == false)
 				{
 					threadExtruct = null;
+					if(File.Exists(AddEndSep(Application.temporaryCachePath) + contentID + Path.DirectorySeparatorChar + "info.xml") == false)
+						break;
 					mode = Mode.Assembly;
 					
 					int dummy = -1;
@@ -171,6 +173,8 @@ public class CSAssem : MonoBehaviour
 						string cID = Path.GetFileName(folder);
 						
 						string filename = AddEndSep(folder) + "info.xml";
+						if(File.Exists(filename) == false)
+							continue;
 						CSAssembleInfo tmp = ReadInfoXML(filename,cID,out dummy);
 						AssemMerge(allInfo,tmp);
 					}
@@ -667,9 +671,9 @@ public class CSAssem : MonoBehaviour
 			}
 			else if(wwwDownload.isDone)
 			{
-				// contentID is the one set when the download started. Only one download runs at a
-				// time, so it still names this request.
-				string folderName = AddEndSep(Application.temporaryCachePath) + contentID;
+				// The folder name is taken from the request URL, so it names this request even if
+				// contentID was changed while the download was pending.
+				string folderName = AddEndSep(Application.temporaryCachePath) + Path.GetFileNameWithoutExtension(wwwDownload.url);
 				if(Directory.Exists(folderName) == false)
 				{
 					Directory.CreateDirectory(folderName);

@@ -176,4 +176,18 @@ public class AssemTests : IDisposable
 		Assert.NotNull(GameObject.Find("root_cs7 - cam"));
 		Assert.Null(GameObject.Find("root_cs7 - chr1"));
 	}
+
+	// A cached folder whose content could not be split has no info.xml: it is left out of the
+	// parts, and the chosen package still assembles.
+	[Fact]
+	public void AFolderThatCouldNotBeSplitIsLeftOut()
+	{
+		Cached("cs3");
+		Directory.CreateDirectory(Path.Combine(cache, "cs9"));
+		File.WriteAllText(Path.Combine(cache, "cs9", "content.cscu"), "no package");
+		Assemble("cs3");
+		Click(50, 225);
+		Assert.NotNull(GameObject.Find("root_cs3 - chr1"));
+		Assert.False(File.Exists(Path.Combine(cache, "cs9", "info.xml")));
+	}
 }

@@ -13,7 +13,7 @@ namespace UnityEngine
 {
     public class WWW : IDisposable
     {
-        readonly string url;
+        public string url { get; }
         volatile bool done;
         volatile bool disposed;
         volatile string failure;
