@@ -389,6 +389,21 @@ public class EditorTests : IDisposable
 		Assert.Equal(Camera.main.fieldOfView, gizmo.fieldOfView);
 	}
 
+	// A drag far down in View mode stops the view camera looking straight down on its interest;
+	// a drag back up tilts it away from there again.
+	[Fact]
+	public void ViewModeTiltsBackFromThePole()
+	{
+		Open("--frames", "5");
+		CameraBehaviour view = Camera.main.GetComponent<CameraBehaviour>();
+		Click(Bar("View"));
+		Then("--drag", "500,100,500,700");
+		Float3 eye = view.Position.Value - view.Interest.Value;
+		Assert.Equal(eye.Length(), eye.Y, 2);
+		Then("--drag", "500,500,500,400");
+		Assert.True(view.Position.Value.Y - view.Interest.Value.Y < eye.Y - 1);
+	}
+
 	// "A/B/C" makes or reuses one node a segment, with the argument on the last; adding a path
 	// again replaces its argument unless the new one is null.
 	[Fact]

@@ -158,6 +158,9 @@ namespace CSBasicPlugin
 			float angYcorrect = -(angX - angY);
 
 			Vector3 aX = Vector3.Cross(cv, Vector3.up).normalized;
+			// Looking straight up or down the cross product is zero; the camera's right, with z negated
+			// into the data's handedness, is then the same axis.
+			if (aX.sqrMagnitude == 0f) { Vector3 r = cam.transform.right; aX = new Vector3(r.x, r.y, -r.z); }
 
 			cv = Quaternion.AngleAxis(mouseX, Vector3.up) * cv;
 			cv = Quaternion.AngleAxis(angYcorrect, aX) * cv;
