@@ -25,6 +25,8 @@ public class CSCSCUAssemblyMode : MonoBehaviour
 
 	ComboBoxControl _cboxCharacterMotion;
 
+	List<GameObject> _roots = new List<GameObject>();
+
 	/// <summary>
 	/// Collects camera, character, small-object and BG nodes from every loaded file and adds one
 	/// combo box for each list. Any selection change calls ModifySelection.
@@ -102,6 +104,12 @@ public class CSCSCUAssemblyMode : MonoBehaviour
 	}
 	
 	void ModifySelection( object o ) {
+		foreach (GameObject oldRoot in _roots) {
+			if (oldRoot != null) {
+				Destroy(oldRoot);
+			}
+		}
+		_roots.Clear();
 		// Each call makes one new "_root" for each loaded file, whether or not any node matches
 		// the selection.
 		foreach (KeyValuePair<string, XmlTreeBinary> file in _dicCSCU) {
@@ -113,6 +121,7 @@ public class CSCSCUAssemblyMode : MonoBehaviour
 			List<XmlTreeBinary.Node> bg = new List<XmlTreeBinary.Node>();
 		
 			GameObject root= new GameObject("_root");
+			_roots.Add(root);
 
 			CSCUExtructObj co = new CSCUExtructObj ();
 			co.GetElements(file.Value, ref xmlTreeRoot, ref cameras, ref characters, ref smallobject, ref bg);

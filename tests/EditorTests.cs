@@ -246,6 +246,7 @@ public class EditorTests : IDisposable
 		Click("Broom");
 		Assert.Equal("Broom", boxes[4]._button.GetComponentInChildren<UnityEngine.UI.Text>().text);
 		CharacterBehaviour character = Object.FindObjectsOfType<CharacterBehaviour>().Last(c => c.name == "Bchr");
+		Assert.Equal(2, Object.FindObjectsOfType<Transform>().Count(t => t.name == "_root"));
 		LaFCurve arm = ((AnimNodeFCurve)((CharacterMotion)character.Actor.Mixer.Clips.Single().Motion.ExtData).MotionNodes.Single().Animations[(int)AnimTransform.EParam.rotz]).FCurve;
 		Assert.Equal(45f, arm.Keys.Last().Value);
 		Assert.Contains(Object.FindObjectsOfType<RoomObjectBehaviour>(), r => r.name == "Broom");
