@@ -103,7 +103,7 @@ namespace CSInterface
 		public static bool ImportCSCU(string o)
 		{
 			bool flag = false;
-			FileStream sr = new FileStream(o, FileMode.Open);
+			FileStream sr = new FileStream(o, FileMode.Open, FileAccess.Read);
 			if(sr != null)
 			{
 				flag = ImportCSCU (sr);
@@ -139,6 +139,7 @@ namespace CSInterface
 				obj.SendMessage("SetCameraInputable", false);
 				return true;
 			}
+			Object.Destroy(rootObj);
 			return false;
 		}
 
