@@ -294,9 +294,14 @@ namespace CSViewer
                         WWW www = new WWW("file://"+audioURL);
                         audioClip = www.audioClip;
                         audioClip.name = Path.GetFileNameWithoutExtension(localFileName);
-                        while(!audioClip.isReadyToPlay)
+                        while(!audioClip.isReadyToPlay && !www.isDone && string.IsNullOrEmpty(www.error))
                         {
                             yield return www;
+                        }
+                        if(!string.IsNullOrEmpty(www.error))
+                        {
+                            audioClip = null;
+                            break;
                         }
                         
                         //OGG読み込みが完了したら再生可能にする
