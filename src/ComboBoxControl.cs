@@ -58,7 +58,7 @@ public class ComboBoxControl : MonoBehaviour {
 
 	/// <summary>
 	/// Raises SelectChanged only when a different non-null item is chosen; the caption is refreshed
-	/// in every case.
+	/// whenever there is a selection.
 	/// </summary>
 	public void MenuSelected(object arg)
 	{
@@ -70,9 +70,8 @@ public class ComboBoxControl : MonoBehaviour {
 			if(SelectChanged != null)
 				SelectChanged(item);
 		}
-		// Throws if nothing has ever been selected, since the selection starts out null.
 		var text = _button.GetComponentInChildren<Text>();
-		if(text != null)
+		if(text != null && _selection != null)
 			text.text = _selection.Name;
 	}
 
@@ -98,7 +97,7 @@ public class ComboBoxControl : MonoBehaviour {
 		}
 
 		var text = _button.GetComponentInChildren<Text>();
-		if(text != null)
+		if(text != null && _selection != null)
 			text.text = _selection.Name;
 	}
 	// Use this for initialization
