@@ -62,6 +62,8 @@ public class SvgTests
 	[InlineData("m0 0 l10 0 l0 10 l-10 0 z", 100)]
 	[InlineData("M0 0 H10 V10 H0 Z", 100)]
 	[InlineData("M0 0 h10 v10 h-10 z", 100)]
+	[InlineData("m0 0 10 0 0 10 -10 0 z", 100)]
+	[InlineData("M0 0 L1e1 0 L1e1 1e1 L0 1.0e+1 Z", 100)]
 	public void PathCommandsAbsoluteAndRelative(string d, float area)
 	{
 		var mesh = Show("<svg><path d=\"" + d + "\"/></svg>", "mesh5").Concat(Show("<svg><path d=\"" + d + "\"/></svg>", "mesh4")).First();

@@ -47,6 +47,9 @@ namespace SVGReader
             return false;
         }
 
+        // Numbers taken by one M, L, H, V, C, S, Q, T, A or Z, in SVGPathCommand order.
+        static private readonly int[] ValueCount = { 2, 2, 1, 1, 6, 4, 4, 2, 7, 0 };
+
         static private float ReadFloat(string s, out int numChar)
         {
             numChar = 0;
@@ -54,18 +57,20 @@ namespace SVGReader
             {
                 while (numChar < s.Length)
                 {
-                    if (IsNumber(s[numChar]))
+                    char c = s[numChar];
+                    bool exponent = numChar > 0 && (s[numChar - 1] == 'e' || s[numChar - 1] == 'E');
+                    if (IsNumber(c) || c == 'e' || c == 'E' || (c == '+' && exponent))
                     {
                         // A '-' after the first character starts the next number, so "10-5" reads
-                        // as 10 then -5.
-                        if (numChar > 0 && s[numChar] == '-') break;
+                        // as 10 then -5; after an exponent 'e' it is the exponent's sign.
+                        if (numChar > 0 && c == '-' && !exponent) break;
                         ++numChar;
                     }
                     else break;
                 }
-                // Parsing uses the current culture, so a decimal comma culture misreads "1.5". A
+                // Parsing uses the invariant culture, so "1.5" reads the same in every culture. A
                 // lone "-" or "." throws FormatException.
-                return float.Parse(s.Substring(0,numChar));
+                return float.Parse(s.Substring(0,numChar), System.Globalization.CultureInfo.InvariantCulture);
             }
             else return 0;
         }
@@ -92,7 +97,16 @@ namespace SVGReader
                     if (numChar > 0)
                     {
                         s = s.Substring(numChar);
-                        // Numbers before any command letter are dropped.
+                        // Numbers before any command letter are dropped. Numbers past a full
+                        // set repeat the command; after a move they are lines.
+                        if (lastPoint != null && lastPoint.values.Count > 0 && lastPoint.values.Count == ValueCount[(int)lastPoint.command])
+                        {
+                            retPoints.Add(lastPoint);
+                            SVGPathPoint next = new SVGPathPoint();
+                            next.command = lastPoint.command == SVGPathCommand.M ? SVGPathCommand.L : lastPoint.command;
+                            next.relative = lastPoint.relative;
+                            lastPoint = next;
+                        }
                         if(lastPoint!=null)lastPoint.values.Add(val);
                     }
                 }
@@ -203,8 +217,8 @@ namespace SVGReader
         }
         
         /// <summary>
-        /// Each path point command adds points to the current polygon; Z closes it and starts
-        /// another with the same style.
+        /// Each path point command adds points to the current polygon; Z, or an M after drawn
+        /// points, closes it and starts another with the same style.
         /// </summary>
         public List<SVGGPolygon> ConvertToPolygon(int accuracy)
         {
@@ -220,6 +234,12 @@ namespace SVGReader
                 switch (p.command)
                 {
                     case SVGPathCommand.M:
+                        if (poly.points.Count > 0)
+                        {
+                            retPolys.Add(poly);
+                            poly = new SVGGPolygon();
+                            poly.style = style;
+                        }
                         // A relative move is measured from the current point.
                         if (p.relative) lastPoint += p.Vector;
                         else lastPoint = p.Vector;
