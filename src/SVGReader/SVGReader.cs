@@ -66,8 +66,7 @@ namespace SVGReader
                                             do
                                             {
                                                 // Attribute names are lower-cased too, so the
-                                                // camel-case "viewBox" case never matches and
-                                                // viewBox stays unset.
+                                                // camel-case "viewBox" is matched as "viewbox".
                                                 switch (reader.Name.ToLower())
                                                 {
                                                     case "x":
@@ -86,7 +85,7 @@ namespace SVGReader
                                                         ret.height = SVGUnitSize.Parse(reader.Value);
                                                         break;
 
-                                                    case "viewBox":
+                                                    case "viewbox":
                                                         ret.viewBox = SVGRect.Parse(reader.Value);
                                                         break;
                                                 }
@@ -331,7 +330,7 @@ namespace SVGReader
                                                             w.id = reader.Value;
                                                             break;
                                                         
-                                                        case "viewBox":
+                                                        case "viewbox":
                                                             w.viewBox = SVGRect.Parse(reader.Value);
                                                             break;
                                                     }

@@ -10,17 +10,17 @@ namespace SVGReader
         public double height;
 
         /// <summary>
-        /// Expects four space-separated numbers "x y width height"; fewer parts throw
-        /// IndexOutOfRangeException, and double runs of spaces give empty parts that fail to parse.
+        /// Expects four numbers "x y width height" separated by spaces or commas; fewer parts throw
+        /// IndexOutOfRangeException.
         /// </summary>
         public static SVGRect Parse(string s)
         {
-            string[] sSizes = s.Split(' ');
+            string[] sSizes = s.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
             SVGRect retRect = new SVGRect();
-            retRect.x = double.Parse(sSizes[0]);
-            retRect.y = double.Parse(sSizes[1]);
-            retRect.width = double.Parse(sSizes[2]);
-            retRect.height = double.Parse(sSizes[3]);
+            retRect.x = double.Parse(sSizes[0], System.Globalization.CultureInfo.InvariantCulture);
+            retRect.y = double.Parse(sSizes[1], System.Globalization.CultureInfo.InvariantCulture);
+            retRect.width = double.Parse(sSizes[2], System.Globalization.CultureInfo.InvariantCulture);
+            retRect.height = double.Parse(sSizes[3], System.Globalization.CultureInfo.InvariantCulture);
             return retRect;
         }
     }
