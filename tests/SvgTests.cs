@@ -114,6 +114,15 @@ public class SvgTests
 		Assert.Equal(pixels, mesh.vertices.Max(v => v.x), 3);
 	}
 
+	[Theory]
+	[InlineData("-5", -5)]
+	[InlineData("1e1", 10)]
+	public void SignedAndExponentLengths(string x, float left)
+	{
+		var mesh = Show("<svg><rect x=\"" + x + "\" y=\"0\" width=\"3\" height=\"3\"/></svg>", "mesh4")[0];
+		Assert.Equal(left, mesh.vertices.Min(v => v.x), 3);
+	}
+
 	[Fact]
 	public void ConcavePolygonIsTriangulatedInside()
 	{

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 
 namespace SVGReader
@@ -31,14 +32,17 @@ namespace SVGReader
             ret.Type = UnitType.None;
             { // 数値から抜き出し
                 int p = -1;
-                // The number ends at the first character that is not a digit or ".", so a sign or
-                // exponent like "-5" or "1e3" is read as a unit.
+                // The number ends at the first character that is not a digit, ".", a sign or
+                // an exponent, so "-5" or "1e3" are read as numbers.
                 for (int i = 0; i < s.Length; i++)
                 {
                     char pp = s[i];
                     if (pp < '0' || pp > '9')
                     {
-                        if (pp != '.')
+                        if (pp != '.'
+                            && !((pp == '-' || pp == '+') && (i == 0 || s[i - 1] == 'e' || s[i - 1] == 'E'))
+                            && !((pp == 'e' || pp == 'E') && i > 0 && i + 1 < s.Length
+                                && ((s[i + 1] >= '0' && s[i + 1] <= '9') || s[i + 1] == '-' || s[i + 1] == '+')))
                         {
                             p = i;
                             break;
@@ -98,7 +102,7 @@ namespace SVGReader
                 }
                 {
                     // If the number part fails to parse, TryParse leaves Value at 0.
-                    if (double.TryParse(s.Substring(0, p), out ret.Value))
+                    if (double.TryParse(s.Substring(0, p), NumberStyles.Float, CultureInfo.InvariantCulture, out ret.Value))
                     {
 
                     }
