@@ -41,6 +41,8 @@ public class SvgUpload : MonoBehaviour
 	{
 		grab = true;
 		saveID = id;
+		grabPictureID = 0;
+		pictures.Clear();
 	}
 
 	/// <summary>
@@ -66,7 +68,7 @@ public class SvgUpload : MonoBehaviour
 				for ( int k = 0 ; k < NUM_PICTURES ; k ++ ) {
 					// Each frame starts when the previous frame's set ends, wrapping from the last
 					// back to the first. The "0s" start kicks off frame 0, so the animation loops.
-					sw.WriteLine( "<set A:href=\"#i{0:0000}\" id=\"a{0:0000}\" dur=\"" + (int)(pictures[k].elapsed*1000) + "ms\" begin=\"a{1:0000}.end;0s\" attributeName=\"width\" to=\"100%\" />" , k , (k + NUM_PICTURES - 1) % NUM_PICTURES );
+					sw.WriteLine( "<set A:href=\"#i{0:0000}\" id=\"a{0:0000}\" dur=\"" + (int)(pictures[k].elapsed*1000) + "ms\" begin=\"a{1:0000}.end" + ( k == 0 ? ";0s" : "" ) + "\" attributeName=\"width\" to=\"100%\" />" , k , (k + NUM_PICTURES - 1) % NUM_PICTURES );
 				}
 				sw.WriteLine( "</svg>" );
 				sw.Flush();

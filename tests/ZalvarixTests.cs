@@ -174,6 +174,14 @@ public class ZalvarixTests : IDisposable
 		Assert.Equal(100, svg.Split(new[] { "<image id=" }, StringSplitOptions.None).Length - 1);
 		Assert.Equal(100, svg.Split(new[] { "<set " }, StringSplitOptions.None).Length - 1);
 		Assert.Contains("A:href=\"data:image/png;base64,iVBORw0KGgo", svg);
+		// Only frame 0 starts at 0s; each other frame follows the one before it.
+		Assert.Contains("begin=\"a0099.end;0s\"", svg);
+		Assert.Contains("begin=\"a0000.end\"", svg);
+
+		// A second right click grabs 100 new frames before it builds (and logs the size of) another SVG.
+		string built = "\n" + svg.Length + ":";
+		Then("--rclick", Show, "--frames", "10");
+		Assert.Equal(1, log.ToString().Split(new[] { built }, StringSplitOptions.None).Length - 1);
 	}
 
 	[Fact]
