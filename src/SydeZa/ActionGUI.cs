@@ -134,10 +134,10 @@ namespace SydeZa {
 			TexHeight = texHeight;
 			numU = texWidth / w;
 			numV = texHeight / h;
-			SizeUV.x = 1.0f / numU;
-			SizeUV.y = 1.0f / numV;
-			uv.width = 1.0f / numU;
-			uv.height = 1.0f / numV;
+			SizeUV.x = (float)w / texWidth;
+			SizeUV.y = (float)h / texHeight;
+			uv.width = SizeUV.x;
+			uv.height = SizeUV.y;
 			// Shrinks the cell by one texel so that, with the half-texel offset in SetUVAnim,
 			// sampling stays inside the cell.
 			if (halfPixel) {
@@ -152,8 +152,8 @@ namespace SydeZa {
 		/// </summary>
 		public void SetUVAnim(int i) {
 			if (numU <= 0||numV <= 0) return;
-			uv.x = 1.0f / numU * (i % numU);
-			uv.y = 1.0f - 1.0f / numV * (1 + i / numU);
+			uv.x = SizeUV.x * (i % numU);
+			uv.y = 1.0f - SizeUV.y * (1 + i / numU);
 			if (halfPixel) {
 				uv.x += 0.5f / TexWidth;
 				uv.y += 0.5f / TexHeight;
