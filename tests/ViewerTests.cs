@@ -441,6 +441,20 @@ public class ViewerTests : IDisposable
 	}
 
 	[Fact]
+	public void GuiBatchGrowsFromOneToSixteenQuads()
+	{
+		GameObject obj = new GameObject("GUI");
+		ActionGUIBatch batch = new ActionGUIBatch();
+		batch.Setup(obj, new Material(Shader.Find("Unlit/Transparent")));
+		batch.guiItems.Add(new ActionGUI());
+		batch.Update();
+		for (int i = 0; i < 15; i++)
+			batch.guiItems.Add(new ActionGUI());
+		batch.Update();
+		Assert.Equal(64, obj.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+	}
+
+	[Fact]
 	public void GuiHitTests()
 	{
 		ActionGUI quad = new ActionGUI();

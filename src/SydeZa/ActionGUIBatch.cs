@@ -69,9 +69,9 @@ namespace SydeZa {
 			Vector3[] vs = mesh.vertices;
 			Vector2[] uvs = mesh.uv;
 			Color32[] colors32 = mesh.colors32;
-			// Compares the item count with vertexCount*4, which rarely holds, so the arrays are
-			// usually rebuilt and the mesh cleared each frame.
-			if (guiItems.Count != mesh.vertexCount * 4) {
+			// Compares four vertices per item with vertexCount; the arrays are rebuilt and the
+			// mesh cleared only when the item count changes.
+			if (guiItems.Count * 4 != mesh.vertexCount) {
 				vs = new Vector3[guiItems.Count * 4];
 				uvs = new Vector2[guiItems.Count * 4];
 				// Without IsColored the color array stays as read from the mesh, and item colors
@@ -125,7 +125,7 @@ namespace SydeZa {
 			}
 			// Triangles are rebuilt when this ratio differs, and after a Clear the triangle array
 			// is empty.
-			if (mesh.triangles.Length * 6 != vs.Length * 4) {
+			if (mesh.triangles.Length * 4 != vs.Length * 6) {
 				// create triangles
 				int[] tri = new int[guiItems.Count * 6];
 				for(int i = 0; i < n; i++) {
