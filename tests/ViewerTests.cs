@@ -441,6 +441,20 @@ public class ViewerTests : IDisposable
 	}
 
 	[Fact]
+	public void ClipOffsetAfterClipWithoutBlend()
+	{
+		ActionMixer mixer = new ActionMixer();
+		foreach (bool blend in new[] { false, true })
+		{
+			MotionClip clip = new MotionClip();
+			clip.Motion.ExtData = new CharacterMotion(new System.Collections.Generic.List<AnimTransform>());
+			clip.Transition = blend ? new CharacterTransition() : null;
+			mixer.Clips.Add(clip);
+		}
+		mixer.UpdateClipOffset();
+	}
+
+	[Fact]
 	public void GuiBatchGrowsFromOneToSixteenQuads()
 	{
 		GameObject obj = new GameObject("GUI");

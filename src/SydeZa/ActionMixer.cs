@@ -162,6 +162,8 @@ namespace SydeZa
 							
 							// オフセットをクリアしてポジション検索
 							trans.OffsetTransform.SetIdentity();
+							if (motionExt2 == null || prevTrans == null)
+								continue;
 							
 							// 前のクリップの終端に対してのべた乗せ行列
 							Matrix44	prevMtx = prevTrans.GetMotionEndMatrix(trans.RefMotionID, prevClip.Motion, prevClip.EndMotionFrame, trans.IgnoreY);
