@@ -264,10 +264,12 @@ namespace SydeZa
 		/// </summary>
 		public override void Remove()
 		{
-			// Only detaches the nodes from their parents; they stay in m_listNode and Skel.Nodes.
+			// Detaches the nodes from their parents and takes them out of Skel.Nodes and m_listNode.
 			foreach(SkeletonNode node in m_listNode){
 				node.ModifyParent(null);
+				Skel.Nodes.Remove(node);
 			}
+			m_listNode = new SkeletonNodeList();
 
 			Skel.AdditionalBoneList.Remove(this);
 		}
