@@ -51,7 +51,7 @@ namespace SydeZa
         }
         
         /// <summary>
-        /// StaticValue is not copied, so a clone of a keyless node returns 0.
+        /// StaticValue is copied, so a clone of a keyless node returns the same value.
         /// </summary>
         override public AnimNode Clone()
         {       
@@ -60,6 +60,7 @@ namespace SydeZa
             node.TargetName = this.TargetName;
             node.TargetAxis = this.TargetAxis;
             node.FCurve = this.FCurve.Clone();
+            node.StaticValue = this.StaticValue;
             
             return node;
         }
