@@ -44,8 +44,8 @@ namespace SydeZa
         }
 
         /// <summary>
-        /// The list is new but its keys are shared with the source; StaticValue is not copied and
-        /// resets to identity.
+        /// The list is new but its keys are shared with the source; StaticValue is copied from the
+        /// source.
         /// </summary>
         override public AnimNode Clone()
         {       
@@ -54,6 +54,7 @@ namespace SydeZa
             node.TargetName = this.TargetName;
             node.TargetAxis = this.TargetAxis;
             node.QuatKeys.AddRange(this.QuatKeys);
+            node.StaticValue = this.StaticValue;
             
             return node;
         }
