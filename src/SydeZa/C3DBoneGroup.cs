@@ -152,7 +152,11 @@ namespace SydeZa
 								}
 							} else if (is_root && !IsSkeletonRootNodeName (n.Name)) {
 								C3DNode pn = n.Parent;
-								rl.Add (pn);
+								if (pn != null) {
+									rl.Add (pn);
+								} else {
+									return false;
+								}
 							}
 						}
 						rl.Add (n);
@@ -213,6 +217,9 @@ namespace SydeZa
 		public bool SetupList (C3DNnb nnb, int list_fmt) {
 			if (Parent != null) {
 				return false;
+			}
+			if (nnb != null) {
+				Nnb = nnb;
 			}
 			if (Nnb == null) {
 				return false;
