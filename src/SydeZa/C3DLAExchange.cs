@@ -167,7 +167,7 @@ namespace SydeZa
 						
 						rootPos = posToeInNnb + ofsBetweenHips;
 					}
-					else
+					else if (posHipsDst != null && posHipsSrc != null)
 					{
 						var nnbHipsScaled = GetWorldMatrix(nnb.GetDstSpineRoot().transform, true).Translation;
 						var srcHipsScaled = GetWorldMatrix(nnb.GetSrcSpineRoot().transform, true).Translation;
@@ -746,7 +746,7 @@ namespace SydeZa
 					// moves the root by the offset again.
 					m_objLayer.GetBasicRootNode().position += ofsBetweenHips.vector3;
 				}
-				else
+				else if (hipsDst != null && hipsSrc != null)
 				{
 					var ofsBetweenHips = nnb.GetDstSpineRoot().GetScaledTranslate() - nnb.GetSrcSpineRoot().GetScaledTranslate();
 					
