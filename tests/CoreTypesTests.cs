@@ -127,6 +127,20 @@ public class CoreTypesTests
 		Near(new Vector3(1, 2, 3), back.Translation.Value);
 	}
 
+	// A bind-pose child one unit along X of a parent raised 1 and turned 90 degrees about Z.
+	[Fact]
+	public void InitialWorldPivotPositionIsTheBindPosePosition()
+	{
+		C3DNode parent = new GameObject("parent").AddComponent<C3DNode>();
+		C3DNode child = new GameObject("child").AddComponent<C3DNode>();
+		child.transform.parent = parent.transform;
+		parent.InitialTranslation = new Float3(0, 1, 0);
+		parent.InitialRotation = new Float3(0, 0, 90);
+		child.InitialTranslation = new Float3(1, 0, 0);
+		Near(child.InitialWorldMatrix.Translation.vector3, child.GetInitialWorldPivotPosition());
+		Near(new Vector3(0, 2, 0), child.GetInitialWorldPivotPosition());
+	}
+
 	static LaFCurve Curve(FCurveInterpolation interp)
 	{
 		var c = new LaFCurve();

@@ -489,7 +489,7 @@ namespace SydeZa
             C3DNode pParent = Parent;
             if (pParent != null)
             {
-                V = Float3.Transform(V, Matrix44.Invert(pParent.InitialWorldMatrix));
+                V -= pParent.PivotPosition;
                 V = Float3.Transform(V, pParent.GetInitialWorldRotateScaleMatrix33());
             }
             return V;
