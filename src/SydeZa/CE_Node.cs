@@ -179,6 +179,15 @@ namespace SydeZa
 
             m_runVertexIndex = arrIndex;
             m_runVertexMesh = arrMesh;
+
+            m_fourIndex[ 0 ] = m_runVertexIndex[ 0 ];
+            m_fourIndex[ 1 ] = m_runVertexIndex[ 1 ];
+            m_fourIndex[ 2 ] = m_runVertexIndex[ m_runVertexIndex.Length - 2 ];
+            m_fourIndex[ 3 ] = m_runVertexIndex[ m_runVertexIndex.Length - 1 ];
+            m_fourMesh[ 0 ] = m_runVertexMesh[ 0 ];
+            m_fourMesh[ 1 ] = m_runVertexMesh[ 1 ];
+            m_fourMesh[ 2 ] = m_runVertexMesh[ m_runVertexMesh.Length - 2 ];
+            m_fourMesh[ 3 ] = m_runVertexMesh[ m_runVertexMesh.Length - 1 ];
         }
 
         // index번째 제어점의 위치
@@ -722,8 +731,8 @@ namespace SydeZa
             int _vertexCount = m_runVertexIndex.Count();
             if ( _vertexCount > 4 )
             {
-                // m_fourMesh and m_fourIndex are filled only by Load, Create and ModifyVertex.
-                // InverseRunVertex does not refresh them, so the ends stay in the old order.
+                // m_fourMesh and m_fourIndex are filled by Load, Create, ModifyVertex and
+                // InverseRunVertex.
                 m_point5[ 0 ] = m_fourMesh[ 0 ].PositionDeformed[ m_fourIndex[ 0 ] ];
 
                 m_point5[ 1 ] = m_fourMesh[ 1 ].PositionDeformed[ m_fourIndex[ 1 ] ];
