@@ -191,6 +191,7 @@ public class CscuFormatTests
 			<AnimInfo><Fcurve Type=""FovY""><Fcurve-Key Value=""30"" Interpolation=""LINEAR"" Tag=""a"" Mouth=""o"">0</Fcurve-Key>
 				<Fcurve-Key Value=""60"" Interpolation=""CONSTANT"">90</Fcurve-Key></Fcurve>
 				<QuatKeys Type=""Turn""><Quat-Key X=""0"" Y=""0"" Z=""0"" W=""1"">0</Quat-Key></QuatKeys>
+				<Param Name=""Unknown"" Value=""1""/>
 				<Param Name=""Position"" X=""4"" Y=""5"" Z=""6""/></AnimInfo>
 			</ActionNodeClip></Camera></celsysdocument>";
 		ActionMixer mixer = new ActionMixer();

@@ -472,6 +472,8 @@ namespace SydeZa
                     case "Param":
                         String name = cnode.Attributes["Name"].Value;
                         ValueObj obj = mixer.GetParam(name);
+                        if (obj == null)
+                            break;
                         // The parameter is asked for all three shapes, but the first match wins in
                         // the order single, vector, quaternion. A parameter that matches none of
                         // them is skipped without error.
