@@ -287,6 +287,22 @@ public class CscuFormatTests
 	}
 
 	[Fact]
+	public void BinaryCscuLoadsWithoutAMainCamera()
+	{
+		Engine.Reset();
+		StringWriter log = new StringWriter();
+		Engine.Log = log;
+		CSCUFileBin loader = new CSCUFileBin();
+		loader.CaptionFont = new GameObject("font");
+		loader.CaptionFont.AddComponent<TextMesh>().font = new Font();
+		loader.CaptionFont.SetActive(false);
+		Assert.True(loader.Load(CscuBuilder.Bytes(CscuBuilder.Scene(), "cscu0100"), new Dictionary<string, byte[]>()));
+		Assert.NotNull(Find<TimeKeeper>("TimeKeeper"));
+		Engine.Run(5);
+		Assert.False(log.ToString().Contains("Exception"), log.ToString());
+	}
+
+	[Fact]
 	public void CscuWithAnotherHeaderIsRefused()
 	{
 		NewScene();

@@ -1481,7 +1481,7 @@ namespace SydeZa
 
                         case "Camera":
 
-                            if (!_ignoreCameraMotion)
+                            if (!_ignoreCameraMotion && CSCUCamera != null)
                             {
                                 Camera target = CSCUCamera;
 
