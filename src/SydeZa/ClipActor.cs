@@ -125,8 +125,8 @@ namespace SydeZa
             byte[] motion, TimeKeeper tk)
             : base(root, fn, convHand, motion, tk)
         {
-            // Stays null when the object has no "__GroupRoot" child. Update and LateUpdate use it
-            // unguarded whenever MeshDeform.AlwaysScalable is set.
+            // Stays null when the object has no "__GroupRoot" child. Update and LateUpdate then
+            // skip rescaling it.
             groupRoot = objRoot.transform.FindChild("__GroupRoot");
 
             //@ルート以下の解析
@@ -589,14 +589,15 @@ namespace SydeZa
                             // same rotation as negating only x and y.
                             v3Pos.Z = -v3Pos.Z;
                         }
+                        Vector3 scaledPos = v3Pos.vector3 * UnitScale;
                         if (isBlend)
                         {
-                            v3Pos = Float3.Lerp(t.localPosition, v3Pos, weight);
+                            scaledPos = Vector3.Lerp(t.localPosition, scaledPos, weight);
                         }
 
-                        // Blending happens in transform space before scaling, so t.localPosition
-                        // is lerped as it stands against the unscaled position.
-                        t.localPosition = v3Pos.vector3 * UnitScale;
+                        // Blending happens after scaling, so t.localPosition is lerped as it
+                        // stands against the scaled position.
+                        t.localPosition = scaledPos;
                     }
                     Quaternion q = QuaternionUtil.QuaternionFromMatrix(mtxRot2.matrix);
                     if (isConvertHand)
@@ -676,7 +677,7 @@ namespace SydeZa
                         break;
                 }
             }
-            if (MeshDeform.AlwaysScalable)
+            if (groupRoot != null && MeshDeform.AlwaysScalable)
             {
                 // The group root is set to scale 1 while the skeleton is transferred, and restored
                 // to TotalScale afterwards.
@@ -716,7 +717,7 @@ namespace SydeZa
                 exchange.ToLAHand();
             }
 
-            if (MeshDeform.AlwaysScalable)
+            if (groupRoot != null && MeshDeform.AlwaysScalable)
             {
                 groupRoot.localScale = Vector3.one * TotalScale;
             }
@@ -775,7 +776,7 @@ namespace SydeZa
             //メッシュ側にアニメーションを反映する－air形式の場合
             if (Visibility.Value)
             {
-                if (MeshDeform.AlwaysScalable)
+                if (groupRoot != null && MeshDeform.AlwaysScalable)
                 {
                     groupRoot.localScale = Vector3.one * TotalScale;
                 }
