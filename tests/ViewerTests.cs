@@ -128,6 +128,8 @@ public class ViewerTests : IDisposable
 		Assert.Equal(clock.CurrentTime - clock.StartTime, audio.time, 3);
 		AssertFollowsMotions();
 		Assert.Equal("こんにちは", GameObject.Find("caption").GetComponent<GUIText>().text);
+		// The caption's horizontalalign is 1: left.
+		Assert.Equal(TextAlignment.Left, GameObject.Find("caption").transform.GetComponentInChildren<TextMesh>().alignment);
 		Assert.Equal(0f, Find("room/__GroupRoot/room_root/room_arm").localPosition.z);
 		Assert.Equal("skin.png", Find("room/__GroupRoot/room_bodyMesh").GetComponent<Renderer>().sharedMaterials[0].mainTexture.name);
 

@@ -276,10 +276,9 @@ namespace SydeZa
             objGUI.transform.parent = objRoot.transform;
             objGUI.SetActive(false);
 
-            // screenRatio is computed from the 600 default before the camera's ScreenHeight is
-            // read, so it always scales against 600 while lineSpacing uses the camera height.
+            // screenRatio is computed after the camera's ScreenHeight is read, so it scales
+            // against the same height as lineSpacing.
             int screenHeight = 600;
-            float screenRatio = (float)Screen.height / (float)screenHeight;
             if (Camera.main != null)
             {
                 CameraBehaviour camBehaviour = Camera.main.GetComponent<CameraBehaviour>();
@@ -288,6 +287,7 @@ namespace SydeZa
                     screenHeight = camBehaviour.ScreenHeight;
                 }
             }
+            float screenRatio = (float)Screen.height / (float)screenHeight;
 
             foreach (MotionClip clip in Mixer.Clips)
             {
@@ -316,6 +316,7 @@ namespace SydeZa
 
                     float planeWidth = int.Parse(clip.AdditionalData["planewidth"]) * screenRatio;
 
+                    objRoot.GetComponent<GUIText>().fontSize = info.size;
                     objRoot.GetComponent<GUIText>().text = clip.AdditionalData["text"];
                     // Reuses the shared GUIText to measure wrapped text, leaving the last outlined
                     // clip's text in it.
@@ -489,24 +490,23 @@ namespace SydeZa
                         switch (current.AdditionalData["horizontalalign"])
                         {
                             case "1":
-                                gui.alignment = TextAlignment.Left;
+                                align = TextAlignment.Left;
                                 // Moves left by half the unused plane width so the text's left
                                 // edge lines up with the box.
                                 pos.x = viewPosX - (planeWidth - guiRect.width) / Screen.width * 0.5f;
                                 break;
 
                             case "2":
-                                gui.alignment = TextAlignment.Center;
+                                align = TextAlignment.Center;
                                 pos.x = viewPosX;
                                 break;
 
                             case "4":
-                                gui.alignment = TextAlignment.Right;
+                                align = TextAlignment.Right;
                                 pos.x = viewPosX + (planeWidth - guiRect.width) / Screen.width * 0.5f;
                                 break;
                         }
-                        // This resets the GUIText to centre, overriding the case branches; the
-                        // left or right placement survives only through pos.x.
+                        // Applies the alignment chosen in the case branches to the GUIText.
                         gui.alignment = align;
 
                         TextAnchor anchor = TextAnchor.MiddleCenter;
@@ -619,7 +619,7 @@ namespace SydeZa
                 if (objGUI != null)
                 {
                     objGUI.SetActive(false);
-                    SetTextMeshEnable(false);
+                    SetTextMeshEnable(current != null);
                 }
             }
         }
