@@ -302,6 +302,44 @@ public class CscuFormatTests
 		Assert.False(log.ToString().Contains("Exception"), log.ToString());
 	}
 
+	// A BG whose first layout moves room_arm 5 along z and whose second, chosen by the Layout
+	// curve from frame 60 on, leaves it; room_arm is also a movable part at rest. Under the second
+	// layout the arm is back at its place.
+	[Fact]
+	public void BgLayoutSwitchPutsBackANodeTheNewLayoutLeaves()
+	{
+		StringWriter log = NewScene();
+		XmlTreeBinary scene = CscuBuilder.Scene();
+		scene.Root.ChildNodes.RemoveAll(n => n.Name == "Caption");
+		XmlTreeBinary.Node bg = scene.Root.ChildNodes.First(n => n.Name == "BG");
+		bg.ChildNodes.First(n => n.Name == "Motion").Value = CscuBuilder.Motion("General", clip =>
+			CscuBuilder.Curve(clip.AddChild("AnimInfo"), "Layout", null, 0f, 1f));
+		Matrix44 moved = Matrix44.Identity;
+		moved.M43 = 5;
+		XmlTreeBinary.Node layouts = bg.AddChild("LayoutPresetList");
+		foreach (string[] uuids in new[] { new[] { "room_arm-uuid" }, new string[0] })
+		{
+			XmlTreeBinary.Node p = layouts.AddChild("LayoutPreset");
+			p.AddAttribute("Name", "layout" + layouts.ChildNodes.Count);
+			p.AddChild("NodeUUIDs", uuids);
+			p.AddChild("OffsetMatrices", uuids.Select(u => moved).ToArray());
+			p.AddChild("InvisibleList", new string[0]);
+		}
+		XmlTreeBinary.Node door = bg.AddChild("MovablePresetList").AddChild("MovablePreset");
+		door.AddAttribute("Name", "door");
+		door.AddAttribute("NodeUUID", "room_arm-uuid");
+		door.AddChild("TimeIndices", new[] { 0 });
+		door.AddChild("OffsetMatrices", new[] { Matrix44.Identity });
+		door.AddChild("BaseScales", new[] { 1f });
+		Assert.True(new CSCUFileBin().Load(CscuBuilder.Bytes(scene, "cscu0100"), new Dictionary<string, byte[]>()));
+
+		Engine.Run(10);
+		Assert.Equal(-5f, Find<Transform>("room_arm").localPosition.z, 4);
+		Engine.Run(30);
+		Assert.False(log.ToString().Contains("Exception"), log.ToString());
+		Assert.Equal(0f, Find<Transform>("room_arm").localPosition.z, 4);
+	}
+
 	[Fact]
 	public void CscuWithAnotherHeaderIsRefused()
 	{

@@ -97,9 +97,11 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 		// before the first rescale.
 		if (MeshDeform.AlwaysScalable && groupRoot != null) {
 			C3DNode gnode = groupRoot.GetComponent<C3DNode>();
-			gnode.LocalScaling = Vector3.one * TotalScale;
-			initialLocalPos = gnode.LocalTranslation;
-			gnode.LocalTranslation = initialLocalPos * UnitScale;
+			if (gnode != null) {
+				gnode.LocalScaling = Vector3.one * TotalScale;
+				initialLocalPos = gnode.LocalTranslation;
+				gnode.LocalTranslation = initialLocalPos * UnitScale;
+			}
 		}
 	}
 	
@@ -125,7 +127,7 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 
 		MotionLoad();
 		
-		if (layoutPresetHolder != null) {
+		if (layoutPresetHolder != null && layoutPresetHolder.layoutPreset != null) {
 			foreach (LayoutPreset preset in  layoutPresetHolder.layoutPreset) {
 				if (preset.NodeUUIDs != null) {
 					foreach (string UUID in preset.NodeUUIDs) {
@@ -177,6 +179,8 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 					foreach (KeyValuePair<C3DNode, LayoutedTransform> pair in moveObjSet) {
 						pair.Key.LocalTranslation = pair.Key.InitialTranslation;
 						pair.Key.LocalRotation = pair.Key.InitialRotation;
+						pair.Value.rot = pair.Key.InitialQuaternion;
+						pair.Value.pos = pair.Key.InitialTranslation;
 					}
 					if (preset.NodeUUIDs != null) {
 						int count = preset.NodeUUIDs.Length;
@@ -233,7 +237,7 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 	
 	private void UpdateMovable()
 	{
-		if (movablePresetHolder != null) {
+		if (movablePresetHolder != null && movablePresetHolder.movablePreset != null) {
 			int count = movablePresetHolder.movablePreset.Length;
 			for (int i = 0; i < count; ++i) {
 				float param = movableParamList[i].Value;
@@ -301,8 +305,10 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 		MotionPlayer.Play(Mixer, frame, dicParams);
 		if (MeshDeform.AlwaysScalable && groupRoot != null) {
 			C3DNode gnode = groupRoot.GetComponent<C3DNode>();
-			gnode.LocalScaling = Vector3.one * UnitScale;
-			gnode.LocalTranslation = initialLocalPos * TotalScale;
+			if (gnode != null) {
+				gnode.LocalScaling = Vector3.one * TotalScale;
+				gnode.LocalTranslation = initialLocalPos * UnitScale;
+			}
 		}
 		// Layout runs before movables because UpdateMovable reads the poses that UpdateLayout
 		// stores.
