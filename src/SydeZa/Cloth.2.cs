@@ -163,6 +163,7 @@ namespace SydeZa
 			else//複合衣装の場合
 			{
 				List<ControlMesh> cms = new List<ControlMesh>();
+				List<AtModel> runSms = new List<AtModel>();
 				
 				//メッシュのインデックスをVertexIDに変換
 			    Patch patch = new Patch(new CubicBSpline());
@@ -191,6 +192,7 @@ namespace SydeZa
 							if(runVertices2[i] < sm.Shell.Positions.Length)
 							{
 								cms.Add(sm.Shell);
+								runSms.Add(sm);
 								break;
 							}
 							runVertices2[i] -= sm.Shell.Positions.Length;
@@ -203,10 +205,9 @@ namespace SydeZa
 						stuWarp.Name = name;
 						GetNewWarpName(stuWarp);
 						stuWarp.RunVertexIndex = runVertices2.ToArray();
-						// Here RunVertexMesh lists one entry per shell, not per index as in the
+						// RunVertexMesh lists one entry per index, as in the
 						// single-shell branch.
-						stuWarp.RunVertexMesh = new AtModel[sms.Count];
-						for (int i=0; i<sms.Count; i++) stuWarp.RunVertexMesh[i] = sms[i];
+						stuWarp.RunVertexMesh = runSms.ToArray();
 
 						m_warpList.Add(stuWarp);
 						return stuWarp;
