@@ -88,4 +88,23 @@ public class SkeletonTests
 		// The other side keeps its T pose.
 		Near(skel.GetGlobalPosition("j_kata_l") - new Float3(5.3f, 0, 0), skel.GetGlobalPosition("j_te_l"));
 	}
+
+	// Cloth collisions as ShellLoader installs them: a set named "coli" (or a CollisionGroup's own
+	// name), which names no bone, holding a group with a sphere on a bone; and a set with no name.
+	[Theory]
+	[InlineData("coli")]
+	[InlineData("")]
+	public void ClothCollisionSetInstalls(string name)
+	{
+		LaSkeleton skel = Build(false);
+		ClothCollisionData data = new ClothCollisionData { Name = name };
+		ClothCollisionGroupData group = new ClothCollisionGroupData { Name = name };
+		ColiSphere sphere = new ColiSphere { Parent = skel.FindNode("j_kata_r"), Position = new Float3(0, 1, 0), Radius = 1 };
+		group.Spheres.Add(new ClothCollisionSphereData(sphere));
+		data.Groups.Add(group);
+		Cloth cloth = (Cloth)Activator.CreateInstance(typeof(Cloth), true);
+		cloth.InitCollision(skel, data);
+		cloth.Reset();
+		cloth.Update();
+	}
 }

@@ -183,8 +183,12 @@ namespace SydeZa
 			{
 				// This branch runs only when the name is null or empty.
 				int childlen = skel.GetNodeID(Coli.Name);
-				SkeletonNode pnode = skel.Nodes[childlen];
-				mainCluster = ClothCollisionCluster.Create(pnode, 0f, Float3.Zero, true);
+				SkeletonNode pnode = null;
+				if (childlen != -1)
+				{
+					pnode = skel.Nodes[childlen];
+				}
+				mainCluster = ClothCollisionCluster.Create(pnode, 0f, Float3.Zero, pnode != null);
 			}
 			m_pClothCollisions = mainCluster;
 
