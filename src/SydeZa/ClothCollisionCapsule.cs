@@ -40,9 +40,9 @@ namespace SydeZa
 
         public override void Reset()
         {
-            // Previous and current positions are both set to the bone origin, so the first Update
-            // after a reset starts from zero movement.
-            m_vecPrevPosition = Parent.GlobalMatrix.Translation;
+            // Previous and current positions are both set to the capsule centre in world space, so
+            // the first Update after a reset starts from zero movement.
+            m_vecPrevPosition = Float3.Transform(LocalPosition, Parent.GlobalMatrix);
             m_vecPosition = m_vecPrevPosition;
             m_vecMove = Float3.Zero;
         }
