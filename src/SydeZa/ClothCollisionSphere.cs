@@ -42,7 +42,7 @@ public class ClothCollisionSphere : ClothCollisionPrimitive{
   }
 
   public override void Reset(){
-    m_vecPrevPosition = Parent.GlobalMatrix.Translation;
+    m_vecPrevPosition = Float3.Transform( LocalPosition, Parent.GlobalMatrix );
     m_vecPosition = m_vecPrevPosition;
     m_vecMove = Float3.Zero;
   }
