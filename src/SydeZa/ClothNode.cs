@@ -399,9 +399,9 @@ namespace SydeZa{
       m_pSkeletonNode.GlobalMatrix = m_matRest * matCur;
 
       //update freeze matrix
-      Matrix44 _i = Matrix44.Invert( m_pSkeletonNode.GlobalMatrix );
-      // The freeze matrix is the bone matrix times its inverse, near identity, so UpdateFreeze
-      // puts back m_matRest.
+      Matrix44 _i = Matrix44.Invert( m_matRest );
+      // The freeze matrix is the bone matrix times the inverse of m_matRest, so UpdateFreeze
+      // puts back the current bone pose.
       m_matFreeze = m_pSkeletonNode.GlobalMatrix * _i;
     }
 
