@@ -430,8 +430,9 @@ namespace SydeZa
                 {// モーション情報
                     CharacterMotion extMotion = actionNode.Motion.ExtData as CharacterMotion;
                     
-                    // This assumes the motion's ExtData is a CharacterMotion; the cast returns
-                    // null for any other type.
+                    // Part nodes are written only when the motion's ExtData is a CharacterMotion;
+                    // the cast returns null for any other type.
+                    if (extMotion != null)
                     foreach (AnimTransform motionNode in extMotion.MotionNodes)
                     {
                         XmlTreeBinary.Node node = clipNode.AddChild("Node");
