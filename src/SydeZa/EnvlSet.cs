@@ -60,9 +60,20 @@ namespace SydeZa {
 			int[] inds = new int[vertNum];
 			for(int i = 0; i < vertNum; i++)
 				inds[i] = i;
-			// Setting bone 0 to weight 0 renormalises every vertex so its weights sum to 1, with
-			// any remainder going to bone 0.
-			Set(0, inds, 0, shell, skel);
+			// Renormalise every vertex so its weights sum to 1, with a vertex that has almost no
+			// weight going to bone 0.
+			for(int i = 0; i < vertNum; i++){
+				float total = 0.0f;
+				for(int j = 0; j < nodeNum; j++)
+					total += m_eWeight[j][i];
+				if(total > 0.005f){
+					for(int j = 0; j < nodeNum; j++)
+						m_eWeight[j][i] /= total;
+				}else{
+					m_eWeight[0][i] += 1.0f - total;
+				}
+			}
+			UpdateShellEnvl(shell, skel);
 		}
 
 		/// <summary>
