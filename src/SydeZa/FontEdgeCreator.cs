@@ -90,9 +90,11 @@ namespace SydeZa
                 renderFontInfo++;
             }
             // Once every queued caption is done, the camera is detached and disabled until a
-            // resize re-enables it.
+            // resize or a newly queued caption re-enables it.
             if (renderFontInfo < listFontInfo.Count)
             {
+                GetComponent<Camera>().targetTexture = fontTexture;
+                GetComponent<Camera>().enabled = true;
                 curFontInfo = listFontInfo[renderFontInfo];
                 SetGUITextInfo(curFontInfo);
                 _isCreating = true;
