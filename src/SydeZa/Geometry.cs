@@ -116,7 +116,7 @@ namespace SydeZa
         }
 
         /// <summary>
-        /// With no points selected, num is 0 and the sum is divided by zero.
+        /// With no points selected, num is 0 and the centre is Float3.Zero.
         /// </summary>
         public Float3 SelectTagCenter
         {
@@ -129,7 +129,8 @@ namespace SydeZa
                     // The centre is taken from the deformed positions, not the rest positions.
                     ret += m_positionDeformed[this.SelectPoints[i]];
                 }
-                ret /= num;
+                if (num > 0)
+                    ret /= num;
                 return ret;
             }
         }
