@@ -192,6 +192,7 @@ namespace SydeZa
         public LaMaterial Clone()
         {
             LaMaterial clone = new LaMaterial();
+            clone.Name = this.Name;
             return clone;
         }
     }
