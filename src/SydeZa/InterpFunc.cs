@@ -170,6 +170,8 @@ namespace SydeZa
 				float v = u - 2;
 				res = - v * v / 2;
 			}
+			if ( dT < 0 )
+				res = -res;
 			return res;
 		}
 	}
