@@ -186,4 +186,15 @@ public class CoreTypesTests
 		Near(0, c.Keys[1].RightSlope);
 		Assert.True(c.GetValue(9) < 30 && c.GetValue(11) < 30);
 	}
+
+	[Fact]
+	public void ScaleOfARotationWithNoPositiveElementIsOne()
+	{
+		// 180 degrees about (1, -1, 0): every element of the 3x3 is 0 or -1.
+		var m = new Matrix44(0, -1, 0, 0, -1, 0, 0, 0, 0, 0, -1, 0, 0, 0, 0, 1);
+		Float3 scl, shr;
+		Assert.True(MatrixUtil.ExtractScalingAndShear(m, out scl, out shr, false));
+		Near(Vector3.one, scl);
+		Near(Vector3.zero, shr);
+	}
 }

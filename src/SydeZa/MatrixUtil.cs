@@ -719,13 +719,13 @@ namespace SydeZa
             // バランスをとって最大の成分で割る
             for (int i = 0; i < 3; i++)
             {
-                mx = Mathf.Max(mx, vRows[i].X);
-                mx = Mathf.Max(mx, vRows[i].Y);
-                mx = Mathf.Max(mx, vRows[i].Z);
+                mx = Mathf.Max(mx, Mathf.Abs(vRows[i].X));
+                mx = Mathf.Max(mx, Mathf.Abs(vRows[i].Y));
+                mx = Mathf.Max(mx, Mathf.Abs(vRows[i].Z));
             }
 
-            // mx is the largest signed component, starting at 0. If every element is zero or
-            // negative, no pre-scaling happens, and mx stays 0 and zeroes scl at the end.
+            // mx is the largest component magnitude, starting at 0. If every element is zero,
+            // no pre-scaling happens.
             if (mx > 0)
             {
                 for (int i = 0; i < 3; i++)
