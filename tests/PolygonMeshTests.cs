@@ -157,4 +157,12 @@ public class PolygonMeshTests
 			Assert.True(Near(patch.Normals[i], new Float3(0, (float)Math.Sqrt(0.5 * faces), 0)), "depth " + i);
 		}
 	}
+
+	[Fact]
+	public void SphereRingsAreSpacedEvenlyInV()
+	{
+		// Rings at 45, 90 and 135 degrees between the top pole (V 0) and the bottom pole (V 1).
+		PolygonMesh s = MeshCreator.CreateSphere(4, 3, 1);
+		Assert.Equal(new[] { 0f, 0.25f, 0.5f, 0.75f, 1f }, s.UV.Select(uv => uv.Y).Distinct().OrderBy(v => v));
+	}
 }

@@ -139,9 +139,9 @@ namespace SydeZa {
 			}
 			
 			for ( int y  = 0 ; y < countY ; y++ ){
-				// Ring rows use countY + 2 as the divisor, while the positions use countY + 1. The
-				// V spacing therefore does not match the ring angles exactly.
-				mapping.Y = ( y + 1.0f ) / ( countY + 2 );
+				// Ring rows use countY + 1 as the divisor, the same as the positions, so the V
+				// spacing matches the ring angles.
+				mapping.Y = ( y + 1.0f ) / ( countY + 1 );
 				for ( int x = 0 ; x < countX + 1 ; x++ ){
 					mapping.X = (float)x / countX;
 					uv[ countX * 2 + x + y * ( countX + 1 ) ] = mapping;
