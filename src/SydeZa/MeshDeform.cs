@@ -450,7 +450,7 @@ namespace SydeZa
 						normal.z = -normal.z;
 						deformNormal[i] = normal.normalized;
 
-						if (isScale) {
+						if (isScale && AlwaysScalable) {
 							// Scales about the character position and then by unit scale; for
 							// example, with base 2, unit 0.5 and an offset of 1 from the
 							// character, the offset becomes 2 and then the whole position is
