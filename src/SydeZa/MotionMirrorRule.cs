@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
@@ -126,12 +127,12 @@ namespace SydeZa
 
                 // A token that fails to parse leaves that axis at zero, so a typo gives zero scale
                 // rather than an error.
-                float.TryParse(lineTokens[3], out rule.Scale.X);
-                float.TryParse(lineTokens[4], out rule.Scale.Y);
-                float.TryParse(lineTokens[5], out rule.Scale.Z);
-                float.TryParse(lineTokens[6], out rule.Offset.X);
-                float.TryParse(lineTokens[7], out rule.Offset.Y);
-                float.TryParse(lineTokens[8], out rule.Offset.Z);
+                float.TryParse(lineTokens[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rule.Scale.X);
+                float.TryParse(lineTokens[4], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rule.Scale.Y);
+                float.TryParse(lineTokens[5], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rule.Scale.Z);
+                float.TryParse(lineTokens[6], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rule.Offset.X);
+                float.TryParse(lineTokens[7], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rule.Offset.Y);
+                float.TryParse(lineTokens[8], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rule.Offset.Z);
 
                 m_rule.Add(rule);
             }
