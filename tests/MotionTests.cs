@@ -125,4 +125,24 @@ public class MotionTests
 		Assert.Equal(fov, ((FloatObj)mixer.Parameters["FovY"]).Value, 4);
 		Assert.False(dicParams.ContainsKey("NotBound"));
 	}
+
+	// A clip blends out of the one before it when it has a transition of its own, even if the
+	// clip before it has none (the first clip of a .cmt, or one read without MotionBlend).
+	[Fact]
+	public void PlayCharacterBlendsOutOfAClipWithoutTransition()
+	{
+		LaSkeleton skel = SkeletonTests.Build(false);
+		var first = new MotionClip { TimeRange = new TimeRange(0, 30), MotionRange = new TimeRange(0, 30) };
+		first.Motion.ExtData = new CharacterMotion(new List<AnimTransform>());
+		var second = new MotionClip { TimeRange = new TimeRange(30, 60), MotionRange = new TimeRange(0, 30), Transition = new CharacterTransition() };
+		second.Motion.ExtData = new CharacterMotion(new List<AnimTransform>());
+		var mixer = new ActionMixer();
+		mixer.Clips.Add(first);
+		mixer.Clips.Add(second);
+
+		var result = (MixerResult)Call("PlayCharacter", mixer, skel, 32f, new Dictionary<string, ValueObj>());
+
+		Assert.Same(second, result.CurrentClip);
+		Assert.Same(first, result.PrevClip);
+	}
 }

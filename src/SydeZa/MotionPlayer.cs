@@ -328,13 +328,17 @@ namespace SydeZa
                     // 前クリップ計算
                     CharacterMotion prev = prevClip.Motion.ExtData as CharacterMotion;
                     CharacterTransition prevTrans = prevClip.Transition as CharacterTransition;
-                    // Both clips are cast to CharacterTransition without a null check. The
-                    // previous-clip path assumes they have one.
-                    Matrix44 prevOffset = prevTrans.CalcOffsetMatrixPosModify(skel, prevClip.Motion, prevFrame);
+                    // The previous clip may have no transition, in which case no offset is applied
+                    // to it. The current clip is assumed to have one.
+                    Matrix44 prevOffset = Matrix44.Identity;
+                    if (prevTrans != null)
+                    {
+                        prevOffset = prevTrans.CalcOffsetMatrixPosModify(skel, prevClip.Motion, prevFrame) * prevTrans.MotionPlayMatrix;
+                    }
                     Matrix44 currOffset = currTrans.CalcOffsetMatrixPosModify(skel, currentClip.Motion, currentFrame);
                     // The previous clip is written with Play, which lays down the pose, and the
                     // current clip blends over it with PlayBlend.
-                    prev.Play(prevFrame, skel, prevOffset * prevTrans.MotionPlayMatrix);
+                    prev.Play(prevFrame, skel, prevOffset);
                     PlayDicParam(mixer, prevClip, prevFrame, 1.0f, dicParams);
                     curr.PlayBlend(currentFrame, skel, currOffset * currTrans.MotionPlayMatrix, 1.0f - prevWeight);
                     PlayDicParam(mixer, currentClip, currentFrame, 1.0f - prevWeight, dicParams);
