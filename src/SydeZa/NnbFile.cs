@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using UnityEngine;
 
@@ -73,7 +74,7 @@ namespace SydeZa
       foreach( string tmp in list )
       {
         float tval;
-        if( float.TryParse( tmp , out tval ) ){
+        if( float.TryParse( tmp , NumberStyles.Float | NumberStyles.AllowThousands , CultureInfo.InvariantCulture , out tval ) ){
 
           // Values fill the matrix column by column: the fifth number read lands in row 0, column
           // 1. Tokens that fail to parse are skipped without advancing the index, and any entries
@@ -95,18 +96,18 @@ namespace SydeZa
          // Every axis is overwritten, so the Vector3.one default never survives; a missing X, Y or
          // Z attribute throws instead.
          Vector3 ang = Vector3.one;
-         ang.x = float.Parse( c.Attributes["X"].Value );
-         ang.y = float.Parse( c.Attributes["Y"].Value );
-         ang.z = float.Parse( c.Attributes["Z"].Value );
+         ang.x = float.Parse( c.Attributes["X"].Value , CultureInfo.InvariantCulture );
+         ang.y = float.Parse( c.Attributes["Y"].Value , CultureInfo.InvariantCulture );
+         ang.z = float.Parse( c.Attributes["Z"].Value , CultureInfo.InvariantCulture );
          return ang;
      }
 
      public static Quaternion ReadRotation( XmlNode c , bool isConvertHand )
      {
          Vector3 ang = Vector3.one;
-         ang.x = float.Parse( c.Attributes["X"].Value );
-         ang.y = float.Parse( c.Attributes["Y"].Value );
-         ang.z = float.Parse( c.Attributes["Z"].Value );
+         ang.x = float.Parse( c.Attributes["X"].Value , CultureInfo.InvariantCulture );
+         ang.y = float.Parse( c.Attributes["Y"].Value , CultureInfo.InvariantCulture );
+         ang.z = float.Parse( c.Attributes["Z"].Value , CultureInfo.InvariantCulture );
          // Applied right to left, so X turns first, then Y, then Z, with angles in degrees.
          Quaternion qua
              = Quaternion.AngleAxis( ang.z , Vector3.forward)
@@ -125,14 +126,14 @@ namespace SydeZa
      public static Vector3 ReadTranslation( XmlNode c , bool isConvertHand )
      {
          Vector3 ang = Vector3.one;
-         ang.x = float.Parse( c.Attributes["X"].Value );
-         ang.y = float.Parse( c.Attributes["Y"].Value );
+         ang.x = float.Parse( c.Attributes["X"].Value , CultureInfo.InvariantCulture );
+         ang.y = float.Parse( c.Attributes["Y"].Value , CultureInfo.InvariantCulture );
          // The handedness flip mirrors only the Z axis, so it must stay in step with the Z and W
          // negation in ReadRotation.
          if (isConvertHand)
-           ang.z = - float.Parse( c.Attributes["Z"].Value );
+           ang.z = - float.Parse( c.Attributes["Z"].Value , CultureInfo.InvariantCulture );
          else
-           ang.z = float.Parse( c.Attributes["Z"].Value );
+           ang.z = float.Parse( c.Attributes["Z"].Value , CultureInfo.InvariantCulture );
         return ang;
      }
 
