@@ -185,14 +185,14 @@ namespace SydeZa
 				var parent = cr.Target.transform.parent;
 
 				// 先ずリグッドを正しい位置に戻す。
-				cr.Rigid.transform.rotation = cr.DefaultRotation * parent.rotation;
+				cr.Rigid.transform.rotation = parent.rotation * cr.DefaultRotation;
 
 				// 続いて表示オブジェクトをリグッドの回転に合わせて補正をかけます。
 				cr.Target.transform.rotation = cr.Rigid.transform.rotation * cr.Rotation;
 
 				if(!cr.RotOnly) {
 					cr.Rigid.transform.position = cr.Target.transform.parent.localToWorldMatrix.MultiplyPoint(cr.DefaultPosition);
-					cr.Target.transform.position = parent.localToWorldMatrix.MultiplyPoint(cr.Position);
+					cr.Target.transform.position = parent.localToWorldMatrix.MultiplyPoint(cr.DefaultPositionTarget);
 				}
 
 				// Only linear velocity is cleared; angular velocity is kept.
@@ -412,7 +412,7 @@ namespace SydeZa
 					// The rest offsets are stored in the parent bone's space so they stay correct
 					// when the parent animates.
 					cr.DefaultPosition = relatedBone.parent.localToWorldMatrix.inverse.MultiplyPoint(nRigid.transform.position);
-					cr.DefaultRotation = nRigid.transform.rotation * Quaternion.Inverse(relatedBone.parent.rotation);
+					cr.DefaultRotation = Quaternion.Inverse(relatedBone.parent.rotation) * nRigid.transform.rotation;
 					cr.DefaultPositionTarget = relatedBone.parent.localToWorldMatrix.inverse.MultiplyPoint(cr.Target.transform.position);
 
 					connectRigidList.Add(cr);
