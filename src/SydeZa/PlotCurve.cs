@@ -198,7 +198,7 @@ namespace SydeZa
 			if (m_curveRatio[id] < ratio)
 			{
 				// Walks forward until a stored ratio exceeds the target.
-				while (id + 1 < curveRes)
+				while (id + 1 <= curveRes)
 				{
 					id++;
 					if (m_curveRatio[id] > ratio)
