@@ -197,4 +197,16 @@ public class CoreTypesTests
 		Near(Vector3.one, scl);
 		Near(Vector3.zero, shr);
 	}
+
+	// CreateFromToRotation turns one unit vector onto another with a unit quaternion, also when
+	// they are not perpendicular.
+	[Fact]
+	public void QuatTurnsFromOneVectorOntoAnother()
+	{
+		Float3 from = new Float3(1, 0, 0);
+		Float3 to = new Float3((float)Math.Cos(Math.PI / 6), (float)Math.Sin(Math.PI / 6), 0);
+		Quat q = Quat.CreateFromToRotation(from, to);
+		Near(1.0f, q.Length());
+		Near(to.vector3, Float3.Transform(from, Matrix44.CreateFromQuaternion(q)));
+	}
 }

@@ -91,9 +91,9 @@ namespace SydeZa
         public static Quat Inverse(Quat q)
         {
             Quat result;
-            // This divides by the length rather than the squared length, so the result is the true
-            // inverse only for unit quaternions. For a unit input it is simply the conjugate.
-            float inv = 1.0f / q.Length();
+            // This divides by the squared length, so the result is the true inverse for any
+            // non-zero quaternion. For a unit input it is simply the conjugate.
+            float inv = 1.0f / Dot(q, q);
             result.X = -q.X * inv;
             result.Y = -q.Y * inv;
             result.Z = -q.Z * inv;
@@ -218,9 +218,11 @@ namespace SydeZa
             Quat result;
             if (Mathf.Abs(angle) > 0.00001f)
             {
-                // The cross product has length sin(angle), not 1, so the result is not unit length
-                // unless the angle is 90 degrees.
+                // The cross product has length sin(angle), not 1, so it is normalized before use;
+                // for opposite vectors it is zero and is left so.
                 Float3 axis = Float3.Cross(from, to);
+                if (axis.LengthSquared() > 0.0f)
+                    axis.Normalize();
                 result = CreateFromAxisAngle(axis, angle);
             }
             else
