@@ -127,11 +127,14 @@ namespace SydeZa
 				m_dicRefPose[node] = node.GlobalMatrix;
 			}
 
-			// Unlike the other methods, this does not check EnvelopeNode for null.
-			foreach (var item in mesh.EnvelopeNode)
+			// Like the other methods, this checks EnvelopeNode for null.
+			if (mesh.EnvelopeNode != null)
 			{
-				item.RefPoseMatrix = m_dicRefPose[item.SkelNode];
-				item.InvMatrix = Matrix44.Invert(item.RefPoseMatrix);
+				foreach (var item in mesh.EnvelopeNode)
+				{
+					item.RefPoseMatrix = m_dicRefPose[item.SkelNode];
+					item.InvMatrix = Matrix44.Invert(item.RefPoseMatrix);
+				}
 			}
 		}
 	}
