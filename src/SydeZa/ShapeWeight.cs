@@ -66,11 +66,11 @@ namespace SydeZa
 			{
 				Weights[j].Value = 0;
 			}
-			// With zero weights, i1 is -1 in the upper branch. Every index below Count passes this
-			// check, so a negative index gets through.
-			if(i1 < Weights.Count)
+			// With zero weights, i1 is -1 in the upper branch. Only indices from 0 up to below
+			// Count pass this check, so a negative index is skipped.
+			if(i1 >= 0 && i1 < Weights.Count)
 				Weights[i1].Value = w1;
-			if (i2 < Weights.Count)
+			if (i2 >= 0 && i2 < Weights.Count)
 				Weights[i2].Value = w2;
         }
 
@@ -118,11 +118,11 @@ namespace SydeZa
 				i4 = i2 + 1;
 			}
 
-			if (i3 < Weights.Count)
+			if (i3 >= 0 && i3 < Weights.Count)
 			{
 				weights[i3] = w1;
 			}
-			if (i4 < Weights.Count)
+			if (i4 >= 0 && i4 < Weights.Count)
 			{
 				weights[i4] = w2;
 			}
