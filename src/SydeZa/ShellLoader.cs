@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using XmlTreeBinary = SydeZa.XmlTreeBinary;
 using CSHelper = SydeZa;
@@ -1098,14 +1099,14 @@ namespace SydeZa
                         }
                         else if (node2.Name == "Radius")
                         {
-                            // float.Parse uses the current culture. A decimal comma locale would
-                            // read these values differently.
-                            sphere.Radius = float.Parse(node2.InnerText);
+                            // float.Parse uses the invariant culture, so the values read the same
+                            // under any locale.
+                            sphere.Radius = float.Parse(node2.InnerText, CultureInfo.InvariantCulture);
                             sphereData.Radius = sphere.Radius;
                         }
                         else if (node2.Name == "Replusion")
                         {
-                            sphere.Replusion = float.Parse(node2.InnerText);
+                            sphere.Replusion = float.Parse(node2.InnerText, CultureInfo.InvariantCulture);
                             sphereData.Replusion = sphere.Replusion;
                         }
                     }
@@ -1137,17 +1138,17 @@ namespace SydeZa
                         }
                         else if (node2.Name == "Radius")
                         {
-                            capsule.Radius = float.Parse(node2.InnerText);
+                            capsule.Radius = float.Parse(node2.InnerText, CultureInfo.InvariantCulture);
                             capsuleData.Radius = capsule.Radius;
                         }
                         else if (node2.Name == "Length")
                         {
-                            capsule.Length = float.Parse(node2.InnerText);
+                            capsule.Length = float.Parse(node2.InnerText, CultureInfo.InvariantCulture);
                             capsuleData.Length = capsule.Length;
                         }
                         else if (node2.Name == "Replusion")
                         {
-                            capsule.Replusion = float.Parse(node2.InnerText);
+                            capsule.Replusion = float.Parse(node2.InnerText, CultureInfo.InvariantCulture);
                             capsuleData.Replusion = capsule.Replusion;
                         }
                     }
