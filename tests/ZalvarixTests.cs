@@ -228,8 +228,8 @@ public class ZalvarixTests : IDisposable
 		Then("--wait", "15", "--click", Site);
 		Assert.Contains("OpenURL: http://viewer.example/", log.ToString());
 
-		// Help follows the button's slash, which the reveal tap also flipped: the second press shows it.
-		Then("--wait", "15", "--click", Help, "--wait", "15", "--click", Help);
+		// One press shows help, though earlier taps hid and revealed the overlay.
+		Then("--wait", "15", "--click", Help);
 		Assert.True(GameObject.Find("HelpMouse") != null);
 		Then("--click", Show);
 		Assert.Null(GameObject.Find("HelpMouse"));

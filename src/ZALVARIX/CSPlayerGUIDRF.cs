@@ -511,7 +511,7 @@ namespace ZALVARIX
 					helpExist = false;
 					objHelpFinger.SetActive(false);
 					objHelpMouse.SetActive(false);						
-					buttonHelp.IsSlash = !buttonHelp.IsSlash;
+					buttonHelp.IsSlash = false;
 				}
 			}
 			else if (timeKeeper != null)
