@@ -276,7 +276,7 @@ public class FromWebZALVARIX : MonoBehaviour {
 						if( newURL == null ){
 							newURL += s + "/";
 						}else{
-							newURL += WWW.EscapeURL(s) + "/";
+							newURL += Uri.EscapeDataString(s) + "/";
 						}
 					}
 					newURL = newURL.Substring(0, newURL.Length-1);
@@ -284,7 +284,7 @@ public class FromWebZALVARIX : MonoBehaviour {
 					WWW www = new WWW( audioURL );
 					audioClip = www.audioClip;
 					audioClip.name = Path.GetFileNameWithoutExtension(localFileName);
-					while( !audioClip.isReadyToPlay ){
+					while( !audioClip.isReadyToPlay && !www.isDone ){
 						yield return www;
 					}
 					audioClip = www.GetAudioClip(false, false);
@@ -485,6 +485,7 @@ public class FromWebZALVARIX : MonoBehaviour {
 				}else if( elem.www.isDone == true ){
 					if( elem.Tag == "ABAUDIO" ){
 						audioClip = elem.www.assetBundle.mainAsset as AudioClip;
+						elem.www.assetBundle.Unload(false);
 					}else if( elem.Tag == "AUDIO" ){
 						string tmpFile = "tmp.ogg";
 						string outFile = "out.mp3";

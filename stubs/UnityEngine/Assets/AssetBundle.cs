@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: AssetBundle, a plain holder. Its main asset is the bundle's bytes
-// read as an AudioClip where they are one (WAV or Ogg), otherwise null.
+// read as an AudioClip where they are one (WAV or Ogg), otherwise null. Unload holds nothing to
+// release.
 namespace UnityEngine
 {
     public class AssetBundle : Object
@@ -14,6 +15,10 @@ namespace UnityEngine
         public Object mainAsset
         {
             get { return main; }
+        }
+
+        public void Unload(bool unloadAllLoadedObjects)
+        {
         }
     }
 }
