@@ -286,6 +286,17 @@ public class CscuFormatTests
 		Assert.Equal("こんにちは", Find<GUIText>("caption").text);
 	}
 
+	// A character model without a "__GroupRoot" child and without options plays without an
+	// exception.
+	[Fact]
+	public void CharacterWithoutGroupRootPlays()
+	{
+		StringWriter log = NewScene();
+		new GameObject("model").AddComponent<CharacterBehaviour>().filename = "model";
+		Engine.Run(3);
+		Assert.False(log.ToString().Contains("Exception"), log.ToString());
+	}
+
 	[Fact]
 	public void BinaryCscuLoadsWithoutAMainCamera()
 	{

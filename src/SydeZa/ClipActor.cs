@@ -96,6 +96,7 @@ namespace SydeZa
 
         private bool IsAllBBoneExist(Transform pRootNode)
         {
+            if (pRootNode == null) return false;
             for (int nBone = needBBoneNames.Length, nNum = 0; nNum < nBone; nNum++)
             {
                 if (UnityUtil.FindChildRecur(pRootNode, needBBoneNames[nNum]) == null)

@@ -92,7 +92,7 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 		MotionLoad();
 
 		// モーションがなかったりする場合が絶対あるのであてにならん（絶句
-		if (Mixer.Clips.Count > 0) {
+		if (Mixer.Clips.Count > 0 && groupRoot != null) {
 			C3DNode root = groupRoot.GetComponent<C3DNode>();
 			if (root != null) {
 				Position.Value = root.LocalTranslation;
@@ -131,7 +131,7 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 	
 	private void UpdateMovable()
 	{
-		if (movablePresetHolder != null) {
+		if (movablePresetHolder != null && movablePresetHolder.movablePreset != null) {
 			int count = movablePresetHolder.movablePreset.Length;
 			for (int i = 0; i < count; ++i) {
 				float param = movableParamList[i].Value;
@@ -192,6 +192,7 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 
 		// The group root is placed from the parameters every frame, after the movable parts are
 		// posed.
+		if (groupRoot == null) return;
 		groupRoot.transform.localScale = Vector3.one * TotalScale;
 		Vector3 pos = Position.Value.vector3 * TotalScale;
 		// The Z position and the quaternion's Z and W are negated to turn the tool's coordinates

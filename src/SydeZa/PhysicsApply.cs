@@ -293,9 +293,8 @@ namespace SydeZa
 		private void CreateRigidJoint(GameObject obj, float baseScale)
 		{
 			// Only the first child of the first child of "__GroupRoot" is used as the fallback
-			// bone. FindChild returning null would throw at .gameObject before the null check
-			// runs.
-			var groupRoot = obj.transform.FindChild("__GroupRoot").gameObject;
+			// bone.
+			var groupRoot = obj.transform.FindChild("__GroupRoot") != null ? obj.transform.FindChild("__GroupRoot").gameObject : null;
 			if(groupRoot != null) {
 				groupRoot = groupRoot.transform.GetChild(0).gameObject;
 				if(groupRoot != null) {
