@@ -1043,6 +1043,7 @@ namespace SydeZa
                             // existing CameraBehaviour is reused, so loading again does not add a
                             // second one.
                             Camera mycam = Camera.main;
+                            if (mycam == null) break;
 
                             string camMotionName = fileNoExt + "_" + d.Attributes["alias"].Value + ".cmtc";
                             CameraBehaviour camBehaviour = mycam.gameObject.GetComponent<CameraBehaviour>();
