@@ -30,7 +30,7 @@ namespace CSInterface
         public bool LoadMotion(string filename)
         {
             bool ret = false;
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             if(fs!=null)
             {
                 ret = LoadMotion(fs);

@@ -15,7 +15,7 @@ namespace SVGReader
         {
             // FileMode.Open throws if the file does not exist; that exception is not caught here,
             // unlike parse errors in Load(Stream).
-            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 return Load(fs);
             }

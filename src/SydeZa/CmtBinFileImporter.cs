@@ -694,7 +694,7 @@ namespace SydeZa
         }
         public bool Load(string filename, ActionMixer mixer)
 	    {
-            using (FileStream s = new FileStream(filename, FileMode.Open))
+            using (FileStream s = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 return Load(s, mixer);
             }

@@ -83,7 +83,7 @@ namespace SydeZa
         /// </summary>
         public bool Load(string filename)
         {
-            var fs = new FileStream(filename, FileMode.Open);
+            var fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             if (fs != null)
             {
                 var sr = new StreamReader(fs, Encoding.UTF8);
