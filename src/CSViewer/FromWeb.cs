@@ -286,7 +286,7 @@ namespace CSViewer
 							}
 							else
 							{
-								newURL += WWW.EscapeURL(s) + "/";
+								newURL += System.Uri.EscapeDataString(s) + "/";
 							}
 						}
 						
@@ -302,7 +302,7 @@ namespace CSViewer
 						
 						// Yields until the clip is ready before taking the final non-streamed
 						// clip.
-						while (audioClip.isReadyToPlay == false)
+						while (audioClip.isReadyToPlay == false && www.isDone == false)
 						{
 							yield return www;
 						}

@@ -284,7 +284,7 @@ namespace CSViewer
                                         newURL += s+"/";
                                     }else
                                     {
-                                        newURL += WWW.EscapeURL(s)+"/";
+                                        newURL += Uri.EscapeDataString(s)+"/";
                                     }
                                 }
                                 // Drops the trailing '/' added after the last segment.

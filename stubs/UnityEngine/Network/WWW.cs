@@ -106,11 +106,6 @@ namespace UnityEngine
             get { return new AssetBundle(AudioClip.FromBytes(Path.GetFileNameWithoutExtension(url.Split('?')[0]), bytes)); }
         }
 
-        public static string EscapeURL(string s)
-        {
-            return Uri.EscapeDataString(s);
-        }
-
         public void Dispose()
         {
             disposed = true;
