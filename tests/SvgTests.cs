@@ -70,6 +70,23 @@ public class SvgTests
 		Assert.Equal(area, Area(mesh), 3);
 	}
 
+	// Under a decimal comma locale the numbers of a path and of a transform read as written.
+	[Fact]
+	public void DecimalPointsReadTheSameUnderACommaLocale()
+	{
+		var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+		System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		try
+		{
+			string svg = "<svg><g transform=\"scale(0.5)\"><path d=\"M0 0 L20.5 0 L20.5 20 L0 20 Z\"/></g></svg>";
+			Assert.Equal(102.5f, Area(Show(svg, "mesh5").Concat(Show(svg, "mesh4")).First()), 3);
+		}
+		finally
+		{
+			System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+		}
+	}
+
 	[Fact]
 	public void CurvesAreSampled()
 	{

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 
 namespace SVGReader
 {
@@ -20,7 +21,7 @@ namespace SVGReader
                     var c = new byte[3];
                     for (int i = 0; i < 3; i++)
                     {
-                        c[i] = pp[i].EndsWith("%") ? (byte)Math.Round(double.Parse(pp[i].TrimEnd('%')) * 2.55) : byte.Parse(pp[i]);
+                        c[i] = pp[i].EndsWith("%") ? (byte)Math.Round(double.Parse(pp[i].TrimEnd('%'), CultureInfo.InvariantCulture) * 2.55) : byte.Parse(pp[i]);
                     }
                     return new SVGColor(c[0], c[1], c[2], 255);
                 }

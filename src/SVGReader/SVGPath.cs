@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SVGReader
 {
@@ -421,8 +422,8 @@ namespace SVGReader
                 if (xys.Length == 2)
                 {
                     SVGVector2 v = new SVGVector2();
-                    double.TryParse(xys[0], out v.x);
-                    double.TryParse(xys[1], out v.y);
+                    double.TryParse(xys[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v.x);
+                    double.TryParse(xys[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v.y);
                     retPoints.Add(v);
                 }
             }
@@ -585,7 +586,7 @@ namespace SVGReader
                 case "stroke-width":
                     float width;
                     // An unparsable width leaves the previous one.
-                    if (float.TryParse(value, out width)) strokeWidth = width;
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out width)) strokeWidth = width;
                     break;
                 case "stroke":
                     if (value != "none")

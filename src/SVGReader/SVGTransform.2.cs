@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SVGReader
 {
@@ -59,12 +60,12 @@ namespace SVGReader
                         if (pp.Length == 6)
                         {
                             var m = new SVGMatrix(
-                                double.Parse(pp[0]),
-                                double.Parse(pp[1]),
-                                double.Parse(pp[2]),
-                                double.Parse(pp[3]),
-                                double.Parse(pp[4]),
-                                double.Parse(pp[5])
+                                double.Parse(pp[0], CultureInfo.InvariantCulture),
+                                double.Parse(pp[1], CultureInfo.InvariantCulture),
+                                double.Parse(pp[2], CultureInfo.InvariantCulture),
+                                double.Parse(pp[3], CultureInfo.InvariantCulture),
+                                double.Parse(pp[4], CultureInfo.InvariantCulture),
+                                double.Parse(pp[5], CultureInfo.InvariantCulture)
                                 );
                             ret.TransformList.Add(m);
                         }
@@ -75,7 +76,7 @@ namespace SVGReader
                         if (pp.Length == 1)
                         {
                             var m = SVGMatrix.CreateTranslate(new SVGVector2(
-                                double.Parse(pp[0]),
+                                double.Parse(pp[0], CultureInfo.InvariantCulture),
                                 0.0
                                 ));
                             ret.TransformList.Add(m);
@@ -83,8 +84,8 @@ namespace SVGReader
                         else if (pp.Length == 2)
                         {
                             var m = SVGMatrix.CreateTranslate(new SVGVector2(
-                                double.Parse(pp[0]),
-                                double.Parse(pp[1])
+                                double.Parse(pp[0], CultureInfo.InvariantCulture),
+                                double.Parse(pp[1], CultureInfo.InvariantCulture)
                                 ));
                             ret.TransformList.Add(m);
                         }
@@ -96,16 +97,16 @@ namespace SVGReader
                         if (pp.Length == 1)
                         {
                             var m = SVGMatrix.CreateScale(new SVGVector2(
-                                double.Parse(pp[0]),
-                                double.Parse(pp[0])
+                                double.Parse(pp[0], CultureInfo.InvariantCulture),
+                                double.Parse(pp[0], CultureInfo.InvariantCulture)
                                 ));
                             ret.TransformList.Add(m);
                         }
                         else if (pp.Length == 2)
                         {
                             var m = SVGMatrix.CreateScale(new SVGVector2(
-                                double.Parse(pp[0]),
-                                double.Parse(pp[1])
+                                double.Parse(pp[0], CultureInfo.InvariantCulture),
+                                double.Parse(pp[1], CultureInfo.InvariantCulture)
                                 ));
                             ret.TransformList.Add(m);
                         }
@@ -115,19 +116,19 @@ namespace SVGReader
                         if (pp.Length == 1)
                         {
                             // SVG gives angles in degrees; 90 becomes PI/2 radians here.
-                            var m = SVGMatrix.CreateRotate(double.Parse(pp[0]) * (System.Math.PI / 180.0));
+                            var m = SVGMatrix.CreateRotate(double.Parse(pp[0], CultureInfo.InvariantCulture) * (System.Math.PI / 180.0));
                             ret.TransformList.Add(m);
                         }
                         else if (pp.Length == 3)
                         {
                             ret.TransformList.Add(SVGMatrix.CreateTranslate(new SVGVector2(
-                                double.Parse(pp[1]),
-                                double.Parse(pp[2])
+                                double.Parse(pp[1], CultureInfo.InvariantCulture),
+                                double.Parse(pp[2], CultureInfo.InvariantCulture)
                                 )));
-                            ret.TransformList.Add(SVGMatrix.CreateRotate(double.Parse(pp[0]) * (System.Math.PI / 180.0)));
+                            ret.TransformList.Add(SVGMatrix.CreateRotate(double.Parse(pp[0], CultureInfo.InvariantCulture) * (System.Math.PI / 180.0)));
                             ret.TransformList.Add(SVGMatrix.CreateTranslate(new SVGVector2(
-                                -double.Parse(pp[1]),
-                                -double.Parse(pp[2])
+                                -double.Parse(pp[1], CultureInfo.InvariantCulture),
+                                -double.Parse(pp[2], CultureInfo.InvariantCulture)
                                 )));
                         }
                     }
@@ -135,7 +136,7 @@ namespace SVGReader
                     {
                         if (pp.Length == 1)
                         {
-                            var m = SVGMatrix.CreateSkewX(double.Parse(pp[0]) * (System.Math.PI / 180.0));
+                            var m = SVGMatrix.CreateSkewX(double.Parse(pp[0], CultureInfo.InvariantCulture) * (System.Math.PI / 180.0));
                             ret.TransformList.Add(m);
                         }
                     }
@@ -143,7 +144,7 @@ namespace SVGReader
                     {
                         if (pp.Length == 1)
                         {
-                            var m = SVGMatrix.CreateSkewY(double.Parse(pp[0]) * (System.Math.PI / 180.0));
+                            var m = SVGMatrix.CreateSkewY(double.Parse(pp[0], CultureInfo.InvariantCulture) * (System.Math.PI / 180.0));
                             ret.TransformList.Add(m);
                         }
                     }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System;
 using System.Xml;
 using System.IO;
+using System.Globalization;
 
 namespace SydeZa
 {
@@ -30,11 +31,11 @@ namespace SydeZa
                 switch (cnode.Name)
                 {
                     case "Start":
-                        actionNode.TimeRange.Start = float.Parse(cnode.InnerText);
+                        actionNode.TimeRange.Start = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
 
                     case "End":
-                        actionNode.TimeRange.End = float.Parse(cnode.InnerText);
+                        actionNode.TimeRange.End = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -48,11 +49,11 @@ namespace SydeZa
                 switch (cnode.Name)
                 {
                     case "Start":
-                        actionNode.MotionRange.Start = float.Parse(cnode.InnerText);
+                        actionNode.MotionRange.Start = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
 
                     case "End":
-                        actionNode.MotionRange.End = float.Parse(cnode.InnerText);
+                        actionNode.MotionRange.End = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -68,9 +69,9 @@ namespace SydeZa
             XmlAttribute xmlY = node.Attributes["Y"];
             XmlAttribute xmlZ = node.Attributes["Z"];
 
-            if (xmlX != null) obj.X = float.Parse(xmlX.Value);
-            if (xmlY != null) obj.Y = float.Parse(xmlY.Value);
-            if (xmlZ != null) obj.Z = float.Parse(xmlZ.Value);
+            if (xmlX != null) obj.X = float.Parse(xmlX.Value, CultureInfo.InvariantCulture);
+            if (xmlY != null) obj.Y = float.Parse(xmlY.Value, CultureInfo.InvariantCulture);
+            if (xmlZ != null) obj.Z = float.Parse(xmlZ.Value, CultureInfo.InvariantCulture);
         }
 
         void loadAddOffsetTransform(XmlNode node, LaTransformObj form)
@@ -106,10 +107,10 @@ namespace SydeZa
                         trans.RefMotionID = (AnimTransformID)int.Parse(cnode.InnerText);
                         break;
                     case "ShiftBlend":
-                        trans.ShiftBlend = float.Parse(cnode.InnerText);
+                        trans.ShiftBlend = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
                     case "NextBlend":
-                        trans.NextBlend = float.Parse(cnode.InnerText);
+                        trans.NextBlend = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
                     case "AddOffsetTransform":
                         loadAddOffsetTransform(cnode, trans.AddOffsetTransform);
@@ -131,7 +132,7 @@ namespace SydeZa
                 LaFCurve.LaFCurveKey key = new LaFCurve.LaFCurveKey();
                 // The element text is the key's frame time. Every other field comes from optional
                 // attributes.
-                key.Frame = float.Parse(cnode.InnerText);
+                key.Frame = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                 // Default stays in place when Interpolation is absent or is not one of CONSTANT,
                 // LINEAR or HERMITE.
                 key.Interp = FCurveInterpolation.Default;
@@ -166,13 +167,13 @@ namespace SydeZa
                 }
 
                 if (xmlLeft != null)
-                    key.LeftSlope = float.Parse(xmlLeft.Value);
+                    key.LeftSlope = float.Parse(xmlLeft.Value, CultureInfo.InvariantCulture);
 
                 if (xmlRight != null)
-                    key.RightSlope = float.Parse(xmlRight.Value);
+                    key.RightSlope = float.Parse(xmlRight.Value, CultureInfo.InvariantCulture);
 
                 if (xmlValue != null)
-                    key.Value = float.Parse(xmlValue.Value);
+                    key.Value = float.Parse(xmlValue.Value, CultureInfo.InvariantCulture);
 
                 if (xmlTag != null)
                     key.Tag = xmlTag.Value;
@@ -205,13 +206,13 @@ namespace SydeZa
                     Quat value = Quat.Identity;
                     // All four components are required. A missing attribute throws, whereas
                     // getQuat keeps the value it was given.
-                    value.X = float.Parse(cnode.Attributes["X"].Value);
-                    value.Y = float.Parse(cnode.Attributes["Y"].Value);
-                    value.Z = float.Parse(cnode.Attributes["Z"].Value);
-                    value.W = float.Parse(cnode.Attributes["W"].Value);
+                    value.X = float.Parse(cnode.Attributes["X"].Value, CultureInfo.InvariantCulture);
+                    value.Y = float.Parse(cnode.Attributes["Y"].Value, CultureInfo.InvariantCulture);
+                    value.Z = float.Parse(cnode.Attributes["Z"].Value, CultureInfo.InvariantCulture);
+                    value.W = float.Parse(cnode.Attributes["W"].Value, CultureInfo.InvariantCulture);
                     // The element's inner text is the key time, and it is passed after the
                     // rotation.
-                    QuatMotion.QuatKey key = new QuatMotion.QuatKey(value, float.Parse(cnode.InnerText));
+                    QuatMotion.QuatKey key = new QuatMotion.QuatKey(value, float.Parse(cnode.InnerText, CultureInfo.InvariantCulture));
                     keys.Add(key);
                 }
             }
@@ -227,9 +228,9 @@ namespace SydeZa
             XmlAttribute xmlY = node.Attributes["Y"];
             XmlAttribute xmlZ = node.Attributes["Z"];
 
-            if (xmlX != null) value.X = float.Parse(xmlX.Value);
-            if (xmlY != null) value.Y = float.Parse(xmlY.Value);
-            if (xmlZ != null) value.Z = float.Parse(xmlZ.Value);
+            if (xmlX != null) value.X = float.Parse(xmlX.Value, CultureInfo.InvariantCulture);
+            if (xmlY != null) value.Y = float.Parse(xmlY.Value, CultureInfo.InvariantCulture);
+            if (xmlZ != null) value.Z = float.Parse(xmlZ.Value, CultureInfo.InvariantCulture);
 
             return value;
         }
@@ -244,10 +245,10 @@ namespace SydeZa
             XmlAttribute xmlZ = node.Attributes["Z"];
             XmlAttribute xmlW = node.Attributes["W"];
 
-            if (xmlX != null) value.X = float.Parse(xmlX.Value);
-            if (xmlY != null) value.Y = float.Parse(xmlY.Value);
-            if (xmlZ != null) value.Z = float.Parse(xmlZ.Value);
-            if (xmlW != null) value.W = float.Parse(xmlW.Value);
+            if (xmlX != null) value.X = float.Parse(xmlX.Value, CultureInfo.InvariantCulture);
+            if (xmlY != null) value.Y = float.Parse(xmlY.Value, CultureInfo.InvariantCulture);
+            if (xmlZ != null) value.Z = float.Parse(xmlZ.Value, CultureInfo.InvariantCulture);
+            if (xmlW != null) value.W = float.Parse(xmlW.Value, CultureInfo.InvariantCulture);
 
             return value;
         }
@@ -380,7 +381,7 @@ namespace SydeZa
                                         fcurve.TargetName = obj.Name;
                                         motion.AnimationList.Add(fcurve);
                                     }
-                                    fcurve.StaticValue = float.Parse(cnode.Attributes["Value"].Value);
+                                    fcurve.StaticValue = float.Parse(cnode.Attributes["Value"].Value, CultureInfo.InvariantCulture);
                                 }
                                 Vector3Obj objVector3 = obj.IsVector3Obj();
                                 if (objVector3 != null)
@@ -399,7 +400,7 @@ namespace SydeZa
                                         // A vector parameter needs all three X, Y and Z attributes
                                         // on the element. Unlike getXYZ, there is no fallback here
                                         // for a missing one.
-                                        fcurve.StaticValue = float.Parse(cnode.Attributes[axisname[i]].Value);
+                                        fcurve.StaticValue = float.Parse(cnode.Attributes[axisname[i]].Value, CultureInfo.InvariantCulture);
                                     }
                                 }
                             }
@@ -418,13 +419,13 @@ namespace SydeZa
                 switch (cnode.Name)
                 {
                     case "Start":
-                        motion.Start = float.Parse(cnode.InnerText);
+                        motion.Start = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
                     case "End":
-                        motion.End = float.Parse(cnode.InnerText);
+                        motion.End = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
                     case "Rate":
-                        motion.FrameRate = float.Parse(cnode.InnerText);
+                        motion.FrameRate = float.Parse(cnode.InnerText, CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -483,7 +484,7 @@ namespace SydeZa
 
                         if (objSingle != null)
                         {
-                            float val = float.Parse(cnode.Attributes["Value"].Value);
+                            float val = float.Parse(cnode.Attributes["Value"].Value, CultureInfo.InvariantCulture);
                             // The value is written both to the live mixer parameter and to the
                             // curve's StaticValue, so the parameter holds it now and the motion
                             // keeps it as well.

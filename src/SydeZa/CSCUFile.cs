@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Text;
 using System;
+using System.Globalization;
 
 namespace SydeZa
 {
@@ -65,11 +66,10 @@ namespace SydeZa
 		{
 			Matrix4x4 ret = Matrix4x4.identity;
 			// This needs at least 16 tokens separated by single spaces. A doubled space yields an
-			// empty token, and float.Parse throws on it. Parsing also follows the current
-			// culture's decimal separator.
+			// empty token, and float.Parse throws on it.
 			string[] list = s.Split(new char[]{' '});
 			for (int i=0;i<16;++i) {
-				ret[i] = float.Parse(list[i]);
+				ret[i] = float.Parse(list[i], CultureInfo.InvariantCulture);
 			}
 
 			return ret;
@@ -79,9 +79,9 @@ namespace SydeZa
 		{
 			Vector3 v;
 			v = Vector3.one;
-			v.x = float.Parse ( c.Attributes["X"].Value );
-			v.y = float.Parse ( c.Attributes["Y"].Value );
-			v.z = float.Parse ( c.Attributes["Z"].Value );
+			v.x = float.Parse ( c.Attributes["X"].Value , CultureInfo.InvariantCulture);
+			v.y = float.Parse ( c.Attributes["Y"].Value , CultureInfo.InvariantCulture);
+			v.z = float.Parse ( c.Attributes["Z"].Value , CultureInfo.InvariantCulture);
 			return v;
 		}
 		
@@ -93,9 +93,9 @@ namespace SydeZa
 		{
 			Vector3 v;
 			v = Vector3.one;
-			v.x = float.Parse ( c.Attributes["X"].Value );
-			v.y = float.Parse ( c.Attributes["Y"].Value );
-			v.z = float.Parse ( c.Attributes["Z"].Value );
+			v.x = float.Parse ( c.Attributes["X"].Value , CultureInfo.InvariantCulture);
+			v.y = float.Parse ( c.Attributes["Y"].Value , CultureInfo.InvariantCulture);
+			v.z = float.Parse ( c.Attributes["Z"].Value , CultureInfo.InvariantCulture);
 			Quaternion q =
 				Quaternion.AngleAxis( v.z, Vector3.forward ) *
 					Quaternion.AngleAxis( v.y, Vector3.up ) *
@@ -114,14 +114,14 @@ namespace SydeZa
 		{
 			Vector3 v;
 			v = Vector3.one;
-			v.x = float.Parse ( c.Attributes["X"].Value );
-			v.y = float.Parse ( c.Attributes["Y"].Value );
+			v.x = float.Parse ( c.Attributes["X"].Value , CultureInfo.InvariantCulture);
+			v.y = float.Parse ( c.Attributes["Y"].Value , CultureInfo.InvariantCulture);
             // Z is negated for the same handedness change as the rotations. The scale needs no
             // flip.
             if ( isConvertHand ) {
-			    v.z = -float.Parse ( c.Attributes["Z"].Value );
+			    v.z = -float.Parse ( c.Attributes["Z"].Value , CultureInfo.InvariantCulture);
             } else {
-                v.z = float.Parse ( c.Attributes["Z"].Value );
+                v.z = float.Parse ( c.Attributes["Z"].Value , CultureInfo.InvariantCulture);
             }
 			return v;
 		}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System;
 using System.Text;
+using System.Globalization;
 
 using XmlTreeBinary = SydeZa.XmlTreeBinary;
 
@@ -88,7 +89,7 @@ namespace SydeZa
             string[] attr = s.Split(' ');
             for (int i = 0; i < 16; i++)
             {
-                m[i] = float.Parse(attr[i]);
+                m[i] = float.Parse(attr[i], CultureInfo.InvariantCulture);
             }
             return m;
         }

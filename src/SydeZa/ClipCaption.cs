@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 
 using System;
+using System.Globalization;
 
 namespace SydeZa
 {
@@ -296,22 +297,22 @@ namespace SydeZa
                 if (int.Parse(clip.AdditionalData["outlinewidth"]) > 0 && int.Parse(clip.AdditionalData["useoutline"]) > 0)
                 {
                     FontInfo info = new FontInfo();
-                    info.lineSpacing = 1 + float.Parse(clip.AdditionalData["linespace"]) / screenHeight;
-                    info.size = (int)(float.Parse(clip.AdditionalData["fontsize"]) * screenRatio);
+                    info.lineSpacing = 1 + float.Parse(clip.AdditionalData["linespace"], CultureInfo.InvariantCulture) / screenHeight;
+                    info.size = (int)(float.Parse(clip.AdditionalData["fontsize"], CultureInfo.InvariantCulture) * screenRatio);
                     info.outline = int.Parse(clip.AdditionalData["outlinewidth"]);                    
 
                     Color col = Color.white;
-                    col.r = float.Parse(clip.AdditionalData["textcolor_r"]);
-                    col.g = float.Parse(clip.AdditionalData["textcolor_g"]);
-                    col.b = float.Parse(clip.AdditionalData["textcolor_b"]);
-                    col.a = float.Parse(clip.AdditionalData["textcolor_a"]);
+                    col.r = float.Parse(clip.AdditionalData["textcolor_r"], CultureInfo.InvariantCulture);
+                    col.g = float.Parse(clip.AdditionalData["textcolor_g"], CultureInfo.InvariantCulture);
+                    col.b = float.Parse(clip.AdditionalData["textcolor_b"], CultureInfo.InvariantCulture);
+                    col.a = float.Parse(clip.AdditionalData["textcolor_a"], CultureInfo.InvariantCulture);
                     info.textColor = col;
 
                     Color ocol = Color.white;
-                    ocol.r = float.Parse(clip.AdditionalData["outlinecolor_r"]);
-                    ocol.g = float.Parse(clip.AdditionalData["outlinecolor_g"]);
-                    ocol.b = float.Parse(clip.AdditionalData["outlinecolor_b"]);
-                    ocol.a = float.Parse(clip.AdditionalData["outlinecolor_a"]);
+                    ocol.r = float.Parse(clip.AdditionalData["outlinecolor_r"], CultureInfo.InvariantCulture);
+                    ocol.g = float.Parse(clip.AdditionalData["outlinecolor_g"], CultureInfo.InvariantCulture);
+                    ocol.b = float.Parse(clip.AdditionalData["outlinecolor_b"], CultureInfo.InvariantCulture);
+                    ocol.a = float.Parse(clip.AdditionalData["outlinecolor_a"], CultureInfo.InvariantCulture);
                     info.outlineColor = ocol;
 
                     float planeWidth = int.Parse(clip.AdditionalData["planewidth"]) * screenRatio;
@@ -461,11 +462,11 @@ namespace SydeZa
                 {
                     float screenRatio = (float)Screen.height / (float)screenHeight;
 
-                    float viewPosX = (float.Parse(current.AdditionalData["viewposx"])) / screenWidth;
+                    float viewPosX = (float.Parse(current.AdditionalData["viewposx"], CultureInfo.InvariantCulture)) / screenWidth;
                     // Caption data uses a y axis pointing down, so it is flipped into the
                     // viewport's y axis pointing up.
-                    float viewPosY = 1.0f - (float.Parse(current.AdditionalData["viewposy"])) / screenHeight;
-                    float viewOpacity = float.Parse(current.AdditionalData["viewopacity"]);
+                    float viewPosY = 1.0f - (float.Parse(current.AdditionalData["viewposy"], CultureInfo.InvariantCulture)) / screenHeight;
+                    float viewOpacity = float.Parse(current.AdditionalData["viewopacity"], CultureInfo.InvariantCulture);
 
                     float planeWidth = int.Parse(current.AdditionalData["planewidth"]) * screenRatio;
                     float planeHeight = int.Parse(current.AdditionalData["planeheight"]) * screenRatio;
@@ -476,10 +477,10 @@ namespace SydeZa
                         gui.enabled = false;
 
                         gui.text = current.AdditionalData["text"];
-                        gui.lineSpacing = 1 + float.Parse(current.AdditionalData["linespace"]) / screenHeight;
+                        gui.lineSpacing = 1 + float.Parse(current.AdditionalData["linespace"], CultureInfo.InvariantCulture) / screenHeight;
                         // Both this and the TextMesh size use fontsize + 1, unlike the outline
                         // path, which uses the raw value.
-                        gui.fontSize = (int)((float.Parse(current.AdditionalData["fontsize"]) + 1) * screenRatio);
+                        gui.fontSize = (int)((float.Parse(current.AdditionalData["fontsize"], CultureInfo.InvariantCulture) + 1) * screenRatio);
 
                         Rect guiRect = FormatGuiTextArea(gui, planeWidth, int.Parse(current.AdditionalData["linebreak"]) > 0);
 
@@ -532,21 +533,21 @@ namespace SydeZa
                         gui.anchor = anchor;
 
                         Color color = Color.white;
-                        color.r = float.Parse(current.AdditionalData["textcolor_r"]);
-                        color.g = float.Parse(current.AdditionalData["textcolor_g"]);
-                        color.b = float.Parse(current.AdditionalData["textcolor_b"]);
+                        color.r = float.Parse(current.AdditionalData["textcolor_r"], CultureInfo.InvariantCulture);
+                        color.g = float.Parse(current.AdditionalData["textcolor_g"], CultureInfo.InvariantCulture);
+                        color.b = float.Parse(current.AdditionalData["textcolor_b"], CultureInfo.InvariantCulture);
                         // Opacity multiplies the text alpha but not the outline alpha.
-                        color.a = float.Parse(current.AdditionalData["textcolor_a"]) * viewOpacity;
+                        color.a = float.Parse(current.AdditionalData["textcolor_a"], CultureInfo.InvariantCulture) * viewOpacity;
 
                         Color outlineColor = Color.white;
-                        outlineColor.r = float.Parse(current.AdditionalData["outlinecolor_r"]);
-                        outlineColor.g = float.Parse(current.AdditionalData["outlinecolor_g"]);
-                        outlineColor.b = float.Parse(current.AdditionalData["outlinecolor_b"]);
-                        outlineColor.a = float.Parse(current.AdditionalData["outlinecolor_a"]);
+                        outlineColor.r = float.Parse(current.AdditionalData["outlinecolor_r"], CultureInfo.InvariantCulture);
+                        outlineColor.g = float.Parse(current.AdditionalData["outlinecolor_g"], CultureInfo.InvariantCulture);
+                        outlineColor.b = float.Parse(current.AdditionalData["outlinecolor_b"], CultureInfo.InvariantCulture);
+                        outlineColor.a = float.Parse(current.AdditionalData["outlinecolor_a"], CultureInfo.InvariantCulture);
 
                         int outline = int.Parse(current.AdditionalData["outlinewidth"]);
 
-                        SetTextMesh((int)((float.Parse(current.AdditionalData["fontsize"]) + 1) * screenRatio),
+                        SetTextMesh((int)((float.Parse(current.AdditionalData["fontsize"], CultureInfo.InvariantCulture) + 1) * screenRatio),
                             gui.text, pos, screenRatio, align, anchor, gui.lineSpacing, viewOpacity, color, outlineColor, outline);
 
                         SetTextMeshEnable(true);
@@ -573,10 +574,10 @@ namespace SydeZa
                         Color color = Color.white;
                         // The fill colour is halved for GUITexture's 0.5 neutral tint, so stored
                         // 1.0 renders as full colour.
-                        color.r = float.Parse(current.AdditionalData["fillcolor_r"]) * 0.5f;
-                        color.g = float.Parse(current.AdditionalData["fillcolor_g"]) * 0.5f;
-                        color.b = float.Parse(current.AdditionalData["fillcolor_b"]) * 0.5f;
-                        color.a = float.Parse(current.AdditionalData["fillcolor_a"]) * 0.5f * viewOpacity;
+                        color.r = float.Parse(current.AdditionalData["fillcolor_r"], CultureInfo.InvariantCulture) * 0.5f;
+                        color.g = float.Parse(current.AdditionalData["fillcolor_g"], CultureInfo.InvariantCulture) * 0.5f;
+                        color.b = float.Parse(current.AdditionalData["fillcolor_b"], CultureInfo.InvariantCulture) * 0.5f;
+                        color.a = float.Parse(current.AdditionalData["fillcolor_a"], CultureInfo.InvariantCulture) * 0.5f * viewOpacity;
                         bgPlane.GetComponent<GUITexture>().color = color;
 
                         bgPlane.SetActive(true);
@@ -599,7 +600,7 @@ namespace SydeZa
                 }
                 else
                 {
-                    float viewOpacity = float.Parse(current.AdditionalData["viewopacity"]);
+                    float viewOpacity = float.Parse(current.AdditionalData["viewopacity"], CultureInfo.InvariantCulture);
 
                     objGUI.SetActive(true);
                     objGUI.GetComponent<GUITexture>().texture = dicFontInfo[current].tex;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 
 using System.IO;
 using System.Xml.Serialization;
+using System.Globalization;
 
 namespace SydeZa
 {
@@ -58,15 +59,15 @@ namespace SydeZa
                 = node.Attributes["Z"];
             if (x != null)
             {
-                obj.X = float.Parse(x.Value);
+                obj.X = float.Parse(x.Value, CultureInfo.InvariantCulture);
             }
             if (y != null)
             {
-                obj.Y = float.Parse(y.Value);
+                obj.Y = float.Parse(y.Value, CultureInfo.InvariantCulture);
             }
             if (z != null)
             {
-                obj.Z = float.Parse(z.Value);
+                obj.Z = float.Parse(z.Value, CultureInfo.InvariantCulture);
             }
         }
         private void loadAddOffsetTransform(XmlTreeBinary.Node node, LaTransformObj form)
@@ -300,15 +301,15 @@ namespace SydeZa
                 = node.Attributes["Z"];
             if (x != null)
             {
-                value.X = float.Parse(x.Value);
+                value.X = float.Parse(x.Value, CultureInfo.InvariantCulture);
             }
             if (y != null)
             {
-                value.Y = float.Parse(y.Value);
+                value.Y = float.Parse(y.Value, CultureInfo.InvariantCulture);
             }
             if (z != null)
             {
-                value.Z = float.Parse(z.Value);
+                value.Z = float.Parse(z.Value, CultureInfo.InvariantCulture);
             }
             return value;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace SydeZa
@@ -136,15 +137,15 @@ namespace SydeZa
                 // Scales design pixels to screen pixels; a 600 design height on a 1080 screen
                 // gives unit 1.8.
                 float unit = (float)Screen.height / ssh;
-                float _x = (float.Parse(m.AdditionalData["viewposx"])) / ssw;
-                float _y = 1.0f - (float.Parse(m.AdditionalData["viewposy"])) / ssh;
+                float _x = (float.Parse(m.AdditionalData["viewposx"], CultureInfo.InvariantCulture)) / ssw;
+                float _y = 1.0f - (float.Parse(m.AdditionalData["viewposy"], CultureInfo.InvariantCulture)) / ssh;
 
                 t.enabled = true;
                 // These clip values replace the text, size and line spacing set from fi just
                 // above.
                 t.text = m.AdditionalData["text"];
-                t.lineSpacing = 1.0f + (float.Parse(m.AdditionalData["linespace"])) / ssh;
-                t.fontSize = (int)((float.Parse(m.AdditionalData["fontsize"]) + 1) * unit);
+                t.lineSpacing = 1.0f + (float.Parse(m.AdditionalData["linespace"], CultureInfo.InvariantCulture)) / ssh;
+                t.fontSize = (int)((float.Parse(m.AdditionalData["fontsize"], CultureInfo.InvariantCulture) + 1) * unit);
                 float _w = int.Parse(m.AdditionalData["planewidth"]) * unit;
                 float _h = int.Parse(m.AdditionalData["planeheight"]) * unit;
                 Rect re = ClipCaption.FormatGuiTextArea(t, _w, int.Parse(m.AdditionalData["linebreak"]) > 0);
@@ -192,10 +193,10 @@ namespace SydeZa
                 fontObj.transform.position = pos;
 
                 Color c = Color.white;
-                c.r = float.Parse(m.AdditionalData["textcolor_r"]);
-                c.g = float.Parse(m.AdditionalData["textcolor_g"]);
-                c.b = float.Parse(m.AdditionalData["textcolor_b"]);
-                c.a = float.Parse(m.AdditionalData["textcolor_a"]);
+                c.r = float.Parse(m.AdditionalData["textcolor_r"], CultureInfo.InvariantCulture);
+                c.g = float.Parse(m.AdditionalData["textcolor_g"], CultureInfo.InvariantCulture);
+                c.b = float.Parse(m.AdditionalData["textcolor_b"], CultureInfo.InvariantCulture);
+                c.a = float.Parse(m.AdditionalData["textcolor_a"], CultureInfo.InvariantCulture);
                 t.color = c;
             }
         }

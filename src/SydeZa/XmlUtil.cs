@@ -3,6 +3,7 @@ namespace SydeZa
     using System;
     using System.Collections.Generic;
     using System.Xml;
+    using System.Globalization;
     using UnityEngine;
 
     /// <summary>
@@ -116,15 +117,15 @@ namespace SydeZa
 
         /// <summary>
         /// Reads attributes X, Y, Z and W as they are, with no normalisation. A missing attribute
-        /// throws NullReferenceException, and parsing uses the current culture.
+        /// throws NullReferenceException, and parsing uses the invariant culture.
         /// </summary>
         public static Quaternion ReadQuaternion(XmlNode node)
         {
             Quaternion local1 = new Quaternion();
-            local1.x = float.Parse(node.Attributes["X"].Value);
-            local1.y = float.Parse(node.Attributes["Y"].Value);
-            local1.z = float.Parse(node.Attributes["Z"].Value);
-            local1.w = float.Parse(node.Attributes["W"].Value);
+            local1.x = float.Parse(node.Attributes["X"].Value, CultureInfo.InvariantCulture);
+            local1.y = float.Parse(node.Attributes["Y"].Value, CultureInfo.InvariantCulture);
+            local1.z = float.Parse(node.Attributes["Z"].Value, CultureInfo.InvariantCulture);
+            local1.w = float.Parse(node.Attributes["W"].Value, CultureInfo.InvariantCulture);
             return local1;
         }
 
@@ -146,7 +147,7 @@ namespace SydeZa
             foreach (string str in strArray)
             {
                 float result = 0f;
-                if (float.TryParse(str, out result))
+                if (float.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     list.Add(result);
                 }
@@ -219,7 +220,7 @@ namespace SydeZa
                 {
                     string str2 = strArray2[index];
                     float result = 0f;
-                    if (float.TryParse(str2, out result))
+                    if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                     {
                         list.Add(result);
                     }
@@ -286,7 +287,7 @@ namespace SydeZa
             {
                 string str = strArray2[index];
                 float result = 0f;
-                if (float.TryParse(str, out result))
+                if (float.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     list.Add(result);
                 }
@@ -296,11 +297,11 @@ namespace SydeZa
         }
 
         /// <summary>
-        /// Uses the current culture, so a decimal comma locale may misread "1.5".
+        /// Uses the invariant culture, so "1.5" reads the same under a decimal comma locale.
         /// </summary>
         public static float ReadSingle(XmlNode node)
         {
-            return float.Parse(node.InnerText);
+            return float.Parse(node.InnerText, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -311,9 +312,9 @@ namespace SydeZa
         {
             string[] strArray = node.InnerText.Split(new char[] { ' ' });
             Vector3 vector = new Vector3();
-            vector.x = float.Parse(strArray[0]);
-            vector.y = float.Parse(strArray[1]);
-            vector.z = float.Parse(strArray[2]);
+            vector.x = float.Parse(strArray[0], CultureInfo.InvariantCulture);
+            vector.y = float.Parse(strArray[1], CultureInfo.InvariantCulture);
+            vector.z = float.Parse(strArray[2], CultureInfo.InvariantCulture);
             return vector;
         }
 
@@ -385,7 +386,7 @@ namespace SydeZa
             {
                 string str2 = strArray2[index];
                 float result = 0f;
-                if (float.TryParse(str2, out result))
+                if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     list.Add(result);
                 }
@@ -468,7 +469,7 @@ namespace SydeZa
             {
                 string str2 = strArray2[index];
                 float result = 0f;
-                if (float.TryParse(str2, out result))
+                if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     list.Add(result);
                 }
