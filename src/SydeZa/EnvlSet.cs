@@ -139,9 +139,9 @@ namespace SydeZa {
 					e.RefPoseMatrix = shell.RefPose.DicRefPose[bone];
 					e.InvMatrix = Matrix44.Invert(e.RefPoseMatrix);
 
-					int num2 = indices.Count;
-					e.WeightIndices = new WeightIndex[num2];
-					for(int j = 0; j < num2; j++){
+					int indexNum = indices.Count;
+					e.WeightIndices = new WeightIndex[indexNum];
+					for(int j = 0; j < indexNum; j++){
 						int index = indices[j];
 						e.WeightIndices[j].Index = index;
 						e.WeightIndices[j].Weight = weight[index];
@@ -173,9 +173,9 @@ namespace SydeZa {
 					e.Name = bone.Name;
 					e.SkelNode = bone;
 
-					int num2 = indices.Count;
-					e.WeightIndices = new WeightIndex[num2];
-					for(int j = 0; j < num2; j++){
+					int indexNum = indices.Count;
+					e.WeightIndices = new WeightIndex[indexNum];
+					for(int j = 0; j < indexNum; j++){
 						int index = indices[j];
 						e.WeightIndices[j].Index = index;
 						e.WeightIndices[j].Weight = weight[index];
