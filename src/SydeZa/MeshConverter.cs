@@ -11,8 +11,7 @@ namespace SydeZa {
 		/// </summary>
 		public static List<TriangleMesh> Convert(MeshData data , bool invertZ)
 		{
-			var list = data.Convert(invertZ);
-			return list;
+			return data.Convert(invertZ);
 		}
 
 		public class TriangleMesh
@@ -155,11 +154,10 @@ namespace SydeZa {
 					m.uv         = new Vector2[num];
 
 					for(var i = 0 ; i < num; ++i) {
-						int idx = i;
-						m.pos[i] = pos[rgl.VertexList[idx].PositionIndex];
-						m.normal[i] = rgl.VertexList[idx].Normal;
-						m.uv[i] = rgl.VertexList[idx].UV;
-						m.positonMap[i] = rgl.VertexList[idx].PositionIndex;
+						m.pos[i] = pos[rgl.VertexList[i].PositionIndex];
+						m.normal[i] = rgl.VertexList[i].Normal;
+						m.uv[i] = rgl.VertexList[i].UV;
+						m.positonMap[i] = rgl.VertexList[i].PositionIndex;
 					}
 
 					var fnum2 = pos.Count;
