@@ -160,9 +160,9 @@ namespace SydeZa {
 						m.positonMap[i] = rgl.VertexList[i].PositionIndex;
 					}
 
-					var fnum2 = pos.Count;
-					m.origIdxToNewIdx = new int[fnum2][];
-					for(var i = 0 ; i < fnum2; ++i) {
+					var posNum = pos.Count;
+					m.origIdxToNewIdx = new int[posNum][];
+					for(var i = 0 ; i < posNum; ++i) {
 						if (rgl.PosIdxList[i] != null)
 						{
 							var newIdxs = new int[rgl.PosIdxList[i].Count];
