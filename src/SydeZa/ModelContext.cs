@@ -85,7 +85,7 @@ namespace SydeZa
 				}
 			}
 			// Curve effectors, wobble and cloth run only when the mode's value is 3 or higher.
-			if ((int)ch >= 3) {
+			if ((int)ch >= (int)ConstructionHistory.Result) {
 				ListCE.Update(Skeleton);
 				if (!IsMutePuruPuru.Value) {
 					foreach (AtModel m in Shells) {
