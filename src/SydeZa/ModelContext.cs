@@ -112,8 +112,7 @@ namespace SydeZa
 		public void UpdateConnect()
 		{
 			foreach (AtModel a in Shells) {
-				LaShell s = a.Shell;
-				s.UpdateConnect();
+				a.Shell.UpdateConnect();
 			}
 		}
 
