@@ -135,12 +135,12 @@ namespace SydeZa
                             foreach (var t in shell.Shell.CornerPoint)
                             {
                                 Float3 pos = tpos[t];
-                                // The value is named distSq but holds the plain distance, so
-                                // connectLength is compared in the same units as positions.
-                                float distSq = (pos - v).Length();
-                                if (distSq < mostLength)
+                                // The plain distance, so connectLength is compared in the same
+                                // units as positions.
+                                float dist = (pos - v).Length();
+                                if (dist < mostLength)
                                 {
-                                    mostLength = distSq;
+                                    mostLength = dist;
                                     tShell = shell;
                                     tidx = t;
                                 }
