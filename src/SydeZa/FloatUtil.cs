@@ -66,7 +66,7 @@ namespace SydeZa
         {
             // Example: a = 350, b = 10 gives ang = 340. a is shifted by (int)((340 + 180) / 360) =
             // 1 turn to -10, so the result is +20 rather than -340.
-            float ang = (float)Math.Abs(b - a);
+            float ang = Math.Abs(b - a);
             if (ang > 180)
             {
                 if (a < b)
@@ -86,7 +86,7 @@ namespace SydeZa
         // hermite
         public static float ZeroHermite(float fParam)
         {
-            fParam = (float)Math.Abs(fParam);
+            fParam = Math.Abs(fParam);
             if (fParam > 1) return 0.0f;
             // Smooth falloff: 1 at 0, 0 from |t| = 1 on, and flat at both ends; t = 0.5 gives 0.5.
             return 1.0f - 3.0f * fParam * fParam + 2.0f * fParam * fParam * fParam;
@@ -95,7 +95,7 @@ namespace SydeZa
         // linear
         public static float Linear(float fParam)
         {
-            fParam = (float)Math.Abs(fParam);
+            fParam = Math.Abs(fParam);
             if (fParam > 1) return 0.0f;
             return 1.0f - fParam;
         }
