@@ -102,8 +102,7 @@ namespace SydeZa
             int texnum = holder.TextureList.Length;
             List<string> TextureNameList = new List<string>();
 
-            string[] STR = holder.TextureNameList;
-            foreach (string st in STR)
+            foreach (string st in holder.TextureNameList)
             {
                 TextureNameList.Add(st);
             }
@@ -112,8 +111,7 @@ namespace SydeZa
             List<Texture2D> TE = new List<Texture2D>();
             for (int j = 0; j < texnum; j++)
             {
-                Texture2D tex = holder.TextureList[j];
-                TE.Add(tex);
+                TE.Add(holder.TextureList[j]);
             }
 
             for (int j = 0; j < texnum; j++)
