@@ -53,20 +53,20 @@ namespace SydeZa
             }
 
             //テクスチャ読み込み
-            List<Texture2D> TE = new List<Texture2D>();
+            List<Texture2D> textures = new List<Texture2D>();
             for (int j = 0; j < texnum; j++)
             {
                 int size = br.ReadInt32();
                 // LoadImage resizes this 1x1 texture to the decoded image.
                 Texture2D tex = new Texture2D(1, 1);
                 tex.LoadImage(br.ReadBytes(size));
-                TE.Add(tex);
+                textures.Add(tex);
             }
 
             for (int j = 0; j < texnum; j++)
             {
                 // Names and images are matched by index; a repeated name keeps the later image.
-                fp.TextureData[TextureNameList[j]] = TE[j];
+                fp.TextureData[TextureNameList[j]] = textures[j];
             }
 
             m.Close();
@@ -108,15 +108,15 @@ namespace SydeZa
             }
 
             //テクスチャ読み込み
-            List<Texture2D> TE = new List<Texture2D>();
+            List<Texture2D> textures = new List<Texture2D>();
             for (int j = 0; j < texnum; j++)
             {
-                TE.Add(holder.TextureList[j]);
+                textures.Add(holder.TextureList[j]);
             }
 
             for (int j = 0; j < texnum; j++)
             {
-                fp.TextureData[TextureNameList[j]] = TE[j];
+                fp.TextureData[TextureNameList[j]] = textures[j];
             }
 
             return fp;
