@@ -246,7 +246,7 @@ namespace SydeZa {
 				// Fewer than five run vertices are refused and null is returned.
 				if(null != ids && ids.Count >= 5) {		// ぎりぎり5点はいる
 					var node = new CE_Node();
-					node.Create(skel, ids.ToArray(), (ControlMesh)atModels[0].Shell, name);
+					node.Create(skel, ids.ToArray(), atModels[0].Shell, name);
 					m_pEffector.Add(node);
 					return node;
 				}
@@ -273,7 +273,7 @@ namespace SydeZa {
 						// second shell.
 						foreach(var atModel in atModels){
 							if(ids[i] < atModel.Shell.Positions.Length){
-								useMesh.Add((ControlMesh)atModel.Shell);
+								useMesh.Add(atModel.Shell);
 								break;
 							}
 							else{
@@ -331,7 +331,7 @@ namespace SydeZa {
 					for(int i = 0; i < ids.Count; i++){
 						foreach(var atModel in atModels){
 							if(ids[i] < atModel.Shell.Positions.Length){
-								useMesh.Add((ControlMesh)atModel.Shell);
+								useMesh.Add(atModel.Shell);
 								break;
 							}
 							else{
