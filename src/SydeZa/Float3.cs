@@ -112,7 +112,7 @@ namespace SydeZa
 		{
 			// A zero-length vector gives 1/0 = infinity here, and every component becomes NaN.
 			// There is no guard, so check LengthSquared first when the input can be zero.
-			float val = 1.0f / (float)Mathf.Sqrt(this.X * this.X + this.Y * this.Y + this.Z * this.Z);
+			float val = 1.0f / Mathf.Sqrt(this.X * this.X + this.Y * this.Y + this.Z * this.Z);
 			this.X *= val;
 			this.Y *= val;
 			this.Z *= val;
@@ -132,7 +132,7 @@ namespace SydeZa
 		/// <param name="result">A <see cref="Float3"/> instance which contains the unit vector representing the vector passed in.</param>
 		public static void Normalize(ref Float3 v, out Float3 result)
 		{
-			float val = 1.0f / (float)Mathf.Sqrt(v.X * v.X + v.Y * v.Y + v.Z * v.Z);
+			float val = 1.0f / Mathf.Sqrt(v.X * v.X + v.Y * v.Y + v.Z * v.Z);
 			result.X = v.X * val;
 			result.Y = v.Y * val;
 			result.Z = v.Z * val;
