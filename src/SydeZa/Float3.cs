@@ -88,16 +88,12 @@ namespace SydeZa
 
 		public float LengthSquared()
 		{
-			float val = this.X * this.X + this.Y * this.Y + this.Z * this.Z;
-
-			return val;
+			return this.X * this.X + this.Y * this.Y + this.Z * this.Z;
 		}
 
 		public static float Dot(Float3 v1, Float3 v2)
 		{
-			float result = v1.X * v2.X + v1.Y * v2.Y + v1.Z * v2.Z;
-
-			return result;
+			return v1.X * v2.X + v1.Y * v2.Y + v1.Z * v2.Z;
 		}
 
 		/// <summary>
