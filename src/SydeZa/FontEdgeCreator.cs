@@ -175,18 +175,15 @@ namespace SydeZa
                     case "1":
                         // Code "1" moves the anchor half the plane height up, and the text hangs
                         // down from that point.
-                        float y_center = (_h * 0.5f) / Screen.height + _y;
-                        pos.y = y_center;
+                        pos.y = (_h * 0.5f) / Screen.height + _y;
                         t.anchor = TextAnchor.UpperCenter;
                         break;
                     case "2":
-                        float y_top = _y;
-                        pos.y = y_top;
+                        pos.y = _y;
                         t.anchor = TextAnchor.MiddleCenter;
                         break;
                     case "4":
-                        float y_down = -(_h * 0.5f ) / Screen.height + _y;
-                        pos.y = y_down;
+                        pos.y = -(_h * 0.5f ) / Screen.height + _y;
                         t.anchor = TextAnchor.LowerCenter;
                         break;
                 }
