@@ -201,8 +201,7 @@ namespace SydeZa
     
                     float sl1 = (A*sr + AA*sl) * AA * F1;
                     float sl2 = A*A * (AA + AA - 1.0f) * (a1 - a2);
-                    float val = a1 + sl1 + sl2;
-                    return val;
+                    return a1 + sl1 + sl2;
                 // Constant holds the left key until the next key.
                 case FCurveInterpolation.Constant: return m_key[i].Value;
                 case FCurveInterpolation.Linear: return Mathf.Lerp(m_key[i].Value, m_key[i + 1].Value, (frame - m_key[i].Frame) / (m_key[i + 1].Frame - m_key[i].Frame));
@@ -254,8 +253,7 @@ namespace SydeZa
     
                     float sl1 = (A*sr + AA*sl) * AA * F1;
                     float sl2 = A*A * (AA + AA - 1.0f) * (a1 - a2);
-                    float val = a1 + sl1 + sl2;
-                    return val;
+                    return a1 + sl1 + sl2;
                 case FCurveInterpolation.Constant: return m_key[i].Value;
                 case FCurveInterpolation.Linear: return Mathf.Lerp(m_key[i].Value, m_key[i + 1].Value, (frame - m_key[i].Frame) / (m_key[i + 1].Frame - m_key[i].Frame));
                 default: return 0.0f;
@@ -281,9 +279,7 @@ namespace SydeZa
             float t1 = nextKey.LeftSlope;
             float h1 = nextKey.Value;
             
-            float	x = h0 + ((k * t1) + ((n) * t0)) * (n) * (fLeft) + (k*k) * (n + n - 1) * (h0 - h1);
-            
-            return x;
+            return h0 + ((k * t1) + ((n) * t0)) * (n) * (fLeft) + (k*k) * (n + n - 1) * (h0 - h1);
         }
 
 		public void ScaleOffset(float scale, float offset)
