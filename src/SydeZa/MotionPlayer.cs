@@ -384,9 +384,8 @@ namespace SydeZa
             // A blend of 1 or more overwrites the target value, and anything below 1 lerps from
             // the value already stored.
             bool isBlend = blend < 1.0f;
-            List<AnimNode> AnimationList = clip.Motion.AnimationList;
             // 既にbindされているターゲットにのみアニメーション
-            foreach (AnimNode node in AnimationList)
+            foreach (AnimNode node in clip.Motion.AnimationList)
             {
                 ValueObj targetObj = null;
                 // 既にbindされていないターゲットは無視
