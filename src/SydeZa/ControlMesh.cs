@@ -359,8 +359,7 @@ namespace SydeZa
 			for (int i = 0; i < newIndex.Count; i++)
 			{
 				int idx = newIndex[i];
-				var tagPoints = SelectPoints;
-				foreach (int p in tagPoints)
+				foreach (int p in SelectPoints)
 				{
 					if (idx == p)
 					{
@@ -517,8 +516,7 @@ namespace SydeZa
 
 		public int[] GetAroundIndices(int idx)
 		{
-			var around = PointNeighborPolygon[idx];
-			return around.NeighborPoints(PositionIndex);
+			return PointNeighborPolygon[idx].NeighborPoints(PositionIndex);
 		}
 	}
 }
