@@ -240,16 +240,16 @@ namespace SydeZa
 			
 			var w    = new float[usedNum];
 			var idx  = new int[usedNum];
-			var Num2 = 0;
+			var kept = 0;
 
 			for (var i = 0; i < num; i++)
 			{
 				if (Indices[i] != -1)
 				{
-					w[Num2]   = Weights[i];
-					idx[Num2] = Indices[i];
-					total    += w[Num2];
-					Num2++;
+					w[kept]   = Weights[i];
+					idx[kept] = Indices[i];
+					total    += w[kept];
+					kept++;
 				}
 			}
 
