@@ -536,12 +536,12 @@ namespace SydeZa
 				// the ±π seam, and the accumulated offset moves by 2π in the direction of the
 				// previous angle. This keeps the twist continuous past a half turn. The offset
 				// only applies while IsNejire is true.
-				if (System.Math.Abs( ang2 - nejireAng.PrevAng ) > 3.1415926535897932384626433832795f)
+				if (System.Math.Abs( ang2 - nejireAng.PrevAng ) > FloatUtil.MATH_PI)
 				{
 					if (nejireAng.PrevAng > 0)
-						nejireAng.NejireAng += 6.2831853071795864769252867665598f;
+						nejireAng.NejireAng += FloatUtil.MATH_2PI;
 					else
-						nejireAng.NejireAng -= 6.2831853071795864769252867665598f;
+						nejireAng.NejireAng -= FloatUtil.MATH_2PI;
 				}
 				nejireAng.PrevAng = ang2;
 				ang2 += nejireAng.NejireAng;
@@ -594,12 +594,12 @@ namespace SydeZa
 			{
 				// Same seam unwrapping as in calc_interp_bone. PrevAng and NejireAng persist per
 				// limb through the ref parameter, so each limb needs its own SNejire slot.
-				if (System.Math.Abs( ang2 - nejireAng.PrevAng ) > 3.1415926535897932384626433832795f)
+				if (System.Math.Abs( ang2 - nejireAng.PrevAng ) > FloatUtil.MATH_PI)
 				{
 					if (nejireAng.PrevAng > 0)
-						nejireAng.NejireAng += 6.2831853071795864769252867665598f;
+						nejireAng.NejireAng += FloatUtil.MATH_2PI;
 					else
-						nejireAng.NejireAng -= 6.2831853071795864769252867665598f;
+						nejireAng.NejireAng -= FloatUtil.MATH_2PI;
 				}
 				nejireAng.PrevAng = ang2;
 				ang2 += nejireAng.NejireAng;
