@@ -244,9 +244,8 @@ namespace SydeZa
 				// 背子骨b
 				{
 					float boneLen = GetBoneLength( 159 );
-					float w_tmp = boneLen * -0.28846157f;
 					v0 = Float3.Zero;
-					v0.X = w_tmp;
+					v0.X = boneLen * -0.28846157f;
 					Float3.Transform( ref v0, ref mtxSebo, out v0 );
 					SeboCurve.SetPoint( 2, v0 );
 
