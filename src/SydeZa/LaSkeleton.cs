@@ -459,14 +459,14 @@ namespace SydeZa {
     };
 
 
-    static Float3 s_rotAsiR = new Float3(45f, -90f, 45f) * 0.017453292f;
-    static Float3 s_rotTumaR1 = new Float3(-90f, 90f, -90f) * 0.017453292f;
-    static Float3 s_rotTumaR2 = new Float3(0f, 0f, -32.5f) * 0.017453292f;
-    static Float3 s_rotTumaR3 = new Float3(0f, 0f, 32.5f) * 0.017453292f;
-    static Float3 s_rotTumaL1 = new Float3(90f, 90f, 90f) * 0.017453292f;
-    static Float3 s_rotTumaL2 = new Float3(0f, 0f, -32.5f) * 0.017453292f;
-    static Float3 s_rotTumaL3 = new Float3(0f, 0f, 32.5f) * 0.017453292f;
-    static Float3 s_rotUde = new Float3(-90f, -90f, 0f) * 0.017453292f;
+    static Float3 s_rotAsiR = new Float3(45f, -90f, 45f) * FloatUtil.MATH_TORAD;
+    static Float3 s_rotTumaR1 = new Float3(-90f, 90f, -90f) * FloatUtil.MATH_TORAD;
+    static Float3 s_rotTumaR2 = new Float3(0f, 0f, -32.5f) * FloatUtil.MATH_TORAD;
+    static Float3 s_rotTumaR3 = new Float3(0f, 0f, 32.5f) * FloatUtil.MATH_TORAD;
+    static Float3 s_rotTumaL1 = new Float3(90f, 90f, 90f) * FloatUtil.MATH_TORAD;
+    static Float3 s_rotTumaL2 = new Float3(0f, 0f, -32.5f) * FloatUtil.MATH_TORAD;
+    static Float3 s_rotTumaL3 = new Float3(0f, 0f, 32.5f) * FloatUtil.MATH_TORAD;
+    static Float3 s_rotUde = new Float3(-90f, -90f, 0f) * FloatUtil.MATH_TORAD;
 
     /// <summary>
     /// Count of the fixed nodes from the table. The 3-bone indices after it are not created here.
@@ -1579,7 +1579,7 @@ namespace SydeZa {
       Float3 l_kata3 = l_sako3 + Float3.Right * BoneLen[(int)EBoneLen.ChnKataLen_X].Value;
       Float3 l_ude3 = l_kata3 + Float3.Right * BoneLen[(int)EBoneLen.ChnKataLen_Y].Value;
       l_ude3 -= l_sako3;
-      l_ude3 = Float3.Transform(l_ude3, Matrix44.CreateRotationZ(udeAngle * 0.017453292f));
+      l_ude3 = Float3.Transform(l_ude3, Matrix44.CreateRotationZ(udeAngle * FloatUtil.MATH_TORAD));
       l_ude3 += l_sako3;
       Nodes[(int)SKELETON_INDEX.T_TE_R].LocalMatrix.Translation = l_ude3;
       sakoOfsLen.X = -sakoOfsLen.X;
@@ -1588,7 +1588,7 @@ namespace SydeZa {
       Float3 r_kata3 = r_sako3 + Float3.Left * BoneLen[(int)EBoneLen.ChnKataLen_X].Value;
       Float3 r_ude3 = r_kata3 + Float3.Left * BoneLen[(int)EBoneLen.ChnKataLen_Y].Value;
       r_ude3 -= r_sako3;
-      r_ude3 = Float3.Transform(r_ude3, Matrix44.CreateRotationZ(-udeAngle * 0.017453292f));
+      r_ude3 = Float3.Transform(r_ude3, Matrix44.CreateRotationZ(-udeAngle * FloatUtil.MATH_TORAD));
       r_ude3 += r_sako3;
       Nodes[(int)SKELETON_INDEX.T_TE_L].LocalMatrix.Translation = r_ude3;
       foreach (var child in Nodes) {
@@ -1599,7 +1599,7 @@ namespace SydeZa {
           // CHN_TUMA_R_LEN.
           if (nodeID < (int)SKELETON_INDEX.CHN_TUMA_R_LEN + 1) {
             nb.Rotation = s_SkeletonInitData[nodeID].Rotation;   // 回転情報を再構成
-            Float3 matTmp = nb.Rotation * 0.017453292f;
+            Float3 matTmp = nb.Rotation * FloatUtil.MATH_TORAD;
             MatrixUtil.RotationXYZ(out nb.LocalMatrix, ref matTmp);
             nb.LocalMatrix.Translation = s_SkeletonInitData[nodeID].Translation;
           }
