@@ -747,9 +747,8 @@ namespace SydeZa {
         Float3 v2 = matJHiza1.Right;
         v1.Normalize();
         v2.Normalize();
-        // Angle in degrees between the thigh and shin X axes; 57.2957764 converts radians to
-        // degrees.
-        float dot = 57.2957764f * FloatUtil.acosf(Float3.Dot(v1, v2));
+        // Angle in degrees between the thigh and shin X axes.
+        float dot = FloatUtil.MATH_TODEG * FloatUtil.acosf(Float3.Dot(v1, v2));
         // A threshold of 180 or more would make the divisor zero or negative, so the bend value is
         // forced to 0.
         if (RatioBendKnee.Value >= 180f) {
@@ -995,7 +994,7 @@ namespace SydeZa {
         Float3 v2 = matJUde.Right;
         v1.Normalize();
         v2.Normalize();
-        float dot = 57.2957764f * FloatUtil.acosf(Float3.Dot(v1, v2));
+        float dot = FloatUtil.MATH_TODEG * FloatUtil.acosf(Float3.Dot(v1, v2));
         // acos of a dot slightly outside [-1,1] from rounding returns NaN. The angle is treated as
         // 0 so the bend value stays 0 instead of NaN.
         if(float.IsNaN(dot))
