@@ -865,11 +865,11 @@ namespace SydeZa {
         if (!this.IsGroundHeightMoveByOffset.Value) {
           // Unless ground offsets move with the body, the world Y translation is taken off in
           // local units. Example: Translation.Y 2 and Scaling.Y 0.5 lower the floor by 4.
-          float num = 1f / Scaling.Y;
+          float invScaleY = 1f / Scaling.Y;
           // A zero Y scale gives an infinite reciprocal. FloatUtil.IsInvalid makes the correction
           // be skipped in that case.
-          if (!FloatUtil.IsInvalid(num)) {
-            tumaHeight -= Translation.Y * num;
+          if (!FloatUtil.IsInvalid(invScaleY)) {
+            tumaHeight -= Translation.Y * invScaleY;
           }
         }
         // The toe aim is only raised to the floor, never lowered, so the toe does not aim below
