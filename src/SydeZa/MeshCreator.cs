@@ -104,13 +104,13 @@ namespace SydeZa {
 			for( int y = 0 ; y < countY ; y ++ ){
 				// Dividing by countY + 1 keeps every ring strictly between the poles. Example:
 				// countY 3 puts the rings at 45, 90 and 135 degrees.
-				float theta = ( y + 1.0f ) / ( countY + 1) * 3.1415927f;
+				float theta = ( y + 1.0f ) / ( countY + 1) * FloatUtil.MATH_PI;
 				pos.Y = FloatUtil.cosf( theta ) * radius;		//中心から円球の頂点座標を計算
 				
 				float yyradius = FloatUtil.sinf( theta ) * radius;
 				
 				for( int x = 0 ; x < countX ; x++ ){
-					float phi = (float)x / countX * ( 3.1415927f * 2 );
+					float phi = (float)x / countX * ( FloatUtil.MATH_PI * 2 );
 
 					pos.X = FloatUtil.cosf( phi ) * yyradius;	//球体中心と円球の座標を計算
 					pos.Z = FloatUtil.sinf( phi ) * yyradius;
@@ -409,7 +409,7 @@ namespace SydeZa {
 			for ( int i = 0 ; i < VDivNum ; i ++ ){					//本体の段数分回す
 				pos.Y = (float)i / countV * length - length * 0.5f;		//各段の高さ
 				for( int j = 0 ; j < countU ; j ++ ){				//１段分回す
-					float theta = (float)j / countU * ( 3.1415927f * 2 );
+					float theta = (float)j / countU * ( FloatUtil.MATH_PI * 2 );
 					pos.X = FloatUtil.cosf( theta ) * radius;
 					pos.Z = FloatUtil.sinf( theta ) * radius;
 					verts[ offset ] = pos;
@@ -424,7 +424,7 @@ namespace SydeZa {
 
 				for( int j = 0 ; j < countU ; j ++ ){
 				//ふたの平面は、中央の座標から縦横の頂点数で決まった数だけ円の情報、座標を得る
-					float theta = (float)j / countU * ( 3.1415927f * 2 );
+					float theta = (float)j / countU * ( FloatUtil.MATH_PI * 2 );
 					pos.X = FloatUtil.cosf( theta ) * sectionRadius;
 					pos.Z = FloatUtil.sinf( theta ) * sectionRadius;
 					verts[ offset ] = pos;
@@ -435,7 +435,7 @@ namespace SydeZa {
 				float sectionRadius = (float)( countBase - i ) / ( countBase + 1 ) * radius;
 				pos.Y = -length * 0.5f;
 				for ( int j = 0 ; j < countU ; j ++ ){
-					float theta = (float)j / countU * ( 3.1415927f * 2 );
+					float theta = (float)j / countU * ( FloatUtil.MATH_PI * 2 );
 					pos.X = FloatUtil.cosf( theta ) * sectionRadius;
 					pos.Z = FloatUtil.sinf( theta ) * sectionRadius;
 					verts[ offset ] = pos;
@@ -559,7 +559,7 @@ namespace SydeZa {
 				float sectionRadius = (float)( VDivNum - i ) / VDivNum;
 				
 				for( int j = 0 ; j < countU ; j ++ ){
-					float theta = (float)j / countU * ( 3.1415927f * 2 );
+					float theta = (float)j / countU * ( FloatUtil.MATH_PI * 2 );
 					pos.X = FloatUtil.cosf( theta ) * radius * sectionRadius;
 					pos.Z = FloatUtil.sinf( theta ) * radius * sectionRadius;
 					verts[ offset ] = pos;
@@ -572,7 +572,7 @@ namespace SydeZa {
 				
 				pos.Y = 0;
 				for( int j  = 0 ; j < countU ; j++ ){
-					float theta = (float)j / countU * ( 3.1415927f * 2 );
+					float theta = (float)j / countU * ( FloatUtil.MATH_PI * 2 );
 					pos.X = FloatUtil.cosf( theta ) * sectionRadius;
 					pos.Z = FloatUtil.sinf( theta ) * sectionRadius;
 					verts[ offset ] = pos;
@@ -658,7 +658,7 @@ namespace SydeZa {
 			for ( int U = 0 ; U < countU ; U ++ ){
 				// Ring U is centred on a circle of circleRadius in the XZ plane. Despite the
 				// parameter names, radius is the tube radius here.
-				float theta = ( (float)U / countU ) * ( 3.1415927f * 2 );		//トーラスの円柱の中心線のもと座標計算
+				float theta = ( (float)U / countU ) * ( FloatUtil.MATH_PI * 2 );		//トーラスの円柱の中心線のもと座標計算
 				
 				Float3 org = Float3.Zero;
 				org.X = FloatUtil.cosf( theta ) * circleRadius;
@@ -670,7 +670,7 @@ namespace SydeZa {
 				width.Normalize();
 				
 				for ( int V = 0 ; V < countV ; V ++ ){
-					float phi = ( (float)V / countV ) * ( 3.1415927f * 2 );
+					float phi = ( (float)V / countV ) * ( FloatUtil.MATH_PI * 2 );
 					pos = org + width * FloatUtil.cosf( phi ) * radius //正規化方向ベクトルで水平位置決定
 						+ Float3.Up * FloatUtil.sinf( phi ) * radius ;//鉛直方向で位置決定
 					verts[ index ] = pos;
