@@ -453,8 +453,8 @@ namespace SydeZa
                     }
                 }
 
-                float v1 = (float)System.Math.Abs(euler1.Y);
-                float v2 = (float)System.Math.Abs(euler2.Y);
+                float v1 = System.Math.Abs(euler1.Y);
+                float v2 = System.Math.Abs(euler2.Y);
 
                 mEuler = (v1 < v2) ? euler1 : euler2;
             }
@@ -588,8 +588,8 @@ namespace SydeZa
                     }
                 }
 
-                float v1 = (float)System.Math.Abs(euler1.Y);
-                float v2 = (float)System.Math.Abs(euler2.Y);
+                float v1 = System.Math.Abs(euler1.Y);
+                float v2 = System.Math.Abs(euler2.Y);
 
                 mEuler = (v1 < v2) ? euler1 : euler2;
             }
