@@ -642,8 +642,7 @@ namespace SydeZa
             Float3 mt = m.Translation;
             right = Float3.Lerp(right, mat.Right, blendRatio);
             up = Float3.Lerp(up, mat.Up, blendRatio);
-            Float3 mat_translation = mat.Translation;
-            mt = Float3.Lerp(mt, mat_translation, blendRatio);
+            mt = Float3.Lerp(mt, mat.Translation, blendRatio);
             right.Normalize();
             Float3.Cross(ref right, ref up, out back);
             back.Normalize();
