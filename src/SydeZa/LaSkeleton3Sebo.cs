@@ -807,15 +807,15 @@ namespace SydeZa {
             set_cb_pos(3, kata_r_f);
             set_cb_pos(4, kata_l_f);
 
-            set_cb_pos(35, (Skeleton)refSkel);
-            set_cb_pos(34, (Skeleton)refSkel);
-            set_cb_pos(33, (Skeleton)refSkel);
-            set_cb_pos(32, (Skeleton)refSkel);
-            set_cb_pos(27, (Skeleton)refSkel);
-            set_cb_pos(26, (Skeleton)refSkel);
-            set_cb_pos(29, (Skeleton)refSkel);
-            set_cb_pos(28, (Skeleton)refSkel);
-            set_cb_pos(36, (Skeleton)refSkel);
+            set_cb_pos(35, refSkel);
+            set_cb_pos(34, refSkel);
+            set_cb_pos(33, refSkel);
+            set_cb_pos(32, refSkel);
+            set_cb_pos(27, refSkel);
+            set_cb_pos(26, refSkel);
+            set_cb_pos(29, refSkel);
+            set_cb_pos(28, refSkel);
+            set_cb_pos(36, refSkel);
 
             set_cb_matrix(25, refSkel);
             set_cb_matrix(37, refSkel);
@@ -913,15 +913,15 @@ namespace SydeZa {
 
             // These positions and the rotation matrices below are copied from the reference
             // unscaled. They must follow the scaled writes so they set the final local state.
-            set_cb_pos(35, (Skeleton)refSkel);
-            set_cb_pos(34, (Skeleton)refSkel);
-            set_cb_pos(33, (Skeleton)refSkel);
-            set_cb_pos(32, (Skeleton)refSkel);
-            set_cb_pos(27, (Skeleton)refSkel);
-            set_cb_pos(26, (Skeleton)refSkel);
-            set_cb_pos(29, (Skeleton)refSkel);
-            set_cb_pos(28, (Skeleton)refSkel);
-            set_cb_pos(36, (Skeleton)refSkel);
+            set_cb_pos(35, refSkel);
+            set_cb_pos(34, refSkel);
+            set_cb_pos(33, refSkel);
+            set_cb_pos(32, refSkel);
+            set_cb_pos(27, refSkel);
+            set_cb_pos(26, refSkel);
+            set_cb_pos(29, refSkel);
+            set_cb_pos(28, refSkel);
+            set_cb_pos(36, refSkel);
 
             set_cb_matrix(25, refSkel);
             set_cb_matrix(37, refSkel);
