@@ -485,7 +485,7 @@ namespace SydeZa
         Float3 GetInitialWorldPivotToPivot()
         {
             // Get LocalPosition
-            Float3 V = (Float3)InitialTranslation.vector3;
+            Float3 V = InitialTranslation;
             C3DNode pParent = Parent;
             if (pParent != null)
             {
