@@ -34,7 +34,7 @@ namespace SydeZa
             for (int i=0; i < len; ++i) {
                 // There is no bounds check: offset plus len past the end of buf throws
                 // IndexOutOfRangeException.
-                int index = (int)( offset + i );
+                int index = offset + i;
                 c = crc_table[(c ^ buf[index]) & 0xff] ^ (c >> 8);
             }
 
