@@ -286,7 +286,7 @@ namespace SydeZa
 					// its diffuse color.
 					if ( textureList.ContainsKey ( info.filename ) )
 					{
-						Texture2D texObj = (Texture2D)textureList[info.filename];
+						Texture2D texObj = textureList[info.filename];
 						mtl.mainTexture = texObj;
 					}
 				}
@@ -518,7 +518,7 @@ namespace SydeZa
 								SkinData skin = skinList[j];
 								bindPoses[j] = skin.bindmatrix * skin.offsetmatrix;
 								for (int k=0;k<skin.index.Count;++k) {
-									int index = (int)skin.index[k];
+									int index = skin.index[k];
 									float weight = skin.weight[k];
 									// skin.index and skin.weight are parallel lists with one
 									// weight per listed vertex. The Bone4 quality set below uses
@@ -747,7 +747,7 @@ namespace SydeZa
                             SkinData skin = skinList[k];
                             bindPoses[k] = skin.bindmatrix * skin.offsetmatrix;
                             for ( int l = 0; l < skin.index.Count; l++ ) {
-                                int j2 = (int)skin.index[l];
+                                int j2 = skin.index[l];
                                 float weight = skin.weight[l];
                                 // Each source vertex can map to several split vertices. A null
                                 // entry means the vertex is not in this piece, so its weight is
