@@ -747,12 +747,12 @@ namespace SydeZa
                             SkinData skin = skinList[k];
                             bindPoses[k] = skin.bindmatrix * skin.offsetmatrix;
                             for ( int l = 0; l < skin.index.Count; l++ ) {
-                                int j2 = skin.index[l];
+                                int origIdx = skin.index[l];
                                 float weight = skin.weight[l];
                                 // Each source vertex can map to several split vertices. A null
                                 // entry means the vertex is not in this piece, so its weight is
                                 // skipped.
-                                int[] idxMap = tMesh.origIdxToNewIdx[j2];
+                                int[] idxMap = tMesh.origIdxToNewIdx[origIdx];
                                 if ( idxMap != null ) {
                                     for ( int m = 0; m < idxMap.Length; m++ ) {
                                         int newIdx = idxMap[m];
