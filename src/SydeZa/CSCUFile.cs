@@ -273,8 +273,7 @@ namespace SydeZa
 
             // setShader must already be set by the caller, because every material is created from
             // it.
-            Shader diffuse = setShader;
-			Material mtl = new Material(diffuse);
+			Material mtl = new Material(setShader);
 			mtl.name = matName;
 			mtl.color = col;
 			foreach( TextureInfo info in textures )
