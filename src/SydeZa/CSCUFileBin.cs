@@ -275,9 +275,7 @@ namespace SydeZa
             csinfo.name = name;
             csinfo.color = color;
 
-            Shader s = setShader;
-
-            Material mat = new Material(s);
+            Material mat = new Material(setShader);
             mat.name = name;
             mat.color = color;
 
