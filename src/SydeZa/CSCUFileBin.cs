@@ -635,12 +635,12 @@ namespace SydeZa
 
                         case "Normals":
                             normal = new List<Vector3>((Vector3[])c.Value);
-                            normalIdxType = ((string)c.Attributes["indexType"].Value == "face") ? IndexType.Face : IndexType.Vertex;
+                            normalIdxType = (c.Attributes["indexType"].Value == "face") ? IndexType.Face : IndexType.Vertex;
                             break;
 
                         case "UV":
                             uv = new List<Vector2>(Vector2Util.ConvertVector2((Float2[])c.Value));
-                            uvIdxType = ((string)c.Attributes["indexType"].Value == "face") ? IndexType.Face : IndexType.Vertex;
+                            uvIdxType = (c.Attributes["indexType"].Value == "face") ? IndexType.Face : IndexType.Vertex;
                             break;
 
                         case "TriangleIndex":
