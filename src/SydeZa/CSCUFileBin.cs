@@ -184,22 +184,22 @@ namespace SydeZa
 
         static string GetFileNameEtcOS(string s)
         {
-            int th = -1;
+            int dot = -1;
             for (int i = s.Length - 1; i >= 0; i--)
             {
                 if (s[i] == '.')
                 {
-                    th = i;
+                    dot = i;
                 }
 
-                bool flag = false;
-                if (s[i] == '/') flag = true;
-                if (s[i] == '\\') flag = true;
-                if (flag)
+                bool isSlash = false;
+                if (s[i] == '/') isSlash = true;
+                if (s[i] == '\\') isSlash = true;
+                if (isSlash)
                 {
-                    if (th >= 0)
+                    if (dot >= 0)
                     {
-                        s = s.Substring(i + 1, th - (i + 1));
+                        s = s.Substring(i + 1, dot - (i + 1));
                     }
                     else
                     {
