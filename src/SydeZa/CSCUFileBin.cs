@@ -1486,39 +1486,39 @@ namespace SydeZa
 
                                 string cmtPath = fileNoExt + "_" + c.Attributes["alias"].Value + ".cmtc";
 
-                                CameraBehaviour cb2 = target.gameObject.GetComponent<CameraBehaviour>();
-                                if (cb2 != null)
+                                CameraBehaviour camBehaviour = target.gameObject.GetComponent<CameraBehaviour>();
+                                if (camBehaviour != null)
                                 {
-                                    GameObject.Destroy(cb2);
-                                    cb2 = null;
+                                    GameObject.Destroy(camBehaviour);
+                                    camBehaviour = null;
                                 }
 
-                                if (cb2 == null)
+                                if (camBehaviour == null)
                                 {
-                                    cb2 = target.gameObject.AddComponent<CameraBehaviour>();
+                                    camBehaviour = target.gameObject.AddComponent<CameraBehaviour>();
                                 }
 
                                 byte[] cBytes;
                                 if (motionBytes != null && motionBytes.TryGetValue(cmtPath, out cBytes))
                                 {
-                                    cb2.MotionBytes = cBytes;
+                                    camBehaviour.MotionBytes = cBytes;
                                 }
                                 else
                                 {
-                                    cb2.MotionBytes = LoadMotionTag(c);
+                                    camBehaviour.MotionBytes = LoadMotionTag(c);
 
-                                    if (cb2.MotionBytes == null)
+                                    if (camBehaviour.MotionBytes == null)
                                     {
                                         string textDir = GetMotionFilePath(cmtPath);
 
                                         if (textDir != null && File.Exists(textDir))
                                         {
-                                            cb2.MotionBytes = File.ReadAllBytes(textDir);
+                                            camBehaviour.MotionBytes = File.ReadAllBytes(textDir);
                                         }
                                     }
                                 }
-                                cb2.timeKeeper = timeKeeper;
-                                SetScreenInfo(cb2);
+                                camBehaviour.timeKeeper = timeKeeper;
+                                SetScreenInfo(camBehaviour);
 
                                 bCamera = true;
                             }
@@ -1526,13 +1526,13 @@ namespace SydeZa
 
                         case "Caption":
                             GameObject captionObj = new GameObject(c.Attributes["name"].Value);
-                            CaptionBehaviour cb3 = captionObj.AddComponent<CaptionBehaviour>();
-                            cb3.timeKeeper = timeKeeper;
-                            cb3.CaptionFont = captionFont;
+                            CaptionBehaviour captionBehaviour = captionObj.AddComponent<CaptionBehaviour>();
+                            captionBehaviour.timeKeeper = timeKeeper;
+                            captionBehaviour.CaptionFont = captionFont;
 
-                            cb3.MotionBytes = LoadMotionTag(c);
+                            captionBehaviour.MotionBytes = LoadMotionTag(c);
 
-                            cb3.Setup();
+                            captionBehaviour.Setup();
 
                             cList.Add(captionObj);
 
@@ -1559,13 +1559,13 @@ namespace SydeZa
 
                 if (target != null)
                 {
-                    CameraBehaviour cb2 = target.gameObject.GetComponent<CameraBehaviour>();
-                    if (cb2 == null)
+                    CameraBehaviour camBehaviour = target.gameObject.GetComponent<CameraBehaviour>();
+                    if (camBehaviour == null)
                     {
-                        cb2 = target.gameObject.AddComponent<CameraBehaviour>();
+                        camBehaviour = target.gameObject.AddComponent<CameraBehaviour>();
                     }
-                    SetScreenInfo(cb2);
-                    cb2.timeKeeper = timeKeeper;
+                    SetScreenInfo(camBehaviour);
+                    camBehaviour.timeKeeper = timeKeeper;
                 }
             }
 
