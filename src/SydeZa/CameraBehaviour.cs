@@ -77,7 +77,7 @@ namespace SydeZa
 		 */
 		private void Start()
 		{
-			Screen.sleepTimeout = (int)SleepTimeout.NeverSleep;
+			Screen.sleepTimeout = SleepTimeout.NeverSleep;
 
 			dicParams.Add(Position.Name, Position);
 			dicParams.Add(Interest.Name, Interest);
@@ -166,7 +166,7 @@ namespace SydeZa
 			
 			// Plays back at 60 frames per second looping over EndFrame; a TimeKeeper replaces this
 			// clock.
-			float stime = (Time.time * 60f) % (float)Mixer.EndFrame;
+			float stime = (Time.time * 60f) % Mixer.EndFrame;
 			if (timeKeeper != null)
 			{
 				stime = timeKeeper.CurrentFrame60;
