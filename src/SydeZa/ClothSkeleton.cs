@@ -66,7 +66,7 @@ namespace SydeZa
 	
 			// Woof count comes from the part data; an empty list leaves m_pWoof empty and Update
 			// then fails on m_pWoof[0].
-			m_nNumOfWoof = (int)data.Woofs.Count;
+			m_nNumOfWoof = data.Woofs.Count;
 			m_pWoof = new ClothWoof[m_nNumOfWoof];
 			
 			for ( int i=0; i<m_nNumOfWoof; i++ )
