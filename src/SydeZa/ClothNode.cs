@@ -273,11 +273,11 @@ namespace SydeZa{
 
       m_vecForce = Float3.Zero;
 
-      ClothNode pNode = m_neighborNodes[0].Node;
+      ClothNode pNode = m_neighborNodes[(int)NEIGHBOR_NODE.ABOVE].Node;
       if(pNode!=null){
         Float3 vecD = pNode.m_vecPosition - m_vecPosition;
         float l = vecD.Length();
-        float a = l - m_neighborNodes[0].Distance;
+        float a = l - m_neighborNodes[(int)NEIGHBOR_NODE.ABOVE].Distance;
 
         if( a > 0 ){
           //近傍ノードの距離に近づけて上げないと、スタイビリティの計算でパンクすることがあって、
@@ -313,11 +313,11 @@ namespace SydeZa{
       m_vecForce = Float3.Zero;
 
 
-      ClothNode pNode = m_neighborNodes[0].Node;
+      ClothNode pNode = m_neighborNodes[(int)NEIGHBOR_NODE.ABOVE].Node;
       if(pNode!=null){
         Float3 vecD = pNode.m_vecPosition - m_vecPosition;
         float l = vecD.Length();
-        float a = l - m_neighborNodes[0].Distance;
+        float a = l - m_neighborNodes[(int)NEIGHBOR_NODE.ABOVE].Distance;
 
         if( a > 0 ){
           vecD /= l;
@@ -427,25 +427,25 @@ namespace SydeZa{
     /// </summary>
     public void ComputeMatrix(ref Matrix44 matDst){
       Float3 X = Float3.Zero;
-      if(m_neighborNodes[0].Node != null){
-        X = m_vecPosition - (m_neighborNodes[ 0 ].Node.m_vecPosition);
+      if(m_neighborNodes[(int)NEIGHBOR_NODE.ABOVE].Node != null){
+        X = m_vecPosition - (m_neighborNodes[ (int)NEIGHBOR_NODE.ABOVE ].Node.m_vecPosition);
       }
-      if(m_neighborNodes[3].Node != null){
-        X += (m_neighborNodes[ 3 ].Node.m_vecPosition) - m_vecPosition;
+      if(m_neighborNodes[(int)NEIGHBOR_NODE.BELOW].Node != null){
+        X += (m_neighborNodes[ (int)NEIGHBOR_NODE.BELOW ].Node.m_vecPosition) - m_vecPosition;
       }
-      if(m_neighborNodes[4].Node != null){
-        X += (m_neighborNodes[ 4 ].Node.m_vecPosition) - m_vecPosition;
+      if(m_neighborNodes[(int)NEIGHBOR_NODE.BELOW_L].Node != null){
+        X += (m_neighborNodes[ (int)NEIGHBOR_NODE.BELOW_L ].Node.m_vecPosition) - m_vecPosition;
       }
       X.Normalize();
 
       Float3 Y = Float3.Zero;
-      if(m_neighborNodes[2].Node != null)
+      if(m_neighborNodes[(int)NEIGHBOR_NODE.RIGHT].Node != null)
       {
-        Y = (m_neighborNodes[ 2 ].Node.m_vecPosition) - m_vecPosition;
+        Y = (m_neighborNodes[ (int)NEIGHBOR_NODE.RIGHT ].Node.m_vecPosition) - m_vecPosition;
       }
-      if(m_neighborNodes[1].Node != null)
+      if(m_neighborNodes[(int)NEIGHBOR_NODE.LEFT].Node != null)
       {
-        Y += m_vecPosition - (m_neighborNodes[ 1 ].Node.m_vecPosition);
+        Y += m_vecPosition - (m_neighborNodes[ (int)NEIGHBOR_NODE.LEFT ].Node.m_vecPosition);
       }
 
       Y.Normalize();
@@ -467,16 +467,16 @@ namespace SydeZa{
     /// </summary>
     public void ComputeStabilityMatrix(ref Matrix44 matDst){
 
-      if(m_neighborNodes[ 0 ].Node != null){
-        Float3 X = m_vecPosition - (m_neighborNodes[ 0 ].Node.m_vecPosition);
+      if(m_neighborNodes[ (int)NEIGHBOR_NODE.ABOVE ].Node != null){
+        Float3 X = m_vecPosition - (m_neighborNodes[ (int)NEIGHBOR_NODE.ABOVE ].Node.m_vecPosition);
         X.Normalize();
 
         Float3 Y = Float3.Zero;
-        if(m_neighborNodes[2].Node != null){
-          Y += (m_neighborNodes[ 2 ].Node.m_vecPosition) - m_vecPosition;
+        if(m_neighborNodes[(int)NEIGHBOR_NODE.RIGHT].Node != null){
+          Y += (m_neighborNodes[ (int)NEIGHBOR_NODE.RIGHT ].Node.m_vecPosition) - m_vecPosition;
         }
-        if(m_neighborNodes[1].Node != null){
-          Y += m_vecPosition - (m_neighborNodes[ 1 ].Node.m_vecPosition);
+        if(m_neighborNodes[(int)NEIGHBOR_NODE.LEFT].Node != null){
+          Y += m_vecPosition - (m_neighborNodes[ (int)NEIGHBOR_NODE.LEFT ].Node.m_vecPosition);
         }
         Y.Normalize();
 
