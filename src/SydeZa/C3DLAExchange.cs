@@ -462,7 +462,7 @@ namespace SydeZa
 					"lefttoebase_bb_"
 				};
 
-			for(int i=0; i<22; ++i)
+			for(int i=0; i<(int)ID.Count; ++i)
 			{
 				C3DNodeArray[i] = m_objLayer.FindNodeNnbSurpport(bbone[i]);
 			}
