@@ -416,8 +416,7 @@ namespace SydeZa
 				
 				// This is the fixed offset from the table. The loop further down replaces it for
 				// the leg entries.
-				Matrix44 matOfs = names.ofsMatrix;
-				node.offsetMatrix = matOfs;
+				node.offsetMatrix = names.ofsMatrix;
 				node.IsTranslate = names.IsTranslate;
 				node.UseRotDif = names.UseRotDif;
 
@@ -554,8 +553,7 @@ namespace SydeZa
 				node.laNode = m_laSkel.FindNode(names.laBone);
 				node.c3dNode = m_objLayer.FindNodeNnbSurpport(names.c3dBone);
 
-				Matrix44 matOfs = names.ofsMatrix;
-				node.offsetMatrix = matOfs;
+				node.offsetMatrix = names.ofsMatrix;
 				node.IsTranslate = names.IsTranslate;
 				m_nodeOffsetsHand.Add(node);
 			}
@@ -1351,8 +1349,7 @@ namespace SydeZa
 						{
 							var rot = ConvHand(node.c3dNode.localRotation);
 							Matrix44 matC3D = new Matrix44(Matrix4x4.TRS(Vector3.zero, rot, Vector3.one));
-							Matrix44 matOfs = matC3D;
-							offsetNode.Transform.Rotation.Value = MatrixUtil.GetEulerAngle(matOfs);
+							offsetNode.Transform.Rotation.Value = MatrixUtil.GetEulerAngle(matC3D);
 						}
 					}
 				}
