@@ -849,8 +849,7 @@ namespace SydeZa
 			Matrix44 srcParentNodeMatInv0 = Matrix44.Invert(srcParentNodeMat0);
 			moveDiff0 = Float3.Transform(moveDiff0, srcParentNodeMatInv0);
 			moveDiff1 = Float3.Transform(moveDiff1, srcParentNodeMatInv0);
-			C3DNode srcNode0_ = srcNode[0];
-			srcNode0_.SetScaledTranslate(srcNode0_.GetScaledTranslate() + moveDiff0);
+			srcNode0.SetScaledTranslate(srcNode0.GetScaledTranslate() + moveDiff0);
 			C3DNode srcNode1 = srcNode[1];
 			srcNode1.SetScaledTranslate(srcNode1.GetScaledTranslate() + moveDiff1);
 			return true;
