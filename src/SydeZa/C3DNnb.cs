@@ -566,12 +566,12 @@ namespace SydeZa
 				// frame into the reference's rest frame, and both ends of each limit are then set
 				// to that single value.
 				if (node.IsAngleLimitFixedXYZ) {
-					Matrix44 param0;
-					if (m_srcNameMatrixMap.TryGetValue(srcNode.Name, out param0) == false) {
+					Matrix44 srcRestMatrix;
+					if (m_srcNameMatrixMap.TryGetValue(srcNode.Name, out srcRestMatrix) == false) {
 						return false;
 					}
-					Matrix44 param1;
-					if (m_dstNameMatrixMap.TryGetValue(parent.Name, out param1) == false) {
+					Matrix44 dstParentRestMatrix;
+					if (m_dstNameMatrixMap.TryGetValue(parent.Name, out dstParentRestMatrix) == false) {
 						return false;
 					}
 					int axisSwap = node.GetAngleReferenceType();
@@ -585,7 +585,7 @@ namespace SydeZa
 					angle.Z = angleLimitZ.X;
 					Matrix44 mtx = Matrix44.Identity;
 					MonopToMatrix(angle, ref mtx, axisSwap, rotType);
-					mtx = (mtx * param1) * Matrix44.Invert(param0);
+					mtx = (mtx * dstParentRestMatrix) * Matrix44.Invert(srcRestMatrix);
 					MatrixToMonop(mtx, ref angle, axisSwap, rotType);
 					angleLimitX.X = angleLimitX.Y = angle.X;
 					angleLimitY.X = angleLimitY.Y = angle.Y;
