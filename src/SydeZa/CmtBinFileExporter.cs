@@ -458,7 +458,7 @@ namespace SydeZa
                             node.AddChild("Translation", motionNode.Translation);
                         }
                         // アニメーションノードの書き出し
-                        for (int i = 0; i < 9; i++)
+                        for (int i = 0; i < (int)AnimTransform.EParam.Count; i++)
                         {
                             AddAnimNode(node, motionNode.Animations[i]);
                         }
