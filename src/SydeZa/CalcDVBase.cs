@@ -93,8 +93,8 @@ namespace SydeZa
 		public override void Calc( ref Patch patch )
 		{
 			// 一時デプスベクトルの初期化
-			int length2 = patch.Normals.Length;
-			for ( int i = 0 ; i < length2 ; ++i )
+			int normalCount = patch.Normals.Length;
+			for ( int i = 0 ; i < normalCount ; ++i )
 				patch.Normals[i] = Float3.Zero;			
 
 			Float3[] pos = patch.Positions;
@@ -128,7 +128,7 @@ namespace SydeZa
 			}
 			
 			// 正規化して代入
-			for ( int i = 0 ; i < length2 ; ++i )
+			for ( int i = 0 ; i < normalCount ; ++i )
 			{
 				float length = patch.Normals[i].Length();
 				length = (float)Math.Sqrt( length );
