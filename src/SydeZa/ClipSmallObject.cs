@@ -44,10 +44,10 @@ List<FloatObj> movableParamList = new List<FloatObj>();
 			foreach (XmlTreeBinary.Node node in nodeCharRoot.ChildNodes) {
 				switch (node.Name) {
 				case "BaseProperty":
-					foreach (XmlTreeBinary.Node node2 in node.ChildNodes) {
-						switch (node2.Name) {
+					foreach (XmlTreeBinary.Node child in node.ChildNodes) {
+						switch (child.Name) {
 						case "BaseScale":
-							BaseScale = (float) node2.Value;
+							BaseScale = (float) child.Value;
 							break;
 						}
 					}
