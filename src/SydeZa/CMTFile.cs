@@ -806,7 +806,7 @@ namespace SydeZa
         /// </summary>
         public XmlTreeBinary ExtructObject(XmlTreeBinary orig, String alias, bool extendCamera)
         {
-            XmlTreeBinary.Node selectNode = null;
+            XmlTreeBinary.Node versionNode = null;
             XmlTreeBinary.Node cameraNode = null;
             XmlTreeBinary.Node sceneNode = null;
             XmlTreeBinary.Node objNode = null;
@@ -818,7 +818,7 @@ namespace SydeZa
                 // objects share the alias.
                 if (root.Name == "Version-Information")
                 {
-                    selectNode = root;
+                    versionNode = root;
                 }
                 if (root.Name == "Scene")
                 {
@@ -849,8 +849,8 @@ namespace SydeZa
             XmlTreeBinary.Node newRootNode = new XmlTreeBinary.Node("celsysdocument");
             extNode.Root = newRootNode;
 
-            if (selectNode != null)
-                newRootNode.ChildNodes.Add(selectNode.Clone());
+            if (versionNode != null)
+                newRootNode.ChildNodes.Add(versionNode.Clone());
 
             if (sceneNode != null)
                 newRootNode.ChildNodes.Add(sceneNode.Clone());
