@@ -157,12 +157,12 @@ namespace SydeZa
 							// 前のクリップ
 							MotionClip	prevClip = this.Clips[i - 1];
 							
-							CharacterMotion motionExt2 = prevClip.Motion.ExtData as CharacterMotion;
+							CharacterMotion prevMotionExt = prevClip.Motion.ExtData as CharacterMotion;
 							CharacterTransition prevTrans = prevClip.Transition as CharacterTransition;
 							
 							// オフセットをクリアしてポジション検索
 							trans.OffsetTransform.SetIdentity();
-							if (motionExt2 == null || prevTrans == null)
+							if (prevMotionExt == null || prevTrans == null)
 								continue;
 							
 							// 前のクリップの終端に対してのべた乗せ行列
@@ -172,7 +172,7 @@ namespace SydeZa
 							Matrix44			motionEndMtx = Matrix44.Identity;
 							{
 								float frame = prevClip.EndMotionFrame;
-								Float3	rot = motionExt2.GetNodeRot(AnimTransformID.n_hara_a, frame);
+								Float3	rot = prevMotionExt.GetNodeRot(AnimTransformID.n_hara_a, frame);
 								motionEndMtx = MatrixUtil.RotationXYZ(rot) * prevTrans.MotionStartInvertMatrix;
 							}
 
