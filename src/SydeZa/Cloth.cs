@@ -182,11 +182,11 @@ namespace SydeZa
 			else
 			{
 				// This branch runs only when the name is null or empty.
-				int childlen = skel.GetNodeID(Coli.Name);
+				int nodeID = skel.GetNodeID(Coli.Name);
 				SkeletonNode pnode = null;
-				if (childlen != -1)
+				if (nodeID != -1)
 				{
-					pnode = skel.Nodes[childlen];
+					pnode = skel.Nodes[nodeID];
 				}
 				mainCluster = ClothCollisionCluster.Create(pnode, 0f, Float3.Zero, pnode != null);
 			}
@@ -198,12 +198,12 @@ namespace SydeZa
 				Float3 offset = group.Offset;
 
                 SkeletonNode pnode = null;
-                int childlen = skel.GetNodeID(group.Name);
+                int nodeID = skel.GetNodeID(group.Name);
 				// GetNodeID returns -1 for an unknown name; the cluster then has no node, and its
 				// range check always passes.
-				if (childlen != -1)
+				if (nodeID != -1)
 				{
-                    pnode = skel.Nodes[childlen];
+                    pnode = skel.Nodes[nodeID];
 				}
 
 				ClothCollisionCluster cluster = ClothCollisionCluster.Create(pnode, group.Radius, offset, false);
