@@ -70,7 +70,7 @@ namespace SydeZa
             foreach (KeyValuePair<string, FloatObj> pair in context.DicShapeParam)
             {
                 // Add throws on a duplicate key, so calling this twice on one instance fails.
-                dicParams.Add(pair.Key, pair.Value as ValueObj);
+                dicParams.Add(pair.Key, pair.Value);
             }
             Mixer.RegistParams(dicParams);
 
@@ -115,7 +115,7 @@ namespace SydeZa
 
             foreach (KeyValuePair<string, FloatObj> pair in context.DicShapeParam)
             {
-                dicParams.Add(pair.Key, pair.Value as ValueObj);
+                dicParams.Add(pair.Key, pair.Value);
             }
             Mixer.RegistParams(dicParams);
 
