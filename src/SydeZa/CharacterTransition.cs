@@ -191,8 +191,7 @@ namespace SydeZa
 		            }
 		
 		            //変換.
-		            var RefInvMatrix = Matrix44.Invert(Matrix44.CreateTranslation(trn));
-		            MotionStartInvertMatrix = RefInvMatrix;
+		            MotionStartInvertMatrix = Matrix44.Invert(Matrix44.CreateTranslation(trn));
                 }
             }
         }
