@@ -117,8 +117,7 @@ namespace SydeZa
         {
             // Builds a new slot table over the same node list; the AnimTransform objects are
             // shared with this instance, not duplicated.
-            CharacterMotion cm = new CharacterMotion(MotionNodes);            
-            return cm;
+            return new CharacterMotion(MotionNodes);
         }
 
         /// <summary>
