@@ -187,14 +187,14 @@ namespace SydeZa
 
 			if (ml.Count == 0) {
 				for (int i = 0; i < rl.Count; i++) {
-					string name2 = rl [i].Name;
-					Matrix44 m2 = Matrix44.Identity;
-					if (!Nnb.FindMatrixByName (name2, out m2, is_src)) {
+					string nodeName = rl [i].Name;
+					Matrix44 initMatrix = Matrix44.Identity;
+					if (!Nnb.FindMatrixByName (nodeName, out initMatrix, is_src)) {
 						return false;
 					}
 					Float3 s;
 					Float3 v;
-					MatrixUtil.ExtractScalingAndShear (m2, out s, out v, false);
+					MatrixUtil.ExtractScalingAndShear (initMatrix, out s, out v, false);
 					for (int j = 0; j < 3; j++) {
 						if (Mathf.Abs (Vector3Util.Get (j, s) - 1.0f) > 1e-2f) {
 							return false;
@@ -203,7 +203,7 @@ namespace SydeZa
 							return false;
 						}
 					}
-					ml.Add (m2);
+					ml.Add (initMatrix);
 				}
 			}
 
