@@ -256,10 +256,10 @@ namespace SydeZa
                 int[] t = new int[idxList.Count * 3];
                 for (int i = 0; i < idxList.Count; i++)
                 {
-                    int ti = idxList[i];
-                    t[i * 3] = triangles[ti * 3];
-                    t[i * 3 + 1] = triangles[ti * 3 + 1];
-                    t[i * 3 + 2] = triangles[ti * 3 + 2];
+                    int face = idxList[i];
+                    t[i * 3] = triangles[face * 3];
+                    t[i * 3 + 1] = triangles[face * 3 + 1];
+                    t[i * 3 + 2] = triangles[face * 3 + 2];
                 }
 
                 mesh.subMeshCount++;
