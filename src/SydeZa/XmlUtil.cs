@@ -39,26 +39,26 @@ namespace SydeZa
         /// </summary>
         public static List<int> ReadIntArray(XmlNode node)
         {
-            string str = null;
-            bool flag = false;
+            string typeName = null;
+            bool isBase64 = false;
             foreach (XmlAttribute attribute in node.Attributes)
             {
                 switch (attribute.Name)
                 {
                     case "type":
-                        str = attribute.Value;
+                        typeName = attribute.Value;
                         break;
 
                     case "base64":
-                        flag = attribute.Value == "true";
+                        isBase64 = attribute.Value == "true";
                         break;
                 }
             }
-            if (flag)
+            if (isBase64)
             {
                 byte[] buffer = Convert.FromBase64String(node.InnerText);
                 List<int> list2 = new List<int>();
-                switch (str)
+                switch (typeName)
                 {
                     case "UInt8":
                     {
@@ -161,32 +161,32 @@ namespace SydeZa
         /// </summary>
         public static List<Matrix44> ReadMatrixArray(XmlNode node)
         {
-            string str = null;
-            bool flag = false;
-            bool flag2 = false;
+            string typeName = null;
+            bool isBase64 = false;
+            bool isEncrypted = false;
             foreach (XmlAttribute attribute in node.Attributes)
             {
                 switch (attribute.Name)
                 {
                     case "type":
-                        str = attribute.Value;
+                        typeName = attribute.Value;
                         break;
 
                     case "base64":
-                        flag = attribute.Value == "true";
+                        isBase64 = attribute.Value == "true";
                         break;
 
                     case "encrypt":
-                        flag2 = attribute.Value == "true";
+                        isEncrypted = attribute.Value == "true";
                         break;
                 }
             }
-            if (str == "Matrix")
+            if (typeName == "Matrix")
             {
-                if (flag)
+                if (isBase64)
                 {
                     byte[] buffer = Convert.FromBase64String(node.InnerText);
-                    if (flag2)
+                    if (isEncrypted)
                     {
                         // Unscrambling must come before the float reads below, because it changes
                         // the raw bytes.
@@ -247,25 +247,25 @@ namespace SydeZa
         /// </summary>
         public static List<float> ReadSingleArray(XmlNode node)
         {
-            bool flag = false;
-            bool flag2 = false;
+            bool isBase64 = false;
+            bool isEncrypted = false;
             foreach (XmlAttribute attribute in node.Attributes)
             {
                 switch (attribute.Name)
                 {
                     case "base64":
-                        flag = attribute.Value == "true";
+                        isBase64 = attribute.Value == "true";
                         break;
 
                     case "encrypt":
-                        flag2 = attribute.Value == "true";
+                        isEncrypted = attribute.Value == "true";
                         break;
                 }
             }
-            if (flag)
+            if (isBase64)
             {
                 byte[] src = Convert.FromBase64String(node.InnerText);
-                if (flag2)
+                if (isEncrypted)
                 {
                     Decrypt(src);
                 }
@@ -325,23 +325,23 @@ namespace SydeZa
         public static List<Vector2> ReadVector2Array(XmlNode node, out IndexType indexType)
         {
             indexType = IndexType.Vertex;
-            string str = null;
-            bool flag = false;
-            bool flag2 = false;
+            string typeName = null;
+            bool isBase64 = false;
+            bool isEncrypted = false;
             foreach (XmlAttribute attribute in node.Attributes)
             {
                 switch (attribute.Name)
                 {
                     case "type":
-                        str = attribute.Value;
+                        typeName = attribute.Value;
                         break;
 
                     case "base64":
-                        flag = attribute.Value == "true";
+                        isBase64 = attribute.Value == "true";
                         break;
 
                     case "encrypt":
-                        flag2 = attribute.Value == "true";
+                        isEncrypted = attribute.Value == "true";
                         break;
 
                     case "indexType":
@@ -356,14 +356,14 @@ namespace SydeZa
                         break;
                 }
             }
-            if (str != "Float2")
+            if (typeName != "Float2")
             {
                 return null;
             }
-            if (flag)
+            if (isBase64)
             {
                 byte[] src = Convert.FromBase64String(node.InnerText);
-                if (flag2)
+                if (isEncrypted)
                 {
                     Decrypt(src);
                 }
@@ -408,23 +408,23 @@ namespace SydeZa
         public static List<Vector3> ReadVector3Array(XmlNode node, out IndexType indexType)
         {
             indexType = IndexType.Vertex;
-            string str = null;
-            bool flag = false;
-            bool flag2 = false;
+            string typeName = null;
+            bool isBase64 = false;
+            bool isEncrypted = false;
             foreach (XmlAttribute attribute in node.Attributes)
             {
                 switch (attribute.Name)
                 {
                     case "type":
-                        str = attribute.Value;
+                        typeName = attribute.Value;
                         break;
 
                     case "base64":
-                        flag = attribute.Value == "true";
+                        isBase64 = attribute.Value == "true";
                         break;
 
                     case "encrypt":
-                        flag2 = attribute.Value == "true";
+                        isEncrypted = attribute.Value == "true";
                         break;
 
                     case "indexType":
@@ -439,14 +439,14 @@ namespace SydeZa
                         break;
                 }
             }
-            if (str != "Float3")
+            if (typeName != "Float3")
             {
                 return null;
             }
-            if (flag)
+            if (isBase64)
             {
                 byte[] src = Convert.FromBase64String(node.InnerText);
-                if (flag2)
+                if (isEncrypted)
                 {
                     Decrypt(src);
                 }
