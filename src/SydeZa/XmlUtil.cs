@@ -99,12 +99,11 @@ namespace SydeZa
             // failing.
             string[] strArray = node.InnerText.Split(new char[] { ' ' });
             List<int> list = new List<int>();
-            string[] strArray2 = strArray;
             int index = 0;
-            int length = strArray2.Length;
+            int length = strArray.Length;
             while (index < length)
             {
-                string str2 = strArray2[index];
+                string str2 = strArray[index];
                 int result = 0;
                 if (int.TryParse(str2, out result))
                 {
@@ -213,12 +212,11 @@ namespace SydeZa
                 }
                 string[] strArray = node.InnerText.Split(new char[] { ' ' });
                 List<float> list = new List<float>();
-                string[] strArray2 = strArray;
                 int index = 0;
-                int length = strArray2.Length;
+                int length = strArray.Length;
                 while (index < length)
                 {
-                    string str2 = strArray2[index];
+                    string str2 = strArray[index];
                     float result = 0f;
                     if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                     {
@@ -280,12 +278,11 @@ namespace SydeZa
             // Text mode ignores "encrypt" and skips tokens that don't parse.
             string[] strArray = node.InnerText.Split(new char[] { ' ' });
             List<float> list = new List<float>();
-            string[] strArray2 = strArray;
             int index = 0;
-            int length = strArray2.Length;
+            int length = strArray.Length;
             while (index < length)
             {
-                string str = strArray2[index];
+                string str = strArray[index];
                 float result = 0f;
                 if (float.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
@@ -379,12 +376,11 @@ namespace SydeZa
             }
             string[] strArray = node.InnerText.Split(new char[] { ' ' });
             List<float> list = new List<float>();
-            string[] strArray2 = strArray;
             int index = 0;
-            int length = strArray2.Length;
+            int length = strArray.Length;
             while (index < length)
             {
-                string str2 = strArray2[index];
+                string str2 = strArray[index];
                 float result = 0f;
                 if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
@@ -462,12 +458,11 @@ namespace SydeZa
             }
             string[] strArray = node.InnerText.Split(new char[] { ' ' });
             List<float> list = new List<float>();
-            string[] strArray2 = strArray;
             int index = 0;
-            int length = strArray2.Length;
+            int length = strArray.Length;
             while (index < length)
             {
-                string str2 = strArray2[index];
+                string str2 = strArray[index];
                 float result = 0f;
                 if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
