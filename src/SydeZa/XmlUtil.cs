@@ -97,15 +97,15 @@ namespace SydeZa
             // Splits on single spaces only, so doubled spaces give empty tokens. TryParse skips
             // those and any other bad token silently, which shifts later values instead of
             // failing.
-            string[] strArray = node.InnerText.Split(new char[] { ' ' });
+            string[] tokens = node.InnerText.Split(new char[] { ' ' });
             List<int> list = new List<int>();
             int index = 0;
-            int length = strArray.Length;
+            int length = tokens.Length;
             while (index < length)
             {
-                string str2 = strArray[index];
+                string token = tokens[index];
                 int result = 0;
-                if (int.TryParse(str2, out result))
+                if (int.TryParse(token, out result))
                 {
                     list.Add(result);
                 }
@@ -141,12 +141,12 @@ namespace SydeZa
         /// </summary>
         public static Matrix44 ReadMatrix(XmlNode node)
         {
-            string[] strArray = node.InnerText.Split(new char[] { ' ' });
+            string[] tokens = node.InnerText.Split(new char[] { ' ' });
             List<float> list = new List<float>();
-            foreach (string str in strArray)
+            foreach (string token in tokens)
             {
                 float result = 0f;
-                if (float.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
+                if (float.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     list.Add(result);
                 }
@@ -210,15 +210,15 @@ namespace SydeZa
                     }
                     return list2;
                 }
-                string[] strArray = node.InnerText.Split(new char[] { ' ' });
+                string[] tokens = node.InnerText.Split(new char[] { ' ' });
                 List<float> list = new List<float>();
                 int index = 0;
-                int length = strArray.Length;
+                int length = tokens.Length;
                 while (index < length)
                 {
-                    string str2 = strArray[index];
+                    string token = tokens[index];
                     float result = 0f;
-                    if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
+                    if (float.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                     {
                         list.Add(result);
                     }
@@ -276,15 +276,15 @@ namespace SydeZa
                 return list2;
             }
             // Text mode ignores "encrypt" and skips tokens that don't parse.
-            string[] strArray = node.InnerText.Split(new char[] { ' ' });
+            string[] tokens = node.InnerText.Split(new char[] { ' ' });
             List<float> list = new List<float>();
             int index = 0;
-            int length = strArray.Length;
+            int length = tokens.Length;
             while (index < length)
             {
-                string str = strArray[index];
+                string token = tokens[index];
                 float result = 0f;
-                if (float.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
+                if (float.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     list.Add(result);
                 }
@@ -307,11 +307,11 @@ namespace SydeZa
         /// </summary>
         public static Vector3 ReadVector3(XmlNode node)
         {
-            string[] strArray = node.InnerText.Split(new char[] { ' ' });
+            string[] tokens = node.InnerText.Split(new char[] { ' ' });
             Vector3 vector = new Vector3();
-            vector.x = float.Parse(strArray[0], CultureInfo.InvariantCulture);
-            vector.y = float.Parse(strArray[1], CultureInfo.InvariantCulture);
-            vector.z = float.Parse(strArray[2], CultureInfo.InvariantCulture);
+            vector.x = float.Parse(tokens[0], CultureInfo.InvariantCulture);
+            vector.y = float.Parse(tokens[1], CultureInfo.InvariantCulture);
+            vector.z = float.Parse(tokens[2], CultureInfo.InvariantCulture);
             return vector;
         }
 
@@ -374,15 +374,15 @@ namespace SydeZa
                 }
                 return vectors;
             }
-            string[] strArray = node.InnerText.Split(new char[] { ' ' });
+            string[] tokens = node.InnerText.Split(new char[] { ' ' });
             List<float> list = new List<float>();
             int index = 0;
-            int length = strArray.Length;
+            int length = tokens.Length;
             while (index < length)
             {
-                string str2 = strArray[index];
+                string token = tokens[index];
                 float result = 0f;
-                if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
+                if (float.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     list.Add(result);
                 }
@@ -456,15 +456,15 @@ namespace SydeZa
                 }
                 return vectors;
             }
-            string[] strArray = node.InnerText.Split(new char[] { ' ' });
+            string[] tokens = node.InnerText.Split(new char[] { ' ' });
             List<float> list = new List<float>();
             int index = 0;
-            int length = strArray.Length;
+            int length = tokens.Length;
             while (index < length)
             {
-                string str2 = strArray[index];
+                string token = tokens[index];
                 float result = 0f;
-                if (float.TryParse(str2, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
+                if (float.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     list.Add(result);
                 }
