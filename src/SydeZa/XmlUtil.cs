@@ -57,7 +57,7 @@ namespace SydeZa
             if (isBase64)
             {
                 byte[] buffer = Convert.FromBase64String(node.InnerText);
-                List<int> list2 = new List<int>();
+                List<int> values = new List<int>();
                 switch (typeName)
                 {
                     case "UInt8":
@@ -67,7 +67,7 @@ namespace SydeZa
                         int count = buffer.Length / 1;
                         for (int i = 0; i < count; i++)
                         {
-                            list2.Add(buffer[i]);
+                            values.Add(buffer[i]);
                         }
                         break;
                     }
@@ -76,7 +76,7 @@ namespace SydeZa
                         int count = buffer.Length / 2;
                         for (int i = 0; i < count; i++)
                         {
-                            list2.Add(BitConverter.ToUInt16(buffer, i * 2));
+                            values.Add(BitConverter.ToUInt16(buffer, i * 2));
                         }
                         break;
                     }
@@ -87,12 +87,12 @@ namespace SydeZa
                         {
                             // Values above int.MaxValue wrap to negative through the unchecked
                             // cast, so 0xFFFFFFFF is read as -1.
-                            list2.Add((int) BitConverter.ToUInt32(buffer, i * 4));
+                            values.Add((int) BitConverter.ToUInt32(buffer, i * 4));
                         }
                         break;
                     }
                 }
-                return list2;
+                return values;
             }
             // Splits on single spaces only, so doubled spaces give empty tokens. TryParse skips
             // those and any other bad token silently, which shifts later values instead of
@@ -120,12 +120,12 @@ namespace SydeZa
         /// </summary>
         public static Quaternion ReadQuaternion(XmlNode node)
         {
-            Quaternion local1 = new Quaternion();
-            local1.x = float.Parse(node.Attributes["X"].Value, CultureInfo.InvariantCulture);
-            local1.y = float.Parse(node.Attributes["Y"].Value, CultureInfo.InvariantCulture);
-            local1.z = float.Parse(node.Attributes["Z"].Value, CultureInfo.InvariantCulture);
-            local1.w = float.Parse(node.Attributes["W"].Value, CultureInfo.InvariantCulture);
-            return local1;
+            Quaternion quaternion = new Quaternion();
+            quaternion.x = float.Parse(node.Attributes["X"].Value, CultureInfo.InvariantCulture);
+            quaternion.y = float.Parse(node.Attributes["Y"].Value, CultureInfo.InvariantCulture);
+            quaternion.z = float.Parse(node.Attributes["Z"].Value, CultureInfo.InvariantCulture);
+            quaternion.w = float.Parse(node.Attributes["W"].Value, CultureInfo.InvariantCulture);
+            return quaternion;
         }
 
         public static bool ReadBool(XmlNode node)
@@ -194,11 +194,11 @@ namespace SydeZa
                     // 0x40 is 16 floats times 4 bytes. Leftover bytes are dropped, so 130 bytes
                     // give 2 matrices.
                     int capacity = buffer.Length / 0x40;
-                    List<Matrix44> list2 = new List<Matrix44>(capacity);
+                    List<Matrix44> matrices = new List<Matrix44>(capacity);
                     for (int i = 0; i < capacity; i++)
                     {
                         int offset = i * 0x40;
-                        list2.Add(new Matrix44(
+                        matrices.Add(new Matrix44(
                             BitConverter.ToSingle(buffer, offset), BitConverter.ToSingle(buffer, offset + 4),
                             BitConverter.ToSingle(buffer, offset + 8), BitConverter.ToSingle(buffer, offset + 12),
                             BitConverter.ToSingle(buffer, offset + 16), BitConverter.ToSingle(buffer, offset + 20),
@@ -208,7 +208,7 @@ namespace SydeZa
                             BitConverter.ToSingle(buffer, offset + 48), BitConverter.ToSingle(buffer, offset + 52),
                             BitConverter.ToSingle(buffer, offset + 56), BitConverter.ToSingle(buffer, offset + 60)));
                     }
-                    return list2;
+                    return matrices;
                 }
                 string[] tokens = node.InnerText.Split(new char[] { ' ' });
                 List<float> list = new List<float>();
@@ -224,17 +224,17 @@ namespace SydeZa
                     }
                     index++;
                 }
-                List<Matrix44> list3 = new List<Matrix44>();
+                List<Matrix44> parsedMatrices = new List<Matrix44>();
                 // Leftover floats that don't make a full matrix are dropped, so 35 floats give 2
                 // matrices.
-                int num3 = list.Count / 0x10;
-                int num4 = 0;
-                while (num4 < num3)
+                int matrixCount = list.Count / 0x10;
+                int matrixIndex = 0;
+                while (matrixIndex < matrixCount)
                 {
-                    list3.Add(new Matrix44(list[(num4 * 0x10) + 0], list[(num4 * 0x10) + 1], list[(num4 * 0x10) + 2], list[(num4 * 0x10) + 3], list[(num4 * 0x10) + 4], list[(num4 * 0x10) + 5], list[(num4 * 0x10) + 6], list[(num4 * 0x10) + 7], list[(num4 * 0x10) + 8], list[(num4 * 0x10) + 9], list[(num4 * 0x10) + 10], list[(num4 * 0x10) + 11], list[(num4 * 0x10) + 12], list[(num4 * 0x10) + 13], list[(num4 * 0x10) + 14], list[(num4 * 0x10) + 15]));
-                    num4++;
+                    parsedMatrices.Add(new Matrix44(list[(matrixIndex * 0x10) + 0], list[(matrixIndex * 0x10) + 1], list[(matrixIndex * 0x10) + 2], list[(matrixIndex * 0x10) + 3], list[(matrixIndex * 0x10) + 4], list[(matrixIndex * 0x10) + 5], list[(matrixIndex * 0x10) + 6], list[(matrixIndex * 0x10) + 7], list[(matrixIndex * 0x10) + 8], list[(matrixIndex * 0x10) + 9], list[(matrixIndex * 0x10) + 10], list[(matrixIndex * 0x10) + 11], list[(matrixIndex * 0x10) + 12], list[(matrixIndex * 0x10) + 13], list[(matrixIndex * 0x10) + 14], list[(matrixIndex * 0x10) + 15]));
+                    matrixIndex++;
                 }
-                return list3;
+                return parsedMatrices;
             }
             return null;
         }
@@ -268,12 +268,12 @@ namespace SydeZa
                     Decrypt(src);
                 }
                 int capacity = src.Length / 4;
-                List<float> list2 = new List<float>(capacity);
+                List<float> values = new List<float>(capacity);
                 for (int i = 0; i < capacity; i++)
                 {
-                    list2.Add(BitConverter.ToSingle(src, i * 4));
+                    values.Add(BitConverter.ToSingle(src, i * 4));
                 }
-                return list2;
+                return values;
             }
             // Text mode ignores "encrypt" and skips tokens that don't parse.
             string[] tokens = node.InnerText.Split(new char[] { ' ' });
@@ -366,9 +366,9 @@ namespace SydeZa
                 }
                 // 8 bytes is two 4-byte floats. For element i, x is at byte 8i and y at byte 8i+4,
                 // so element 2 reads bytes 16 and 20.
-                int num = src.Length / 8;
-                List<Vector2> vectors = new List<Vector2>(num);
-                for (int i = 0; i < num; i++)
+                int count = src.Length / 8;
+                List<Vector2> vectors = new List<Vector2>(count);
+                for (int i = 0; i < count; i++)
                 {
                     vectors.Add(new Vector2(BitConverter.ToSingle(src, (i * 2) * 4), BitConverter.ToSingle(src, (1 + (i * 2)) * 4)));
                 }
@@ -388,14 +388,14 @@ namespace SydeZa
                 }
                 index++;
             }
-            List<Vector2> list3 = new List<Vector2>();
+            List<Vector2> parsedVectors = new List<Vector2>();
             // An odd float count drops the last value.
-            int num4 = list.Count / 2;
-            for (int j = 0; j < num4; j++)
+            int vectorCount = list.Count / 2;
+            for (int j = 0; j < vectorCount; j++)
             {
-                list3.Add(new Vector2(list[j * 2], list[(j * 2) + 1]));
+                parsedVectors.Add(new Vector2(list[j * 2], list[(j * 2) + 1]));
             }
-            return list3;
+            return parsedVectors;
         }
 
         /// <summary>
@@ -448,9 +448,9 @@ namespace SydeZa
                 }
                 // 12 bytes is three floats. For element i, the components start at bytes 12i,
                 // 12i+4 and 12i+8, so element 1 reads bytes 12, 16 and 20.
-                int num = src.Length / 12;
-                List<Vector3> vectors = new List<Vector3>(num);
-                for (int i = 0; i < num; i++)
+                int count = src.Length / 12;
+                List<Vector3> vectors = new List<Vector3>(count);
+                for (int i = 0; i < count; i++)
                 {
                     vectors.Add(new Vector3(BitConverter.ToSingle(src, (i * 3) * 4), BitConverter.ToSingle(src, (1 + (i * 3)) * 4), BitConverter.ToSingle(src, (2 + (i * 3)) * 4)));
                 }
@@ -470,14 +470,14 @@ namespace SydeZa
                 }
                 index++;
             }
-            List<Vector3> list3 = new List<Vector3>();
+            List<Vector3> parsedVectors = new List<Vector3>();
             // Leftover floats are dropped, so 10 floats give 3 vectors.
-            int num4 = list.Count / 3;
-            for (int j = 0; j < num4; j++)
+            int vectorCount = list.Count / 3;
+            for (int j = 0; j < vectorCount; j++)
             {
-                list3.Add(new Vector3(list[j * 3], list[(j * 3) + 1], list[(j * 3) + 2]));
+                parsedVectors.Add(new Vector3(list[j * 3], list[(j * 3) + 1], list[(j * 3) + 2]));
             }
-            return list3;
+            return parsedVectors;
         }
     }
 }
