@@ -73,15 +73,15 @@ namespace SydeZa
 		{
 			get
 			{
-				int num = 0;
-				int num2 = this.PolygonNum;
+				int count = 0;
+				int polygonNum = this.PolygonNum;
 				int[] faceVertNum = this.Mesh.FaceVertNum;
-				for (int i = 0; i < num2; i++)
+				for (int i = 0; i < polygonNum; i++)
 				{
-					num += faceVertNum[i + this.PolygonOffset] - 2;
+					count += faceVertNum[i + this.PolygonOffset] - 2;
 				}
 
-				return num;
+				return count;
 			}
 		}
 
@@ -98,26 +98,26 @@ namespace SydeZa
 					MakeControlPointIndex();
 				}
 
-				var num = this.TriangleNum * 3;
+				var count = this.TriangleNum * 3;
 				var offset = 0;
-				var array = new int[num];
-				num = 0;
-				var num2 = this.PolygonNum;
+				var indices = new int[count];
+				count = 0;
+				var polygonNum = this.PolygonNum;
 				var faceVertNum = this.Mesh.FaceVertNum;
-				for (int i = 0; i < num2; i++)
+				for (int i = 0; i < polygonNum; i++)
 				{
-					int num3 = faceVertNum[i + this.PolygonOffset];
-					int num4 = num3 - 2;
-					for (int j = 0; j < num4; j++)
+					int cornerCount = faceVertNum[i + this.PolygonOffset];
+					int triangleCount = cornerCount - 2;
+					for (int j = 0; j < triangleCount; j++)
 					{
 						// Even steps take two vertices from the tail and one from the head; odd
 						// steps do the opposite. For a quad (n=4), j=0 gives corners 3,1,0 and j=1
 						// gives 1,3,2.
-						bool flag = (j & 1) == 0;
+						bool evenStep = (j & 1) == 0;
 						for (int k = 0; k < 3; k++)
 						{
-							int num5 = 0;
-							if (flag)
+							int relativeCorner = 0;
+							if (evenStep)
 							{
 								int num6 = k;
 								if (num6 != 0)
@@ -126,17 +126,17 @@ namespace SydeZa
 									{
 										if (num6 == 2)
 										{
-											num5 = -(j / 2);
+											relativeCorner = -(j / 2);
 										}
 									}
 									else
 									{
-										num5 = j / 2 + 1;
+										relativeCorner = j / 2 + 1;
 									}
 								}
 								else
 								{
-									num5 = -(j / 2) - 1;
+									relativeCorner = -(j / 2) - 1;
 								}
 							}
 							else
@@ -148,27 +148,27 @@ namespace SydeZa
 									{
 										if (num7 == 2)
 										{
-											num5 = -((j + 1) / 2);
+											relativeCorner = -((j + 1) / 2);
 										}
 									}
 									else
 									{
-										num5 = (j + 1) / 2;
+										relativeCorner = (j + 1) / 2;
 									}
 								}
 								else
 								{
-									num5 = (j + 1) / 2 + 1;
+									relativeCorner = (j + 1) / 2 + 1;
 								}
 							}
 
-							// Adding num3 before the modulo keeps the negative offsets in range,
+							// Adding cornerCount before the modulo keeps the negative offsets in range,
 							// so -1 maps to the face's last corner.
-							var num8 = num5 + num3;
-							var num9 = offset + num8 % num3;
-							var a = this.FaceIndices[num9];
-							array[num] = a;
-							num++;
+							var shiftedCorner = relativeCorner + cornerCount;
+							var cornerIndex = offset + shiftedCorner % cornerCount;
+							var a = this.FaceIndices[cornerIndex];
+							indices[count] = a;
+							count++;
 						}
 					}
 
@@ -177,7 +177,7 @@ namespace SydeZa
 					offset += this.Mesh.FaceVertNum[i + this.PolygonOffset];
 				}
 
-				return array;
+				return indices;
 			}
 		}
 
@@ -203,67 +203,67 @@ namespace SydeZa
 		public void MakeControlPointIndex()
 		{
 			RegVtxList regVtxList = new RegVtxList(this.Mesh.Positions.Length, this.PositionIndexLength);
-			int num = 0;
-			int num2 = this.PolygonNum;
-			HashSet<int> hashSet = new HashSet<int>();
-			Dictionary<int, int> dictionary = new Dictionary<int, int>();
+			int cornerOffset = 0;
+			int polygonNum = this.PolygonNum;
+			HashSet<int> cornerSet = new HashSet<int>();
+			Dictionary<int, int> cornerPoints = new Dictionary<int, int>();
 			if (this.Mesh.CornerPoint != null)
 			{
 				foreach (var key in this.Mesh.CornerPoint)
 				{
-					dictionary.Add(key, key);
+					cornerPoints.Add(key, key);
 				}
 			}
 
 			// This array is indexed by the corner's position within the part, so
 			// PositionIndexLength must be at least the sum of this part's face sizes.
-			var array = new int[this.PositionIndexLength];
-			var value = RegVtx.Identity;
-			var flag = this.Mesh.UVIndex != null && this.UVIndexLength > 0;
-			var flag2 = this.Mesh.ColorIndex != null && this.ColorIndexLength > 0;
-			var flag3 = flag || flag2;
-			for (int i = 0; i < num2; i++)
+			var faceIndices = new int[this.PositionIndexLength];
+			var vertex = RegVtx.Identity;
+			var hasUV = this.Mesh.UVIndex != null && this.UVIndexLength > 0;
+			var hasColor = this.Mesh.ColorIndex != null && this.ColorIndexLength > 0;
+			var hasUVOrColor = hasUV || hasColor;
+			for (int i = 0; i < polygonNum; i++)
 			{
-				int num3 = this.Mesh.FaceVertNum[i + this.PolygonOffset];
-				for (int j = 0; j < num3; j++)
+				int cornerCount = this.Mesh.FaceVertNum[i + this.PolygonOffset];
+				for (int j = 0; j < cornerCount; j++)
 				{
-					int num4 = j + num;
-					value.PositionIndex = this.Mesh.PositionIndex[num4 + this.PositionIndexOffset];
-					value.Normal = this.Mesh.Normals[this.Mesh.NormalIndex[num4 + this.NormalIndexOffset]].vector3;
-					value.CPIndex = num4 + this.PositionIndexOffset;
-					int num5;
-					if (flag3)
+					int corner = j + cornerOffset;
+					vertex.PositionIndex = this.Mesh.PositionIndex[corner + this.PositionIndexOffset];
+					vertex.Normal = this.Mesh.Normals[this.Mesh.NormalIndex[corner + this.NormalIndexOffset]].vector3;
+					vertex.CPIndex = corner + this.PositionIndexOffset;
+					int vertexIndex;
+					if (hasUVOrColor)
 					{
-						if (flag)
+						if (hasUV)
 						{
-							value.UV = this.Mesh.UV[this.Mesh.UVIndex[num4 + this.UVIndexOffset]].vector2;
+							vertex.UV = this.Mesh.UV[this.Mesh.UVIndex[corner + this.UVIndexOffset]].vector2;
 						}
 
 						// Both branches register the same way. Colour is not part of the match, so
 						// corners that differ only in colour are merged.
-						num5 = regVtxList.RegVtx(ref value, num4);
+						vertexIndex = regVtxList.RegVtx(ref vertex, corner);
 					}
 					else
 					{
-						value.UV = Vector2.zero;
-						num5 = regVtxList.RegVtx(ref value, num4);
+						vertex.UV = Vector2.zero;
+						vertexIndex = regVtxList.RegVtx(ref vertex, corner);
 					}
 
-					array[num4] = num5;
+					faceIndices[corner] = vertexIndex;
 					int item;
 					// A vertex counts as a corner point when its position is in the mesh's
 					// CornerPoint set. The HashSet drops duplicates from merged corners.
-					if (dictionary.TryGetValue(value.PositionIndex, out item))
+					if (cornerPoints.TryGetValue(vertex.PositionIndex, out item))
 					{
-						hashSet.Add(num5);
+						cornerSet.Add(vertexIndex);
 					}
 				}
 
-				num += num3;
+				cornerOffset += cornerCount;
 			}
 
-			this.CornerControlPoint = hashSet.ToArray<int>();
-			this.FaceIndices = array;
+			this.CornerControlPoint = cornerSet.ToArray<int>();
+			this.FaceIndices = faceIndices;
 			this.ControlPointIndex = regVtxList.VertexList.Take(regVtxList.VertexNum).Select((x) => x.CPIndex).ToArray();
 		}
 
@@ -288,20 +288,20 @@ namespace SydeZa
 				var cnctList = connects.Value;
 				foreach (SConnect sconnect in cnctList)
 				{
-					foreach (int num in this.CornerControlPoint)
+					foreach (int cornerPoint in this.CornerControlPoint)
 					{
-						var num2 = this.Mesh.PositionIndex[this.ControlPointIndex[num]];
-						if (sconnect.SelfID == num2)
+						var positionIndex = this.Mesh.PositionIndex[this.ControlPointIndex[cornerPoint]];
+						if (sconnect.SelfID == positionIndex)
 						{
-							foreach (var partList in polyMesh.Parts)
+							foreach (var targetPart in polyMesh.Parts)
 							{
 								PolygonPart key = null;
 								List<SConnect> list = null;
-								foreach (var num3 in partList.CornerControlPoint)
+								foreach (var targetCornerPoint in targetPart.CornerControlPoint)
 								{
-									if (sconnect.TargetID == polyMesh.PositionIndex[partList.ControlPointIndex[num3]])
+									if (sconnect.TargetID == polyMesh.PositionIndex[targetPart.ControlPointIndex[targetCornerPoint]])
 									{
-										key = partList;
+										key = targetPart;
 										if (!this.m_connectPoints.TryGetValue(key, out list))
 										{
 											list = new List<SConnect>();
@@ -310,7 +310,7 @@ namespace SydeZa
 
 										// The same pair can be added more than once if the same
 										// connection appears again.
-										list.Add(new SConnect(num, num3));
+										list.Add(new SConnect(cornerPoint, targetCornerPoint));
 									}
 								}
 							}
