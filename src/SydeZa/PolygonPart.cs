@@ -119,12 +119,11 @@ namespace SydeZa
 							int relativeCorner = 0;
 							if (evenStep)
 							{
-								int num6 = k;
-								if (num6 != 0)
+								if (k != 0)
 								{
-									if (num6 != 1)
+									if (k != 1)
 									{
-										if (num6 == 2)
+										if (k == 2)
 										{
 											relativeCorner = -(j / 2);
 										}
@@ -141,12 +140,11 @@ namespace SydeZa
 							}
 							else
 							{
-								int num7 = k;
-								if (num7 != 0)
+								if (k != 0)
 								{
-									if (num7 != 1)
+									if (k != 1)
 									{
-										if (num7 == 2)
+										if (k == 2)
 										{
 											relativeCorner = -((j + 1) / 2);
 										}
