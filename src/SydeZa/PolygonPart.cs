@@ -164,8 +164,7 @@ namespace SydeZa
 							// so -1 maps to the face's last corner.
 							var shiftedCorner = relativeCorner + cornerCount;
 							var cornerIndex = offset + shiftedCorner % cornerCount;
-							var a = this.FaceIndices[cornerIndex];
-							indices[count] = a;
+							indices[count] = this.FaceIndices[cornerIndex];
 							count++;
 						}
 					}
