@@ -30,7 +30,7 @@ namespace SydeZa
             {
                 // px is a flat row-major index. px % width gives the column and px / width, using
                 // integer division, gives the row.
-                rpixels[px] = source.GetPixelBilinear(incX * ((float)px % targetWidth), incY * ((float)Mathf.Floor(px / targetWidth)));
+                rpixels[px] = source.GetPixelBilinear(incX * ((float)px % targetWidth), incY * Mathf.Floor(px / targetWidth));
             }
             result.SetPixels(rpixels, 0);
             result.Apply();
@@ -50,7 +50,7 @@ namespace SydeZa
             for (int px = 0; px < rpixels.Length; px++)
             {
                 float u = incX * ((float)px % targetWidth);
-                float v = incY * ((float)Mathf.Floor(px / targetWidth));
+                float v = incY * Mathf.Floor(px / targetWidth);
 
                 Vector4 c = Vector4.zero;
                 for (int lx = 0; lx < smpN * 2; lx++)
