@@ -68,8 +68,7 @@ namespace SydeZa
                 }
 
                 // Dividing by smpM gives a box average; Vector4 converts implicitly to Color.
-                Color col2 = c / smpM;
-                rpixels[px] = col2;
+                rpixels[px] = c / smpM;
             }
             result.SetPixels(rpixels, 0);
             result.Apply();
