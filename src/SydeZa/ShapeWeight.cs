@@ -85,7 +85,7 @@ namespace SydeZa
 			{
 				weights[i] = 0.0F;
 			}
-			float value = (float)LinearWeight.Value;
+			float value = LinearWeight.Value;
 			int count = Weights.Count();
 			float countf = count;
 			int i2 = (int)value;
