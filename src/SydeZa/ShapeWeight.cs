@@ -81,50 +81,50 @@ namespace SydeZa
         public void SetWeightFromLinear(float[] weights)
         {
 			//メッシュに連動するのはWeightなのでこれを更新しておく
-			for (int i = 0; i < weights.Length; i++)
+			for (int j = 0; j < weights.Length; j++)
 			{
-				weights[i] = 0.0F;
+				weights[j] = 0.0F;
 			}
 			float value = LinearWeight.Value;
 			int count = Weights.Count();
 			float countf = count;
-			int i2 = (int)value;
-			float f = i2;
+			int i = (int)value;
+			float f = i;
 
 			float w1, w2;
-			int i3, i4;
+			int i1, i2;
 
 			if (value <= 0.0f)
 			{
 				value = 0.0F;
 				w1 = 1.0F;
 				w2 = 1.0F;
-				i3 = 0;
-				i4 = 0;
+				i1 = 0;
+				i2 = 0;
 			}
 			else if (value >= countf - 1.0f)
 			{
 				value = countf;
 				w1 = 1.0F;
 				w2 = 1.0F;
-				i3 = count - 1;
-				i4 = count - 1;
+				i1 = count - 1;
+				i2 = count - 1;
 			}
 			else
 			{
 				w1 = 1.0F - (value - f);
 				w2 = value - f;
-				i3 = i2;
-				i4 = i2 + 1;
+				i1 = i;
+				i2 = i + 1;
 			}
 
-			if (i3 >= 0 && i3 < Weights.Count)
+			if (i1 >= 0 && i1 < Weights.Count)
 			{
-				weights[i3] = w1;
+				weights[i1] = w1;
 			}
-			if (i4 >= 0 && i4 < Weights.Count)
+			if (i2 >= 0 && i2 < Weights.Count)
 			{
-				weights[i4] = w2;
+				weights[i2] = w2;
 			}
         }
 
