@@ -123,10 +123,10 @@ namespace SydeZa
 				// The sample is a bilinear blend of the quad's four corners; it assumes the node
 				// addresses a four-index face in m_posIdx.
 				s.Clear();
-				s.Add( m_subVertexList[ m_posIdx[ (int)node.IndexOffset + 0 ] ], (1 - uu) * (1 - vv) );
-				s.Add( m_subVertexList[ m_posIdx[ (int)node.IndexOffset + 1 ] ], (uu)     * (1 - vv) );
-				s.Add( m_subVertexList[ m_posIdx[ (int)node.IndexOffset + 2 ] ], (uu)     * (vv)     );
-				s.Add( m_subVertexList[ m_posIdx[ (int)node.IndexOffset + 3 ] ], (1 - uu) * (vv)     );
+				s.Add( m_subVertexList[ m_posIdx[ node.IndexOffset + 0 ] ], (1 - uu) * (1 - vv) );
+				s.Add( m_subVertexList[ m_posIdx[ node.IndexOffset + 1 ] ], (uu)     * (1 - vv) );
+				s.Add( m_subVertexList[ m_posIdx[ node.IndexOffset + 2 ] ], (uu)     * (vv)     );
+				s.Add( m_subVertexList[ m_posIdx[ node.IndexOffset + 3 ] ], (1 - uu) * (vv)     );
 				Float3 subpos = s.CalcPosition( basePos );
 				Float3 subdir = s.CalcPosition( baseDir );
 
