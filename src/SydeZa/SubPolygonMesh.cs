@@ -287,7 +287,7 @@ namespace SydeZa
 			}
 
 			// スケルトンを構成する頂点を重複を排除して求める
-			int i2 = 0;
+			int faceIndex = 0;
 			// fo must advance over hidden shells too, so that m_posIdx offsets stay aligned with
 			// the shell order.
 			int fo = 0;
@@ -303,15 +303,15 @@ namespace SydeZa
 							vertSet.Add( m_posIdx[ fo + i ] );
 						}
 						fo += v * dv;
-						usePolygon[i2] = true;
-						i2++;
+						usePolygon[faceIndex] = true;
+						faceIndex++;
 					}
 				}else{
 					foreach( int v in aModel.Shell.FaceVertNum )
 					{
 						fo += v * dv;
-						usePolygon[i2] = false;
-						i2++;
+						usePolygon[faceIndex] = false;
+						faceIndex++;
 					}
 				}	
 			}
