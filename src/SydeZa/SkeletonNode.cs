@@ -98,7 +98,7 @@ namespace SydeZa
 			node.Name = skelData.Name;
 			node.Type = skelData.NodeType;
 			// Degrees are turned into radians here before building the local rotation.
-			Float3 v = skelData.Rotation * 0.017453292f;
+			Float3 v = skelData.Rotation * Mathf.Deg2Rad;
 			MatrixUtil.RotationXYZ( out node.LocalMatrix, ref v );
 			node.LocalMatrix.Translation = skelData.Translation;
 			// On a node without its own rotation store this setter does nothing.
