@@ -376,7 +376,7 @@ namespace SydeZa
 
 			Matrix44 wm;
 			// Fixed head frame: 180 degrees on X and 90 on Z, in radians, applied before j_kao.
-			MatrixUtil.RotationXYZ ( out  wm, new Float3( 180.0f * 0.017453292f, 0.0f * 0.017453292f, 90.0f * 0.017453292f ) );
+			MatrixUtil.RotationXYZ ( out  wm, new Float3( 180.0f * Mathf.Deg2Rad, 0.0f * Mathf.Deg2Rad, 90.0f * Mathf.Deg2Rad ) );
 			wm = wm * matJKao;
 
 			// 頭骨チェイン
@@ -433,7 +433,7 @@ namespace SydeZa
 			Matrix44 matEyeL;
 			// Eye values step in 5 degree units; value 0 turns the Z angle around the 90 degree
 			// rest, e.g. value 2 gives 100 degrees on the left and 80 on the right.
-			MatrixUtil.RotationXYZ ( out matEyeL, m_eyeTrn[2].Value * 5.0f*0.017453292f, -m_eyeTrn[3].Value * 5.0f*0.017453292f, ( 90 + m_eyeTrn[0].Value * 5.0f)*0.017453292f );
+			MatrixUtil.RotationXYZ ( out matEyeL, m_eyeTrn[2].Value * 5.0f*Mathf.Deg2Rad, -m_eyeTrn[3].Value * 5.0f*Mathf.Deg2Rad, ( 90 + m_eyeTrn[0].Value * 5.0f)*Mathf.Deg2Rad );
 			// Up and backward axes are shrunk to squash the eye: value 1 at 1 cuts 20 percent,
 			// values 4 and 5 at 1 cut 10 percent each; large enough values flip the axis.
 			matEyeL.Up = matEyeL.Up * (1 - m_eyeTrn[1].Value*0.2f - m_eyeTrn[4].Value*0.1f);
@@ -453,7 +453,7 @@ namespace SydeZa
 
 			Matrix44 matEyeR;
 			// Mirror of the left eye: X and the Z offset change sign, Y keeps the same sign.
-			MatrixUtil.RotationXYZ ( out matEyeR, (-m_eyeTrn[2].Value * 5.0f*0.017453292f), -m_eyeTrn[3].Value * 5.0f*0.017453292f, ( 90 - m_eyeTrn[0].Value * 5.0f)*0.017453292f );
+			MatrixUtil.RotationXYZ ( out matEyeR, (-m_eyeTrn[2].Value * 5.0f*Mathf.Deg2Rad), -m_eyeTrn[3].Value * 5.0f*Mathf.Deg2Rad, ( 90 - m_eyeTrn[0].Value * 5.0f)*Mathf.Deg2Rad );
 			matEyeR.Up = matEyeR.Up * (1 - m_eyeTrn[1].Value*0.2f - m_eyeTrn[4].Value*0.1f);
 			matEyeR.Backward = matEyeR.Backward * (1 - m_eyeTrn[1].Value * 0.2f - m_eyeTrn[5].Value * 0.1f);
  			matEyeR *= matCEyeR;
