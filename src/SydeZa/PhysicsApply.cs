@@ -307,12 +307,12 @@ namespace SydeZa
 
 			var rigidTrList = new List<Transform>();
 			foreach(var ri in rigidInfoList) {
-				// The name "KinematicRigidBody" maps to isDynamic = true, and that drives
-				// isKinematic below, so these rigids follow the bone and are not simulated.
-				// Dynamic types leave isDynamic false.
-				var isDynamic = ri.MovingType == "KinematicRigidBody";
+				// The name "KinematicRigidBody" maps to isKinematic = true, and that drives
+				// rb.isKinematic below, so these rigids follow the bone and are not simulated.
+				// Dynamic types leave isKinematic false.
+				var isKinematic = ri.MovingType == "KinematicRigidBody";
 
-				var nRigid = new GameObject((isDynamic ? "col" : "rigid") + ri.Name);
+				var nRigid = new GameObject((isKinematic ? "col" : "rigid") + ri.Name);
 				nRigid.transform.parent = rigidRoot.transform;
 
 				if(!string.IsNullOrEmpty(ri.RelatedBone)) {
@@ -329,7 +329,7 @@ namespace SydeZa
 				// Only kinematic rigids are reparented under their bone so that they move with the
 				// animation. Simulated rigids stay under the "Dynamic" root so that the bone
 				// hierarchy does not drag them.
-				if(isDynamic) {
+				if(isKinematic) {
 					if(relatedBone != null) {
 						nRigid.transform.parent = relatedBone;
 					}
@@ -358,7 +358,7 @@ namespace SydeZa
 
 				// Physics
 				var rb = nRigid.gameObject.AddComponent<Rigidbody>();
-				rb.isKinematic = isDynamic;
+				rb.isKinematic = isKinematic;
 				rb.mass = ri.Mass;
 				rb.drag =ri.LinearDamping;
 				rb.angularDrag = ri.AngularDamping;
