@@ -369,10 +369,10 @@ namespace SydeZa
 		/// </summary>
 		void loopTiming()
 		{
-			CharacterBehaviour[] roomObjectBehaviour = UnityEngine.Object.FindObjectsOfType(typeof(CharacterBehaviour)) as CharacterBehaviour[];
-			if (roomObjectBehaviour != null)
+			CharacterBehaviour[] characterBehaviours = UnityEngine.Object.FindObjectsOfType(typeof(CharacterBehaviour)) as CharacterBehaviour[];
+			if (characterBehaviours != null)
 			{
-				foreach (CharacterBehaviour c in roomObjectBehaviour)
+				foreach (CharacterBehaviour c in characterBehaviours)
 				{
 					c.gameObject.SendMessage("StopAMonentPhysics");
 				}
