@@ -467,15 +467,14 @@ namespace SydeZa
         public static float GetDistanceLinePoint(Float3 point, Float3 linePos, Float3 lineDir, out float lineDot)
         {
             Float3 d = point - linePos;
-            // Despite the name this is the length, not the squared length. Dividing twice by it
-            // gives the projection parameter, which is clamped to [0, 1] and returned through
-            // lineDot.
-            float sqrMag = lineDir.Length();
-            float dot = Mathf.Max(0f, Mathf.Min(1f, Float3.Dot(lineDir / sqrMag, d) / sqrMag));
+            // Dividing twice by the length gives the projection parameter, which is clamped to
+            // [0, 1] and returned through lineDot.
+            float length = lineDir.Length();
+            float dot = Mathf.Max(0f, Mathf.Min(1f, Float3.Dot(lineDir / length, d) / length));
             lineDot = dot;
             Float3 pointOnLine = linePos + lineDir * dot;
-            float sqrDistance = (point - pointOnLine).Length();
-            return sqrDistance;
+            float distance = (point - pointOnLine).Length();
+            return distance;
         }
 
         /// <summary>
