@@ -39,25 +39,25 @@ namespace SydeZa
 				
 				Stream ms = new MemoryStream(asset.bytes);
 				StreamReader sr = new StreamReader(ms);
-				byte[] decrypt = Convert.FromBase64String(sr.ReadToEnd());
+				byte[] decoded = Convert.FromBase64String(sr.ReadToEnd());
 				
 				int ix = 0;
-				indexType = (IndexType)BitConverter.ToInt32 (decrypt, ix);
+				indexType = (IndexType)BitConverter.ToInt32 (decoded, ix);
 				ix = ix + 4;
-				int map = BitConverter.ToInt32 (decrypt, ix);
+				int map = BitConverter.ToInt32 (decoded, ix);
 				ix = ix + 4;
 				positionMap = new int[ map ];
 				for (int i = 0; i < map ; i++)
 				{
-					positionMap[i] = BitConverter.ToInt32 (decrypt, ix + i * 4);
+					positionMap[i] = BitConverter.ToInt32 (decoded, ix + i * 4);
 				}
 				// Skips past the map entries; with a map of 100 entries the frame count starts at
 				// byte 8 + 400 = 408.
 				ix = ix + map * 4;
 				
-				numFrame = BitConverter.ToInt32 (decrypt, ix);
+				numFrame = BitConverter.ToInt32 (decoded, ix);
 				ix = ix + 4;
-				numVertex = BitConverter.ToInt32 (decrypt, ix);
+				numVertex = BitConverter.ToInt32 (decoded, ix);
 				ix = ix + 4;
 				// The cache stores every vertex of every frame, so frame f starts at index f *
 				// numVertex.
@@ -66,10 +66,10 @@ namespace SydeZa
 				for (int i = 0; i < num ; i++)
 				{
 					Vector3 vec;
-					vec.x = BitConverter.ToSingle (decrypt, ix + i * 3 * 4);
-					vec.y = BitConverter.ToSingle (decrypt, ix + (i * 3 +1) * 4);
+					vec.x = BitConverter.ToSingle (decoded, ix + i * 3 * 4);
+					vec.y = BitConverter.ToSingle (decoded, ix + (i * 3 +1) * 4);
 					// Z is negated on load to flip the handedness of the stored positions.
-					vec.z = -BitConverter.ToSingle (decrypt, ix + (i * 3 +2) * 4);
+					vec.z = -BitConverter.ToSingle (decoded, ix + (i * 3 +2) * 4);
 					
 					cache[i] = vec;
 				}
