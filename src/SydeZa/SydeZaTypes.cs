@@ -311,7 +311,7 @@ namespace SydeZa
 
 		public ColiCapsule Clone()
 		{
-			ColiCapsule coli = new ColiCapsule()
+			return new ColiCapsule()
 			{
 				Name = Name,
 				Parent = Parent,
@@ -320,7 +320,6 @@ namespace SydeZa
 				Length = Length,
 				Replusion = Replusion
 			};
-			return coli;
 		}
 
 		public Matrix44 CurrentMatrix { get { return m_curGlobalMatrix; } }
