@@ -224,8 +224,7 @@ public class Skeleton : La3DObj
     {
         get
         {
-            var body = m_changeBody as LaSkeleton;
-            return body;
+            return m_changeBody as LaSkeleton;
         }
 
         set
