@@ -1385,10 +1385,7 @@ namespace SydeZa
                                             if (mesh.Name == "RunVertexMesh")
                                             {
                                                 var cm = m_context.FindShell(mesh.InnerText);
-                                                // The found shell is cast directly, so every named
-                                                // shell must be a ControlMesh. A cast failure
-                                                // throws.
-                                                cms.Add((ControlMesh)cm);
+                                                cms.Add(cm);
                                             }
                                         }
                                         n.RunVertexMesh = cms.ToArray();
@@ -1491,7 +1488,7 @@ namespace SydeZa
                                         foreach (string name in names)
                                         {
                                             var cm = m_context.FindShell(name);
-                                            cms.Add((ControlMesh)cm);
+                                            cms.Add(cm);
                                         }
                                         n.RunVertexMesh = cms.ToArray();
                                         break;
