@@ -1690,7 +1690,7 @@ namespace SydeZa
         {
             foreach (XmlNode child in node.ChildNodes)
             {
-                var index = new IdxShapeData();
+                var shape = new IdxShapeData();
                 List<int> vertexWeightsList = null;
                 List<float> depthList = null;
                 int[] indices = null;
@@ -1704,7 +1704,7 @@ namespace SydeZa
                     switch (child2.Name)
                     {
                         case "VertexIndices":
-                            index.PositionIndices = XmlUtil.ReadIntArray(child2).ToArray();
+                            shape.PositionIndices = XmlUtil.ReadIntArray(child2).ToArray();
                             break;
                         case "WeightNum":
                             vertexWeightsList = XmlUtil.ReadIntArray(child2);
@@ -1727,8 +1727,8 @@ namespace SydeZa
                     }
                 }
 
-                LaVertex[] laVertexArray = new LaVertex[index.PositionIndices.Length];
-                int count = index.PositionIndices.Length;
+                LaVertex[] laVertexArray = new LaVertex[shape.PositionIndices.Length];
+                int count = shape.PositionIndices.Length;
 
                 // Offset restarts at 0 for each shape because each shape carries its own Indices
                 // and Weights arrays.
@@ -1748,14 +1748,14 @@ namespace SydeZa
                     laVertexArray[i] = laVertex;
                     offset += laVertex.WeightNum;
                 }
-                index.LaVertices = laVertexArray;
+                shape.LaVertices = laVertexArray;
 
-                deform.shapeList.Add(index);
+                deform.shapeList.Add(shape);
                 // The key is "Shape-" + origMeshName + "-" + shape name. Shapes with the same key
                 // share one FloatObj parameter in DicShapeParam, and only the first one seen
                 // creates it.
                 string s = "Shape-" + deform.origMeshName + "-" + child.Attributes["Name"].Value;
-                index.Name = s;
+                shape.Name = s;
                 // This check prevents Dictionary.Add from throwing when a second mesh or a reload
                 // registers a key that already exists.
                 if (m_context.DicShapeParam.ContainsKey(s) == false)
@@ -1771,7 +1771,7 @@ namespace SydeZa
         {
             foreach (XmlTreeBinary.Node child in node.ChildNodes)
             {
-                var index = new IdxShapeData();
+                var shape = new IdxShapeData();
                 List<int> vertexWeightsList = null;
                 List<float> depthList = null;
                 int[] indices = null;
@@ -1784,7 +1784,7 @@ namespace SydeZa
                     switch (child2.Name)
                     {
                         case "VertexIndices":
-                            index.PositionIndices = child2.Value as int[];
+                            shape.PositionIndices = child2.Value as int[];
                             break;
                         case "WeightNum":
                             vertexWeightsList = new List<int>(child2.Value as int[]);
@@ -1809,8 +1809,8 @@ namespace SydeZa
 
                 // A shape's vertex count comes from VertexIndices. Depth, FitVertex, WeightNum and
                 // InitInvertMatrix must cover that many entries.
-                LaVertex[] laVertexArray = new LaVertex[index.PositionIndices.Length];
-                int count = index.PositionIndices.Length;
+                LaVertex[] laVertexArray = new LaVertex[shape.PositionIndices.Length];
+                int count = shape.PositionIndices.Length;
 
                 int offset = 0;
                 for (int i = 0; i < count; i++)
@@ -1826,11 +1826,11 @@ namespace SydeZa
                     laVertexArray[i] = laVertex;
                     offset += laVertex.WeightNum;
                 }
-                index.LaVertices = laVertexArray;
+                shape.LaVertices = laVertexArray;
 
-                deform.shapeList.Add(index);
+                deform.shapeList.Add(shape);
                 string s = "Shape-" + deform.origMeshName + "-" + child.Attributes["Name"].Value;
-                index.Name = s;
+                shape.Name = s;
                 // The existing parameter is kept so that every shape with this key drives the same
                 // weight value.
                 if (m_context.DicShapeParam.ContainsKey(s) == false)
