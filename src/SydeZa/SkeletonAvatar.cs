@@ -366,11 +366,11 @@ namespace SydeZa
 			base.CalcSkeletonCore(elapsed);
 
 			// 頭骨チェインＡ
-			Matrix44 matJKao = GetGlobalMatrix(54);	// j_kao
-			Matrix44 matJTeL = GetGlobalMatrix(80);	// j_te_l
+			Matrix44 matJKao = GetGlobalMatrix((int)SKELETON_INDEX.J_KAO);
+			Matrix44 matJTeL = GetGlobalMatrix((int)SKELETON_INDEX.J_TE_L);
 			MatrixUtil.ApplyScale ( ref matJTeL, JTeScale.Value );
 			SetGlobalMatrix(m_boneID[(int)AvatarBoneID.biJTeLScl], ref matJTeL);
-			Matrix44 matJTeR = GetGlobalMatrix(65);	// j_te_r
+			Matrix44 matJTeR = GetGlobalMatrix((int)SKELETON_INDEX.J_TE_R);
 			MatrixUtil.ApplyScale ( ref matJTeR, JTeScale.Value );
 			SetGlobalMatrix(m_boneID[(int)AvatarBoneID.biJTeRScl], ref matJTeR);
 
