@@ -41,8 +41,7 @@ public class AOVertex : MonoBehaviour
                             value -= (1.0f-Mathf.Clamp01(hit.distance/dist))/(float)randDir.Length;
                         }
                     }
-                    float color = value;
-                    BakeColor[i] = new Color(color,color,color);
+                    BakeColor[i] = new Color(value,value,value);
                 }
                 mesh.colors = BakeColor;
             }
