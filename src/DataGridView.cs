@@ -133,8 +133,8 @@ public class DataGridView : MonoBehaviour {
 				int idx = i + j * xPosNum;
 				Vector3 newPos = Vector3.zero;
 
-				newPos.x = (float)sizeX * (float)(i + 0);
-				newPos.y = (float)sizeY * (float)(j + 0);
+				newPos.x = sizeX * (float)(i + 0);
+				newPos.y = sizeY * (float)(j + 0);
 				ver[idx] = newPos;
 			}
 		}
