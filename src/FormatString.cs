@@ -47,8 +47,7 @@ public class FormatString : MonoBehaviour {
 					int formatLen = separate_str.Length - 1;
 					for (; formatLen >= 1; formatLen--) {
 						// 1つ文字を減らして表示の長さを確認する
-						string temp = separate_str.Substring(0, formatLen);
-						guiText.text = temp;
+						guiText.text = separate_str.Substring(0, formatLen);
 						textBounds = guiText.GetScreenRect();
 
 						// 文字幅に収まったらbreak
