@@ -67,8 +67,7 @@ public class Loading : MonoBehaviour
 		textLoading.GetComponent<GUIText>().color = Color.white;
 		textLoading.GetComponent<GUIText>().text = "リトライ";
 		
-		Color toColor = actionPurple;
-		objStart.GetComponent<Renderer>().sharedMaterial.color = toColor;
+		objStart.GetComponent<Renderer>().sharedMaterial.color = actionPurple;
 		objLoading.GetComponent<Renderer>().sharedMaterial.SetFloat("_Transition", 0);
 		
 		// Once set, further progress updates are ignored and a click reloads the level.
