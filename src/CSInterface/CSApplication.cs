@@ -102,14 +102,14 @@ namespace CSInterface
 
 		public static bool ImportCSCU(string o)
 		{
-			bool flag = false;
+			bool imported = false;
 			FileStream sr = new FileStream(o, FileMode.Open, FileAccess.Read);
 			if(sr != null)
 			{
-				flag = ImportCSCU (sr);
+				imported = ImportCSCU (sr);
 				sr.Close ();
 			}
-			return flag;
+			return imported;
 		}
 
 		public static bool ImportCSCU(Stream sr)
