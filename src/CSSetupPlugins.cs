@@ -67,21 +67,21 @@ public class CSSetupPlugins : MonoBehaviour
                     var p = plugs[i];
                     if (p.PluginType == CSPluginType.Import)
                     {
-                        bool b = false;
+                        bool imported = false;
                         foreach (var e in p.Extensions)
                         {
                             if (e != null && ext == e.Extension)
                             {
                                 // Assumes any plugin of Import type can be cast to CSImportPlugin.
-                                var cupi = p.Instance as CSPlugin.CSImportPlugin;
-                                if (cupi.Import(filename))
+                                var importPlugin = p.Instance as CSPlugin.CSImportPlugin;
+                                if (importPlugin.Import(filename))
                                 {
-                                    b = true;
+                                    imported = true;
                                     break;
                                 }
                             }
                         }
-                        if (b)
+                        if (imported)
                         {
                             break;
                         }
