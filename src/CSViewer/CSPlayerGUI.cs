@@ -700,7 +700,7 @@ public class CSPlayerGUI : MonoBehaviour {
 					buttonPlay.IconID = buttonPlay.IconID == playIconID ? pauseIconID : playIconID;
 					// Pressing play at or past EndTime restarts from StartTime instead of resuming
 					// at the end.
-					if(buttonPlay.IconID == 1 && cur >= timeKeeper.EndTime)
+					if(buttonPlay.IconID == pauseIconID && cur >= timeKeeper.EndTime)
 					{
 						cur = timeKeeper.StartTime;
 						timeKeeper.CurrentTime = cur;
