@@ -351,8 +351,7 @@ public class CSPlayerGUI : MonoBehaviour {
 			spacing = Mathf.Min(sw / 5, ButtonWidth * 0.5f);
 			sw = Screen.width - ((ButtonWidth + spacing) * 5 - spacing * 1);
 		}
-		float c = sh;
-		Rect r = new Rect((ButtonWidth + spacing) * pos + sw * 0.5f, c, ButtonWidth, ButtonWidth);
+		Rect r = new Rect((ButtonWidth + spacing) * pos + sw * 0.5f, sh, ButtonWidth, ButtonWidth);
 		s.SetButtonRect(r, texButtonSize);
 	}
 	
