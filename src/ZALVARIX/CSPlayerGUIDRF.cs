@@ -111,7 +111,7 @@ namespace ZALVARIX
 					return ratioSpeed * sign;
 				}
 			}
-			return speedRatio[(int)speedRatio.Length-1] * sign;
+			return speedRatio[speedRatio.Length-1] * sign;
 		}
 
 		/// <summary>
@@ -243,7 +243,7 @@ namespace ZALVARIX
 				}
 				else
 				{
-					size = (int)((float)MinWidthHeight / 5.0f * ((float)UnityEngine.Screen.dpi/320.0f));
+					size = (int)((float)MinWidthHeight / 5.0f * (UnityEngine.Screen.dpi/320.0f));
 				}
 				
 				size /= 2;
@@ -272,7 +272,7 @@ namespace ZALVARIX
 				}
 			}
 
-			texButtonSize = (int)size;
+			texButtonSize = size;
 			// A size outside the list keeps the current texture but still sets texButtonSize.
 			switch( size )
 			{
