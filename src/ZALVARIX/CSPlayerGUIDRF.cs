@@ -616,12 +616,12 @@ namespace ZALVARIX
 					{
 						buttonPlay.IconID = 1-buttonPlay.IconID;
 						// Pressing play at or past the end restarts from the start.
-						if (buttonPlay.IconID == 1 && currentTime >= timeKeeper.EndTime)
+						if (buttonPlay.IconID == pauseIconID && currentTime >= timeKeeper.EndTime)
 						{
 							currentTime = timeKeeper.StartTime;
 							timeKeeper.CurrentTime = currentTime;
 						}
-						timeKeeper.IsPause = (buttonPlay.IconID == 0);
+						timeKeeper.IsPause = (buttonPlay.IconID == playIconID);
 						timeKeeper.PlaySpeed = 1.0f;
 						currentPlaySpeed = 1.0f;
 					}
