@@ -332,8 +332,7 @@ namespace ZALVARIX
 				w = UnityEngine.Screen.width-( (ButtonWidth+marginW) * 5.0f - marginW*1.0f );
 			}
 
-			float tlY = buttonY;
-			UnityEngine.Rect buttonRect = new UnityEngine.Rect((ButtonWidth+marginW)*pos+w*0.5f,tlY,ButtonWidth,ButtonWidth);
+			UnityEngine.Rect buttonRect = new UnityEngine.Rect((ButtonWidth+marginW)*pos+w*0.5f,buttonY,ButtonWidth,ButtonWidth);
 			s.SetButtonRect( buttonRect, texButtonSize );
 		}
 
