@@ -159,45 +159,45 @@ namespace ZALVARIX
 			// shared asset untouched.
 			mtlClone = UnityEngine.Object.Instantiate(mtlGUI) as UnityEngine.Material;
 			gui = new SydeZa.CSGUI( mtlClone );
-			float defMargin = DEFAULT_MARGIN;
-			float defMargin2 = DEFAULT_MARGIN;
+			float marginX = DEFAULT_MARGIN;
+			float marginY = DEFAULT_MARGIN;
 
-			float buttonWidth = 42;
-			float buttonY = UnityEngine.Screen.height-buttonWidth;
+			float buttonHeight = 42;
+			float buttonY = UnityEngine.Screen.height-buttonHeight;
 
 			float singleButtonW = UnityEngine.Screen.width / 7.0f;
 
-			UnityEngine.Rect buttonRect = new UnityEngine.Rect( 0, buttonY, singleButtonW, buttonWidth );
-			UnityEngine.Rect buttonRect2 = MarginRect( buttonRect, defMargin, defMargin2 );
-			buttonReturn = gui.AddButton( "Return", buttonRect2, buttonRect, 6 );
+			UnityEngine.Rect buttonRealRectReturn = new UnityEngine.Rect( 0, buttonY, singleButtonW, buttonHeight );
+			UnityEngine.Rect buttonRectReturn = MarginRect( buttonRealRectReturn, marginX, marginY );
+			buttonReturn = gui.AddButton( "Return", buttonRectReturn, buttonRealRectReturn, 6 );
 
-			UnityEngine.Rect buttonRect11 = new UnityEngine.Rect( singleButtonW*1, buttonY, singleButtonW, buttonWidth );
-			UnityEngine.Rect buttonRect12 = MarginRect( buttonRect11, defMargin, defMargin2 );
-			buttonRewind = gui.AddButton( "Rewind", buttonRect12, buttonRect11, 4 );
+			UnityEngine.Rect buttonRealRectRewind = new UnityEngine.Rect( singleButtonW*1, buttonY, singleButtonW, buttonHeight );
+			UnityEngine.Rect buttonRectRewind = MarginRect( buttonRealRectRewind, marginX, marginY );
+			buttonRewind = gui.AddButton( "Rewind", buttonRectRewind, buttonRealRectRewind, 4 );
 
-			UnityEngine.Rect buttonRect21 = new UnityEngine.Rect( singleButtonW*2, buttonY, singleButtonW, buttonWidth );
-			UnityEngine.Rect buttonRect22 = MarginRect( buttonRect21, defMargin, defMargin2 );
-			buttonPlay = gui.AddButton( "Play", buttonRect22, buttonRect21, 1 );
+			UnityEngine.Rect buttonRealRectPlay = new UnityEngine.Rect( singleButtonW*2, buttonY, singleButtonW, buttonHeight );
+			UnityEngine.Rect buttonRectPlay = MarginRect( buttonRealRectPlay, marginX, marginY );
+			buttonPlay = gui.AddButton( "Play", buttonRectPlay, buttonRealRectPlay, 1 );
 
-			UnityEngine.Rect buttonRect31 = new UnityEngine.Rect( singleButtonW*3, buttonY, singleButtonW, buttonWidth );
-			UnityEngine.Rect buttonRect32 = MarginRect( buttonRect31, defMargin, defMargin2 );
-			buttonFastFoward = gui.AddButton( "FastFoward", buttonRect32, buttonRect31, 2 );
+			UnityEngine.Rect buttonRealRectFastFoward = new UnityEngine.Rect( singleButtonW*3, buttonY, singleButtonW, buttonHeight );
+			UnityEngine.Rect buttonRectFastFoward = MarginRect( buttonRealRectFastFoward, marginX, marginY );
+			buttonFastFoward = gui.AddButton( "FastFoward", buttonRectFastFoward, buttonRealRectFastFoward, 2 );
 
-			UnityEngine.Rect buttonRect41 = new UnityEngine.Rect( singleButtonW*3, buttonY, singleButtonW, buttonWidth );
-			UnityEngine.Rect buttonRect42 = MarginRect( buttonRect41, defMargin, defMargin2 );
-			buttonRepeat = gui.AddButton("Repeat", buttonRect42, buttonRect41, 7 );
+			UnityEngine.Rect buttonRealRectRepeat = new UnityEngine.Rect( singleButtonW*3, buttonY, singleButtonW, buttonHeight );
+			UnityEngine.Rect buttonRectRepeat = MarginRect( buttonRealRectRepeat, marginX, marginY );
+			buttonRepeat = gui.AddButton("Repeat", buttonRectRepeat, buttonRealRectRepeat, 7 );
 
-			UnityEngine.Rect buttonRect51 = new UnityEngine.Rect( singleButtonW*5, buttonY, singleButtonW, buttonWidth );
-			UnityEngine.Rect buttonRect52 = MarginRect( buttonRect51, defMargin, defMargin2 );
-			buttonCamera = gui.AddButton( "AutoCamera", buttonRect52, buttonRect51, 9 );
+			UnityEngine.Rect buttonRealRectAutoCamera = new UnityEngine.Rect( singleButtonW*5, buttonY, singleButtonW, buttonHeight );
+			UnityEngine.Rect buttonRectAutoCamera = MarginRect( buttonRealRectAutoCamera, marginX, marginY );
+			buttonCamera = gui.AddButton( "AutoCamera", buttonRectAutoCamera, buttonRealRectAutoCamera, 9 );
 
-			UnityEngine.Rect buttonRect61 = new UnityEngine.Rect( singleButtonW*5, buttonY, singleButtonW, buttonWidth );
-			UnityEngine.Rect buttonRect62 = MarginRect( buttonRect61, defMargin, defMargin2 );
-			buttonHelp = gui.AddButton( "Help", buttonRect62, buttonRect61, 11 );
+			UnityEngine.Rect buttonRealRectHelp = new UnityEngine.Rect( singleButtonW*5, buttonY, singleButtonW, buttonHeight );
+			UnityEngine.Rect buttonRectHelp = MarginRect( buttonRealRectHelp, marginX, marginY );
+			buttonHelp = gui.AddButton( "Help", buttonRectHelp, buttonRealRectHelp, 11 );
 
-			UnityEngine.Rect buttonRect71 = new UnityEngine.Rect( singleButtonW*5, buttonY, singleButtonW, buttonWidth );
-			UnityEngine.Rect buttonRect72 = MarginRect( buttonRect71, defMargin, defMargin2 );
-			buttonMaximize = gui.AddButton( "Maximize", buttonRect72, buttonRect71, 15 );
+			UnityEngine.Rect buttonRealRectMaximize = new UnityEngine.Rect( singleButtonW*5, buttonY, singleButtonW, buttonHeight );
+			UnityEngine.Rect buttonRectMaximize = MarginRect( buttonRealRectMaximize, marginX, marginY );
+			buttonMaximize = gui.AddButton( "Maximize", buttonRectMaximize, buttonRealRectMaximize, 15 );
 
 			float tlY = 40;
 			topPlane = gui.AddPlane( new UnityEngine.Rect(0, 0, UnityEngine.Screen.width, tlY*1));
