@@ -199,11 +199,11 @@ namespace ZALVARIX
 			UnityEngine.Rect buttonRectMaximize = MarginRect( buttonRealRectMaximize, marginX, marginY );
 			buttonMaximize = gui.AddButton( "Maximize", buttonRectMaximize, buttonRealRectMaximize, 15 );
 
-			float tlY = 40;
-			topPlane = gui.AddPlane( new UnityEngine.Rect(0, 0, UnityEngine.Screen.width, tlY*1));
+			float topPlaneHeight = 40;
+			topPlane = gui.AddPlane( new UnityEngine.Rect(0, 0, UnityEngine.Screen.width, topPlaneHeight*1));
 
-			float tlY2 = 60 + 40 + 40;
-			basePlane = gui.AddPlane( new UnityEngine.Rect(0,UnityEngine.Screen.height-tlY2,UnityEngine.Screen.width,tlY2));
+			float basePlaneHeight = 60 + 40 + 40;
+			basePlane = gui.AddPlane( new UnityEngine.Rect(0,UnityEngine.Screen.height-basePlaneHeight,UnityEngine.Screen.width,basePlaneHeight));
 
 			timeline = gui.AddTimeLine();
 
@@ -373,10 +373,10 @@ namespace ZALVARIX
 			objTextSite.guiText.fontSize = (int)(ButtonWidth/4.0f);
 			objTextSite.transform.position = new UnityEngine.Vector3(ButtonWidth/3.0f/UnityEngine.Screen.width,1.0f-ButtonWidth/3.0f/UnityEngine.Screen.height,0.0f);
 
-			float tlY = ButtonWidth*1.5f;
+			float basePlaneHeight = ButtonWidth*1.5f;
 			topPlane.SetRect( new UnityEngine.Rect(0, 0, UnityEngine.Screen.width, ButtonWidth * 1.0f), texButtonSize );
 
-			basePlane.SetRect( new UnityEngine.Rect(0,UnityEngine.Screen.height-tlY,UnityEngine.Screen.width,tlY), texButtonSize );
+			basePlane.SetRect( new UnityEngine.Rect(0,UnityEngine.Screen.height-basePlaneHeight,UnityEngine.Screen.width,basePlaneHeight), texButtonSize );
 
 			int tlFontSize = (int)UnityEngine.Mathf.Max(14.0f, ButtonWidth*0.2f );
 			float tlX = tlFontSize * 5;
