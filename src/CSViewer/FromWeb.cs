@@ -293,9 +293,7 @@ namespace CSViewer
 						// 末尾の/を削る.
 						newURL = newURL.Substring(0, newURL.Length - 1);
 						
-						string audioURL = newURL;
-						
-						WWW www = new WWW("file://" + audioURL);
+						WWW www = new WWW("file://" + newURL);
 						
 						audioClip = www.audioClip;
 						audioClip.name = System.IO.Path.GetFileNameWithoutExtension(localFileName);
