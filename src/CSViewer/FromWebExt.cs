@@ -290,8 +290,7 @@ namespace CSViewer
                                 // Drops the trailing '/' added after the last segment.
                                 newURL = newURL.Substring(0,newURL.Length-1);
 
-                        string audioURL = newURL;
-                        WWW www = new WWW("file://"+audioURL);
+                        WWW www = new WWW("file://"+newURL);
                         audioClip = www.audioClip;
                         audioClip.name = Path.GetFileNameWithoutExtension(localFileName);
                         while(!audioClip.isReadyToPlay && !www.isDone && string.IsNullOrEmpty(www.error))
