@@ -217,21 +217,21 @@ namespace CSViewer
 				{
 					if (string.IsNullOrEmpty(arg) == false)
 					{
-						string[] tmp = arg.Split(new char[]{'='});
-						if (tmp.Length == 2)
+						string[] keyValue = arg.Split(new char[]{'='});
+						if (keyValue.Length == 2)
 						{
-							if (tmp[0] == "video")
+							if (keyValue[0] == "video")
 							{
-								PlayerPrefs.SetString("VIDEO", tmp[1]);
+								PlayerPrefs.SetString("VIDEO", keyValue[1]);
 							}
 						}
-						else if (tmp.Length == 1)
+						else if (keyValue.Length == 1)
 						{
 							// A bare segment starting with "cs", for example "cs3", is also taken
 							// as the video name.
-							if (tmp[0].Length >= 2 && tmp[0].Substring(0, 2) == "cs")
+							if (keyValue[0].Length >= 2 && keyValue[0].Substring(0, 2) == "cs")
 							{
-								PlayerPrefs.SetString("VIDEO", tmp[0]);
+								PlayerPrefs.SetString("VIDEO", keyValue[0]);
 							}
 						}
 						else
