@@ -203,12 +203,12 @@ public class CSAssem : MonoBehaviour
 							GetContentIndex(assembleInfo.bg[i],allInfo.bg));
 					}
 					
-					string filename2 = AddEndSep(Application.temporaryCachePath) + contentID + Path.DirectorySeparatorChar + "scene.cscu";
+					string sceneFilename = AddEndSep(Application.temporaryCachePath) + contentID + Path.DirectorySeparatorChar + "scene.cscu";
 					// scene.cscu exists only when the package held a scene element. Its timekeeper
 					// object is handed to every part loaded later.
-					if(File.Exists(filename2))
+					if(File.Exists(sceneFilename))
 					{
-						byte[] sceneData = File.ReadAllBytes(filename2);
+						byte[] sceneData = File.ReadAllBytes(sceneFilename);
 						if(sceneData != null)
 						{
 							SydeZa.CSCUFileBin cscu = new SydeZa.CSCUFileBin();
