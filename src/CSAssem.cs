@@ -175,8 +175,7 @@ public class CSAssem : MonoBehaviour
 						string filename = AddEndSep(folder) + "info.xml";
 						if(File.Exists(filename) == false)
 							continue;
-						CSAssembleInfo tmp = ReadInfoXML(filename,cID,out dummy);
-						AssemMerge(allInfo,tmp);
+						AssemMerge(allInfo,ReadInfoXML(filename,cID,out dummy));
 					}
 					
 					assembleSelect = new CSAssembleSelector();
