@@ -241,22 +241,22 @@ class CSMenuBehaviour : MonoBehaviour
 		if(plugin != null)
 		{
 			var instance = plugin.Instance;
-			var t =  instance as CSImportPlugin;
-			if(t != null)
+			var importPlugin =  instance as CSImportPlugin;
+			if(importPlugin != null)
 			{
-				t.Import("C:/");
+				importPlugin.Import("C:/");
 				Debug.Log (System.Environment.GetEnvironmentVariable("FileName"));
 			}
 
-			var tExp =  instance as CSExportPlugin;
-			if(tExp != null)
+			var exportPlugin =  instance as CSExportPlugin;
+			if(exportPlugin != null)
 			{
-				tExp.Export(null);
+				exportPlugin.Export(null);
 			}
-			var t2 =  instance as CSMenuCommandPlugin;
-			if(t2 != null)
+			var commandPlugin =  instance as CSMenuCommandPlugin;
+			if(commandPlugin != null)
 			{
-				t2.Execute();
+				commandPlugin.Execute();
 
 			}
 		}
