@@ -577,8 +577,7 @@ namespace SVGReader
                     // Any value other than "none" is parsed as a colour and enables filling.
                     if (value != "none")
                     {
-                        SVGColor c = SVGColor.Parse(value);
-                        fillColor = c;
+                        fillColor = SVGColor.Parse(value);
                         isFill = true;
                     }
                     else isFill = false;
