@@ -343,11 +343,11 @@ namespace SVGReader
 				SVGVector2 v2 = to2 - from2;
 				SVGVector2 v3 = from1 - to2;
 				
-				SVGVector2 hoge = check.Pos;
+				SVGVector2 checkPos = check.Pos;
 				
-				SVGVector2 a1 = hoge - from1;
-				SVGVector2 a2 = hoge - from2;
-				SVGVector2 a3 = hoge - to2;
+				SVGVector2 a1 = checkPos - from1;
+				SVGVector2 a2 = checkPos - from2;
+				SVGVector2 a3 = checkPos - to2;
 				
 				double res1 = -v1.x * a1.y + v1.y * a1.x;
 				double res2 = -v2.x * a2.y + v2.y * a2.x;
