@@ -181,8 +181,8 @@ public class FromLocal : MonoBehaviour
 				SendMessage("StartGUI");
 				
 				// カメラ用のスクリプトがなければコンポーネントを追加しておく.
-				SydeZa.CameraBehaviour camera = objCamera.GetComponent<SydeZa.CameraBehaviour>();
-				if (camera == null)
+				SydeZa.CameraBehaviour cameraBehaviour = objCamera.GetComponent<SydeZa.CameraBehaviour>();
+				if (cameraBehaviour == null)
 				{
 					// Re-added only after loading, since it was removed earlier to keep it from
 					// reading the old parent position.
