@@ -118,7 +118,6 @@ public class WindowProc : MonoBehaviour
 				DragQueryFile(hDropFile, i, PressPass, 512);
 				arrText[i] = PressPass.ToString();
 				
-				// fix "TerminatorIssues" 
 				int terminatorPos = arrText[i].IndexOf('\0');
 				if (terminatorPos >= 0)
 				{
