@@ -94,11 +94,11 @@ public class SvgUpload : MonoBehaviour
 
 	void GrabJPG()
 	{
-		int	w = Screen.width;
-		int h = Screen.height;
+		int	width = Screen.width;
+		int height = Screen.height;
 
-		Texture2D texFr = new Texture2D( w , h , TextureFormat.RGB24 , false );
-		texFr.ReadPixels( new Rect( 0 , 0 , w , h ) , 0 , 0 );
+		Texture2D texFr = new Texture2D( width , height , TextureFormat.RGB24 , false );
+		texFr.ReadPixels( new Rect( 0 , 0 , width , height ) , 0 , 0 );
 		texFr.Apply();
 
 		Texture2D tex = TextureUtil.ScaleTexture( texFr , 128 , 128 );
