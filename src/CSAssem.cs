@@ -157,12 +157,13 @@ public class CSAssem : MonoBehaviour
 				if(threadExtruct.IsAlive == false)
 				{
 					threadExtruct = null;
-					if(File.Exists(AddEndSep(Application.temporaryCachePath) + contentID + Path.DirectorySeparatorChar + "info.xml") == false)
+					string infoFilename = AddEndSep(Application.temporaryCachePath) + contentID + Path.DirectorySeparatorChar + "info.xml";
+					if(File.Exists(infoFilename) == false)
 						break;
 					mode = Mode.Assembly;
 					
 					int dummy = -1;
-					assembleInfo = ReadInfoXML(AddEndSep(Application.temporaryCachePath) + contentID + Path.DirectorySeparatorChar + "info.xml",contentID,out dummy);
+					assembleInfo = ReadInfoXML(infoFilename,contentID,out dummy);
 					
 					// allInfo joins the parts of all cached packages in folder order. Selector
 					// indexes point into these joined lists, so the order must stay stable while

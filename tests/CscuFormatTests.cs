@@ -221,6 +221,16 @@ public class CscuFormatTests
 		return log;
 	}
 
+	// A loader with the caption font that the players give it.
+	static CSCUFileBin Loader()
+	{
+		CSCUFileBin loader = new CSCUFileBin();
+		loader.CaptionFont = new GameObject("font");
+		loader.CaptionFont.AddComponent<TextMesh>().font = new Font();
+		loader.CaptionFont.SetActive(false);
+		return loader;
+	}
+
 	static T Find<T>(string name) where T : Component
 	{
 		GameObject go = GameObject.Find(name);
@@ -232,10 +242,7 @@ public class CscuFormatTests
 	public void BinaryCscuBuildsTheScene()
 	{
 		StringWriter log = NewScene();
-		CSCUFileBin loader = new CSCUFileBin();
-		loader.CaptionFont = new GameObject("font");
-		loader.CaptionFont.AddComponent<TextMesh>().font = new Font();
-		loader.CaptionFont.SetActive(false);
+		CSCUFileBin loader = Loader();
 		Assert.True(loader.Load(CscuBuilder.Bytes(CscuBuilder.Scene(), "cscu0100"), new Dictionary<string, byte[]>()));
 
 		TimeKeeper keeper = Find<TimeKeeper>("TimeKeeper");
@@ -300,13 +307,9 @@ public class CscuFormatTests
 	[Fact]
 	public void BinaryCscuLoadsWithoutAMainCamera()
 	{
-		Engine.Reset();
-		StringWriter log = new StringWriter();
-		Engine.Log = log;
-		CSCUFileBin loader = new CSCUFileBin();
-		loader.CaptionFont = new GameObject("font");
-		loader.CaptionFont.AddComponent<TextMesh>().font = new Font();
-		loader.CaptionFont.SetActive(false);
+		StringWriter log = NewScene();
+		UnityEngine.Object.DestroyImmediate(Camera.main.gameObject);
+		CSCUFileBin loader = Loader();
 		Assert.True(loader.Load(CscuBuilder.Bytes(CscuBuilder.Scene(), "cscu0100"), new Dictionary<string, byte[]>()));
 		Assert.NotNull(Find<TimeKeeper>("TimeKeeper"));
 		Engine.Run(5);

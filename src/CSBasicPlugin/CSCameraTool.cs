@@ -160,7 +160,7 @@ namespace CSBasicPlugin
 			Vector3 aX = Vector3.Cross(cv, Vector3.up).normalized;
 			// Looking straight up or down the cross product is zero; the camera's right, with z negated
 			// into the data's handedness, is then the same axis.
-			if (aX.sqrMagnitude == 0f) { Vector3 r = cam.transform.right; aX = new Vector3(r.x, r.y, -r.z); }
+			if (aX.sqrMagnitude == 0f) aX = Vector3Util.InvertZ(cam.transform.right).vector3;
 
 			cv = Quaternion.AngleAxis(mouseX, Vector3.up) * cv;
 			cv = Quaternion.AngleAxis(angYcorrect, aX) * cv;

@@ -71,7 +71,7 @@ namespace SVGReader
                 }
                 // Parsing uses the invariant culture, so "1.5" reads the same in every culture. A
                 // lone "-" or "." throws FormatException.
-                return float.Parse(s.Substring(0,numChar), System.Globalization.CultureInfo.InvariantCulture);
+                return float.Parse(s.Substring(0,numChar), CultureInfo.InvariantCulture);
             }
             else return 0;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace SVGReader
 {
@@ -17,10 +18,10 @@ namespace SVGReader
         {
             string[] sSizes = s.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
             SVGRect retRect = new SVGRect();
-            retRect.x = double.Parse(sSizes[0], System.Globalization.CultureInfo.InvariantCulture);
-            retRect.y = double.Parse(sSizes[1], System.Globalization.CultureInfo.InvariantCulture);
-            retRect.width = double.Parse(sSizes[2], System.Globalization.CultureInfo.InvariantCulture);
-            retRect.height = double.Parse(sSizes[3], System.Globalization.CultureInfo.InvariantCulture);
+            retRect.x = double.Parse(sSizes[0], CultureInfo.InvariantCulture);
+            retRect.y = double.Parse(sSizes[1], CultureInfo.InvariantCulture);
+            retRect.width = double.Parse(sSizes[2], CultureInfo.InvariantCulture);
+            retRect.height = double.Parse(sSizes[3], CultureInfo.InvariantCulture);
             return retRect;
         }
     }

@@ -294,7 +294,8 @@ namespace SydeZa
 		{
 			// Only the first child of the first child of "__GroupRoot" is used as the fallback
 			// bone.
-			var groupRoot = obj.transform.FindChild("__GroupRoot") != null ? obj.transform.FindChild("__GroupRoot").gameObject : null;
+			var groupRootTransform = obj.transform.FindChild("__GroupRoot");
+			var groupRoot = groupRootTransform != null ? groupRootTransform.gameObject : null;
 			if(groupRoot != null) {
 				groupRoot = groupRoot.transform.GetChild(0).gameObject;
 				if(groupRoot != null) {
