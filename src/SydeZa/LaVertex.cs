@@ -195,6 +195,8 @@ namespace SydeZa
 		{
 			float total = 0;
 			var num = WeightNum;
+			var orgWeights = (float[])Weights.Clone();
+			var orgIndices = (int[])Indices.Clone();
 			
 			for (var i = 0; i < num; i++)
 			{
@@ -231,10 +233,11 @@ namespace SydeZa
 				}
 			}
 			
-			// If every weight is pruned, the vertex is left unchanged, including the merged
-			// weights and the -1 markers.
+			// If every weight is pruned, the vertex gets its original weights and indices back.
 			if (usedNum == 0)
 			{
+				Weights = orgWeights;
+				Indices = orgIndices;
 				return; 
 			}
 			
@@ -384,72 +387,66 @@ namespace SydeZa
 			float total = 0.0f;
 
 			// 足りない場合はダミーを入れる
-			if(WeightNum != fixWeightNum){
-				// 1つもない場合は逆順で入れる
-				if(WeightNum == 0){
-					// With no weights the sum stays 0 and the division below gives non-finite
-					// values.
-					int j = fixWeightNum-1;
+			// 1つもない場合は逆順で入れる
+			if(WeightNum == 0){
+				// With no weights the sum stays 0, so the entries are left at 0 undivided.
+				int j = fixWeightNum-1;
 
-					foreach(var w in keyWeight){
-						newWeight[j] = w.Weight;
-						newIndex[j]  = w.Index;
-						total += newWeight[j];
-						j--;
-					}
-					for(; j >= 0; j--){
-						newWeight[j] = 0;
-						// Padding entries reuse the first existing bone index with a weight of 0,
-						// so every index stays valid.
-						newIndex[j]  = Indices[Offset];
-					}
-					for(int i = 0; i < fixWeightNum; i++){
-						newWeight[i] /= total;
-					}
+				foreach(var w in keyWeight){
+					newWeight[j] = w.Weight;
+					newIndex[j]  = w.Index;
+					total += newWeight[j];
+					j--;
 				}
-				// 少ない場合は空データを入れる
-				else if(WeightNum < fixWeightNum){
-					int j = fixWeightNum-1;
-
-					foreach(var w in keyWeight){
-						newWeight[j] = w.Weight;
-						newIndex[j]  = w.Index;
-						total += newWeight[j];
-						j--;
-					}
-					for(; j >= 0; j--){
-						newWeight[j] = 0;
-						newIndex[j]  = Indices[Offset];
-					}
-					for(int i = 0; i < fixWeightNum; i++){
-						newWeight[i] /= total;
-					}
+				for(; j >= 0; j--){
+					newWeight[j] = 0;
+					// There is no bone index to reuse, so padding entries take bone 0.
+					newIndex[j]  = 0;
 				}
-				// 多すぎる場合は重みの小さいものを削る
-				else {
-					// keyWeight is sorted in ascending order, so skipping the first Count minus
-					// fixWeightNum entries drops the smallest weights.
-					int j = keyWeight.Count - fixWeightNum;
-					int k = fixWeightNum-1;
-
-					foreach(var w in keyWeight){
-						if(j > 0){
-							j--;
-						}
-						else {
-							newWeight[k] = w.Weight;
-							newIndex[k]  = w.Index;
-							total += newWeight[k];
-							k--;
-						}
-					}
-					for(int i = 0; i < fixWeightNum; i++){
-						newWeight[i] /= total;
-					}
+				for(int i = 0; total > 0 && i < fixWeightNum; i++){
+					newWeight[i] /= total;
 				}
 			}
-			// When the count already matches, nothing is copied, so the caller's arrays are
-			// installed unfilled.
+			// 少ない場合は空データを入れる
+			else if(WeightNum < fixWeightNum){
+				int j = fixWeightNum-1;
+
+				foreach(var w in keyWeight){
+					newWeight[j] = w.Weight;
+					newIndex[j]  = w.Index;
+					total += newWeight[j];
+					j--;
+				}
+				for(; j >= 0; j--){
+					newWeight[j] = 0;
+					newIndex[j]  = Indices[Offset];
+				}
+				for(int i = 0; i < fixWeightNum; i++){
+					newWeight[i] /= total;
+				}
+			}
+			// 多すぎる場合は重みの小さいものを削る
+			else {
+				// keyWeight is sorted in ascending order, so skipping the first Count minus
+				// fixWeightNum entries drops the smallest weights.
+				int j = keyWeight.Count - fixWeightNum;
+				int k = fixWeightNum-1;
+
+				foreach(var w in keyWeight){
+					if(j > 0){
+						j--;
+					}
+					else {
+						newWeight[k] = w.Weight;
+						newIndex[k]  = w.Index;
+						total += newWeight[k];
+						k--;
+					}
+				}
+				for(int i = 0; i < fixWeightNum; i++){
+					newWeight[i] /= total;
+				}
+			}
 			Weights   = newWeight;
 			Indices   = newIndex;
 			Offset    = 0;
