@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 using UnityEngine;
 
 #pragma warning disable 0660,0661
@@ -357,12 +358,12 @@ namespace SydeZa
                 else if (1 < t1)
                 {
                     o_vecRet0 = c0;
-                    o_vecRet1 = Ans1;
+                    o_vecRet1 = c1 + v1;
                 }
                 else
                 {
                     o_vecRet0 = c0;
-                    o_vecRet1 = c1 + v1;
+                    o_vecRet1 = Ans1;
                 }
             }
 
@@ -400,7 +401,8 @@ namespace SydeZa
             if (str != null)
             {
                 // Splitting on both space and comma means "1, 2, 3" produces empty entries and
-                // fails the count of 3. Parsing uses the current culture's number format.
+                // fails the count of 3. Numbers are read in the invariant culture, as
+                // ToSimpleString writes them.
                 string[] strs = str.Split(new char[] { ' ', ',' });
 
                 if (strs.Length == 3)
@@ -410,7 +412,7 @@ namespace SydeZa
                     {
                         // Components are written one at a time, so if parsing fails partway val is
                         // left partly updated.
-                        if (float.TryParse(strs[i], out v))
+                        if (float.TryParse(strs[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                         {
                             Set(i, ref val, v);
                         }
@@ -433,9 +435,9 @@ namespace SydeZa
         /// <param name="fPos">補完率</param>
         public static Float3 GetLinePosition(Float3[] aPoint, float fPos)
         {
-            // Paths with fewer than three points return zero. fPos is a distance along the path,
+            // Paths with fewer than two points return zero. fPos is a distance along the path,
             // not a 0 to 1 ratio.
-            if (aPoint.Length < 3)
+            if (aPoint.Length < 2)
             {
                 return Float3.Zero;
             }
@@ -641,9 +643,9 @@ namespace SydeZa
 
         public static string ToSimpleString(Float3 v)
         {
-            // Uses the current culture, so the decimal separator can be a comma, which TryParse
-            // would then split on.
-            return v.X.ToString() + " " + v.Y.ToString() + " " + v.Z.ToString();
+            // Written in the invariant culture, so the decimal separator is never a comma, which
+            // TryParse would split on.
+            return v.X.ToString(CultureInfo.InvariantCulture) + " " + v.Y.ToString(CultureInfo.InvariantCulture) + " " + v.Z.ToString(CultureInfo.InvariantCulture);
         }
     }
 }
