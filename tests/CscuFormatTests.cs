@@ -193,6 +193,7 @@ public class CscuFormatTests
 				<QuatKeys Type=""Turn""><Quat-Key X=""0"" Y=""0"" Z=""0"" W=""1"">0</Quat-Key></QuatKeys>
 				<Param Name=""Unknown"" Value=""1""/>
 				<Param Name=""Position"" X=""4"" Y=""5"" Z=""6""/></AnimInfo>
+			<BodyRotationDif><QuatKeys Type=""hips_bb_""><Quat-Key X=""0"" Y=""0"" Z=""0"" W=""1"">0</Quat-Key></QuatKeys></BodyRotationDif>
 			</ActionNodeClip></Camera></celsysdocument>";
 		ActionMixer mixer = new ActionMixer();
 		mixer.RegistParams(Parameters());
@@ -205,6 +206,7 @@ public class CscuFormatTests
 		Assert.Equal(new[] { FCurveInterpolation.Linear, FCurveInterpolation.Constant }, fov.Keys.Select(k => k.Interp).ToArray());
 		Assert.Equal("a>o", fov.Keys[0].Tag);
 		Assert.Single(((AnimNodeQuat)clip.Motion.FindAnimNode("Turn")).QuatKeys);
+		Assert.Single(((AnimNodeQuat)clip.Motion.FindAnimNode("hips_bb_")).QuatKeys);
 		Assert.Equal(new Float3(4, 5, 6), mixer.GetParam("Position").IsVector3Obj().Value);
 		Assert.Equal(5f, ((AnimNodeFCurve)clip.Motion.FindAnimNode("Position", EAnimAxis.Y)).StaticValue);
 	}

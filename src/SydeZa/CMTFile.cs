@@ -564,11 +564,11 @@ namespace SydeZa
                 switch (cnode.Name)
                 {
                     case "QuatKeys":
-                        AnimNodeQuat rotationQuat = motion.FindAnimNode(cnode.Name, EAnimAxis.None) as AnimNodeQuat;
+                        AnimNodeQuat rotationQuat = motion.FindAnimNode(cnode.Attributes["Type"].Value, EAnimAxis.None) as AnimNodeQuat;
                         if (rotationQuat == null)
                         {
                             rotationQuat = new AnimNodeQuat();
-                            rotationQuat.TargetName = cnode.Name;
+                            rotationQuat.TargetName = cnode.Attributes["Type"].Value;
                             motion.AnimationList.Add(rotationQuat);
                         }
                         loadQuatKeys(cnode, rotationQuat.QuatKeys);
