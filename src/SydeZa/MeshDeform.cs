@@ -397,9 +397,9 @@ namespace SydeZa
 					for (int i = 0; i < c; ++i) {
 						SkinData skin = skinList[i];
 						int n = skin.index.Length;
-						// Skin entry i uses bone matrix i, so skinList order must match the bone
-						// order.
-						Matrix4x4 mat = mulMatrix[i];
+						// Each skin uses the bone matrix of its own node, since skins with no
+						// matching bone are not in skinList.
+						Matrix4x4 mat = mulMatrix[Array.IndexOf(bones, skin.node.transform)];
 						int[] index = skin.index;
 						float[] weight = skin.weight;
 						for (int j = 0; j < n; ++j) {
