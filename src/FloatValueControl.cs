@@ -50,8 +50,10 @@ public class FloatValueControl : MonoBehaviour
 
 	public void ModifyFromInputField()
 	{
-		// float.Parse throws on text that is not a number, and the value is left unchanged.
-		_valueObj.Value = float.Parse(_uiInputField.text);
+		// Text that is not a number leaves the value unchanged.
+		float value;
+		if (float.TryParse(_uiInputField.text, out value))
+			_valueObj.Value = value;
 		_uiSlider.value = _valueObj.Value;
 	}
 

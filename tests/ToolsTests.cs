@@ -87,6 +87,12 @@ public class ToolsTests
 		Assert.Equal(0.25f, control.Value);
 		Assert.Equal(0.25f, control._uiSlider.value);
 		Assert.Equal("Value", control._uiLabel.text);
+
+		// A cleared field leaves the value and the slider as they were.
+		var log = new StringWriter();
+		Program.Run(new[] { "floatvalue", "--click", "512,334", "--type", "\b\b\b\n" }, log);
+		Assert.DoesNotContain("Exception", log.ToString());
+		Assert.Equal(0.5f, Find<FloatValueControl>()._uiSlider.value);
 	}
 
 	// Through Program.Run, or through Main, which ends the scene as the player quits.
