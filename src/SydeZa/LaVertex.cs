@@ -195,8 +195,8 @@ namespace SydeZa
 		{
 			float total = 0;
 			var num = WeightNum;
-			var orgWeights = (float[])Weights.Clone();
-			var orgIndices = (int[])Indices.Clone();
+			var org = this;
+			org.CreateNewArray();
 			
 			for (var i = 0; i < num; i++)
 			{
@@ -236,8 +236,7 @@ namespace SydeZa
 			// If every weight is pruned, the vertex gets its original weights and indices back.
 			if (usedNum == 0)
 			{
-				Weights = orgWeights;
-				Indices = orgIndices;
+				CopyVertex(ref org);
 				return; 
 			}
 			
